@@ -1,0 +1,7 @@
+namespace Universal.Crypto
+{
+	public interface IDecrypter
+	{
+		byte[] Decrypt(byte[] binaryContent, byte[] nonce);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Universal.Crypto
+{
+	public interface IEncrypter
+	{
+		byte[] Encrypt(byte[] binaryContent, byte[] nonce);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Universal.Crypto
+{
+	public interface IInitializationVectorGenerator
+	{
+		byte[] Generate();
+	}
+}

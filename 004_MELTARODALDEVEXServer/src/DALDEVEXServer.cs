@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace MELTARO.DALDEVEX.Server
+{
+    internal class ConnectionInfo
+    {
+        private readonly System.Net.Sockets.TcpClient _client;
+        private readonly Object _mutex;
+        private readonly Object _controlmutex;
+
+        public ConnectionInfo(System.Net.Sockets.TcpClient client, Object startupMutex, Object controlMutex)
+        {
+            _client = client;
+            _mutex = startupMutex;
+            _controlmutex = controlMutex;
+        }
+
+        public System.Net.Sockets.TcpClient Client
+        {
+            get { return _client; }
+        }
+
+        public Object StartupMutex
+        {
+            get { return _mutex; }
+        }
+
+        public Object ControlMutex
+        {
+            get { return _controlmutex; }
+        }
+    }
+
+    public sealed class Diagnostics : MarshalByRefObject, MELTARO.DALDEVEX.Loader.ILoaderDiagnosticsV1
+    {
+        public Diagnostics()
+            : this(null)
+        { }
+
+        public Diagnostics(string configFile)
+        { }
+
+        public Diagnostics(string configFile, string installOption)
+        {
+        }
+
+        #region ILoaderDiagnostics Members
+
+        string[] MELTARO.DALDEVEX.Loader.ILoaderDiagnosticsV1.Diagnose()
+        {
+            return null;
+        }
+        #endregion
+    }
+
+    /// <summary>
+    /// 对等机信息。线程安全。
+    /// </summary>
+    public class DaldevexPartner
+    {
+        Guid _currentGuid = Guid.Empty;
+
+        /// <summary>
+        /// 设置自己的标识，清除重复信息。
+        /// </summary>
+        public void SetSelf(Guid guid)
+        {
+            lock (_mutex)
+            {
+                _infos.RemoveAll(i => i.InstanceGuid.Equals(_currentGuid));
+                _infos.RemoveAll(i => i.InstanceGuid.Equals(guid));
+                _currentGuid = guid;
+            }
+        }
+
+        /// <summary>
+        /// 如果 InstanceGuid 和自身相同则不会被添加。
+        /// </summary>
+        public void AddInfo(MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo info)
+        {
+            if (info == null)
+                return;
+
+            lock (_mutex)
+            {
+                if (info.InstanceGuid.Equals(_currentGuid))
+                    return;
+
+                _infos.RemoveAll(i => i.InstanceGuid.Equals(info.InstanceGuid));
+                _infos.RemoveAll(i => i.RegisterNumber == info.RegisterNumber && i.Timestamp < DateTimeOffset.Now - TimeSpan.FromMinutes(1));
+                _infos.Add(info);
+            }
+        }
+
+        /// <summary>
+        /// 产生当前信息的概览。
+        /// </summary>
+        public System.Collections.ObjectModel.ReadOnlyCollection<string> ToOverview()
+        {
+            List<String> tmp = new List<string>();
+
+            lock (_mutex)
+            {
+                tmp.AddRange(_infos.Select(partnerDaldevexServerInfo => partnerDaldevexServerInfo.ToString()));
+            }
+
+            return tmp.AsReadOnly();
+        }
+
+        /// <summary>
+        /// 如果没有找到则返回空列表。
+        /// </summary>
+        public IEnumerable<MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo> GetInfoByRegisterNumber(string registerNumber,
+                                                                                               MELTARO.DALDEVEX.Common.Protocol.DALDEVEXMode desiredMode,
+                                                                                               MELTARO.DALDEVEX.Common.RegisterState desiredOpMode)
+        {
+            List<MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo> result = new List<MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo>();
+
+            lock (_mutex)
+            {
+                result.AddRange(_infos.Where(partnerDaldevexServerInfo => partnerDaldevexServerInfo.RegisterNumber == registerNumber
+                                                                  && partnerDaldevexServerInfo.Mode == desiredMode
+                                                                  && partnerDaldevexServerInfo.OpMode == desiredOpMode));
+            }
+
+            return result;
+        }
+
+        public MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo GetAnyConnectablePartner(String registerNumber, MELTARO.DALDEVEX.Common.Protocol.DALDEVEXMode desiredMode,
+                                                                                   MELTARO.DALDEVEX.Common.TimeoutControl timeout)
+        {
+            lock (_mutex)
+            {
+                while (true)
+                {
+                    MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo checkedPartner =
+                        string.IsNullOrWhiteSpace(registerNumber)
+                            ? _infos.FirstOrDefault(i => i.Mode == desiredMode)
+                            : _infos.FirstOrDefault(i => i.RegisterNumber == registerNumber && i.Mode == desiredMode);
+                    if (checkedPartner == null)
+                        return null;
+
+                    using (var client = new MELTARO.DALDEVEX.CloudClient.DALDEVEXClient(checkedPartner))
+                    {
+                        if (client.Connect(false, timeout))
+                        {
+                            return checkedPartner;
+                        }
+                    }
+
+                    Remove(checkedPartner);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 任选一个，如果没有则返回为空。优先顺序为按照加入的顺序。
+        /// </summary>
+        [Obsolete]
+        public MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo GetAnyPartner(string registerNumber)
+        {
+            lock (_mutex)
+            {
+                return string.IsNullOrWhiteSpace(registerNumber) ? _infos.FirstOrDefault() : _infos.FirstOrDefault(i => i.RegisterNumber == registerNumber);
+            }
+        }
+
+        /// <summary>
+        /// 清除所有对等机信息。
+        /// </summary>
+        public void Clear()
+        {
+            lock (_mutex)
+            {
+                _infos.Clear();
+            }
+        }
+
+        public void Remove(MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo checkedPartner)
+        {
+            if (checkedPartner == null)
+                return;
+
+            lock (_mutex)
+            {
+                _infos.Remove(checkedPartner);
+            }
+        }
+
+        private readonly System.Object _mutex = new System.Object();
+        private readonly List<MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo> _infos = new List<MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo>();
+    }
+}

@@ -1,0 +1,7 @@
+namespace MELTARO.DALDEVEX.Server
+{
+	class InstallDataEventArgs
+	{
+		public string FullSetupPath { get; set; }
+	}
+}

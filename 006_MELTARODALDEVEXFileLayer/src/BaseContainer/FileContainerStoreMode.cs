@@ -1,0 +1,18 @@
+namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
+{
+  /// <summary>
+  /// Specialized how an <see cref="FileContainerBase{TFileHeader,TStaticHeader,TDynamicHeader}"/> is stored to disc.
+  /// </summary>
+  public enum FileContainerStoreMode
+  {
+    /// <summary>
+    /// duplicate writing, create a copy of the old file
+    /// </summary>
+    Safe,
+
+    /// <summary>
+    /// inplace writing, overwrite the original file
+    /// </summary>
+    Turbo,
+  }
+}

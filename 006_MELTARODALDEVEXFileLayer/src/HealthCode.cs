@@ -1,0 +1,27 @@
+namespace MELTARO.DALDEVEX.FileLayer
+{
+  /// <summary>
+  /// Indicating a current error state of the <see cref="IFileContainer"/>.
+  /// </summary>
+  public enum HealthCode
+  {
+    /// <summary>
+    ///   Wird in zwei Fällen zurückgegeben:
+    ///   auf Löschen des Containers vorbereiten 
+    ///   -> audit.FileContainerErrorCode für Zeilen welche None zurückgeben hängen bereits in einem anderen Audit
+    ///   -> noch nicht initialisiert
+    /// </summary>
+    Nothing = 0,
+    NoFileOrEmpty = 1,
+    Healthy = 100,
+    HealthyUpgrade = 90,
+    ReadingHeader = 2,
+    FileSignature = 3,
+    MissingRegMain = 4,
+    Unexpected = 5,
+    NotInitable = 6,
+    OutOfSequence = 7,
+    VersionMismatch = 8,
+    HealthyUnsigned = 9
+  }
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace MELTARO.DALDEVEX.Register.Cloud {
+    public class CommitRequestEventArgs : EventArgs {
+        public UInt32 SequenceNumber;
+    }
+}

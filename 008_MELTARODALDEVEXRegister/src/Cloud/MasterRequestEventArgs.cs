@@ -1,0 +1,9 @@
+using System;
+
+namespace MELTARO.DALDEVEX.Register.Cloud {
+
+    public class MasterRequestEventArgs : EventArgs {
+        public DaldevexSubRegisterInfo Data { get; set; }
+    }
+
+}

@@ -1,0 +1,25 @@
+using System.Threading;
+
+namespace Universal.Common
+{
+    public abstract class ManagableThread
+    {
+        private Thread _thread;
+
+        public Thread StartNewWorkerThread()
+        {
+            _thread = new Thread(DoWork);
+            _thread.Start();
+            while (!_thread.IsAlive) ;
+            return _thread;
+        }
+
+        public void WaitUntilStopped()
+        {
+            _thread.Join();
+        }
+
+        public abstract void DoWork();
+        public abstract void RequestStop();
+    }
+}
