@@ -1,4 +1,3 @@
-using MELTARO.DALDEVEX.Declarations;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.Register;
 

@@ -75,10 +75,10 @@ namespace MELTARO.DALDEVEX.Server {
 
           ClientCommandAction clientCommandAction = null;
           line = ReadClientCommandLine(clientStream);
-          OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Info, "<", line));
-          ClientCommand clientCommand = Parser.ParseClientCommand(line, ref token2);
+          OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "<", line));
+          ClientCommand clientCommand = Parser.ParseClientCommand(line, out token2);
           ServiceState localState = State;
-          if (localState != ServiceState.Running || _config.DaldevexMode == DALDEVEXMode.NotReady) break;
+          if (localState != ServiceState.Running || _config.DaldevexMode == DALDEVEXMode.None) break;
 
           List<ClientCommand> serverCommands = new List<ClientCommand>();
           if (clientCommand == null) {
@@ -108,13 +108,13 @@ namespace MELTARO.DALDEVEX.Server {
           if (clientCommandAction != null && clientCommandAction.ShouldCloseConnection) break;
           if (clientCommandAction != null && clientCommandAction.EnableInteractiveMode) enableInteractiveMode = true;
           localState = State;
-          if (localState != ServiceState.Running || _config.DaldevexMode == DALDEVEXMode.NotReady) break;
+          if (localState != ServiceState.Running || _config.DaldevexMode == DALDEVEXMode.None) break;
 
         }
       }
       catch (IOException ioex) {
         string endpoint = connectionInfo.Client.Client.RemoteEndPoint.ToString();
-        OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Info, "<", "forced closed connection to connectionInfo " + endpoint + " (" + ioex.Message + ")"));
+        OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "<", "forced closed connection to connectionInfo " + endpoint + " (" + ioex.Message + ")"));
       }
       catch (InvalidOperationException ex2) {
         OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "<", "Error possibly on Sendingline " + ex2.Message));
@@ -153,7 +153,7 @@ namespace MELTARO.DALDEVEX.Server {
 
       switch (clientCommand.Code) {
         case "INTERACTIVE": {
-            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Info, ">", "switched to interactivemode with connectionInfo"));
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, ">", "switched to interactivemode with connectionInfo"));
             result.EnableInteractiveMode = true;
             return result;
           }
@@ -274,7 +274,7 @@ namespace MELTARO.DALDEVEX.Server {
               serverCommands.AddRange(GenerateNotActivatedResponse());
               return result;
             }
-            if (_register.ActiveState != RegisterState.Active) {
+            if (_register.ActiveState != RegisterState.Ready) {
               serverCommands.AddRange(GenerateNotReadyResponse());
               return result;
             }
@@ -295,7 +295,7 @@ namespace MELTARO.DALDEVEX.Server {
                   serverCommands.AddRange(GenerateBadResponse("SQ_NOTAVAILABLE"));
                   break;
                 }
-              case RegisterResponseKind.Completed: {
+              case RegisterResponseKind.Success: {
                   if (maxBinaryLength != null && registerFetchResponse.Buffer.Length > maxBinaryLength.Value) {
                     serverCommands.AddRange(GenerateNonSuccessResponse("NO", "ERROR_TOOBIG"));
                     return result;
@@ -349,14 +349,14 @@ namespace MELTARO.DALDEVEX.Server {
               serverCommands.AddRange(GenerateNotActivatedResponse());
               return result;
             }
-            if (_register.ActiveState != RegisterState.Active) {
+            if (_register.ActiveState != RegisterState.Ready) {
               serverCommands.AddRange(GenerateNotReadyResponse());
               return result;
             }
 
             int? maxBinaryLength = ExtractMaxBinaryLength(clientCommand.Parameters);
             RegisterRetrieveResponse registerGetSoftwareResponse = _register.GetRegmain();
-            if (registerGetSoftwareResponse.Kind != RegisterResponseKind.Completed) {
+            if (registerGetSoftwareResponse.Kind != RegisterResponseKind.Success) {
               serverCommands.AddRange(GenerateNonSuccessResponse("BAD", "UNKNOWN", null, "failed for unknown reason"));
             } else {
               if (maxBinaryLength != null && registerGetSoftwareResponse.Buffer.Length > maxBinaryLength.Value) {
@@ -420,7 +420,7 @@ namespace MELTARO.DALDEVEX.Server {
               return result;
             }
             RegisterResponse activateResponse = _register.Activate(clientCommand.Parameters.First().Value);
-            if (activateResponse == null || activateResponse.Kind != RegisterResponseKind.Completed) {
+            if (activateResponse == null || activateResponse.Kind != RegisterResponseKind.Success) {
               string msg = null;
               if (activateResponse != null) {
                 msg = activateResponse.Message;
@@ -439,13 +439,13 @@ namespace MELTARO.DALDEVEX.Server {
               return result;
             }
             string registerNumber = ExtractRegisterNumber(clientCommand.Parameters);
-            CloudClientPartner peer = _daldevexPartner.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Server, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner3", _upstreamFindConnectablePartnerTimeout));
+            CloudClientPartner peer = _daldevexPartner.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Master, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner3", _upstreamFindConnectablePartnerTimeout));
             if (peer == null) {
               // wait for 1.5 times broadcast cycle and see if a candidate has appeared
-              OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Info, "WAITING", "waiting for more partners to broadcast"));
+              OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "WAITING", "waiting for more partners to broadcast"));
               lock (waitMutex)
                 Monitor.Wait(waitMutex, TimeSpan.FromSeconds(_defaultBroadcastInterval.TotalSeconds * 1.5));
-              peer = _daldevexPartner.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Server, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner4", _upstreamFindConnectablePartnerTimeout));
+              peer = _daldevexPartner.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Master, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner4", _upstreamFindConnectablePartnerTimeout));
             }
             if (peer == null) {
               serverCommands.AddRange(GenerateNonSuccessResponse("NO", "INSTALL_NOPARTNER", null, "no partner register found: "));
@@ -487,11 +487,11 @@ namespace MELTARO.DALDEVEX.Server {
             _register.SetRegmain(upstreamResponse.BinaryAnswer, true);
 
             _config.SubRegisterId = subRegisterId;
-            SwitchDaldevexMode(DALDEVEXMode.Client, peer);
+            SwitchDaldevexMode(DALDEVEXMode.SlaveOnline, peer);
             PersistConfig();
 
             RegisterResponse subActivateResponse = _register.SubActivate(subRegisterId);
-            if (subActivateResponse == null || subActivateResponse.Kind != RegisterResponseKind.Completed) {
+            if (subActivateResponse == null || subActivateResponse.Kind != RegisterResponseKind.Success) {
               string msg = null;
               if (subActivateResponse != null) {
                 msg = subActivateResponse.Message;

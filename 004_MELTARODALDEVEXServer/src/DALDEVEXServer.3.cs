@@ -4,23 +4,16 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 
-using MELTARO.DALDEVEX.CloudClient.Failover;
 using Universal.Common.Collections;
 
 using Universal.Configuration;
 using MELTARO.DALDEVEX.Common;
-using MELTARO.DALDEVEX.Common.Cpap;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.Loader;
 using MELTARO.DALDEVEX.Loader.Updater;
 using MELTARO.DALDEVEX.Register;
 
 using Universal.Common;
-using Universal.Common.Threads;
-using Universal.Common.Net.Http;
-using Universal.Common.Net.Sockets;
-using Universal.Common.Diagnostics;
-using Universal.Common.Collections.Generic;
 using MELTARO.DALDEVEX.CloudClient;
 
 namespace MELTARO.DALDEVEX.Server
@@ -159,7 +152,7 @@ namespace MELTARO.DALDEVEX.Server
                _startupStarted = 0;
                message = "Startup finished after " + Math.Round(seconds, 2);
             }
-            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Info, "DALDEVEX_STARTUP_DONE", message));
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "DALDEVEX_STARTUP_DONE", message));
          }
       }
 
@@ -170,9 +163,9 @@ namespace MELTARO.DALDEVEX.Server
          if (_config == null)
          {
             _config = ApplicationConfig.LoadModuleConfiguration<CommonConfiguration>(_configFile);
-            if (_config != null && _config.DaldevexMode == DALDEVEXMode.OnlineDataDelegate)
+            if (_config != null && _config.DaldevexMode == DALDEVEXMode.SlaveOnline)
             {
-               _config.DaldevexMode = DALDEVEXMode.OnlineInactive;
+               _config.DaldevexMode = DALDEVEXMode.SlaveOffline;
             }
          }
          if (_config == null)
@@ -189,11 +182,11 @@ namespace MELTARO.DALDEVEX.Server
          }
          if (!Enum.IsDefined(typeof(DALDEVEXMode), _config.DaldevexMode))
          {
-            _config.DaldevexMode = DALDEVEXMode.Local;
+            _config.DaldevexMode = DALDEVEXMode.Single;
          }
          if (_config.DaldevexMode == DALDEVEXMode.None)
          {
-            _config.DaldevexMode = DALDEVEXMode.Local;
+            _config.DaldevexMode = DALDEVEXMode.Single;
          }
       }
 
@@ -225,7 +218,7 @@ namespace MELTARO.DALDEVEX.Server
             Command response = new Command { Code = "CONFIG", Text = "The following commands are available:" };
             commands.Add(response);
             commands.AddRange(ServerConstants.ConfigSubCommands.Select(diagSubCommand => new Command { Code = "CONFIG", Text = diagSubCommand }));
-            commands.Add(GenerateOkResponse(null));
+            commands.Add(GenerateOkResponse());
          }
          else
          {
@@ -235,15 +228,16 @@ namespace MELTARO.DALDEVEX.Server
                {
                   case "SERVER":
                      commands.AddRange(MakeConfigServerResponse());
-                     commands.Add(GenerateOkResponse(null));
+                     commands.Add(GenerateOkResponse());
                      break;
                   case "REGISTER":
                      commands.AddRange(MakeConfigRegisterResponse());
+                     commands.Add(GenerateOkResponse());
                      break;
                   default:
                      commands.AddRange(MakeConfigServerResponse());
                      commands.AddRange(MakeConfigRegisterResponse());
-                     commands.Add(GenerateOkResponse(null));
+                     commands.Add(GenerateOkResponse());
                      break;
                }
             }
@@ -253,20 +247,21 @@ namespace MELTARO.DALDEVEX.Server
                {
                   case "SERVER":
                      commands.AddRange(ReloadConfigServer());
-                     commands.Add(GenerateOkResponse(null));
+                     commands.Add(GenerateOkResponse());
                      break;
                   case "REGISTER":
                      commands.AddRange(ReloadConfigRegister());
                      break;
                   default:
                      commands.AddRange(ReloadConfigServer());
+                     commands.Add(GenerateOkResponse());
                      break;
                }
             }
             else if (string.Equals(clientCommand.Subcode, "SAVE", StringComparison.InvariantCultureIgnoreCase))
             {
                PersistConfig();
-               commands.Add(GenerateOkResponse(null));
+               commands.Add(GenerateOkResponse());
             }
             else if (string.Equals(clientCommand.Subcode, "SET", StringComparison.InvariantCultureIgnoreCase))
             {
@@ -301,7 +296,7 @@ namespace MELTARO.DALDEVEX.Server
                            _config.ListenPort = port;
                            Stop();
                            Start();
-                           commands.Add(GenerateOkResponse(null));
+                           commands.Add(GenerateOkResponse());
                         }
                         else
                         {
@@ -318,7 +313,7 @@ namespace MELTARO.DALDEVEX.Server
                      if (echoEnabled.HasValue)
                      {
                         _config.EchoOutput = echoEnabled.Value;
-                        commands.Add(GenerateOkResponse(null));
+                        commands.Add(GenerateOkResponse());
                      }
                      else
                      {
@@ -330,7 +325,7 @@ namespace MELTARO.DALDEVEX.Server
                      if (greetingEnabled.HasValue)
                      {
                         _config.ServerGreeting  = greetingEnabled.Value;
-                        commands.Add(GenerateOkResponse(null));
+                        commands.Add(GenerateOkResponse());
                      }
                      else
                      {
@@ -354,15 +349,15 @@ namespace MELTARO.DALDEVEX.Server
                   {
                      case "FILE":
                         _register.RegisterFileName1 = value;
-                        commands.Add(GenerateOkResponse(null));
+                        commands.Add(GenerateOkResponse());
                         break;
                      case "FILE2":
                         _register.RegisterFileName2 = value;
-                        commands.Add(GenerateOkResponse(null));
+                        commands.Add(GenerateOkResponse());
                         break;
                      case "EXPORTPATH":
                         _register.ExportPath = value;
-                        commands.Add(GenerateOkResponse(null));
+                        commands.Add(GenerateOkResponse());
                         break;
                      case "MAXFILESIZE":
                         int maxFileSize;
@@ -381,7 +376,7 @@ namespace MELTARO.DALDEVEX.Server
                         if (cloud.HasValue)
                         {
                            _register.CloudEnabled = cloud.Value;
-                           commands.Add(GenerateOkResponse(null));
+                           commands.Add(GenerateOkResponse());
                         }
                         else
                         {
@@ -393,7 +388,7 @@ namespace MELTARO.DALDEVEX.Server
                         if (keySecurity.HasValue)
                         {
                            _register.KeySecurity = keySecurity.Value;
-                           commands.Add(GenerateOkResponse(null));
+                           commands.Add(GenerateOkResponse());
                         }
                         else
                         {
@@ -424,7 +419,7 @@ namespace MELTARO.DALDEVEX.Server
          {
             string errorText = _register.ReloadConfig();
             commands.Add(errorText == null ? MakeConfigResponseCommand(string.Format("Register Config loaded")) : MakeConfigResponseCommand(string.Format("Register Config loading failed")));
-            commands.Add(GenerateOkResponse(null));
+            commands.Add(GenerateOkResponse());
          }
          return commands;
       }
@@ -531,7 +526,7 @@ namespace MELTARO.DALDEVEX.Server
                   if (_register.UpdateReadyToInstall)
                   {
                      _updateForced = _register.UpdateReadyToInstall;
-                     OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Loss, "DALDEVEX_STARTUPDELAY", "Startup stopped because update has to be made!"));
+                     OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Warning, "DALDEVEX_STARTUPDELAY", "Startup stopped because update has to be made!"));
                   }
                   else
                   {
@@ -550,7 +545,7 @@ namespace MELTARO.DALDEVEX.Server
          }
          catch (Exception ex)
          {
-            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Failure, "XXXX", ex.ToString()));
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "XXXX", ex.ToString()));
          }
 
          if (fire)
@@ -558,7 +553,7 @@ namespace MELTARO.DALDEVEX.Server
             try
             {
                // Dont finish until data is loaded
-               while (_register.ActiveState == RegisterState.DataHandlingProhibited)
+               while (_register.ActiveState == RegisterState.Loading)
                {
                   lock (_masterMutex)
                   {
@@ -570,7 +565,7 @@ namespace MELTARO.DALDEVEX.Server
             }
             catch(Exception ex)
             {
-               OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Failure, "DALDEVEX_STARTUPFAILED", ex.ToString()));
+               OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "DALDEVEX_STARTUPFAILED", ex.ToString()));
                Stop();
             }
          }
@@ -598,7 +593,7 @@ namespace MELTARO.DALDEVEX.Server
          }
          catch (Exception ex)
          {
-            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Failure, "UNKNOWN_ERROR", ex.ToString()));
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "UNKNOWN_ERROR", ex.ToString()));
          }
 
          try
@@ -609,7 +604,7 @@ namespace MELTARO.DALDEVEX.Server
             }
             catch (Exception ex)
             {
-               OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Failure, "UNKNOWN_ERROR", ex.ToString()));
+               OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "UNKNOWN_ERROR", ex.ToString()));
             }
          }
          finally
@@ -649,7 +644,7 @@ namespace MELTARO.DALDEVEX.Server
 
             if (StartRegister())
             {
-               OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Info, "DALDEVEX_STARTUP", "DALDEVEX " + _register.RegisterNumber + " started, Version " + Version + " Mode: " + _config.DaldevexMode));
+               OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "DALDEVEX_STARTUP", "DALDEVEX " + _register.RegisterNumber + " started, Version " + Version + " Mode: " + _config.DaldevexMode));
                finalState = ServiceState.Running;
             }
             else
@@ -667,7 +662,7 @@ namespace MELTARO.DALDEVEX.Server
          catch (Exception ex)
          {
             reasonForFail = "Exception " + ex;
-            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Failure, "DALDEVEX_STARTUP_FAILED", ex.ToString()));
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "DALDEVEX_STARTUP_FAILED", ex.ToString()));
             finalState = ServiceState.Stopped;
          }
 
@@ -731,21 +726,21 @@ namespace MELTARO.DALDEVEX.Server
                }
             }
 
-            if (newMode == DALDEVEXMode.OnlineDataDelegate && oldMode == DALDEVEXMode.OnlineInactive)
+            if (newMode == DALDEVEXMode.SlaveOnline && oldMode == DALDEVEXMode.SlaveOffline)
             {
                if (!SyncWithUpstream())
                {
-                  _config.DaldevexMode = DALDEVEXMode.OnlineInactive;
+                  _config.DaldevexMode = DALDEVEXMode.SlaveOffline;
                   anyChange = true;
                   _activePartner = null;
                }
             }
-            else if (newMode == DALDEVEXMode.OnlineInactive && _activePartner != null)
+            else if (newMode == DALDEVEXMode.SlaveOffline && _activePartner != null)
             {
                _activePartner = null;
                anyChange = true;
             }
-            else if (newMode == DALDEVEXMode.OnlineDataDelegate && _activePartner != null)
+            else if (newMode == DALDEVEXMode.SlaveOnline && _activePartner != null)
             {
                // we have no corresponding data stored, so we restart the sync-watcher
                SyncWithUpstream();
@@ -770,7 +765,7 @@ namespace MELTARO.DALDEVEX.Server
             {
                logmessage = _activePartner.ToString();
             }
-            OnLogging(_config.DaldevexMode == DALDEVEXMode.OnlineDataDelegate ? new LoggingEventArgs(LoggingEventSeverityType.Info, "DALDEVEX_MODE_SLAVEONLINE", logmessage) : new LoggingEventArgs(LoggingEventSeverityType.Loss, "DALDEVEX_MODE_SLAVEOFFLINE", ""));
+            OnLogging(_config.DaldevexMode == DALDEVEXMode.SlaveOnline ? new LoggingEventArgs(LoggingEventSeverityType.Information, "DALDEVEX_MODE_SLAVEONLINE", logmessage) : new LoggingEventArgs(LoggingEventSeverityType.Warning, "DALDEVEX_MODE_SLAVEOFFLINE", ""));
          }
 
          lock (_masterMutex)

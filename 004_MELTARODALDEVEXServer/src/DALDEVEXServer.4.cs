@@ -47,7 +47,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         {
             return GenerateNotActivatedResponse();
         }
-        if (_register.ActiveState != RegisterState.Active)
+        if (_register.ActiveState != RegisterState.Ready)
         {
             return GenerateNotReadyResponse();
         }
@@ -167,7 +167,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
 
             if (response.SequenceNumber != null)
             {
-                if (_config.DaldevexMode == DALDEVEXMode.Pasive)
+                if (_config.DaldevexMode == DALDEVEXMode.SlaveOffline)
                 {
                     resultCommandPars.Add(new CommandParameter("ORN", _config.SubRegisterId));
                     resultCommandPars.Add(new CommandParameter("OSQ", response.SequenceNumber.Value.ToString(CultureInfo.InvariantCulture)));
@@ -190,7 +190,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
             {
                 resultCommandPars.Add(new CommandParameter("DT", response.TransactionTime));
             }
-            if (response.Query != null && _config.DaldevexMode != DALDEVEXMode.Pasive)
+            if (response.Query != null && _config.DaldevexMode != DALDEVEXMode.SlaveOffline)
             {
                 resultCommandPars.Add(new CommandParameter("QUERY", response.Query));
             }
@@ -201,7 +201,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
             resultCommandPars.Add(new CommandParameter(":", humanHint));
         }
 
-        if (_config.DaldevexMode == DALDEVEXMode.Pasive)
+        if (_config.DaldevexMode == DALDEVEXMode.SlaveOffline)
         {
             warningCodesList.Add("SLAVEOFFLINE");
         }
@@ -222,7 +222,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         {
             return GenerateNotActivatedResponse();
         }
-        if (_register.ActiveState != RegisterState.Active)
+        if (_register.ActiveState != RegisterState.Ready)
         {
             return GenerateNotReadyResponse();
         }
@@ -270,7 +270,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         {
             return GenerateNotActivatedResponse();
         }
-        if (_register.ActiveState != RegisterState.Active)
+        if (_register.ActiveState != RegisterState.Ready)
         {
             return GenerateNotReadyResponse();
         }
@@ -296,13 +296,13 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         PublicKeyState pubKeyState = _register.GetPublicKeyState(xid, yid);
         switch (pubKeyState)
         {
-            case PublicKeyState.Unknown:
+            case PublicKeyState.Invalid:
                 commandList.AddRange(GenerateNonSuccessResponse("NO", "PK_INVALID", null, null, null));
                 break;
-            case PublicKeyState.NoCloud:
+            case PublicKeyState.Offline:
                 commandList.AddRange(GenerateNonSuccessResponse("NO", "PK_OFFLINE", null, null, null));
                 break;
-            case PublicKeyState.Success:
+            case PublicKeyState.Valid:
                 commandList.Add(GenerateOkResponse());
                 break;
             default:
@@ -318,7 +318,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         {
             return GenerateNotActivatedResponse();
         }
-        if (_register.ActiveState != RegisterState.Active)
+        if (_register.ActiveState != RegisterState.Ready)
         {
             return GenerateNotReadyResponse();
         }
@@ -369,7 +369,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         {
             return GenerateNotActivatedResponse();
         }
-        if (_register.ActiveState != RegisterState.Active)
+        if (_register.ActiveState != RegisterState.Ready)
         {
             return GenerateNotReadyResponse();
         }
@@ -433,7 +433,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         {
             return GenerateNotActivatedResponse();
         }
-        if (_register.ActiveState != RegisterState.Active)
+        if (_register.ActiveState != RegisterState.Ready)
         {
             return GenerateNotReadyResponse();
         }
@@ -483,7 +483,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
     /// VFAPI: UNKNOWN_ARGUMENTS
     /// Unknown option - First unknown option is named.
     /// </summary>
-    private IEnumerable<Command> GenerateBadResponse(string errorCode, RegisterResponse origResponse, string failReasonVerbose, string? optionalToken = null, bool skipLogging = false)
+    private IEnumerable<Command> GenerateBadResponse(string errorCode, RegisterResponse origResponse = null, string failReasonVerbose = null, string? optionalToken = null, bool skipLogging = false)
     {
         return GenerateNonSuccessResponse("BAD", errorCode, origResponse, failReasonVerbose, optionalToken, skipLogging);
     }
@@ -510,7 +510,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
     /// <remarks>It is up to the specific non-success responses to evaluate the errorCode.
     /// It is assumed that the error codes are documented in the API.</remarks>
     private IEnumerable<Command> GenerateNonSuccessResponse(string responseCode, string errorCode,
-        RegisterResponse origResponse, string failReasonVerbose, string? optionalToken = null, bool skipLogging = false)
+        RegisterResponse origResponse = null, string failReasonVerbose = null, string? optionalToken = null, bool skipLogging = false)
     {
         var cmdParams = new List<CommandParameter>();
         var logEvent = "";
@@ -580,7 +580,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         {
             if (origResponse.SequenceNumber != null)
             {
-                if (_config.DaldevexMode != DALDEVEXMode.Pasive)
+                if (_config.DaldevexMode != DALDEVEXMode.SlaveOffline)
                 {
                     cmdParams.Add(new CommandParameter("SQ", origResponse.SequenceNumber.Value.ToString(CultureInfo.InvariantCulture)));
                 }
@@ -600,7 +600,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
                 {
                     if (registerResponse.SequenceNumber != null)
                     {
-                        if (_config.DaldevexMode != DALDEVEXMode.Pasive)
+                        if (_config.DaldevexMode != DALDEVEXMode.SlaveOffline)
                         {
                             cmdParams.Add(new CommandParameter("SQ", registerResponse.SequenceNumber.Value.ToString(CultureInfo.InvariantCulture)));
                         }
@@ -623,7 +623,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
         Command result = new Command { Code = "OK" };
         if (RegisterNumber == null)
         {
-            resultCommandPars.Add(new CommandParameter("OPMODE", RegisterState.NotRegistered.ToString()));
+            resultCommandPars.Add(new CommandParameter("OPMODE", RegisterState.NotActivated.ToString()));
         }
         else
         {
@@ -634,10 +634,10 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
             var cloudstate = new CommandParameter("TRANSFER", "");
             switch (state.Cloud)
             {
-                case CloudState.Done:
+                case CloudState.Delivered:
                     cloudstate.Value = "DONE";
                     break;
-                case CloudState.Pending:
+                case CloudState.Local:
                     cloudstate.Value = "PENDING";
                     break;
                 default:
@@ -649,19 +649,19 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
             var sharingState = new CommandParameter("SHARE", "");
             switch (state.Sharing)
             {
-                case ShareState.DoneUnkown:
+                case ShareState.DoneUnknown:
                     sharingState.Value = "DONEUNKNOWN";
                     break;
                 case ShareState.Failed:
                     sharingState.Value = "FAILED";
                     break;
-                case ShareState.NoShare:
+                case ShareState.NotShared:
                     sharingState.Value = "NO";
                     break;
                 case ShareState.Pending:
                     sharingState.Value = "PENDING";
                     break;
-                case ShareState.Done:
+                case ShareState.Success:
                     sharingState.Value = "DONE";
                     break;
                 default:

@@ -253,7 +253,7 @@ namespace MELTARO.DALDEVEX.Server
             if (RegisterNumber == null)
                 return GenerateNotActivatedResponse();
 
-            if (_register.ActiveState != RegisterState.Operable)
+            if (_register.ActiveState != RegisterState.Ready)
                 return GenerateNotReadyResponse();
 
             var effect = new List<Command>();

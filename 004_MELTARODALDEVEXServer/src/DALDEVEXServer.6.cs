@@ -15,9 +15,7 @@ using MELTARO.DALDEVEX.Loader.Updater;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.Register;
-using MELTARO.DALDEVEX.Register.Files;
 using MELTARO.DALDEVEX.Register.Helpers;
-using MELTARO.DALDEVEX.Register.Servers;
 using Universal.Common;
 using Diag = System.Diagnostics.Debug;
 
@@ -439,10 +437,10 @@ namespace MELTARO.DALDEVEX.Server {
                 case LoggingEventSeverityType.Error:
                     newArgs.LogType = LoggingEventArgsV1.LoggingEventType.Error;
                     break;
-                case LoggingEventSeverityType.Info:
+                case LoggingEventSeverityType.Information:
                     newArgs.LogType = LoggingEventArgsV1.LoggingEventType.Info;
                     break;
-                case LoggingEventSeverityType.Trace:
+                case LoggingEventSeverityType.Verbose:
                     newArgs.LogType = LoggingEventArgsV1.LoggingEventType.Trace;
                     break;
                 case LoggingEventSeverityType.Warning:
@@ -496,7 +494,7 @@ namespace MELTARO.DALDEVEX.Server {
             }
 
             OnLogging(new LoggingEventArgs(
-                LoggingEventSeverityType.Info, "DALDEVEX_STARTUP_NETWORK",
+                LoggingEventSeverityType.Information, "DALDEVEX_STARTUP_NETWORK",
                 ("Network Interface started")));
             return true;
         }
@@ -530,7 +528,7 @@ namespace MELTARO.DALDEVEX.Server {
             }
             // notify successful start
             OnLogging(new LoggingEventArgs(
-                LoggingEventSeverityType.Trace, "DALDEVEX_STARTUP_AC",
+                LoggingEventSeverityType.Verbose, "DALDEVEX_STARTUP_AC",
                 (Thread.CurrentThread.Name)));
 
             lock (info.AccepterStartupMutex)
@@ -543,8 +541,8 @@ namespace MELTARO.DALDEVEX.Server {
             lock (_masterMutex)
             {
                 // While we're okay, but don't do this if we're only listening
-                running = (_state == ServiceState.Started ||
-                    _state == ServiceState.Listening);
+                running = (_state == ServiceState.Starting ||
+                    _state == ServiceState.Running);
             }
             while (running)
             {
@@ -559,10 +557,10 @@ namespace MELTARO.DALDEVEX.Server {
 
                     Thread t;
 
-                    if (_config.DaldevexMode == DALDEVEXMode.Proxy)
+                    if (_config.DaldevexMode == DALDEVEXMode.SlaveOnline)
                     {
                         OnLogging(new LoggingEventArgs(
-                                  LoggingEventSeverityType.Trace, "DALDEVEX_CLIENTCONNECT",
+                                  LoggingEventSeverityType.Verbose, "DALDEVEX_CLIENTCONNECT",
                                   ("Client connected from " + connection.Client.RemoteEndPoint + ". starting proxyhandler")));
 
                         t = new Thread(o => ProxyHandler(handlerInfo)) { IsBackground = true, Name = "ProxyHandler" };
@@ -571,7 +569,7 @@ namespace MELTARO.DALDEVEX.Server {
                     {
 
                         OnLogging(new LoggingEventArgs(
-                                  LoggingEventSeverityType.Trace, "DALDEVEX_CLIENTCONNECT",
+                                  LoggingEventSeverityType.Verbose, "DALDEVEX_CLIENTCONNECT",
                                   ("Client connected from " + connection.Client.RemoteEndPoint + ". starting clienthandler")));
 
                         t = new Thread(o => ClientHandler(handlerInfo)) { IsBackground = true, Name = "ConnectionHandler" };
@@ -589,7 +587,7 @@ namespace MELTARO.DALDEVEX.Server {
                 }
                 lock (_masterMutex)
                 {
-                    running = (_state == ServiceState.Started || _state == ServiceState.Listening);
+                    running = (_state == ServiceState.Starting || _state == ServiceState.Running);
                 }
                 if (running)
                 {
@@ -611,7 +609,7 @@ namespace MELTARO.DALDEVEX.Server {
                 }
             }
             OnLogging(new LoggingEventArgs(
-                  LoggingEventSeverityType.Trace, "DALDEVEX_SHUTDOWN_AC",
+                  LoggingEventSeverityType.Verbose, "DALDEVEX_SHUTDOWN_AC",
                   (Thread.CurrentThread.Name)));
         }
 
@@ -630,7 +628,7 @@ namespace MELTARO.DALDEVEX.Server {
             int resultCount = 0;
             do
             {
-                int count = stream.Read(buffer, 0, buffer.Length);
+                int count = stream.Read(buffer, 0, Math.Min(buffer.Length, expectedLength - resultCount));
                 if (count == 0)
                 {
                     // nothin to read, save cpu cycles
@@ -804,7 +802,7 @@ namespace MELTARO.DALDEVEX.Server {
             }
 
             OnLogging(new LoggingEventArgs(
-                  LoggingEventSeverityType.Trace, ">",
+                  LoggingEventSeverityType.Verbose, ">",
                   serverCommand.CompleteLine));
 
             byte[] buffer = Encoding.UTF8.GetBytes(line);

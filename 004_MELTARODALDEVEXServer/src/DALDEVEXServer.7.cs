@@ -46,7 +46,7 @@ namespace MELTARO.DALDEVEX.Server
             bool cont;
             lock (_masterMutex)
             {
-                cont = _state == ServiceState.Startup || _state == ServiceState.Running;
+                cont = _state == ServiceState.Starting || _state == ServiceState.Running;
                 if (_register != null)
                 {
                     _register.RenewInstanceId();
@@ -94,7 +94,7 @@ namespace MELTARO.DALDEVEX.Server
                                     {
                                         udpClient.Send(
                                             responseBinary, responseBinary.Length,
-                                            new IPEndPoint(IPAddress.Broadcast, DefaultServerPort));
+                                            new IPEndPoint(IPAddress.Parse(_config.BroadcastAddress), DefaultServerPort));
                                     }
                                 }
                             }
@@ -118,7 +118,7 @@ namespace MELTARO.DALDEVEX.Server
                 {
                     // wait some time until next blink, or shutdown signal triggers immediately
                     Monitor.Wait(_masterMutex, TimeSpan.FromSeconds(curWaitTime));
-                    cont = _state == ServiceState.Startup
+                    cont = _state == ServiceState.Starting
                            || _state == ServiceState.Running;
                 }
             }
@@ -203,7 +203,7 @@ namespace MELTARO.DALDEVEX.Server
                         var packetIndex = 0;
                         string receivedData = null;
 
-                        var responsePayload = Parser.ParseResponseBroadcast(dataIn, ref packetIndex, ref receivedData);
+                        var responsePayload = Parser.ParseResponseBroadcast(dataIn, ref packetIndex, out receivedData);
 
                         if (responsePayload != null)
                         {
@@ -258,7 +258,7 @@ namespace MELTARO.DALDEVEX.Server
 
                 lock (_masterMutex)
                 {
-                    _mayRunBroadcastReceiver2 = _state == ServiceState.Startup || _state == ServiceState.Running;
+                    _mayRunBroadcastReceiver2 = _state == ServiceState.Starting || _state == ServiceState.Running;
                     if (!_mayRunBroadcastReceiver2)
                     {
                         return;
@@ -316,7 +316,7 @@ namespace MELTARO.DALDEVEX.Server
                 {
                     lock (_daldevexPartnerMutex)
                     {
-                        _mayRunBroadcastReceiver2 = _state == ServiceState.Startup || _state == ServiceState.Running;
+                        _mayRunBroadcastReceiver2 = _state == ServiceState.Starting || _state == ServiceState.Running;
                         if (!_mayRunBroadcastReceiver2)
                         {
                             break;
@@ -326,7 +326,7 @@ namespace MELTARO.DALDEVEX.Server
                         AnalyseDaldevexPartners();
 
                         // wait until changes occur
-                        _mayRunBroadcastReceiver2 = _state == ServiceState.Startup || _state == ServiceState.Running;
+                        _mayRunBroadcastReceiver2 = _state == ServiceState.Starting || _state == ServiceState.Running;
                         if (!_mayRunBroadcastReceiver2)
                         {
                             break;
@@ -368,8 +368,8 @@ namespace MELTARO.DALDEVEX.Server
                 _daldevexPartner.SetSelf(_register.InstanceId);
                 var allPartnerInstancesWithSameRegisternumber = _daldevexPartner.GetInfoByRegisterNumber(
                     _register.RegisterNumber,
-                    DALDEVEXMode.Server,
-                    RegisterState.Initializing);
+                    DALDEVEXMode.Master,
+                    RegisterState.Loaded);
 
                 foreach (var partnerDaldevexServerInfo in allPartnerInstancesWithSameRegisternumber)
                 {
@@ -427,7 +427,7 @@ namespace MELTARO.DALDEVEX.Server
 
             StopBroadcaster();
 
-            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Success,
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information,
                 "DALDEVEX_SHUTDOWN_NETWORK", "Network Interface shut down"));
         }
 
@@ -680,12 +680,12 @@ namespace MELTARO.DALDEVEX.Server
                 // begin listening
                 rv.Listener.Start();
 
-                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Success, "DALDEVEX_STARTUP_LISTEN",
+                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "DALDEVEX_STARTUP_LISTEN",
                     "listening on " + add + " on port " + port));
             }
             catch (SocketException ex)
             {
-                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Success, "DALDEVEX_STARTUP_LISTENX",
+                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "DALDEVEX_STARTUP_LISTENX",
                     ex.Message));
                 rv.Listener = null;
 
@@ -778,7 +778,7 @@ namespace MELTARO.DALDEVEX.Server
                 if (!_currentUpdateHold.HasValue) // some other has called postpone on us
                     return;
 
-                if (_state == ServiceState.Startup || _state == ServiceState.ShutdownRequest)
+                if (_state == ServiceState.Starting || _state == ServiceState.ShutdownRequest)
                 {
                     Monitor.Wait(_masterMutex, TimeSpan.FromMinutes(1));
                 }
@@ -823,7 +823,7 @@ namespace MELTARO.DALDEVEX.Server
 
             if (waithint != null)
             {
-                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Success, "UPDATE_REQUEUED",
+                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "UPDATE_REQUEUED",
                         "SafeStop requeued (" + waithint + ")"));
 
                 ParameterizedThreadStart helper = state =>

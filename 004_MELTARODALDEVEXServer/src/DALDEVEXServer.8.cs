@@ -6,7 +6,6 @@ using System.Threading;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.CloudClient;
-using MELTARO.DALDEVEX.Declarations;
 using MELTARO.DALDEVEX.Loader;
 using MELTARO.DALDEVEX.Loader.Updater;
 using MELTARO.DALDEVEX.Register;
@@ -184,7 +183,7 @@ namespace MELTARO.DALDEVEX.Server {
 		private void UpdateErrorOccuredFrom1To2(string logCode, string verboseError)
 		{
 			lock (_masterMutex) {
-				if (_state == ServiceState.Started) {
+				if (_state == ServiceState.Running) {
 					var cpl = new List<CommandParameter>() {
 						new CommandParameter("TX", verboseError)
 					};
@@ -203,7 +202,7 @@ namespace MELTARO.DALDEVEX.Server {
 		private void UpdateInfoOccuredFrom1To2(string logCode, string verboseError)
 		{
 			lock (_masterMutex) {
-				if (_state == ServiceState.Started) {
+				if (_state == ServiceState.Running) {
 					var cpl = new List<CommandParameter>() {
 						new CommandParameter("TX", verboseError ?? "")
 					};
@@ -238,11 +237,11 @@ namespace MELTARO.DALDEVEX.Server {
 			lock (_upstreamWatcherStartupMutex) {
 				Monitor.PulseAll(_upstreamWatcherStartupMutex);
 			}
-			OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Debug, "DALDEVEX_STARTUP_UW", "Upstream Watcher"));
+			OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Verbose, "DALDEVEX_STARTUP_UW", "Upstream Watcher"));
 
 			bool isRunning;
 			lock (_masterMutex) {
-				isRunning = _state == ServiceState.Started || _state == ServiceState.UpdateWaiting;
+				isRunning = _state == ServiceState.Starting || _state == ServiceState.Running;
 			}
 			TimeSpan nextWaitTimeout = TimeSpan.FromSeconds(1);
 			while (isRunning) {
@@ -256,11 +255,11 @@ namespace MELTARO.DALDEVEX.Server {
 				}
 
 				bool daldevexModeChanged = false;
-				if (_config.DaldevexMode == DALDEVEXMode.FullPartner || _config.DaldevexMode == DALDEVEXMode.AlmostFullPartner) {
+				if (_config.DaldevexMode == DALDEVEXMode.SlaveOffline || _config.DaldevexMode == DALDEVEXMode.SlaveOnline) {
 					if (ActivePartner == null) {
 						ActivePartner = _daldevexPartner.GetAnyConnectablePartner(
 							_register.RegisterNumber,
-							DALDEVEXMode.Primary,
+							DALDEVEXMode.Master,
 							_upstreamWatcherTimeoutControl.AdhocTimeout("findpartner1", _upstreamFindConnectablePartnerTimeout)
 						);
 					}
@@ -286,7 +285,7 @@ namespace MELTARO.DALDEVEX.Server {
 					}
 					catch (Exception ex) {
 						OnLogging(new LoggingEventArgs(
-							LoggingEventSeverityType.Debug,
+							LoggingEventSeverityType.Verbose,
 							"DALDEVEX_UW_CONNECTFAIL",
 							ex.ToString()));
 						partnerLost = true;
@@ -294,10 +293,10 @@ namespace MELTARO.DALDEVEX.Server {
 					finally {
 						if (partnerLost) {
 							_daldevexPartner.Remove(ActivePartner);
-							daldevexModeChanged = SwitchDaldevexMode(DALDEVEXMode.FullPartner, null);
+							daldevexModeChanged = SwitchDaldevexMode(DALDEVEXMode.SlaveOffline, null);
 						}
 						else {
-							daldevexModeChanged = SwitchDaldevexMode(DALDEVEXMode.AlmostFullPartner, ActivePartner);
+							daldevexModeChanged = SwitchDaldevexMode(DALDEVEXMode.SlaveOnline, ActivePartner);
 						}
 					}
 				}
@@ -313,10 +312,10 @@ namespace MELTARO.DALDEVEX.Server {
 					}
 				}
 				lock (_masterMutex) {
-					isRunning = _state == ServiceState.Started || _state == ServiceState.UpdateWaiting;
+					isRunning = _state == ServiceState.Starting || _state == ServiceState.Running;
 				}
 			}
-			OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Debug, "DALDEVEX_SHUTDOWN_UW", "UpstreamWatcher"));
+			OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Verbose, "DALDEVEX_SHUTDOWN_UW", "UpstreamWatcher"));
 		}
 
 		public void CheckUpstream() {
@@ -363,7 +362,7 @@ namespace MELTARO.DALDEVEX.Server {
 				}
 			}
 			catch (Exception ex) {
-				OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Debug, "DALDEVEX_CLIENTX", ex.ToString()));
+				OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Verbose, "DALDEVEX_CLIENTX", ex.ToString()));
 			}
 			finally {
 				try { tcpClientUpstream.GetStream().Close(); tcpClientUpstream.GetStream().Dispose(); } catch { }
@@ -376,7 +375,7 @@ namespace MELTARO.DALDEVEX.Server {
 				lock (_statsMutex) {
 					_stats.ActiveConnectionsToMaster--;
 				}
-				OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Debug, "DALDEVEX_CLIENTCONNECTDONE", "ProxyHandler Done"));
+				OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Verbose, "DALDEVEX_CLIENTCONNECTDONE", "ProxyHandler Done"));
 			}
 		}
 

@@ -261,7 +261,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                     var decrypted = CryptoHelper.Decrypt(
                         decryptionEngine.IVGenerator,
                         decryptionEngine.Decrypter,
-                        encrypteddata);
+                        encrypteddata, 0);
 
                     //decrypt binary stuff
                     this.Unseal();

@@ -21,7 +21,7 @@ namespace MELTARO.DALDEVEX.FileLayer
             EntryTupel<TContainerDetail> lastTransactionByCI = null;
             if (cashRegisterIdentification != null
                 && _lastRegisteredTransactionsByCI.ContainsKey(cashRegisterIdentification)                
-                && _lastRegisteredTransactionsByCI[cashRegisterIdentification].TransactionNumber.Equals(transactionNumber))
+                && string.Equals(_lastRegisteredTransactionsByCI[cashRegisterIdentification].TransactionNumber, transactionNumber))
                 {
                 lastTransactionByCI = _lastRegisteredTransactionsByCI[cashRegisterIdentification];
             }

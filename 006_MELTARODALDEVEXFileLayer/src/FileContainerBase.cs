@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using MELTARO.DALDEVEX.Common;
-using MELTARO.DALDEVEX.Common.Collections;
 using MELTARO.DALDEVEX.Common.Crypto;
 using MELTARO.DALDEVEX.FileLayer.V3;
 using MELTARO.DALDEVEX.FileLayer.V4;
@@ -524,7 +523,7 @@ namespace MELTARO.DALDEVEX.FileLayer
 
         private HealthCode ReadFromFileInternal(string fileName)
         {
-            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Debug, "DALDEVEX_STARTUP_LOADINGFILE", fileName));
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Verbose, "DALDEVEX_STARTUP_LOADINGFILE", fileName));
 
             if (!File.Exists(fileName))
                 return HealthCode.NoFileOrEmpty;
@@ -588,7 +587,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                             return UpgradeFromV7(containerv7);
                         }
                     default:
-                        throw new NotImplementedException("no upgrade from " + fileVersion + " is implemented");
+                        return HealthCode.VersionMismatch; // no upgrade from this version is implemented
                 }
             }
 
@@ -974,7 +973,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                 throw new InvalidOperationException("INT-ERR#1");
             if (sequenceNumber != _containerDetails.First().Key)
                 throw new InvalidOperationException("INT-ERR#2");
-            if (sequenceNumber <= LastValidatedSequenceNumber)
+            if (sequenceNumber > LastValidatedSequenceNumber)
                 throw new InvalidOperationException("INT-ERR#3");
 
             RemoveFromHashing(sequenceNumber);
@@ -1087,7 +1086,7 @@ namespace MELTARO.DALDEVEX.FileLayer
             if (b2 < 0) throw new InvalidOperationException("FileVersion expected");
             ushort retvalue = (ushort)((b1 * 256) + b2);
             if (retvalue != SupportedWriteVersion)
-                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Info, "REGFILE_VERSION",
+                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "REGFILE_VERSION",
                     string.Format("File Version is {0}, active Version is {1}, will autoupgrade", retvalue, SupportedWriteVersion)));
             return retvalue;
         }

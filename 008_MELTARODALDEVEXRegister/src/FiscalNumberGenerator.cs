@@ -311,7 +311,13 @@ namespace MELTARO.DALDEVEX.Register
             uint month = (dayCode % 10000) / 100;
             uint day = dayCode % 100;
 
-            return new DateTime(2010 + (int)year, (int)month, (int)day, 0, 0, 0, 0, dtk);
+            // the day code holds the last digit of the year: take the latest such year not after this one
+            int fullYear = DateTime.UtcNow.Year / 10 * 10 + (int)year;
+            if (fullYear > DateTime.UtcNow.Year)
+            {
+                fullYear -= 10;
+            }
+            return new DateTime(fullYear, (int)month, (int)day, 0, 0, 0, 0, dtk);
         }
 
         /// <summary>

@@ -118,7 +118,8 @@ namespace Universal.Common
             TextReader reader = new StringReader( s );
             var calendar = (OperationHoursCalendar)serializer.Deserialize( reader );
 
-            return calendar;
+            // XmlSerializer gives null for empty arrays
+            return new OperationHoursCalendar( calendar.OperationHours, calendar.ClosedTimes, calendar.OpenTimes );
         }
     }
 }

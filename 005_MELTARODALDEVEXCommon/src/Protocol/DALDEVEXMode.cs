@@ -31,5 +31,15 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         /// in the master/slave-in-a-LAN system.
         /// </summary>
         SlaveOffline = 4,
+
+        /// <summary>
+        /// The DALDEVEX is a hot standby master: it runs beside the active master with the same register number.
+        /// </summary>
+        ServerHot = 5,
+
+        /// <summary>
+        /// The DALDEVEX is a cold standby master: it is ready to replace the master with the same register number.
+        /// </summary>
+        ServerCold = 6,
     }
 }

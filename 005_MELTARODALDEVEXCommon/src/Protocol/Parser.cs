@@ -317,7 +317,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ClientConstants.CMD_GETSOFTWARE };
+            Command command = new Command() { Code = ClientConstants.CMD_GETKEY };
 
             if (!ParseLSP(line, ref index))
             {
@@ -2014,7 +2014,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             ParseString(",0",line,ref localIndex);
 
-            if (mday==null)
+            if (mday==null || mday > DateTime.DaysInMonth(year.Value, month.Value))
             {
                 return null;
             }
@@ -2064,7 +2064,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             {
                 int year = int.Parse(line.Substring(nextIndex, 4));
 
-                if (year < 0 || year > 9999)
+                if (year < 1 || year > 9999)
                 {
                     return null;
                 }
@@ -2162,6 +2162,11 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             }
 
             int result = hour.Value * 60 + minute.Value;
+
+            if (result > 14 * 60)
+            {
+                return null;
+            }
 
             result = result * sign;
 
@@ -2293,7 +2298,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 localIndex++;
             }
 
-            if (sb.Length==0)
+            if (sb.Length==0 || sb.Length > 9)
             {
                 return null;
             }
@@ -2409,7 +2414,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             if (ParseString(ClientConstants.CLOSE, line, ref nextIndex) || ParseString(ClientConstants.LOGOUT, line, ref nextIndex) || ParseString(ClientConstants.LOGOFF, line, ref nextIndex) || ParseString(ClientConstants.BYE, line, ref nextIndex) || ParseString(ClientConstants.EXIT, line, ref nextIndex))
             {
-                Command command = new Command(line) { Code = ServerConstants.CLOSE };
+                Command command = new Command(line) { Code = ServerConstants.CommandClose };
                 return command;
             }
 
@@ -2597,7 +2602,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static Command ParseResponsePermFn(string send, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(ServerConstants.RESPONSE_PERM, send, ref localIndex))
+            if (!ParseString(ServerConstants.CommandPerm, send, ref localIndex))
             {
                 return null;
             }
@@ -2611,7 +2616,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.RESPONSE_PERM };
+            Command command = new Command() { Code = ServerConstants.CommandPerm };
             command.SetParameter(param);
 
             nextIndex = localIndex;
@@ -2622,7 +2627,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static Command ParseResponseNoCmd(string send, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(ServerConstants.RESPONSE_NOCMD, send, ref localIndex))
+            if (!ParseString(ServerConstants.CommandNoCommand, send, ref localIndex))
             {
                 return null;
             }
@@ -2636,7 +2641,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.RESPONSE_NOCMD };
+            Command command = new Command() { Code = ServerConstants.CommandNoCommand };
             command.SetParameter(param);
 
             nextIndex = localIndex;
@@ -2648,7 +2653,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             int localIndex = nextIndex;
 
-            if (!ParseString(ServerConstants.RESPONSE_DIAG, text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandDiagnostics, text, ref localIndex))
             {
                 return null;
             }
@@ -2670,7 +2675,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.RESPONSE_DIAG, Text = diagText };
+            Command command = new Command() { Code = ServerConstants.CommandDiagnostics, Text = diagText };
             nextIndex = localIndex;
 
             return command;
@@ -3529,7 +3534,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static Command ParseResponseConfig(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(ServerConstants.RESPONSE_CONFIG, text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandConfig, text, ref localIndex))
             {
                 return null;
             }
@@ -3547,7 +3552,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command(){Code = ServerConstants.RESPONSE_CONFIG, Text = configText};
+            Command command = new Command(){Code = ServerConstants.CommandConfig, Text = configText};
             nextIndex = localIndex;
 
             return command;
@@ -3556,7 +3561,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static Command ParseResponseStats(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(ServerConstants.RESPONSE_STATS, text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandStats, text, ref localIndex))
             {
                 return null;
             }
@@ -3574,7 +3579,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.RESPONSE_STATS, Text = configText };
+            Command command = new Command() { Code = ServerConstants.CommandStats, Text = configText };
             nextIndex = localIndex;
 
             return command;
@@ -3583,7 +3588,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static Command ParseResponseList(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(ServerConstants.RESPONSE_LIST, text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandList, text, ref localIndex))
             {
                 return null;
             }
@@ -3601,7 +3606,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.RESPONSE_LIST, Text = configText };
+            Command command = new Command() { Code = ServerConstants.CommandList, Text = configText };
             nextIndex = localIndex;
 
             return command;
@@ -3611,7 +3616,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             int localIndex = nextIndex;
 
-            if (!ParseString(ServerConstants.RESPONSE_LOG, text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandLog, text, ref localIndex))
             {
                 return null;
             }
@@ -3621,7 +3626,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.RESPONSE_LOG };
+            Command command = new Command() { Code = ServerConstants.CommandLog };
             CommandParameter seqParam = ParseSequenceParameter(text, ref localIndex);
 
             if (seqParam != null)

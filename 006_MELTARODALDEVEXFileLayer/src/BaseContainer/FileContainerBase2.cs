@@ -7,8 +7,6 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
 
     using MELTARO.DALDEVEX.Common;
 
-    using Newtonsoft.Json.Linq;
-
     using Universal.Common;
     using Universal.Crypto;
 
@@ -451,7 +449,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                         try {
                             RewriteData(filename);
                         } catch (IOException ex) {
-                            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, FileWriteIoException, filename + " " + ex), true);
+                            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, FileWriteIoException, filename + " " + ex), true);
                             throw;
                         }
                     }
@@ -550,7 +548,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                         fs.Seek(this._dynamicHeaderStartPosition, SeekOrigin.Begin);
                         _dynamicHeader.ReadFromStream(fs, _dynamicHeaderMaxLength);
                     } catch(InvalidOperationException ex) {
-                        OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, "TODO READING HEADER", ex.ToString()), true);
+                        OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "TODO READING HEADER", ex.ToString()), true);
                         return HealthCode.ReadingHeader;
                     }
 
@@ -575,7 +573,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                         }
 
                         if (nextexpected != null && nextexpected != fileRecord.SequenceNumber) {
-                            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, LoadingFileUnexpectedSequenceNumber, "expected: SQ" + nextexpected + " got: " + fileRecord.SequenceNumber), false);
+                            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, LoadingFileUnexpectedSequenceNumber, "expected: SQ" + nextexpected + " got: " + fileRecord.SequenceNumber), false);
                             break;
                         }
 
@@ -586,6 +584,10 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                             firstSq = fileRecord.SequenceNumber;
                         }
                         nextexpected = fileRecord.SequenceNumber + 1;
+                        if (nextexpected == firstSq) {
+                            // after the wrap the ring ends just before the first record read
+                            break;
+                        }
 
                         if (fileRecord.SequenceNumber == lastSqInFile) {
                             // all records read
@@ -625,10 +627,10 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                     _activeFileSize = (UInt32) fs.Length;
                 }
             } catch (IOException) {
-                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, FileReadIoException, "unexpected error in reading file"), false);
+                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, FileReadIoException, "unexpected error in reading file"), false);
                 return HealthCode.Unexpected;
             } catch (Exception) {
-                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, UnexpectedReadingFile, "unexpected error in reading file"), false);
+                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, UnexpectedReadingFile, "unexpected error in reading file"), false);
                 return HealthCode.Unexpected;
             } finally {
                 _dynamicHeader.ResumeDataChange();
@@ -646,7 +648,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             return HealthCode.Healthy;
         }
 
-        static readonly Sha256Hasher Sha256Hasher = new Sha256Hasher();
+        readonly Sha256Hasher Sha256Hasher = new Sha256Hasher();
 
         private byte[] CalcTotalSignatureBytes() {
             if (!_staticHeader.IsInitialized) {
@@ -725,7 +727,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                         }
                         filesignatures[_dataFiles[x]] = new byte[0];
                         OnLogging(new LoggingEventArgs(
-                            LoggingEventSeverityType.Critical, 
+                            LoggingEventSeverityType.Error, 
                             RegfileDamaged, 
                             "file " +_dataFiles[x]+" "+rs), true);
                     }
@@ -735,7 +737,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
 
                 if (usedsignature == null) {
                     if (foundSomething) {
-                        OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, RegfileDead, "no valid regfile found"), false);
+                        OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, RegfileDead, "no valid regfile found"), false);
                         return result;
                     }
                     
@@ -759,7 +761,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
 
                 // Rename files that are corrupt
                 foreach (var fn in _dataFiles) {
-                    if (filesignatures[fn] != usedsignature) {
+                    if (!filesignatures[fn].ArrayEquals(usedsignature)) {
                         try {
                             if (File.Exists(fn)) {
                                 string extension = Path.GetExtension(fn) ?? String.Empty;
@@ -770,7 +772,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                                 File.Move(fn, newfilename);
                             }
                         } catch (Exception ex) {
-                            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, RegfileRepairFailed, "Failed to rename damaged regfile " + ex.Message), true);
+                            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, RegfileRepairFailed, "Failed to rename damaged regfile " + ex.Message), true);
                         }
                     }
                 }
@@ -785,7 +787,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                 }
 
                 if (result != HealthCode.Healthy) {
-                    OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, RegfileDead, "Best filecode was " + result), false);
+                    OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, RegfileDead, "Best filecode was " + result), false);
                 }
 
                 return result;
@@ -1086,7 +1088,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                         }
                     }
                 } catch (IOException ex) {
-                    OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Critical, FileWriteIoException, filename + " " + ex), true);
+                    OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, FileWriteIoException, filename + " " + ex), true);
                     throw;
                 }
                 PostcheckDataFile(filename);

@@ -31,14 +31,14 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
     /// Specialized if the implementation allows to have a "rollback" option.
     /// This parameter allows the "rollback" option to be used even if it's normally not configured.
     /// </param>
-    void SuspendDataChange(bool autoResetOnDataRead, bool keepCopyOnCurrentState);
+    void SuspendDataChange(bool autoResetOnDataRead = false, bool keepCopyOnCurrentState = false);
 
     /// <summary>
     /// Resume the <see cref="DataChanged"/> event.
     /// </summary>
     /// <param name="fireIfMissed">If true, <see cref="DataChanged"/> will fired once if one or more <see cref="DataChanged"/> events has been suspend.</param>
     /// <param name="fireForced">If true, <see cref="DataChanged"/> will fired regardless any <see cref="DataChanged"/> had been suspend or not.</param>
-    void ResumeDataChange(bool fireIfMissed, bool fireForced);
+    void ResumeDataChange(bool fireIfMissed = true, bool fireForced = false);
 
     /// <summary>
     /// Executes a rollback for the <see cref="Data"/> property.

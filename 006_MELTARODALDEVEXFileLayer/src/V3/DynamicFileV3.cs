@@ -8,15 +8,6 @@ using Universal.Crypto;
 namespace MELTARO.DALDEVEX.FileLayer.V3
 {
     /// <summary>
-    /// Dynamic V3 File Properties Interface
-    /// </summary>
-    public interface IDynamicFilePropertiesV3
-    {
-        string HashSignatureString { get; }
-    }
-
-
-    /// <summary>
     /// Main Data Type for Register/Dynamic File Header in File Format Version 3
     /// </summary>
     [Obsolete]

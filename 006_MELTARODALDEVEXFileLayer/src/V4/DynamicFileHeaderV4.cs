@@ -50,7 +50,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
 		public uint LocalEntries {
 			get {
 				if(this._lastAddedSequenceNumber == null) { return 0; }
-				if(this._lastValidatedSequenceNumber == null) { return this._lastAddedSequenceNumber.Value; }
+				if(this._lastValidatedSequenceNumber == null) { return this._lastAddedSequenceNumber.Value + 1; }
 				return this._lastAddedSequenceNumber.Value - this._lastValidatedSequenceNumber.Value;
 			}
 		}

@@ -260,7 +260,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
 			{
 				if (_lastAddedSequenceNumber.HasValue && _lastValidatedSequenceNumber.HasValue) return _lastAddedSequenceNumber.Value - _lastValidatedSequenceNumber.Value;
 				if (!_lastAddedSequenceNumber.HasValue) return 0;
-				return _lastAddedSequenceNumber.Value;
+				return _lastAddedSequenceNumber.Value + 1;
 			}
 		} // property.
 

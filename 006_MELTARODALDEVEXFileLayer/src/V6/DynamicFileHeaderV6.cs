@@ -241,7 +241,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
                 {
                     return 0;
                 }
-                return _lastAddedSequenceNumber.Value;
+                return _lastAddedSequenceNumber.Value + 1;
             }
         }
 

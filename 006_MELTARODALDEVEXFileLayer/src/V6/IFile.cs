@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using MELTARO.DALDEVEX.Common;
-using MELTARO.DALDEVEX.CoreUtilities;
 
 namespace MELTARO.DALDEVEX.FileLayer.V6 {
     [Obsolete( "Use V7.IDynamicFileProperties instead." )]

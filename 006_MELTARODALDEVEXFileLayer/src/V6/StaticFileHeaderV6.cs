@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using Universal.Common;
 using Universal.Common.Serialization;
 using Universal.Crypto;
-using Universal.Crypto.SecureMessage;
 
 namespace MELTARO.DALDEVEX.FileLayer.V6 {
     /// <summary>

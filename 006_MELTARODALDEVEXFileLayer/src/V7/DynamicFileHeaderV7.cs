@@ -241,7 +241,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
                 } else if (!_lastAddedSequenceNumber.HasValue) {
                     return 0;
                 } else
-                    return _lastAddedSequenceNumber.Value;
+                    return _lastAddedSequenceNumber.Value + 1;
                 
             }
         }

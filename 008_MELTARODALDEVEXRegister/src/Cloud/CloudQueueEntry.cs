@@ -45,7 +45,7 @@ namespace MELTARO.DALDEVEX.Register.Cloud
             this.EntryType = (DetailType)detail.EntryType;
         }
 
-        public CloudQueueEntry(RegisterRecord record, BaseContainer.FileRecord plainRecord)
+        public CloudQueueEntry(RegisterRecord record, FileLayer.BaseContainer.FileRecord plainRecord)
         {
             _sequenceNumber = (uint)record.SequenceNumber;
             this.EncryptedBinaryContent = plainRecord.GetFileData3();
@@ -93,7 +93,7 @@ namespace MELTARO.DALDEVEX.Register.Cloud
                         specialParameterPack["XID"] = string.Join(",",
                             PublicEncrypted.Select(p => p.PublicXid));
                     }
-                    using (var writer = new StreamWriterEx((Stream)outputStream))
+                    using (var writer = new StreamWriterEx((Stream)outputStream) { CloseOutput = false })
                     {
                         JsonSerializer.Serialize(writer, specialParameterPack);
                     }
@@ -101,7 +101,7 @@ namespace MELTARO.DALDEVEX.Register.Cloud
                     tranSmitData.EncodedSpecialParameterData = System.Text.Encoding.UTF8.GetString(outputStream.ToArray());
                     tranSmitData.EncryptedBinaryContent = this.EncryptedBinaryContent;
                     tranSmitData.EncryptedDataContent = this.EncryptedDataContent;
-                    if (this.EntryType == DetailType.Content)
+                    if (this.EntryType == DetailType.PeriodKey)
                     {
                         if (tranSmitData.EncryptedDataContent == null || tranSmitData.EncryptedDataContent.Length == 0)
                         {

@@ -3,7 +3,7 @@ using System;
 namespace MELTARO.DALDEVEX.Register.Cloud {
 
     public class MasterRequestEventArgs : EventArgs {
-        public DaldevexSubRegisterInfo Data { get; set; }
+        public SubRegisterInfo Data { get; set; }
     }
 
 }

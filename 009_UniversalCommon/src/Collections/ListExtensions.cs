@@ -27,6 +27,22 @@ namespace Universal.Common.Collections
             }
         }
 
+        /// <summary>
+        /// The second element, or the default when there are fewer.
+        /// </summary>
+        public static T SecondOrDefault<T>(this IEnumerable<T> source)
+        {
+            return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Skip(source, 1));
+        }
+
+        /// <summary>
+        /// The third element, or the default when there are fewer.
+        /// </summary>
+        public static T ThirdOrDefault<T>(this IEnumerable<T> source)
+        {
+            return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Skip(source, 2));
+        }
+
         public static bool EndsWith<T>(this IList<T> arr, T[] end)
         {
             if (end == null)

@@ -98,6 +98,8 @@ namespace Universal.Common.Collections {
                 reader.ReadEndElement();
                 reader.MoveToContent();
             }
+
+            reader.ReadEndElement();
         }
 
         private void WriteXmlOne<T>(string tag, T obj, XmlWriter writer, bool checkForDefaultValue = false) {

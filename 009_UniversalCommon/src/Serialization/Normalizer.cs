@@ -37,6 +37,11 @@ namespace Universal.Common.Serialization
             return result;
         }
 
+        public static string Normalize(string s)
+        {
+            return Normalize(s, true);
+        }
+
         private static int CountDelimitersInString(string s, char delimiter)
         {
             var result = 0;
@@ -87,6 +92,11 @@ namespace Universal.Common.Serialization
             {
                 return concatenatedParameters.Substring(posStart, posDelimiter - posStart);               
             }
+        }
+
+        public static string DeNormalize(string concatenatedParameters, ref int index)
+        {
+            return DeNormalize(concatenatedParameters, ref index, true);
         }
 
         public static string Normalize(int value)

@@ -20,24 +20,49 @@ namespace Universal.Common.Serialization
         private const string NullableReadWrapperMethodName = "NullableReadWrapper";
         private const string NullableReadWrapperClassMethodName = "NullableReadWrapperClass";
 
-        public static IEnumerable<byte> ByteConvert(string info)
+        public static IEnumerable<byte> ByteConvert(this string info)
         {
             return Encoding.UTF8.GetBytes(info ?? string.Empty);
         }
 
-        public static IEnumerable<byte> ByteConvert(DateTimeOffset? dto)
+        public static IEnumerable<byte> ByteConvert(this DateTimeOffset? dto)
         {
             return ByteConvert(dto == null ? "" : dto.Value.ToString("o"));
         }
 
-        public static IEnumerable<byte> ByteConvert(TimeSpan? dto)
+        public static IEnumerable<byte> ByteConvert(this TimeSpan? dto)
         {
             return ByteConvert(dto == null ? "" : dto.ToString());
         }
 
-        public static IEnumerable<byte> ByteConvert(decimal? dto)
+        public static IEnumerable<byte> ByteConvert(this decimal? dto)
         {
             return ByteConvert(dto == null ? "" : dto.Value.ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// the bytes of the typed overloads above (null values give no bytes)
+        /// </summary>
+        public static IEnumerable<byte> ByteConvert<T>(T value)
+        {
+            object o = value;
+            if (o == null || o is string)
+            {
+                return ByteConvert((string)o);
+            }
+            if (o is DateTimeOffset)
+            {
+                return ByteConvert((DateTimeOffset?)o);
+            }
+            if (o is TimeSpan)
+            {
+                return ByteConvert((TimeSpan?)o);
+            }
+            if (o is decimal || o is int || o is long || o is uint || o is short || o is ushort || o is byte)
+            {
+                return ByteConvert((decimal?)Convert.ToDecimal(o, CultureInfo.InvariantCulture));
+            }
+            throw new NotImplementedException(typeof(T).Name);
         }
 
         public static T? NullableReadWrapper<T>(Stream stream) where T : struct
@@ -99,7 +124,7 @@ namespace Universal.Common.Serialization
             }
         }
 
-        public static T ReadClass<T>(Stream stream) where T : class
+        public static T ReadClass<T>(this Stream stream) where T : class
         {
             return NullableReadWrapperClass<T>(stream);
         }
@@ -133,7 +158,7 @@ namespace Universal.Common.Serialization
             return (T)Convert.ChangeType(result, typeof(T));
         }
 
-        public static T Read<T>(Stream stream)
+        public static T Read<T>(this Stream stream)
         {
             var targetType = typeof(T);
 
@@ -187,7 +212,7 @@ namespace Universal.Common.Serialization
             return (T)Convert.ChangeType(result, typeof(T));
         }
 
-        public static void WriteDateTimeOffset(Stream stream, DateTimeOffset dto)
+        public static void WriteDateTimeOffset(this Stream stream, DateTimeOffset dto)
         {
             var kind = dto.ToString("o");
             WriteStringNotNullable(stream, kind);
@@ -261,7 +286,7 @@ namespace Universal.Common.Serialization
             return BitConverter.ToUInt32(arr, 0);
         }
 
-        public static void WriteInteger(Stream stream, int value)
+        public static void WriteInteger(this Stream stream, int value)
         {
             if (stream == null)
             {
@@ -282,7 +307,7 @@ namespace Universal.Common.Serialization
             stream.Write(arr, 0, arr.Length);
         }
 
-        public static void WriteDecimal(Stream stream, decimal value)
+        public static void WriteDecimal(this Stream stream, decimal value)
         {
             var s = value.ToString(CultureInfo.InvariantCulture);
             WriteStringNotNullable(stream, s);
@@ -320,7 +345,7 @@ namespace Universal.Common.Serialization
             stream.Write(arr, 0, arr.Length);
         }
 
-        public static void WriteStruct<T>(Stream stream, T value)
+        public static void WriteStruct<T>(this Stream stream, T value)
         {
             var type = typeof(T);
 
@@ -365,7 +390,7 @@ namespace Universal.Common.Serialization
             }
         }
 
-        public static void WriteClass<T>(Stream stream, T value)
+        public static void WriteClass<T>(this Stream stream, T value)
         {
             var type = typeof(T);
 
@@ -505,12 +530,12 @@ namespace Universal.Common.Serialization
             }
         }
 
-        public static void Write<T>(Stream stream, T? value) where T : struct
+        public static void Write<T>(this Stream stream, T? value) where T : struct
         {
             NullableWriteWrapper(stream, value);
         }
 
-        public static void NullableWriteWrapper<T>(Stream stream, T? value) where T : struct
+        public static void NullableWriteWrapper<T>(this Stream stream, T? value) where T : struct
         {
             if (stream == null)
             {
@@ -528,7 +553,7 @@ namespace Universal.Common.Serialization
             }
         }
 
-        public static void NullableWriteWrapper<T>(Stream stream, T value) where T : class
+        public static void NullableWriteWrapper<T>(this Stream stream, T value) where T : class
         {
             NullableWritePrefix(stream, value == null);
             if (value != null)
@@ -549,7 +574,7 @@ namespace Universal.Common.Serialization
             stream.WriteByte(isNull ? NullableNullPrefix : NullableValuePrefix);
         }
 
-        public static IDictionary<TKey, TValue> ReadDictionary<TKey, TValue>(Stream stream)
+        public static IDictionary<TKey, TValue> ReadDictionary<TKey, TValue>(this Stream stream)
         {
             if (NullableReadPrefix(stream))
             {
@@ -590,7 +615,7 @@ namespace Universal.Common.Serialization
             }
         }
 
-        public static void WriteDictionary<TKey, TValue>(Stream stream, IDictionary<TKey, TValue> dictionary)
+        public static void WriteDictionary<TKey, TValue>(this Stream stream, IDictionary<TKey, TValue> dictionary)
         {
             if (stream == null)
             {

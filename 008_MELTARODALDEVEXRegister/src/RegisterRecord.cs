@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using MELTARO.DALDEVEX.Common.Protocol;
+using MELTARO.DALDEVEX.FileLayer;
+using MELTARO.DALDEVEX.FileLayer.BaseContainer;
+using Universal.Crypto;
+
+namespace MELTARO.DALDEVEX.Register
+{
+	/// <summary>
+	/// A register entry (TRA, REF, ATT, LOG, KEY) as the core stores it in a <see cref="FileRecord"/>:
+	/// part 1 holds the clear control, public and local parameters, part 2 the encrypted command line,
+	/// part 3 the encrypted binary content.
+	/// </summary>
+	public class RegisterRecord : IDuplicateCheckingItem
+	{
+		private readonly ContainerDetailDataRepresentation _data = new ContainerDetailDataRepresentation();
+
+		public RegisterRecord(int entryType)
+		{
+			_data.SetParameter(ParameterConstants.EntryTypeNew, entryType);
+		}
+
+		private RegisterRecord()
+		{
+		}
+
+		/// <summary>
+		/// Rebuilds a record from a stored file record; part 2 is decrypted when a decryption engine is given.
+		/// </summary>
+		internal static RegisterRecord FromFileRecord(FileRecord fileRecord, IInitializationVectorGenerator ivGenerator, IDecrypter decrypter)
+		{
+			var result = new RegisterRecord();
+			result._data.Deserialize(fileRecord.GetFileData1());
+			var data = fileRecord.GetFileData2();
+			if (decrypter != null && data.Length > 0)
+			{
+				result._data.ApplyCommandLine(CryptoHelper.Decrypt(ivGenerator, decrypter, data, 0));
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Sets a parameter; a null value removes it.
+		/// </summary>
+		public void SetParameter(string key, object value, bool forcedPublic)
+		{
+			_data.SetParameter(key, value, null, forcedPublic);
+		}
+
+		/// <summary>
+		/// Encrypts the parameters and the binary content and returns the three parts of the file record.
+		/// </summary>
+		internal byte[][] Seal(IInitializationVectorGenerator ivGenerator, IEncrypter encrypter, byte[] binaryContent)
+		{
+			_data.SetEncryptedBinary(binaryContent);
+			_data.EncryptData(ivGenerator, encrypter);
+			_data.EncryptBinary(ivGenerator, encrypter);
+			var parts = new byte[3][];
+			parts[1] = _data.GetEncryptedData();
+			parts[2] = _data.GetEncryptedBinary() ?? new byte[0];
+			_data.SetEncryptedContent(new Dictionary<string, byte[]>());
+			using (var ms = new MemoryStream())
+			{
+				_data.Serialize(ms);
+				parts[0] = ms.ToArray();
+			}
+			return parts;
+		}
+
+		public int EntryType
+		{
+			get { return _data.EntryType; }
+		}
+
+		public int SequenceNumber
+		{
+			get { return _data.SequenceNumber; }
+			internal set { _data.SequenceNumber = value; }
+		}
+
+		public DateTimeOffset TimeStamp
+		{
+			get { return _data.TimeStamp; }
+		}
+
+		public decimal? Total
+		{
+			get { return _data.Total; }
+		}
+
+		public decimal? GrandTotal
+		{
+			get { return _data.GrandTotal; }
+			internal set { _data.GrandTotal = value; }
+		}
+
+		public string LogCode
+		{
+			get { return _data.LogCode; }
+		}
+
+		public string TargetFiscalNumber
+		{
+			get { return _data.TargetFiscalNumber; }
+		}
+
+		public string CashRegisterIdentification
+		{
+			get { return _data.CashRegisterIdentification; }
+		}
+
+		public string TransactionFiscalNumber
+		{
+			get { return _data.TransactionFiscalNumber; }
+		}
+
+		public string TransactionNumber
+		{
+			get { return _data.TransactionNumber; }
+		}
+
+		public uint TransactionDate
+		{
+			get { return _data.TransactionDate; }
+		}
+
+		public string TransactionTime
+		{
+			get { return _data.TransactionTime; }
+		}
+
+		public int? AttachmentType
+		{
+			get { return _data.AttachmentType; }
+		}
+
+		public string ShareXid
+		{
+			get { return _data.ShareXid; }
+		}
+
+		public string ShareYid
+		{
+			get
+			{
+				object value;
+				return _data.GetParametersCloned().TryGetValue(ParameterConstants.ShareYid, out value) ? value as string : null;
+			}
+		}
+
+		public string LocalSharedDataKeyBase64
+		{
+			get { return _data.LocalSharedDataKeyBase64; }
+			set { _data.LocalSharedDataKeyBase64 = value; }
+		}
+
+		public string LocalSharedHead
+		{
+			get { return _data.LocalSharedHead; }
+			set { _data.LocalSharedHead = value; }
+		}
+
+		public Dictionary<string, object> GetParametersCloned()
+		{
+			return _data.GetParametersCloned();
+		}
+
+		public Dictionary<string, object> GetPublicParametersCloned()
+		{
+			return _data.GetPublicParametersCloned();
+		}
+
+		public Dictionary<string, object> GetControlParametersCloned()
+		{
+			return _data.GetControlParametersCloned();
+		}
+
+		/// <summary>
+		/// Renders the record as command line (LIST).
+		/// </summary>
+		/// <param name="includePrefix">Starts the line with the command (TRA, REF, ...).</param>
+		/// <param name="nonimportantOnly">Leaves out date, time, total and the key parameter (FN or LC), which LIST shows in columns.</param>
+		/// <param name="optionalBinaryLength">Adds BIN=n when set.</param>
+		/// <param name="includeDateTime">Keeps D and DT for REF, ATT and LOG.</param>
+		/// <param name="extraControlParameters">Further parameters to add (null values are skipped).</param>
+		/// <param name="inTransitSignature">Signing in transit; not available, the line is never signed.</param>
+		public string GenerateCommandLineString(bool includePrefix, bool nonimportantOnly, int? optionalBinaryLength,
+			bool includeDateTime, Dictionary<string, string> extraControlParameters, bool inTransitSignature)
+		{
+			var line = new StringBuilder(_data.GenerateRecordHeader(InternalCommandLineFormat.CommandLine));
+			var prefix = line.ToString().Split(' ')[0];
+			var parameters = GetParametersCloned();
+			var hidden = new List<string>();
+			if (nonimportantOnly)
+			{
+				hidden.AddRange(new[] { "D", "DT", "T", EntryType == RegisterEntryType.Log ? "LC" : "FN" });
+			}
+			if (!includeDateTime && EntryType != RegisterEntryType.Transaction)
+			{
+				hidden.Add("D");
+				hidden.Add("DT");
+			}
+			line.Clear();
+			if (includePrefix)
+			{
+				line.Append(prefix);
+			}
+			foreach (var item in parameters)
+			{
+				if (item.Key.StartsWith("^") || hidden.Contains(item.Key) || item.Value == null)
+				{
+					continue;
+				}
+				AppendParameter(line, item.Key, Convert.ToString(item.Value, System.Globalization.CultureInfo.InvariantCulture));
+			}
+			if (optionalBinaryLength != null)
+			{
+				AppendParameter(line, ParameterConstants.BinaryLength, optionalBinaryLength.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			}
+			if (extraControlParameters != null)
+			{
+				foreach (var item in extraControlParameters)
+				{
+					if (item.Value != null)
+					{
+						AppendParameter(line, item.Key, item.Value);
+					}
+				}
+			}
+			return line.ToString();
+		}
+
+		private static void AppendParameter(StringBuilder line, string key, string value)
+		{
+			if (value.Contains(" ") || value.Contains("\"") || value.Contains("\\") || value.Contains("="))
+			{
+				value = "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+			}
+			if (line.Length > 0)
+			{
+				line.Append(' ');
+			}
+			line.Append(key).Append('=').Append(value);
+		}
+	}
+}

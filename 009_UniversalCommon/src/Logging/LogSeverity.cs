@@ -1,0 +1,10 @@
+namespace Universal.Common.Logging
+{
+    public enum LogSeverity
+    {
+        Verbose,
+        Information,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,227 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+
+using Xunit;
+
+namespace DALDEVEX.Tests.Server
+{
+    /// <summary>Each client command once, over TCP against the running, activated server.</summary>
+    public class ServerCommandTests : IClassFixture<ServerHost>
+    {
+        private readonly ServerHost _host;
+
+        public ServerCommandTests(ServerHost host)
+        {
+            _host = host;
+        }
+
+        private static string Tra(LineClient c, string tn)
+        {
+            string ok = c.Ask("TRA CI=1/1 TN=" + tn + " T=12.50").Last();
+            Assert.StartsWith("OK SQ=", ok);
+            return ok;
+        }
+
+        [Fact]
+        public void GreetingHelpInteractiveClose()
+        {
+            using (var c = _host.Connect())
+            {
+                Assert.StartsWith("DALDEVEX READY", c.Greeting);
+                Assert.Contains(ServerHost.RegisterNumber, c.Greeting);
+                var help = c.Ask("HELP");
+                Assert.True(help.Count > 10 && help.Take(help.Count - 1).All(l => l.StartsWith(": ")));
+                Assert.Equal("OK", help.Last());
+
+                c.Send("");
+                c.Send("STATE");
+                Assert.StartsWith("DALDEVEX " + ServerHost.RegisterNumber + ">OK RN=" + ServerHost.RegisterNumber, c.ReadLine());
+                Assert.Equal("OK", c.Ask("CLOSE").Single());
+                Assert.Null(c.ReadLine());
+            }
+        }
+
+        [Fact]
+        public void ActivateAnswersOkOnceThenNo()
+        {
+            Assert.StartsWith("OK", _host.ActivateAnswer);
+            using (var c = _host.Connect())
+            {
+                Assert.Contains("EC=ERROR_ACTIVATION", c.Ask("ACTIVATE AT999999999-123456").Single());
+            }
+        }
+
+        [Fact]
+        public void TransactionWithBinaryIsFetchedBack()
+        {
+            using (var c = _host.Connect())
+            {
+                byte[] receipt = Encoding.ASCII.GetBytes("receipt-bytes");
+                string ok = c.Ask("TRA CI=1/1 TN=100 T=12.50 BIN=" + receipt.Length, receipt).Single();
+                Assert.Matches("^OK SQ=[0-9]+ FN=[^ ]+ D=[0-9]+ DT=[0-9:]+", ok);
+
+                string fetched = c.Ask("FETCH SQ=" + LineClient.Value(ok, "SQ")).Single();
+                Assert.StartsWith("OK", fetched);
+                Assert.Contains("TN=100", fetched);
+                Assert.Equal(receipt, c.ReadBytes(int.Parse(LineClient.Value(fetched, "BIN"))));
+                Assert.Contains("EC=SQ_INVALID", c.Ask("FETCH SQ=999999").Single());
+            }
+        }
+
+        [Fact]
+        public void ReferenceAttachmentLogAndFixFn()
+        {
+            using (var c = _host.Connect())
+            {
+                string fn = LineClient.Value(Tra(c, "200"), "FN");
+                string fn2 = LineClient.Value(Tra(c, "201"), "FN");
+                Assert.StartsWith("OK", c.Ask("REF FN=" + fn2 + " TFN=" + fn).Single());
+
+                byte[] pdf = Encoding.ASCII.GetBytes("%PDF-attachment");
+                Assert.Matches("^OK SQ=[0-9]+$", c.Ask("ATT AT=1 FN=" + fn + " BIN=" + pdf.Length, pdf).Single());
+
+                byte[] log = Encoding.ASCII.GetBytes("drawer opened");
+                Assert.Matches("^OK SQ=[0-9]+", c.Ask("LOG LC=DRAWER BIN=" + log.Length, log).Single());
+
+                Assert.StartsWith("OK SQ=", c.Ask("FIXFN CI=1/1 TN=202 T=1.00").Single());
+            }
+        }
+
+        [Fact]
+        public void ListInEveryFormatAndToTarget()
+        {
+            using (var c = _host.Connect())
+            {
+                Tra(c, "300");
+                var cmd = c.Ask("LIST ROWS=5 SUM");
+                Assert.Contains(cmd, l => l.StartsWith("LIST T "));
+                Assert.Contains(cmd, l => l.StartsWith("LIST SUM T="));
+                Assert.StartsWith("OK ALERT=\"completed ", cmd.Last());
+                Assert.Contains(c.Ask("LIST FORMAT=CSV TYPE=TRA"), l => l.StartsWith("LIST ") && l.Contains(";TRA;"));
+                Assert.Equal("LIST <list>", c.Ask("LIST FORMAT=XML")[0]);
+                Assert.Equal("LIST <html><body><table>", c.Ask("LIST FORMAT=HTML")[0]);
+
+                string ok = c.Ask("LIST FORMAT=CSV TARGET=export.csv").Single();
+                Assert.Contains("in file export.csv", ok);
+                Assert.Contains(";TRA;", File.ReadAllText(Path.Combine(_host.Folder, "export.csv")));
+            }
+        }
+
+        [Fact]
+        public void StateOfRegisterAndOfRecord()
+        {
+            using (var c = _host.Connect())
+            {
+                string state = c.Ask("STATE").Single();
+                Assert.Matches("^OK RN=" + ServerHost.RegisterNumber + " CIP=\".*\" D=[^ ]+ MODE=Single OPMODE=Ready .*SV=R[0-9.]+ V=D$", state);
+                string sq = LineClient.Value(Tra(c, "400"), "SQ");
+                Assert.Matches("^OK TRANSFER=(DONE|PENDING) SHARE=[A-Z]+$", c.Ask("STATE SQ=" + sq).Single());
+            }
+        }
+
+        [Fact]
+        public void StatsDiagAndHeartbeat()
+        {
+            using (var c = _host.Connect())
+            {
+                var stats = c.Ask("STATS");
+                Assert.Contains(stats, l => l.StartsWith("STATS Grand Total"));
+                Assert.Equal("STATS STATS completed", stats.Last());
+
+                Assert.True(c.Ask("DIAG").Count > 5);
+                foreach (string sub in new[] { "PROCESS", "CONNECTIONS", "CORE", "CLOUD", "OVERVIEW" })
+                {
+                    var diag = c.Ask("DIAG " + sub);
+                    Assert.True(diag.Count > 2 && diag.Take(diag.Count - 1).All(l => l.StartsWith("DIAG ")), sub);
+                    Assert.Equal("OK", diag.Last());
+                }
+                Assert.Equal("OK", c.Ask("DIAG PARTNER").Last());
+                Assert.StartsWith("OK", c.Ask("HEARTBEAT").Single());
+            }
+        }
+
+        [Fact]
+        public void ConfigShowSetSaveLoad()
+        {
+            using (var c = _host.Connect())
+            {
+                var show = c.Ask("CONFIG SHOW");
+                Assert.Contains(show, l => l == "CONFIG [Server.Port]         : " + _host.Port);
+                Assert.Contains(show, l => l.StartsWith("CONFIG Register Number             : " + ServerHost.RegisterNumber));
+                Assert.Equal("OK", show.Last());
+                Assert.Equal("OK", c.Ask("CONFIG SHOW REGISTER").Last());
+
+                Assert.Equal("OK", c.Ask("CONFIG SET SERVER.ECHO=on").Single());
+                Assert.Contains("EC=PARSE_ERRBOOL", c.Ask("CONFIG SET SERVER.ECHO=maybe").Single());
+                Assert.Equal("OK", c.Ask("CONFIG SAVE").Single());
+                Assert.Contains("<EchoOutput>true</EchoOutput>", File.ReadAllText(_host.ConfigFile));
+                Assert.Equal(new[] { "CONFIG Register Config loaded", "OK" }, c.Ask("CONFIG LOAD REGISTER"));
+            }
+        }
+
+        [Fact]
+        public void VerifyGetAndGetSoftware()
+        {
+            using (var c = _host.Connect())
+            {
+                Assert.Contains("EC=PK_INVALID", c.Ask("VERIFY XID=unknownxid").Single());
+
+                string get = c.Ask("GET").Single();
+                byte[] regmain = c.ReadBytes(int.Parse(LineClient.Value(get, "BIN")));
+                Assert.Contains("<RegisterNumber>" + ServerHost.RegisterNumber, Encoding.UTF8.GetString(regmain));
+
+                string software = c.Ask("GETSOFTWARE").Single();
+                Assert.Equal("self", Encoding.UTF8.GetString(c.ReadBytes(int.Parse(LineClient.Value(software, "BIN")))));
+            }
+        }
+
+        [Fact]
+        public void UnknownAndUnparsableCommands()
+        {
+            using (var c = _host.Connect())
+            {
+                Assert.Contains("EC=PARSE_GENERIC", c.Ask("FOO BAR").Single());
+                Assert.StartsWith("17 BAD", c.Ask("17 TRA CI=").Single());
+            }
+        }
+
+        [Fact]
+        public void MissingArguments()
+        {
+            using (var c = _host.Connect())
+            {
+                Assert.Contains("EC=MISSING_ARGUMENTS", c.Ask("VERIFY").Single());
+                Assert.Contains("EC=MISSING_ARGUMENTS", c.Ask("TRA CI=1/1 TN=500").Single());
+                Assert.Contains("EC=ERROR_FNINVALID", c.Ask("ATT AT=1 FN=nofn BIN=1", new byte[] { 1 }).Single());
+            }
+        }
+    }
+
+    /// <summary>The data commands before ACTIVATE.</summary>
+    public class ServerNotActivatedTests : IClassFixture<NotActivatedServerHost>
+    {
+        private readonly NotActivatedServerHost _host;
+
+        public ServerNotActivatedTests(NotActivatedServerHost host)
+        {
+            _host = host;
+        }
+
+        [Fact]
+        public void DataCommandsAskForActivation()
+        {
+            using (var c = _host.Connect())
+            {
+                Assert.Equal(5, c.Ask("HELP").Count);
+                Assert.Equal("OK OPMODE=NotActivated SV=" + _host.Server.Version + " V=D", c.Ask("STATE").Single());
+                Assert.Equal("OK OPMODE=NotActivated", c.Ask("STATE SQ=1").Single());
+                foreach (string command in new[] { "TRA CI=1/1 TN=1 T=1.00", "LOG LC=X", "FETCH SQ=1", "LIST", "VERIFY XID=x", "HEARTBEAT" })
+                {
+                    Assert.Contains("EC=REG_ACTIVATE_MISS", c.Ask(command).Single());
+                }
+                Assert.Contains("EC=ERROR_INTERNAL", c.Ask("ACTIVATE XX-1").Single());
+            }
+        }
+    }
+}

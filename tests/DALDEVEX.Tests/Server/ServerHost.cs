@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text;
+using System.Threading;
+
+using MELTARO.DALDEVEX.Cloud;
+using MELTARO.DALDEVEX.Common;
+using MELTARO.DALDEVEX.Loader;
+using MELTARO.DALDEVEX.Loader.Updater;
+using MELTARO.DALDEVEX.Server;
+using Universal.Configuration;
+
+namespace DALDEVEX.Tests.Server
+{
+    /// <summary>
+    /// The server as the loader runs it: a config file in a temp folder, the cloud stand-in on a free loopback port,
+    /// DALDEVEXServer started with TryStart, and a self package for GETSOFTWARE.
+    /// </summary>
+    public class ServerHost : IDisposable
+    {
+        public const string RegisterNumber = "AT123456789";
+
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "daldevex-server-" + Guid.NewGuid().ToString("N"));
+        public readonly string ConfigFile;
+        public readonly int Port = FreePort();
+        public readonly DALDEVEXServer Server;
+        public readonly List<string> Log = new List<string>();
+        private readonly ServiceHost _cloud;
+
+        public ServerHost() : this(true)
+        {
+        }
+
+        protected ServerHost(bool activate)
+        {
+            Directory.CreateDirectory(Folder);
+            int cloudPort = FreePort();
+            _cloud = new CloudStandIn().Open(cloudPort);
+            ConfigFile = Path.Combine(Folder, "Server.xml");
+            ApplicationConfig.StoreModuleConfiguration(ConfigFile, new CommonConfiguration
+            {
+                ListenPort = Port,
+                ServerGreeting = true,
+                CloudEnabled = true,
+                CloudAddress = "http://127.0.0.1:" + cloudPort + "/",
+                BroadcastAddress = "127.0.0.1",
+                RegisterFileName1 = Path.Combine(Folder, "register.dat"),
+                RegisterFileName2 = Path.Combine(Folder, "register2.dat"),
+                ExportPath = Folder
+            });
+
+            Server = new DALDEVEXServer(ConfigFile, null);
+            ((ILoaderV3)Server).Logging += (s, e) => { lock (Log) Log.Add(e.LogCode + " " + e.LogMessage); };
+            ((IUpdateV3)Server).SelfPackageRequest += (s, e) => { e.Package = Encoding.UTF8.GetBytes("self"); e.PackageHash = "HASH"; };
+            string why;
+            if (!Server.TryStart(out why))
+            {
+                throw new InvalidOperationException("server did not start: " + why);
+            }
+
+            if (activate)
+            {
+                using (var c = Connect())
+                {
+                    ActivateAnswer = c.Ask("ACTIVATE " + RegisterNumber + "-123456").Last();
+                    for (int i = 0; i < 120 && !c.Ask("STATE").Last().Contains("OPMODE=Ready"); i++)
+                    {
+                        Thread.Sleep(1000);
+                    }
+                }
+            }
+        }
+
+        public string ActivateAnswer { get; private set; }
+
+        /// <summary>A new connection with the greeting read.</summary>
+        public LineClient Connect()
+        {
+            var c = new LineClient(Port);
+            c.Greeting = c.ReadLine();
+            return c;
+        }
+
+        public void Dispose()
+        {
+            ((ILoaderV3)Server).Stop();
+            Server.Register.Dispose();
+            _cloud.Close();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+
+    /// <summary>The server started without activation.</summary>
+    public sealed class NotActivatedServerHost : ServerHost
+    {
+        public NotActivatedServerHost() : base(false)
+        {
+        }
+    }
+
+    /// <summary>A cash register's side of the line protocol (lines end with CRLF, BIN=n bytes follow a line).</summary>
+    public sealed class LineClient : IDisposable
+    {
+        private readonly TcpClient _client = new TcpClient();
+        private readonly NetworkStream _stream;
+
+        public LineClient(int port)
+        {
+            _client.Connect(IPAddress.Loopback, port);
+            _stream = _client.GetStream();
+            _stream.ReadTimeout = 30000;
+        }
+
+        public string Greeting;
+
+        public void Send(string line, byte[] payload = null)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(line + "\r\n");
+            _stream.Write(data, 0, data.Length);
+            if (payload != null)
+            {
+                _stream.Write(payload, 0, payload.Length);
+            }
+        }
+
+        /// <summary>Sends a line and reads the answer up to its final OK/NO/BAD line.</summary>
+        public List<string> Ask(string line, byte[] payload = null)
+        {
+            Send(line, payload);
+            var lines = new List<string>();
+            string answer;
+            do
+            {
+                answer = ReadLine();
+                lines.Add(answer);
+            }
+            while (answer != null && !IsFinal(answer));
+            return lines;
+        }
+
+        public string ReadLine()
+        {
+            var bytes = new List<byte>();
+            int b;
+            while ((b = _stream.ReadByte()) >= 0 && b != '\n')
+            {
+                bytes.Add((byte)b);
+            }
+            return b < 0 && bytes.Count == 0 ? null : Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
+        }
+
+        public byte[] ReadBytes(int count)
+        {
+            var result = new byte[count];
+            for (int read = 0; read < count;)
+            {
+                int n = _stream.Read(result, read, count - read);
+                if (n == 0) break;
+                read += n;
+            }
+            return result;
+        }
+
+        private static bool IsFinal(string line)
+        {
+            string[] words = line.Split(' ');
+            string code = words.Length > 1 && words[0].All(char.IsDigit) ? words[1] : words[0];
+            return code == "OK" || code == "NO" || code == "BAD" || line.StartsWith("STATS STATS");
+        }
+
+        public static string Value(string line, string key)
+        {
+            string part = line.Split(' ').FirstOrDefault(w => w.StartsWith(key + "="));
+            return part == null ? null : part.Substring(key.Length + 1);
+        }
+
+        public void Dispose()
+        {
+            _client.Close();
+        }
+    }
+}
