@@ -382,9 +382,9 @@ namespace Universal.Crypto
             }
 
             var x509Certificate2 = new X509Certificate2(rawCertData, "password", keyStorageFlags);
-            x509Certificate2.PrivateKey = rsaCsp;
 
-            var retval = x509Certificate2;
+            // Mono cannot set X509Certificate2.PrivateKey
+            var retval = x509Certificate2.CopyWithPrivateKey(rsaCsp);
             if (optionalStore != null)
             {
                 optionalStore.Open(OpenFlags.ReadWrite);
@@ -510,9 +510,9 @@ namespace Universal.Crypto
             }
 
             var x509Certificate2 = new X509Certificate2(rawCertData, "password", keyStorageFlags);
-            x509Certificate2.PrivateKey = rsaCsp;
 
-            var retval = x509Certificate2;
+            // Mono cannot set X509Certificate2.PrivateKey
+            var retval = x509Certificate2.CopyWithPrivateKey(rsaCsp);
             if (optionalStore != null)
             {
                 optionalStore.Open(OpenFlags.ReadWrite);

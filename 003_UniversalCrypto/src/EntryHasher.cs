@@ -80,12 +80,14 @@ namespace Universal.Crypto
                         hash = new byte[0];
                         for (var i = 0; i < parts.Value; ++i)
                         {
-                            hash = Hasher.ComputeHash(hash.Concat(GetHashPart(i)).ToArray());
+                            var input = hash.Concat(GetHashPart(i)).ToArray();
+                            lock (Hasher) hash = Hasher.ComputeHash(input); // the shared hasher is not thread safe
                         }
                     }
                     else
                     {
-                        hash = Hasher.ComputeHash(HashData);
+                        var input = HashData;
+                        lock (Hasher) hash = Hasher.ComputeHash(input);
                     }
                     _signatureBytes = hash;
                 }

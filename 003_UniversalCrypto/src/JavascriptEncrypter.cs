@@ -46,7 +46,8 @@ namespace Universal.Crypto
 
             var encryptedBytes = new byte[_cipher.GetOutputSize(binaryContent.Length)];
             var length = _cipher.ProcessBytes(binaryContent, 0, binaryContent.Length, encryptedBytes, 0);
-            _cipher.DoFinal(encryptedBytes, length);
+            length += _cipher.DoFinal(encryptedBytes, length);
+            Array.Resize(ref encryptedBytes, length); // without the padding
 
             return encryptedBytes;
         }

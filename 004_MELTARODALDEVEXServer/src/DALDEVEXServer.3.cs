@@ -300,12 +300,12 @@ namespace MELTARO.DALDEVEX.Server
                         }
                         else
                         {
-                           commands.Add(new Command { Code = "NO", Text = "port value out of range" });
+                           commands.AddRange(GenerateNonSuccessResponse("NO", "RANGE_ARGUMENTS", null, "port value out of range"));
                         }
                      }
                      else
                      {
-                        commands.Add(new Command { Code = "NO", Text = "port value not parseable" });
+                        commands.AddRange(GenerateNonSuccessResponse("NO", "PARSE_ERRINT", null, "port value not parseable"));
                      }
                      break;
                   case "ECHO":

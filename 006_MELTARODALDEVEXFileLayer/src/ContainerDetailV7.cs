@@ -26,7 +26,7 @@ namespace MELTARO.DALDEVEX.FileLayer
             _data.Deserialize(rawData);
             CloseSeal();
 
-            SetSerializedLength(rawData.Length);
+            SetSerializedLength(rawData.Length + sizeof(int)); // with the length prefix
         }
 
         /// <summary>

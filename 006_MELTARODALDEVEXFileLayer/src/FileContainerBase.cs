@@ -1110,7 +1110,7 @@ namespace MELTARO.DALDEVEX.FileLayer
             try
             {
                 var startDate = new DateTime(2013, 1, 1);
-                var endDate = new DateTime(startDate.Year - 2013 + startDate.Year + 10, DateTime.Now.Month, DateTime.Now.Day);
+                var endDate = DateTime.Now.Date.AddYears(10);
 
                 var storagefunction = new X509Store(storeName, storeLocation);
 

@@ -113,7 +113,7 @@ namespace MELTARO.DALDEVEX.Register
 						}
 					}
 				}
-				if (_dynamicHeader != null)
+				if (_store != null)
 				{
 					_lastCloudContact = _dynamicHeader.Header.LastCloudContact;
 					_cloudOffset = _dynamicHeader.Header.CurrentCloudOffset;
@@ -258,7 +258,14 @@ namespace MELTARO.DALDEVEX.Register
 		{
 			while (_cloudRunning)
 			{
-				DoHeartbeat();
+				try
+				{
+					DoHeartbeat();
+				}
+				catch (Exception ex)
+				{
+					OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "DALDEVEX_HEARTBEATFAILED", ex.Message));
+				}
 				lock (_heartbeatMutex)
 				{
 					if (_cloudRunning && !_heartbeatRequested)
@@ -285,8 +292,9 @@ namespace MELTARO.DALDEVEX.Register
 				SupportedResponseVersion = HeartbeatResponseData.DefaultDataVersion,
 				CompressedMasterDat = CompressedMasterData(),
 			};
-			if (HeartbeatToMaster(data))
+			if (IsSubRegister)
 			{
+				HeartbeatToMaster(data);
 				return;
 			}
 			var cloud = _cloud;
@@ -348,7 +356,7 @@ namespace MELTARO.DALDEVEX.Register
 			_cloudOffset = e.Difference;
 			lock (_mutex)
 			{
-				if (_dynamicHeader != null)
+				if (_store != null)
 				{
 					_dynamicHeader.Header.CurrentCloudOffset = _cloudOffset;
 					_dynamicHeader.Header.LastCloudContact = _lastCloudContact;

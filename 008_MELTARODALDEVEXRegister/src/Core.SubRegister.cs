@@ -261,15 +261,15 @@ namespace MELTARO.DALDEVEX.Register
 		}
 
 		/// <summary>
-		/// A sub-register with a master sends its heartbeat there (HEARTBEAT ... SUBID=); the answer gives the
-		/// reference time. Returns false when there is no master to ask.
+		/// A sub-register sends its heartbeat to its master (HEARTBEAT ... SUBID=), if it has one now;
+		/// the answer gives the reference time.
 		/// </summary>
-		private bool HeartbeatToMaster(HeartbeatData data)
+		private void HeartbeatToMaster(HeartbeatData data)
 		{
 			var partner = _activePartner;
-			if (!IsSubRegister || partner == null)
+			if (partner == null)
 			{
-				return false;
+				return;
 			}
 			try
 			{
@@ -300,7 +300,6 @@ namespace MELTARO.DALDEVEX.Register
 			{
 				OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Warning, "DALDEVEX_MASTERHEARTBEAT", partner + ": " + ex.Message));
 			}
-			return true;
 		}
 
 		/// <summary>

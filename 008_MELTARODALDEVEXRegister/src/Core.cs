@@ -65,6 +65,10 @@ namespace MELTARO.DALDEVEX.Register
 			_configFile = configFile;
 			_installOption = installoption;
 			_serverVersion = version;
+			if (!string.IsNullOrEmpty(_config.CloudAddress))
+			{
+				_cloud = new CloudService(_config);
+			}
 		}
 
 		public event Action<RegisterState> ActiveStateChanged;

@@ -5,6 +5,7 @@ using System.Text;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.FileLayer;
 using MELTARO.DALDEVEX.FileLayer.BaseContainer;
+using Universal.Common.Collections;
 using Universal.Crypto;
 
 namespace MELTARO.DALDEVEX.Register
@@ -91,10 +92,18 @@ namespace MELTARO.DALDEVEX.Register
 			get { return _data.Total; }
 		}
 
+		/// <summary>
+		/// The grand total after this entry; kept with the control parameters, so it is readable without decryption.
+		/// </summary>
 		public decimal? GrandTotal
 		{
-			get { return _data.GrandTotal; }
-			internal set { _data.GrandTotal = value; }
+			get { return _data.GetControlParametersCloned().GetValue<decimal?>(ParameterConstants.GrandTotalNew, null); }
+			internal set
+			{
+				var control = _data.GetControlParametersCloned();
+				control.SetValue(ParameterConstants.GrandTotalNew, value);
+				_data.SetControlParameters(control);
+			}
 		}
 
 		public string LogCode

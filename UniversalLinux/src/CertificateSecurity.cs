@@ -31,11 +31,15 @@ namespace Universal.Linux
                 throw new ArgumentNullException("key");
             }
             CspKeyContainerInfo info = key.CspKeyContainerInfo;
+            if (string.IsNullOrEmpty(info.KeyContainerName))
+            {
+                return; // an ephemeral key: nothing persisted
+            }
             // Mono names the key pair file "[provider type][GUID of the MD5 of the container name][key number].xml"
             string container;
             using (var md5 = MD5.Create())
             {
-                container = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(info.KeyContainerName ?? ""))).ToString();
+                container = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(info.KeyContainerName))).ToString();
             }
             string prefix = "[" + info.ProviderType + "][" + container + "]";
             // the machine key store (CspKeyContainerInfo.MachineKeyStore is always false on Mono)

@@ -969,6 +969,9 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
         }
 
         private uint AddFitDetail(FileRecord record) {
+            if (_records.Count == 0) {
+                _fileDetails.FirstPosition = record.Position; // head of an emptied ring
+            }
             _records[record.SequenceNumber] = record;
             OnRecordAdded(record);
             _fileDetails.LastAddedSequenceNumber = record.SequenceNumber;

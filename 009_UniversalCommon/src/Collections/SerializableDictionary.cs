@@ -99,7 +99,9 @@ namespace Universal.Common.Collections {
                 reader.MoveToContent();
             }
 
-            reader.ReadEndElement();
+            if (reader.NodeType == XmlNodeType.EndElement) {
+                reader.ReadEndElement();
+            }
         }
 
         private void WriteXmlOne<T>(string tag, T obj, XmlWriter writer, bool checkForDefaultValue = false) {

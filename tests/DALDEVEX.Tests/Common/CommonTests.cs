@@ -103,8 +103,12 @@ namespace DALDEVEX.Tests.Common
             control.Start();
             Assert.False(control.TimedOut);
 
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+
             control.WaitMax(TimeSpan.FromSeconds(5));
 
+            Assert.InRange(watch.ElapsedMilliseconds, 80, 4000);
+            Thread.Sleep(10);
             Assert.True(control.TimedOut);
             var aborted = new TimeoutControl("a", control);
             aborted.Start();
@@ -119,7 +123,13 @@ namespace DALDEVEX.Tests.Common
             var first = multi.AdhocTimeout("first", TimeSpan.FromSeconds(30));
             var second = multi.AdhocTimeout("second", TimeSpan.FromSeconds(30));
             Assert.False(first.TimedOut);
-            var waiter = Task.Run(() => first.WaitMax(TimeSpan.FromSeconds(30)));
+            var waiter = Task.Run(() =>
+                                  {
+                                      while (!first.TimedOut)
+                                      {
+                                          first.WaitMax(TimeSpan.FromSeconds(30));
+                                      }
+                                  });
             Thread.Sleep(100);
 
             multi.AbortAll();

@@ -57,6 +57,7 @@ namespace DALDEVEX.Tests.FileLayer
             Assert.Null(ContainerDetailV7.Deserialize(ms, sq + 1, true)); // another SQ expected
             Assert.Equal(0, ms.Position);
             var read = ContainerDetailV7.Deserialize(ms, sq, true);
+            Assert.Equal(ms.Length, read.SerializedLength); // length prefix included
             Assert.Equal(sq, read.SequenceNumber);
             Assert.Equal(1, read.EntryType);
             Assert.Equal(detail.HashSignatureString, read.HashSignatureString);

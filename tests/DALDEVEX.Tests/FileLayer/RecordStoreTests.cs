@@ -154,6 +154,34 @@ namespace DALDEVEX.Tests.FileLayer
                 Assert.Equal(HealthCode.Healthy, health);
                 Assert.Equal(40u, store.RecordCount);
                 Assert.Equal("p39", Encoding.UTF8.GetString(store.GetRecord(39).GetFileData1()));
+                store.AddRecord(B("p40"), new byte[50], null);
+            }
+            using (var store = Reopen(out health))
+            {
+                Assert.Equal(HealthCode.Healthy, health);
+                Assert.Equal(1u, store.NotCommittedCount);
+                Assert.Equal("p40", Encoding.UTF8.GetString(store.GetRecord(40).GetFileData1()));
+            }
+        }
+
+        [Fact]
+        public void WrapDroppingEveryRecord_ReadsBackAfterRestart()
+        {
+            _config.MaxFileSize = HeaderSpace + 300;
+            HealthCode health;
+            using (var store = Reopen(out health))
+            {
+                for (uint i = 0; i < 5; i++)
+                {
+                    store.AddRecord(new byte[40], null, null);
+                    store.Commit(i);
+                }
+                Assert.Equal(RecordOperation.Reasons.Added, store.AddRecord(new byte[280], null, null).Reason);
+            }
+            using (var store = Reopen(out health))
+            {
+                Assert.Equal(HealthCode.Healthy, health);
+                Assert.Equal(280, store.GetRecord(5).GetFileData1().Length);
             }
         }
 
@@ -194,9 +222,20 @@ namespace DALDEVEX.Tests.FileLayer
             }
             Assert.True(File.Exists(_config.Files[1] + ".bak"));
 
+            // the next write rewrites the missing mirror
+            using (var store = Reopen(out health))
+                store.AddRecord(B("public3"), null, null);
+            Assert.True(File.Exists(_config.Files[1]));
+            File.Delete(_config.Files[0]);
+            using (var store = Reopen(out health))
+            {
+                Assert.Equal(HealthCode.Healthy, health);
+                Assert.Equal(3u, store.RecordCount);
+            }
+
             // with both copies damaged the store is dead
             File.WriteAllBytes(_config.Files[0], damaged);
-            File.Copy(_config.Files[1] + ".bak", _config.Files[1], true);
+            File.WriteAllBytes(_config.Files[1], damaged);
             using (var store = Reopen(out health))
                 Assert.Equal(HealthCode.FileSignature, health);
         }

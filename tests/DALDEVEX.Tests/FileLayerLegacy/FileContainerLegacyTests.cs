@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using MELTARO.DALDEVEX.FileLayer;
 using MELTARO.DALDEVEX.FileLayer.V3;
 using MELTARO.DALDEVEX.FileLayer.V4;
@@ -228,6 +229,24 @@ namespace DALDEVEX.Tests.FileLayerLegacy
             File.WriteAllBytes(PathOf("c.dat"), new byte[] { 0, 9, 1, 2, 3 });
             using (var fc = OpenV7(PathOf("keys.xml"), PathOf("c.dat")))
                 Assert.Equal(HealthCode.VersionMismatch, fc.ReadFromFile(null));
+        }
+
+        [Fact]
+        public void CommunicationCertificateIsSignedByTheMasterAndValidNow()
+        {
+            using (var fc = new FileContainerV7())
+            {
+                var cert = fc.CreateCommunicationCertificate(Init, StoreName.My, StoreLocation.CurrentUser);
+                var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(cert);
+                store.Close();
+
+                Assert.Equal("O=DALDEVEX, CN=R1", cert.Subject);
+                Assert.Contains("CN=DALDEVEX Stand-in Master", cert.Issuer);
+                Assert.True(cert.HasPrivateKey);
+                Assert.True(cert.NotAfter > DateTime.Now.AddYears(9));
+            }
         }
     }
 #pragma warning restore CS0618

@@ -26,7 +26,7 @@ namespace DALDEVEX.Tests.Register
 
         public StandInCloud()
         {
-            int port = Network.FindFreeDynamicPort(IPAddress.Loopback, 0);
+            int port = Network.FindFreeDynamicPort(IPAddress.Loopback, new Random().Next(49152, 65535));
             _host = Cloud.Open(port);
             Address = "http://127.0.0.1:" + port + "/";
         }
@@ -91,7 +91,7 @@ namespace DALDEVEX.Tests.Register
         private static Collection<CommandParameter> Line(string clientLine)
         {
             string error;
-            var command = Parser.ParseClientCommand(clientLine, out error);
+            var command = Parser.ParseClientCommand(clientLine + "\r\n", out error);
             Assert.True(command != null, clientLine + ": " + error);
             return command.Parameters;
         }
@@ -152,7 +152,7 @@ namespace DALDEVEX.Tests.Register
                 var file = File.ReadAllBytes(core.RegisterFileName1);
                 Assert.Equal(file, File.ReadAllBytes(core.RegisterFileName2));
                 Assert.DoesNotContain("RECEIPT-IMAGE", Encoding.ASCII.GetString(file));
-                Assert.DoesNotContain("12.50", Encoding.ASCII.GetString(file));
+                Assert.DoesNotContain("T=12.50", Encoding.ASCII.GetString(file));
 
                 // LIST filters
                 Assert.Equal(new[] { 5, 4, 3, 2, 1, 0 }, core.GetLastTransactions(10).Select(r => r.SequenceNumber));

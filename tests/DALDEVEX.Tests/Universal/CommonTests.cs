@@ -67,23 +67,6 @@ namespace DALDEVEX.Tests.Universal
         }
 
         [Fact]
-        public void BitArrayExFindsFreeAndSetIndexes()
-        {
-            var bits = new BitArrayEx();
-            Assert.Equal(-1, bits.DetermineAnySetIndex());
-            for (int i = 0; i < 70; i++)
-            {
-                bits.Set(i, i != 65);
-            }
-            Assert.Equal(65, bits.DetermineAnyFreeIndex());
-            Assert.Equal(0, bits.DetermineAnySetIndex());
-            var copy = new BitArrayEx(bits.CompactRepresentation);
-            copy.Set(0, false);
-            Assert.True(bits.Get(0));
-            Assert.Equal(68, copy.CountSet());
-        }
-
-        [Fact]
         public void NormalizerRoundTrip()
         {
             var dto = new DateTimeOffset(2024, 1, 2, 3, 4, 5, TimeSpan.FromHours(1));
@@ -171,17 +154,6 @@ namespace DALDEVEX.Tests.Universal
             Assert.Throws<FormatException>(() => JsonSerializer.Deserialize(new StringReader("[1]")));
             Assert.Throws<FormatException>(() => JsonSerializer.Deserialize(new StringReader("{\"a\":1")));
             Assert.Throws<FormatException>(() => JsonSerializer.Deserialize(new StringReader("{\"a\":xyz}")));
-        }
-
-        [Fact]
-        public void StreamWriterExClosesOutputByDefault()
-        {
-            var ms = new MemoryStream();
-            using (var w = new StreamWriterEx(ms))
-            {
-                w.Write("x");
-            }
-            Assert.False(ms.CanWrite);
         }
 
         public class Holder
@@ -364,14 +336,6 @@ namespace DALDEVEX.Tests.Universal
             Assert.False(back.IsWithinOperationHours(new DateTime(2024, 12, 23, 9, 0, 0))); // closed
             Assert.False(back.IsWithinOperationHours(new DateTime(2024, 12, 17, 9, 0, 0))); // Tuesday
             Assert.Null(OperationHoursCalendar.FromXmlString(null));
-        }
-
-        [Fact]
-        public void TimeHelperFormatsWholeSeconds()
-        {
-            var dto = new DateTimeOffset(2024, 3, 4, 5, 6, 7, 600, TimeSpan.FromHours(-3));
-            Assert.Equal("2024-03-04T05:06:07-03:00", TimeHelper.ToExactSecondString(dto));
-            Assert.Equal("2024-03-04T05:06:08-03:00", dto.ToRoundedSecondString());
         }
     }
 }
