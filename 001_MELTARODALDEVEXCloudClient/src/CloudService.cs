@@ -11,7 +11,7 @@ namespace MELTARO.DALDEVEX.CloudClient
     /// Calls the cloud services (IHeartbeat, ITransmit, IAdvancedServices) over WCF at the cloud address.
     /// Every failure reaches the caller as an exception.
     /// </summary>
-    public class CloudService : ICloudService, IDisposable
+    public class CloudService : ICloudService
     {
         public const string HeartbeatPath = "Heartbeat";
         public const string TransmitPath = "Transmit";
@@ -26,10 +26,9 @@ namespace MELTARO.DALDEVEX.CloudClient
         public CloudService(string cloudAddress)
         {
             var baseAddress = new Uri(cloudAddress.EndsWith("/") ? cloudAddress : cloudAddress + "/");
-            var binding = CreateBinding();
-            _heartbeat = new ChannelFactory<IHeartbeat>(binding, new EndpointAddress(new Uri(baseAddress, HeartbeatPath)));
-            _transmit = new ChannelFactory<ITransmit>(binding, new EndpointAddress(new Uri(baseAddress, TransmitPath)));
-            _advancedServices = new ChannelFactory<IAdvancedServices>(binding, new EndpointAddress(new Uri(baseAddress, AdvancedServicesPath)));
+            _heartbeat = new EndpointAddress(new Uri(baseAddress, HeartbeatPath));
+            _transmit = new EndpointAddress(new Uri(baseAddress, TransmitPath));
+            _advancedServices = new EndpointAddress(new Uri(baseAddress, AdvancedServicesPath));
         }
 
         /// <summary>
@@ -47,66 +46,62 @@ namespace MELTARO.DALDEVEX.CloudClient
 
         public string Heartbeat(string normalizedParameters, string registerNumber)
         {
-            return Call(_heartbeat, c => c.Heartbeat(normalizedParameters, registerNumber));
+            return Call<IHeartbeat, string>(_heartbeat, c => c.Heartbeat(normalizedParameters, registerNumber));
         }
 
         public byte[] DaldevexUpdate(string requiredVersion)
         {
-            return Call(_heartbeat, c => c.DaldevexUpdate(requiredVersion));
+            return Call<IHeartbeat, byte[]>(_heartbeat, c => c.DaldevexUpdate(requiredVersion));
         }
 
         public DaldevexConfigResponse DaldevexConfig(DaldevexConfigRequest parameters)
         {
-            return Call(_heartbeat, c => c.DaldevexConfig(parameters));
+            return Call<IHeartbeat, DaldevexConfigResponse>(_heartbeat, c => c.DaldevexConfig(parameters));
         }
 
         [Obsolete]
         public void T(string r, byte[] b, byte[] d, string p, string e, byte[] s)
         {
-            Call(_transmit, c => { c.T(r, b, d, p, e, s); return true; });
+            Call<ITransmit, bool>(_transmit, c => { c.T(r, b, d, p, e, s); return true; });
         }
 
         public void T2(string r, byte[] b, byte[] d, string p, string e)
         {
-            Call(_transmit, c => { c.T2(r, b, d, p, e); return true; });
+            Call<ITransmit, bool>(_transmit, c => { c.T2(r, b, d, p, e); return true; });
         }
 
         public string PK(string xid)
         {
-            return Call(_advancedServices, c => c.PK(xid));
+            return Call<IAdvancedServices, string>(_advancedServices, c => c.PK(xid));
         }
 
         public ActiveKeyResponse AK()
         {
-            return Call(_advancedServices, c => c.AK());
+            return Call<IAdvancedServices, ActiveKeyResponse>(_advancedServices, c => c.AK());
         }
 
-        private static TResult Call<TChannel, TResult>(ChannelFactory<TChannel> factory, Func<TChannel, TResult> operation)
+        /// <summary>
+        /// Calls one operation on a new channel factory (a failed call leaves its factory unusable).
+        /// </summary>
+        private TResult Call<TChannel, TResult>(EndpointAddress address, Func<TChannel, TResult> operation)
         {
-            TChannel channel = factory.CreateChannel();
-            var communication = (ICommunicationObject)channel;
+            var factory = new ChannelFactory<TChannel>(_binding, address);
             try
             {
-                TResult result = operation(channel);
-                communication.Close();
+                TResult result = operation(factory.CreateChannel());
+                factory.Close();
                 return result;
             }
             catch (Exception)
             {
-                communication.Abort();
+                factory.Abort();
                 throw;
             }
         }
 
-        public void Dispose()
-        {
-            _heartbeat.Abort();
-            _transmit.Abort();
-            _advancedServices.Abort();
-        }
-
-        private readonly ChannelFactory<IHeartbeat> _heartbeat;
-        private readonly ChannelFactory<ITransmit> _transmit;
-        private readonly ChannelFactory<IAdvancedServices> _advancedServices;
+        private readonly BasicHttpBinding _binding = CreateBinding();
+        private readonly EndpointAddress _heartbeat;
+        private readonly EndpointAddress _transmit;
+        private readonly EndpointAddress _advancedServices;
     }
 }

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Protocol;
 
@@ -37,14 +38,29 @@ namespace MELTARO.DALDEVEX.CloudClient
             try
             {
                 _client = new TcpClient(_partner.IpAddress.AddressFamily);
-                var connecting = _client.ConnectAsync(_partner.IpAddress, _partner.ServerPort);
-                while (!connecting.Wait(PollInterval))
+                var connector = new Thread(() =>
+                {
+                    try
+                    {
+                        _client.Connect(_partner.IpAddress, _partner.ServerPort);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true };
+                connector.Start();
+                while (!connector.Join(PollInterval))
                 {
                     if (timeout.TimedOut)
                     {
                         _client.Close();
                         return false;
                     }
+                }
+                if (!_client.Connected)
+                {
+                    _client.Close();
+                    return false;
                 }
                 _stream = _client.GetStream();
                 if (waitForGreeting)

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -13,6 +14,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Extension;
@@ -372,7 +374,9 @@ namespace Universal.Crypto
 
             rsaCsp.PersistKeyInCsp = true;
 
-            var rawCertData = DotNetUtilities.ToX509Certificate(bouncyX509Certificate).Export(X509ContentType.Pfx, "password");
+            // the pfx carries the private key: Mono cannot set X509Certificate2.PrivateKey, and its CopyWithPrivateKey
+            // loses the key of some certificates
+            var rawCertData = ToPfxWithKey(bouncyX509Certificate, kp.Private, "password");
 
             var keyStorageFlags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet;
 
@@ -383,8 +387,7 @@ namespace Universal.Crypto
 
             var x509Certificate2 = new X509Certificate2(rawCertData, "password", keyStorageFlags);
 
-            // Mono cannot set X509Certificate2.PrivateKey
-            var retval = x509Certificate2.CopyWithPrivateKey(rsaCsp);
+            var retval = x509Certificate2;
             if (optionalStore != null)
             {
                 optionalStore.Open(OpenFlags.ReadWrite);
@@ -500,7 +503,7 @@ namespace Universal.Crypto
 
             rsaCsp.PersistKeyInCsp = true;
 
-            var rawCertData = DotNetUtilities.ToX509Certificate(bouncyX509Certificate).Export(X509ContentType.Pfx, "password");
+            var rawCertData = ToPfxWithKey(bouncyX509Certificate, keyPair.Private, "password");
 
             var keyStorageFlags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet;
 
@@ -511,8 +514,7 @@ namespace Universal.Crypto
 
             var x509Certificate2 = new X509Certificate2(rawCertData, "password", keyStorageFlags);
 
-            // Mono cannot set X509Certificate2.PrivateKey
-            var retval = x509Certificate2.CopyWithPrivateKey(rsaCsp);
+            var retval = x509Certificate2;
             if (optionalStore != null)
             {
                 optionalStore.Open(OpenFlags.ReadWrite);
@@ -523,6 +525,17 @@ namespace Universal.Crypto
             setupKeySecurity?.Invoke(rsaCsp);
 
             return retval;
+        }
+
+        private static byte[] ToPfxWithKey(Org.BouncyCastle.X509.X509Certificate certificate, AsymmetricKeyParameter privateKey, string password)
+        {
+            var pkcs12 = new Pkcs12StoreBuilder().Build();
+            pkcs12.SetKeyEntry("key", new AsymmetricKeyEntry(privateKey), new[] { new X509CertificateEntry(certificate) });
+            using (var ms = new MemoryStream())
+            {
+                pkcs12.Save(ms, password.ToCharArray(), new SecureRandom());
+                return ms.ToArray();
+            }
         }
 
         public enum SupportedKeyLength

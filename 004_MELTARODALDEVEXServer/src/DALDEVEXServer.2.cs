@@ -113,7 +113,7 @@ namespace MELTARO.DALDEVEX.Server {
         }
       }
       catch (IOException ioex) {
-        string endpoint = connectionInfo.Client.Client.RemoteEndPoint.ToString();
+        string endpoint = Convert.ToString(connectionInfo.Client.Client.RemoteEndPoint);
         OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "<", "forced closed connection to connectionInfo " + endpoint + " (" + ioex.Message + ")"));
       }
       catch (InvalidOperationException ex2) {

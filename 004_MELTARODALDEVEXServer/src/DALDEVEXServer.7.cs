@@ -676,6 +676,8 @@ namespace MELTARO.DALDEVEX.Server
                 {
                     ExclusiveAddressUse = true
                 };
+                // old connections of the port (TIME_WAIT after a restart) must not keep it from listening again
+                rv.Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
                 // begin listening
                 rv.Listener.Start();

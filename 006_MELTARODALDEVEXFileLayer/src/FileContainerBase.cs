@@ -1155,9 +1155,10 @@ namespace MELTARO.DALDEVEX.FileLayer
                                 break;
                         }
                         var function = certificateSecurityObj.GetMethod("AddCertificateKeySecurityPublic");
-                        makecertificatekeysecure =
-                                (Action<RSACryptoServiceProvider>)
-                                    Delegate.CreateDelegate(typeof(Action<RSACryptoServiceProvider>), function);
+                        var addKeySecurity =
+                                (Action<RSACryptoServiceProvider, IEnumerable<string>>)
+                                    Delegate.CreateDelegate(typeof(Action<RSACryptoServiceProvider, IEnumerable<string>>), function);
+                        makecertificatekeysecure = key => addKeySecurity(key, null);
                     }
 
                     var certificate = CertificateManager.CreateClientSslCertificate(

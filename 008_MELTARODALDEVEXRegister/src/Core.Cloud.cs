@@ -16,10 +16,10 @@ namespace MELTARO.DALDEVEX.Register
 	public partial class Core
 	{
 		/// <summary>Time between two regular heartbeats.</summary>
-		internal static TimeSpan HeartbeatInterval = TimeSpan.FromMinutes(5);
+		private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromMinutes(5);
 
 		/// <summary>Time to wait before a failed transmission is tried again.</summary>
-		internal static TimeSpan TransmitRetryInterval = TimeSpan.FromSeconds(10);
+		private static readonly TimeSpan TransmitRetryInterval = TimeSpan.FromSeconds(10);
 
 		private readonly CloudQueue _cloudQueue = new CloudQueue();
 		private readonly object _heartbeatMutex = new object();
@@ -141,7 +141,7 @@ namespace MELTARO.DALDEVEX.Register
 			{
 				if (t != null && t != Thread.CurrentThread)
 				{
-					t.Join(TimeSpan.FromSeconds(10));
+					t.Join(TimeSpan.FromSeconds(2)); // a worker still in a cloud call ends after it
 				}
 			}
 			_cloudActiveState = "stopped";
@@ -163,7 +163,7 @@ namespace MELTARO.DALDEVEX.Register
 		private void CloudQueueWorker()
 		{
 			_cloudActiveState = "running";
-			while (_cloudRunning)
+			while (_cloudRunning && _cloudWorker == Thread.CurrentThread)
 			{
 				var cloud = _cloud;
 				var rn = RegisterNumber;
@@ -256,7 +256,7 @@ namespace MELTARO.DALDEVEX.Register
 
 		private void HeartbeatWorker()
 		{
-			while (_cloudRunning)
+			while (_cloudRunning && _heartbeatWorker == Thread.CurrentThread)
 			{
 				try
 				{

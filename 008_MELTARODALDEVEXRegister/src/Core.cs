@@ -561,7 +561,15 @@ namespace MELTARO.DALDEVEX.Register
 				{
 					Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
 				}
-				var store = OpenStore(staticHeader, NewDynamicHeader());
+				RegisterFileStore store;
+				try
+				{
+					store = OpenStore(staticHeader, NewDynamicHeader());
+				}
+				catch (ArgumentException ex)
+				{
+					return new RegisterResponse { Kind = RegisterResponseKind.None, Message = ex.Message }; // e.g. MaxFileSize below the headers
+				}
 				_store = store;
 				_fnGenerator = CreateFnGenerator();
 

@@ -80,8 +80,16 @@ namespace Universal.Common
         {
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             IPEndPoint[] ipEndPoints = ipGlobalProperties.GetActiveTcpListeners();
+            // Mono lists every TCP socket as a listener (also TIME_WAIT and established ones); its connection list
+            // tells the states, so an endpoint listed there counts only in the Listen state.
+            TcpConnectionInformation[] connections = ipGlobalProperties.GetActiveTcpConnections();
             foreach (IPEndPoint endPoint in ipEndPoints)
             {
+                if (Array.Exists(connections, c => c.LocalEndPoint.Equals(endPoint)) &&
+                    !Array.Exists(connections, c => c.LocalEndPoint.Equals(endPoint) && c.State == TcpState.Listen))
+                {
+                    continue;
+                }
                 if (ip != null && endPoint.Address.Equals(ip) && endPoint.Port == port)
                 {
                     return false;

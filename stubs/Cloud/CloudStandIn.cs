@@ -63,17 +63,34 @@ namespace MELTARO.DALDEVEX.Cloud
         }
 
         /// <summary>
-        /// Hosts the services on http://127.0.0.1:&lt;port&gt;/ (paths as CloudService uses them).
+        /// Hosts the services under http://127.0.0.1:&lt;port&gt;/ (paths as CloudService uses them), one host per
+        /// contract: Mono's ServiceHost dispatches only the first of several endpoint paths.
         /// </summary>
-        public ServiceHost Open(int port)
+        public IDisposable Open(int port)
         {
-            var host = new ServiceHost(this, new Uri(string.Format("http://127.0.0.1:{0}/", port)));
-            var binding = CloudService.CreateBinding();
-            host.AddServiceEndpoint(typeof(IHeartbeat), binding, CloudService.HeartbeatPath);
-            host.AddServiceEndpoint(typeof(ITransmit), binding, CloudService.TransmitPath);
-            host.AddServiceEndpoint(typeof(IAdvancedServices), binding, CloudService.AdvancedServicesPath);
+            var hosts = new Hosts
+            {
+                Open<IHeartbeat>(port, CloudService.HeartbeatPath),
+                Open<ITransmit>(port, CloudService.TransmitPath),
+                Open<IAdvancedServices>(port, CloudService.AdvancedServicesPath)
+            };
+            return hosts;
+        }
+
+        private ServiceHost Open<TContract>(int port, string path)
+        {
+            var host = new ServiceHost(this, new Uri(string.Format("http://127.0.0.1:{0}/{1}", port, path)));
+            host.AddServiceEndpoint(typeof(TContract), CloudService.CreateBinding(), string.Empty);
             host.Open();
             return host;
+        }
+
+        private class Hosts : List<ServiceHost>, IDisposable
+        {
+            public void Dispose()
+            {
+                ForEach(h => h.Close());
+            }
         }
 
         public string Heartbeat(string normalizedParameters, string registerNumber)

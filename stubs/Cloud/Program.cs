@@ -48,12 +48,10 @@ namespace MELTARO.DALDEVEX.Cloud
                 }
             }
 
-            using (var host = cloud.Open(port))
+            using (cloud.Open(port))
             {
-                Console.WriteLine("DALDEVEX cloud stand-in listening on http://127.0.0.1:{0}/", port);
-                var stop = new ManualResetEvent(false);
-                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
-                stop.WaitOne();
+                Console.WriteLine("DALDEVEX cloud stand-in listening on http://127.0.0.1:{0}/ (stop it with Ctrl+C or kill)", port);
+                Thread.Sleep(Timeout.Infinite);
             }
             return 0;
         }

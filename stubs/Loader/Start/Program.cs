@@ -40,8 +40,7 @@ namespace MELTARO.DALDEVEX.Loader
 
             var server = new DALDEVEXServer(configFile, installOption);
             // the register reaches the cloud at the address of the same config file
-            var cloud = new CloudService(ApplicationConfig.LoadModuleConfiguration<CommonConfiguration>(configFile) ?? new CommonConfiguration());
-            server.Register.Cloud = cloud;
+            server.Register.Cloud = new CloudService(ApplicationConfig.LoadModuleConfiguration<CommonConfiguration>(configFile) ?? new CommonConfiguration());
             ILoaderV3 loader = server;
             IUpdateV3 updater = server;
 
@@ -79,7 +78,6 @@ namespace MELTARO.DALDEVEX.Loader
             {
                 Console.Error.WriteLine("loader: start failed: " + reasonForFail);
                 server.Register.Dispose();
-                cloud.Dispose();
                 return 1;
             }
 
@@ -87,7 +85,6 @@ namespace MELTARO.DALDEVEX.Loader
             Console.WriteLine("loader: stopping");
             loader.Stop();
             server.Register.Dispose();
-            cloud.Dispose();
             return 0;
         }
 

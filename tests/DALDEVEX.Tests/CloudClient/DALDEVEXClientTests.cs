@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using MELTARO.DALDEVEX.CloudClient;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Protocol;
@@ -37,9 +37,9 @@ namespace DALDEVEX.Tests.CloudClient
         /// <summary>
         /// Runs a partner server on a free loopback port: it greets, then hands the connection to <paramref name="talk"/>.
         /// </summary>
-        private static Task Serve(TcpListener listener, Action<StreamReader, Stream> talk)
+        private static Thread Serve(TcpListener listener, Action<StreamReader, Stream> talk)
         {
-            return Task.Run(() =>
+            var server = new Thread(() =>
             {
                 using (TcpClient connection = listener.AcceptTcpClient())
                 {
@@ -47,7 +47,9 @@ namespace DALDEVEX.Tests.CloudClient
                     Write(stream, Command.GenerateGreeting(Rn).CompleteLine + "\r\n");
                     talk(new StreamReader(stream, Encoding.ASCII), stream);
                 }
-            });
+            }) { IsBackground = true };
+            server.Start();
+            return server;
         }
 
         private static void Write(Stream stream, string text)
@@ -72,12 +74,12 @@ namespace DALDEVEX.Tests.CloudClient
         }
 
         [Fact]
-        public async Task ReceiveAnswer_reads_up_to_OK_and_its_BIN_payload_after_SendLine_with_data()
+        public void ReceiveAnswer_reads_up_to_OK_and_its_BIN_payload_after_SendLine_with_data()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             string firstLine = null, secondLine = null, payload = null;
-            Task server = Serve(listener, (reader, stream) =>
+            Thread server = Serve(listener, (reader, stream) =>
             {
                 firstLine = reader.ReadLine();
                 Write(stream, "NO EC=REG_NOTREADY\r\n");
@@ -104,7 +106,7 @@ namespace DALDEVEX.Tests.CloudClient
                 Assert.Equal("SUBID", Parser.ParseResponse(ok.Answer.Last(), out _).Parameters.Last().Key);
                 Assert.Equal("hello", Encoding.ASCII.GetString(ok.BinaryAnswer));
             }
-            await Task.WhenAny(server, Task.Delay(TimeSpan.FromSeconds(5)));
+            server.Join(TimeSpan.FromSeconds(5));
             listener.Stop();
             Assert.Equal("STATE", firstLine);
             Assert.Equal("LOG BIN=3", secondLine);
@@ -112,12 +114,12 @@ namespace DALDEVEX.Tests.CloudClient
         }
 
         [Fact]
-        public async Task ReceiveAnswer_times_out_on_a_short_payload_and_Connect_fails_without_listener()
+        public void ReceiveAnswer_times_out_on_a_short_payload_and_Connect_fails_without_listener()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var done = new System.Threading.ManualResetEventSlim();
-            Task server = Serve(listener, (reader, stream) =>
+            var done = new ManualResetEventSlim();
+            Thread server = Serve(listener, (reader, stream) =>
             {
                 reader.ReadLine();
                 Write(stream, "OK BIN=10\r\nabc");
@@ -135,7 +137,7 @@ namespace DALDEVEX.Tests.CloudClient
                 Assert.Null(answer.BinaryAnswer);
             }
             done.Set();
-            await Task.WhenAny(server, Task.Delay(TimeSpan.FromSeconds(5)));
+            server.Join(TimeSpan.FromSeconds(5));
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.ServiceModel;
 using System.Text;
 using MELTARO.DALDEVEX.Cloud;
 using MELTARO.DALDEVEX.CloudClient;
@@ -22,7 +21,7 @@ namespace DALDEVEX.Tests.Register
     {
         public readonly CloudStandIn Cloud = new CloudStandIn { CiPattern = @"^K\d+$" };
         public readonly string Address;
-        private readonly ServiceHost _host;
+        private readonly IDisposable _host;
 
         public StandInCloud()
         {
@@ -33,7 +32,7 @@ namespace DALDEVEX.Tests.Register
 
         public void Dispose()
         {
-            _host.Close();
+            _host.Dispose();
         }
     }
 
@@ -64,14 +63,14 @@ namespace DALDEVEX.Tests.Register
             }
         }
 
-        private Core StartCore(int maxFileSize = int.MaxValue, bool cloudEnabled = true)
+        private Core StartCore(int maxFileSize = int.MaxValue)
         {
             var config = new CommonConfiguration
             {
                 RegisterFileName1 = Path.Combine(_folder, "reg1.dat"),
                 RegisterFileName2 = Path.Combine(_folder, "reg2.dat"),
                 MaxFileSize = maxFileSize,
-                CloudEnabled = cloudEnabled,
+                CloudEnabled = false, // no transmissions: the entries stay local
                 CloudAddress = _cloud.Address
             };
             var core = new Core(config, null, null, "R1.0");
@@ -81,9 +80,9 @@ namespace DALDEVEX.Tests.Register
             return core;
         }
 
-        private Core ActivatedCore(int maxFileSize = int.MaxValue, bool cloudEnabled = true)
+        private Core ActivatedCore(int maxFileSize = int.MaxValue)
         {
-            var core = StartCore(maxFileSize, cloudEnabled);
+            var core = StartCore(maxFileSize);
             Assert.Equal(RegisterResponseKind.Success, core.Activate(RegisterNumber + "-123456").Kind);
             return core;
         }
@@ -210,6 +209,7 @@ namespace DALDEVEX.Tests.Register
             {
                 Assert.Equal(RegisterState.Ready, core.ActiveState);
                 Assert.Equal(RegisterNumber, core.RegisterNumber);
+                Assert.Empty(Directory.GetFiles(_folder, "*.bak")); // both mirrors read back healthy
                 Assert.Equal(15.25m, core.MainState.GrandTotal);
                 Assert.Equal(2, core.MainState.GrandTotalTransactions);
 
@@ -241,7 +241,8 @@ namespace DALDEVEX.Tests.Register
                 Assert.Null(core.RegisterNumber);
                 Assert.False(File.Exists(core.RegisterFileName1));
 
-                Assert.Equal(RegisterResponseKind.Success, core.Activate(RegisterNumber + "-654321").Kind);
+                var activated = core.Activate(RegisterNumber + "-654321");
+                Assert.True(activated.Kind == RegisterResponseKind.Success, activated.Message);
                 Assert.Equal(RegisterResponseKind.None, core.Activate(RegisterNumber + "-654321").Kind);
             }
         }
@@ -290,7 +291,7 @@ namespace DALDEVEX.Tests.Register
         public void Full_register_refuses_entries_and_keeps_what_it_has()
         {
             // headers take 420053 bytes; records are never committed with the cloud switched off
-            using (var core = ActivatedCore(421500, false))
+            using (var core = ActivatedCore(421500))
             {
                 RegisterResponse response = null;
                 int stored = 0;
@@ -308,7 +309,7 @@ namespace DALDEVEX.Tests.Register
                 Assert.False(core.CanEntry(1000));
                 Assert.Equal(stored, core.MainState.GrandTotalTransactions);
             }
-            using (var core = StartCore(421500, false))
+            using (var core = StartCore(421500))
             {
                 Assert.Equal(RegisterState.Ready, core.ActiveState);
                 Assert.Equal(RegisterResponseKind.Success, core.GetDecryptedDetailData(1).Kind);

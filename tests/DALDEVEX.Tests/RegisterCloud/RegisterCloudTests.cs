@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,7 +28,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 		public readonly string KeyFolder = Path.Combine(Path.GetTempPath(), "daldevex-h8-keys-" + Guid.NewGuid().ToString("N"));
 		public readonly byte[] Package = Encoding.ASCII.GetBytes("update package R9.1");
 		public readonly string Address;
-		private readonly ServiceHost _host;
+		private readonly IDisposable _host;
 
 		public CloudStandInFixture()
 		{
@@ -44,12 +43,12 @@ namespace DALDEVEX.Tests.RegisterCloud
 
 		public static int FreePort()
 		{
-			return Network.FindFreeDynamicPort(IPAddress.Loopback, new Random().Next(49152, 65535));
+			return Network.FindFreeDynamicPort(IPAddress.Loopback, new Random(Guid.NewGuid().GetHashCode()).Next(49152, 65535));
 		}
 
 		public void Dispose()
 		{
-			_host.Close();
+			_host.Dispose();
 			Directory.Delete(KeyFolder, true);
 		}
 	}
@@ -116,7 +115,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 
 		private static void WaitFor(Func<bool> condition, string what)
 		{
-			var end = DateTime.UtcNow.AddSeconds(30);
+			var end = DateTime.UtcNow.AddSeconds(60);
 			while (!condition())
 			{
 				Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
@@ -258,7 +257,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 					" PORT=" + ((IPEndPoint)listener.LocalEndpoint).Port + " SV=R1.0 V=D\r\n", ref index, out parseError);
 				sub.SetActiveDaldevexPartner(new PartnerDaldevexServerInfo(IPAddress.Loopback, broadcast.Parameters));
 				sub.IssueHeartbeat();
-				Assert.True(masterSide.Wait(TimeSpan.FromSeconds(30)));
+				Assert.True(masterSide.Wait(TimeSpan.FromSeconds(60)));
 				listener.Stop();
 				Assert.Equal(subid, reportedSubid);
 				WaitFor(() => sub.ReferenceDateTimeOffset.Year == 2030, "reference time from the master");

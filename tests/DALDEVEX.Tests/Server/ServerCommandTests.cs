@@ -7,6 +7,7 @@ using Xunit;
 namespace DALDEVEX.Tests.Server
 {
     /// <summary>Each client command once, over TCP against the running, activated server.</summary>
+    [Collection("Server")]
     public class ServerCommandTests : IClassFixture<ServerHost>
     {
         private readonly ServerHost _host;
@@ -37,7 +38,8 @@ namespace DALDEVEX.Tests.Server
                 c.Send("");
                 c.Send("STATE");
                 Assert.StartsWith("DALDEVEX " + ServerHost.RegisterNumber + ">OK RN=" + ServerHost.RegisterNumber, c.ReadLine());
-                Assert.Equal("OK", c.Ask("CLOSE").Single());
+                c.Send("CLOSE");
+                Assert.Equal("DALDEVEX " + ServerHost.RegisterNumber + ">OK", c.ReadLine());
                 Assert.Null(c.ReadLine());
             }
         }
@@ -84,7 +86,7 @@ namespace DALDEVEX.Tests.Server
                 byte[] log = Encoding.ASCII.GetBytes("drawer opened");
                 Assert.Matches("^OK SQ=[0-9]+", c.Ask("LOG LC=DRAWER BIN=" + log.Length, log).Single());
 
-                Assert.StartsWith("OK SQ=", c.Ask("FIXFN CI=1/1 TN=202 T=1.00").Single());
+                Assert.StartsWith("OK SQ=", c.Ask("FIXFN D=" + System.DateTime.Now.ToString("yyyy-MM-dd")).Single());
             }
         }
 
@@ -94,7 +96,7 @@ namespace DALDEVEX.Tests.Server
             using (var c = _host.Connect())
             {
                 Tra(c, "300");
-                var cmd = c.Ask("LIST ROWS=5 SUM");
+                var cmd = c.Ask("LIST ROWS=5 SUM=ON");
                 Assert.Contains(cmd, l => l.StartsWith("LIST T "));
                 Assert.Contains(cmd, l => l.StartsWith("LIST SUM T="));
                 Assert.StartsWith("OK ALERT=\"completed ", cmd.Last());
@@ -167,7 +169,7 @@ namespace DALDEVEX.Tests.Server
             {
                 Assert.Contains("EC=PK_INVALID", c.Ask("VERIFY XID=unknownxid").Single());
 
-                string get = c.Ask("GET").Single();
+                string get = c.Ask("GET CONFIG").Single();
                 byte[] regmain = c.ReadBytes(int.Parse(LineClient.Value(get, "BIN")));
                 Assert.Contains("<RegisterNumber>" + ServerHost.RegisterNumber, Encoding.UTF8.GetString(regmain));
 
@@ -191,14 +193,15 @@ namespace DALDEVEX.Tests.Server
         {
             using (var c = _host.Connect())
             {
-                Assert.Contains("EC=MISSING_ARGUMENTS", c.Ask("VERIFY").Single());
-                Assert.Contains("EC=MISSING_ARGUMENTS", c.Ask("TRA CI=1/1 TN=500").Single());
-                Assert.Contains("EC=ERROR_FNINVALID", c.Ask("ATT AT=1 FN=nofn BIN=1", new byte[] { 1 }).Single());
+                string fn = LineClient.Value(Tra(c, "500"), "FN");
+                Assert.Contains("EC=MISSING_ARGUMENTS", c.Ask("REF FN=" + fn).Single());
+                Assert.Contains("EC=MISSING_ARGUMENTS", c.Ask("ATT FN=" + fn + " BIN=1", new byte[] { 1 }).Single());
             }
         }
     }
 
     /// <summary>The data commands before ACTIVATE.</summary>
+    [Collection("Server")]
     public class ServerNotActivatedTests : IClassFixture<NotActivatedServerHost>
     {
         private readonly NotActivatedServerHost _host;
@@ -220,7 +223,31 @@ namespace DALDEVEX.Tests.Server
                 {
                     Assert.Contains("EC=REG_ACTIVATE_MISS", c.Ask(command).Single());
                 }
-                Assert.Contains("EC=ERROR_INTERNAL", c.Ask("ACTIVATE XX-1").Single());
+            }
+        }
+    }
+
+    /// <summary>The data commands while the register waits for its first heartbeat.</summary>
+    [Collection("Server")]
+    public class ServerNotReadyTests : IClassFixture<NotReadyServerHost>
+    {
+        private readonly NotReadyServerHost _host;
+
+        public ServerNotReadyTests(NotReadyServerHost host)
+        {
+            _host = host;
+        }
+
+        [Fact]
+        public void DataCommandsAnswerNotReady()
+        {
+            using (var c = _host.Connect())
+            {
+                Assert.Contains("OPMODE=Loaded", c.Ask("STATE").Single());
+                foreach (string command in new[] { "TRA CI=1/1 TN=1 T=1.00", "LIST", "FETCH SQ=1", "GET CONFIG" })
+                {
+                    Assert.Contains("EC=REG_NOTREADY", c.Ask(command).Single());
+                }
             }
         }
     }

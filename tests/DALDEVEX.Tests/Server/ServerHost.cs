@@ -4,11 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.ServiceModel;
 using System.Text;
 using System.Threading;
 
 using MELTARO.DALDEVEX.Cloud;
+using MELTARO.DALDEVEX.CloudClient;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Loader;
 using MELTARO.DALDEVEX.Loader.Updater;
@@ -28,9 +28,9 @@ namespace DALDEVEX.Tests.Server
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "daldevex-server-" + Guid.NewGuid().ToString("N"));
         public readonly string ConfigFile;
         public readonly int Port = FreePort();
-        public readonly DALDEVEXServer Server;
-        public readonly List<string> Log = new List<string>();
-        private readonly ServiceHost _cloud;
+        public DALDEVEXServer Server { get; private set; }
+        private IDisposable _cloud;
+        private readonly int _cloudPort = FreePort();
 
         public ServerHost() : this(true)
         {
@@ -39,37 +39,30 @@ namespace DALDEVEX.Tests.Server
         protected ServerHost(bool activate)
         {
             Directory.CreateDirectory(Folder);
-            int cloudPort = FreePort();
-            _cloud = new CloudStandIn().Open(cloudPort);
+            _cloud = new CloudStandIn().Open(_cloudPort);
             ConfigFile = Path.Combine(Folder, "Server.xml");
             ApplicationConfig.StoreModuleConfiguration(ConfigFile, new CommonConfiguration
             {
                 ListenPort = Port,
                 ServerGreeting = true,
                 CloudEnabled = true,
-                CloudAddress = "http://127.0.0.1:" + cloudPort + "/",
+                CloudAddress = "http://127.0.0.1:" + _cloudPort + "/",
                 BroadcastAddress = "127.0.0.1",
                 RegisterFileName1 = Path.Combine(Folder, "register.dat"),
                 RegisterFileName2 = Path.Combine(Folder, "register2.dat"),
                 ExportPath = Folder
             });
 
-            Server = new DALDEVEXServer(ConfigFile, null);
-            ((ILoaderV3)Server).Logging += (s, e) => { lock (Log) Log.Add(e.LogCode + " " + e.LogMessage); };
-            ((IUpdateV3)Server).SelfPackageRequest += (s, e) => { e.Package = Encoding.UTF8.GetBytes("self"); e.PackageHash = "HASH"; };
-            string why;
-            if (!Server.TryStart(out why))
-            {
-                throw new InvalidOperationException("server did not start: " + why);
-            }
-
+            Start();
             if (activate)
             {
                 using (var c = Connect())
                 {
                     ActivateAnswer = c.Ask("ACTIVATE " + RegisterNumber + "-123456").Last();
-                    for (int i = 0; i < 120 && !c.Ask("STATE").Last().Contains("OPMODE=Ready"); i++)
+                    string state;
+                    for (int i = 0; !(state = c.Ask("STATE").Last()).Contains("OPMODE=Ready"); i++)
                     {
+                        if (i == 120) throw new InvalidOperationException(ActivateAnswer + " / " + state);
                         Thread.Sleep(1000);
                     }
                 }
@@ -77,6 +70,29 @@ namespace DALDEVEX.Tests.Server
         }
 
         public string ActivateAnswer { get; private set; }
+
+        /// <summary>What the loader does: create, join to the cloud, answer the self package request, TryStart.</summary>
+        private void Start()
+        {
+            Server = new DALDEVEXServer(ConfigFile, null);
+            Server.Register.Cloud = new CloudService("http://127.0.0.1:" + _cloudPort + "/");
+            ((IUpdateV3)Server).SelfPackageRequest += (s, e) => { e.Package = Encoding.UTF8.GetBytes("self"); e.PackageHash = "HASH"; };
+            string why;
+            if (!Server.TryStart(out why))
+            {
+                throw new InvalidOperationException("server did not start: " + why);
+            }
+        }
+
+        /// <summary>Stops the server and the cloud, then starts the server again: it waits for a first heartbeat.</summary>
+        protected void RestartWithoutCloud()
+        {
+            ((ILoaderV3)Server).Stop();
+            Server.Register.Dispose();
+            _cloud.Dispose();
+            _cloud = null;
+            Start();
+        }
 
         /// <summary>A new connection with the greeting read.</summary>
         public LineClient Connect()
@@ -90,7 +106,7 @@ namespace DALDEVEX.Tests.Server
         {
             ((ILoaderV3)Server).Stop();
             Server.Register.Dispose();
-            _cloud.Close();
+            if (_cloud != null) _cloud.Dispose();
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
 
@@ -109,6 +125,15 @@ namespace DALDEVEX.Tests.Server
     {
         public NotActivatedServerHost() : base(false)
         {
+        }
+    }
+
+    /// <summary>An activated server restarted while the cloud is away: not ready until its startup phase ends.</summary>
+    public sealed class NotReadyServerHost : ServerHost
+    {
+        public NotReadyServerHost()
+        {
+            RestartWithoutCloud();
         }
     }
 

@@ -217,7 +217,8 @@ namespace DALDEVEX.Tests.Universal
                 logger.LogWarning("W1", "disk low");
             }
             Assert.Equal(new[] { "Warning W1 disk low" }, target.Lines);
-            Thread.Sleep(1500); // the cooldown flushes the repeats
+            // after the cooldown the repeats are flushed
+            Assert.True(SpinWait.SpinUntil(() => { lock (target.Lines) return target.Lines.Count == 2; }, 10000));
             Assert.Equal("Warning W1 disk low (occured 3 times)", target.Lines.Last());
             logger.LogError("E1", "failed");
             logger.Dispose();
