@@ -113,7 +113,9 @@ namespace MELTARO.DALDEVEX.Server {
         }
       }
       catch (IOException ioex) {
-        string endpoint = Convert.ToString(connectionInfo.Client.Client.RemoteEndPoint);
+        string endpoint = null;
+        // a connection reset by the peer has no remote end point any more (SocketException would end the process)
+        try { endpoint = Convert.ToString(connectionInfo.Client.Client.RemoteEndPoint); } catch (SocketException) { }
         OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "<", "forced closed connection to connectionInfo " + endpoint + " (" + ioex.Message + ")"));
       }
       catch (InvalidOperationException ex2) {

@@ -640,9 +640,7 @@ namespace MELTARO.DALDEVEX.Server
          ServiceState finalState;
          try
          {
-            StartLocalNetwork();
-
-            if (StartRegister())
+            if (StartLocalNetwork() && StartRegister())
             {
                OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "DALDEVEX_STARTUP", "DALDEVEX " + _register.RegisterNumber + " started, Version " + Version + " Mode: " + _config.DaldevexMode));
                finalState = ServiceState.Running;

@@ -85,6 +85,7 @@ namespace MELTARO.DALDEVEX.Server
                                     sendingSocket.SetSocketOption(
                                         SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
+                                    sendingSocket.EnableBroadcast = true;
                                     sendingSocket.Bind(new IPEndPoint(endpoint.Address, 0));
 
                                     using (var udpClient = new UdpClient
@@ -174,7 +175,8 @@ namespace MELTARO.DALDEVEX.Server
                                     SocketOptionLevel.Socket,
                                     SocketOptionName.ReuseAddress,
                                     true);
-                                newsock.Bind(new IPEndPoint(ipToListen, DefaultServerPort));
+                                // a socket bound to a unicast address gets no broadcast; with ReuseAddress all instances get them
+                                newsock.Bind(new IPEndPoint(IPAddress.Any, DefaultServerPort));
                             }
                             catch (SocketException)
                             {
@@ -381,6 +383,8 @@ namespace MELTARO.DALDEVEX.Server
                             && partnerDaldevexServerInfo.Mode != DALDEVEXMode.ServerHot // but no standby server
                             && partnerDaldevexServerInfo.Mode != DALDEVEXMode.ServerCold // but no cold standby server
                             && _config.DaldevexMode != DALDEVEXMode.ServerHot // and no standby server
+                            && _config.DaldevexMode != DALDEVEXMode.SlaveOnline // and no sub-register (it has its master's number)
+                            && _config.DaldevexMode != DALDEVEXMode.SlaveOffline
                             && _config.DaldevexMode != DALDEVEXMode.ServerCold)
                         // and no cold standby server
                         {

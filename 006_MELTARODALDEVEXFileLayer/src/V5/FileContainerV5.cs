@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Crypto;
 using MELTARO.DALDEVEX.FileLayer.V3;
 using MELTARO.DALDEVEX.FileLayer.V4;
 using MELTARO.DALDEVEX.FileLayer.V6;
-using MELTARO.DALDEVEX.FileLayer.V7;
 using Universal.Common.Collections;
 using Universal.Crypto;
 
@@ -19,20 +15,10 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
     /// Register file of version 5: static header (XML), dynamic header (binary), ring of <see cref="ContainerDetailV5"/>, key files.
     /// </summary>
     [Obsolete("Use V6.IFileContainer instead.")]
-    public class FileContainerV5 : FileContainerBase<ContainerDetailV5>, IFileContainerV5
+    public class FileContainerV5 : FileContainerVersioned<ContainerDetailV5, StaticFileHeaderV5, DynamicFileHeaderV5>, IFileContainerV5
     {
-        private const uint PeriodCode = 0;
-        private const int MacBitSize = 128;
-
-        private static readonly FileHeaderSerializer<StaticFileHeaderV5, DynamicFileHeaderV5> HeaderSerializer =
-            new FileHeaderSerializer<StaticFileHeaderV5, DynamicFileHeaderV5>(StaticFileHeaderV5.MaxLength, DynamicFileHeaderV5.MaxLength);
-
-        private StaticFileHeaderV5 _staticHeader = new StaticFileHeaderV5();
-        private DynamicFileHeaderV5 _dynamicHeader = new DynamicFileHeaderV5();
-        private PeriodKeys _keys = new PeriodKeys();
-        private bool _environmentUpdated;
-
         public FileContainerV5()
+            : base(5, StaticFileHeaderV5.MaxLength, DynamicFileHeaderV5.MaxLength)
         {
         }
 
@@ -42,31 +28,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
             IDictionary<string, int?> parameterOrder, byte[] binaryContent, bool binaryContentIsPreencrypted,
             out TimeSpan throttlingTimeSpan, out byte[] cryptoKey)
         {
-            lock (PublicLockMutex)
+            return AddKeyedDetailEntry(out throttlingTimeSpan, out cryptoKey, NewKeyDetail, (sequenceNumber, key) =>
             {
-                CheckDisposed();
-                throttlingTimeSpan = TimeSpan.Zero;
-                var indices = new List<uint>();
-                var sequenceNumber = NextSequenceNumber();
-
-                cryptoKey = _keys.GetKeyDetails(RegisterNumber, PeriodCode, sequenceNumber);
-                if (cryptoKey == null)
-                {
-                    // a new key is valid after the KEY detail that announces it
-                    GenerateKey(PeriodCode, EncryptionStandardV4.Ccm1, sequenceNumber);
-                    var keyDetail = new ContainerDetailV5(false, false, false);
-                    keyDetail.AddParameter("^ET", ContainerDetailTypeConstants.KeyInfoDetail, null);
-                    keyDetail.AddParameter("^RT", DateTimeOffset.Now, null);
-                    keyDetail.SequenceNumber = (int)sequenceNumber;
-                    keyDetail.Seal((EncryptionEngine)null);
-                    var keyIndices = FitAndAddDetail(keyDetail);
-                    if (keyIndices == null)
-                        return null;
-                    indices.AddRange(keyIndices);
-                    sequenceNumber = NextSequenceNumber();
-                    cryptoKey = _keys.GetKeyDetails(RegisterNumber, PeriodCode, sequenceNumber);
-                }
-
                 var detail = new ContainerDetailV5(!binaryContentIsPreencrypted, true, false);
                 detail.AddRawParameters(parameters, parameterOrder);
                 detail.AddPublicParameters(publicParameters, parameterOrder);
@@ -74,55 +37,43 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
                     detail.SetBinaryContent(binaryContent);
                 detail.AddParameter("^RT", DateTimeOffset.Now, null);
                 detail.SequenceNumber = (int)sequenceNumber;
-                detail.CalculateGrandTotal(_dynamicHeader.GrandTotal);
+                detail.CalculateGrandTotal(DynamicHeader.GrandTotal);
                 detail.Seal(new EncryptionEngine
                 {
                     IVGenerator = new HashedSequenceNumberIV(new Sha256Hasher(), (int)sequenceNumber),
-                    Encrypter = new SymmetricAesCcmCrypter(cryptoKey, MacBitSize)
+                    Encrypter = new SymmetricAesCcmCrypter(key, MacBitSize)
                 });
-
-                var detailIndices = FitAndAddDetail(detail);
-                if (detailIndices == null)
-                    return null;
-                indices.AddRange(detailIndices);
-                return indices.ToArray();
-            }
+                return detail;
+            });
         }
 
-        public IStaticFilePropertiesV5 StaticProperties
+        private static ContainerDetailV5 NewKeyDetail(uint sequenceNumber)
         {
-            get { return _staticHeader; }
+            var keyDetail = new ContainerDetailV5(false, false, false);
+            keyDetail.AddParameter("^ET", ContainerDetailTypeConstants.KeyInfoDetail, null);
+            keyDetail.AddParameter("^RT", DateTimeOffset.Now, null);
+            keyDetail.SequenceNumber = (int)sequenceNumber;
+            keyDetail.Seal((EncryptionEngine)null);
+            return keyDetail;
         }
 
-        public IDynamicFilePropertiesV5 DynamicProperties
-        {
-            get { return _dynamicHeader; }
-        }
+        public IStaticFilePropertiesV5 StaticProperties => StaticHeader;
+
+        public IDynamicFilePropertiesV5 DynamicProperties => DynamicHeader;
 
         public void UpdateEnvironment(RegisterEnvironmentV5 currentEnvironment)
         {
-            lock (PublicLockMutex)
-            {
-                CheckDisposed();
-                foreach (var warning in RegisterEnvironmentV5.IsPlausibleChange(_dynamicHeader.Environment, currentEnvironment, !_environmentUpdated))
-                    OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Warning, warning.Key, warning.Value));
-                _environmentUpdated = true;
-                _dynamicHeader.Environment = new RegisterEnvironmentV5(currentEnvironment);
-                RecalcSignature();
-                WriteFileDynamic(null, 0);
-            }
+            ChangeEnvironment(isInitial => RegisterEnvironmentV5.IsPlausibleChange(DynamicHeader.Environment, currentEnvironment, isInitial),
+                () => DynamicHeader.Environment = new RegisterEnvironmentV5(currentEnvironment));
         }
 
         public void UpdateCloudOffset(TimeSpan currentReferenceOffset, DateTimeOffset roundedNow)
         {
-            lock (PublicLockMutex)
+            ChangeDynamicHeader(() =>
             {
-                CheckDisposed();
-                _dynamicHeader.CurrentCloudOffset = currentReferenceOffset;
-                _dynamicHeader.LastCloudContact = roundedNow;
-                RecalcSignature();
-                WriteFileDynamic(null, 0);
-            }
+                DynamicHeader.CurrentCloudOffset = currentReferenceOffset;
+                DynamicHeader.LastCloudContact = roundedNow;
+            });
         }
 
         public void ResetCommunicationCertificate(X509Certificate2 cert, DateTimeOffset roundedNow, string ran = null)
@@ -130,7 +81,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
             lock (PublicLockMutex)
             {
                 CheckDisposed();
-                _staticHeader.CommCertificateThumbprint = cert.Thumbprint;
+                StaticHeader.CommCertificateThumbprint = cert.Thumbprint;
                 TimeSpan throttling;
                 byte[] cryptoKey;
                 AddDetailEntry(new Dictionary<string, object> { { "^ET", ContainerDetailTypeConstants.CertificatDetail } },
@@ -142,57 +93,27 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
 
         #endregion IFileContainerV5
 
-        private uint NextSequenceNumber()
+        #region FileContainerVersioned
+
+        protected override string RegisterNumber => StaticHeader.RegisterNumber;
+        protected override void StreamDynamicHeader(Stream fs) => DynamicHeader.Serialize(fs);
+        protected override void ReadDynamicHeader(Stream stream, int fileVersion) => DynamicHeader = DynamicFileHeaderV5.Deserialize(stream);
+        protected override string FileHashSignature => DynamicHeader.FileHashSignature;
+        protected override void SetFileHashSignture(string signature) => DynamicHeader.FileHashSignature = signature;
+        protected override uint? GetFirstHashingLeafEnd() => DynamicHeader.FirstHashingLeafEnd;
+        protected override void SetFirstHashingLeafEnd(uint endIndex) => DynamicHeader.FirstHashingLeafEnd = endIndex;
+        protected override int GetFirstPosition() => (int)DynamicHeader.FirstPosition;
+        protected override void SetFirstPosition(long startPosition) => DynamicHeader.FirstPosition = startPosition;
+        protected override uint? GetLastAddedSequenceNumber() => DynamicHeader.LastAddedSequenceNumber;
+        protected override uint? LastValidatedSequenceNumber => DynamicHeader.LastValidatedSequenceNumber;
+        protected override int EntryType(ContainerDetailV5 detail) => detail.EntryType;
+        protected override ContainerDetailV5 DeserializeDetail(Stream stream, int? expectedIndex) => ContainerDetailV5.Deserialize(stream, expectedIndex);
+
+        protected override void InitHeaders(string registerNumber, IDictionary<string, object> masterFileParameters)
         {
-            var last = GetLastAddedSequenceNumber();
-            return last == null ? 0 : last.Value + 1;
-        }
-
-        #region FileContainerBase
-
-        protected override void StreamDynamicHeader(Stream fs)
-        {
-            _dynamicHeader.Serialize(fs);
-        }
-
-        protected override void StreamStaticHeader(Stream fs)
-        {
-            var ms = new MemoryStream();
-            HeaderSerializer.Serialize(ms, _staticHeader);
-            var region = new byte[StaticFileHeaderMaxLength];
-            Array.Copy(ms.ToArray(), region, ms.Length);
-            fs.Write(region, 0, region.Length);
-        }
-
-        protected override void StreamKeyContainer(Stream fs)
-        {
-            _keys.Serialize(fs);
-        }
-
-        protected override void ReadKeyContainer(Stream fs)
-        {
-            _keys.Deserialize(fs);
-        }
-
-        protected override string RegisterNumber
-        {
-            get { return _staticHeader.RegisterNumber; }
-        }
-
-        protected override void AddKeyToContainer(uint periodCode, KeyDetailsV4 key)
-        {
-            _keys.AddKey(periodCode, key);
-        }
-
-        protected override HealthCode InitFileContainer(IDictionary<string, object> masterFileParameters)
-        {
-            var rn = masterFileParameters == null ? null : masterFileParameters.GetValue<string>("RN", null);
-            if (string.IsNullOrEmpty(rn))
-                return HealthCode.NotInitable;
-
-            _staticHeader = new StaticFileHeaderV5
+            StaticHeader = new StaticFileHeaderV5
             {
-                RegisterNumber = rn,
+                RegisterNumber = registerNumber,
                 RegisterInit = DateTimeOffset.Now,
                 MaxDaysBack = masterFileParameters.GetValue("MaxDaysBack", 0),
                 CiPattern = masterFileParameters.GetValue("CiPattern", @"^.*$"),
@@ -200,221 +121,34 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
                 CommCertificateThumbprint = masterFileParameters.GetValue<string>("CommCertificateThumbprint", null),
                 CompanyPublicCertificate = masterFileParameters.GetValue<byte[]>("CompanyPublicCertificate", null)
             };
-            _dynamicHeader = new DynamicFileHeaderV5
+            DynamicHeader = new DynamicFileHeaderV5
             {
                 RegisterLastWrite = DateTimeOffset.Now,
                 FiscalNumberGenerationHistory = new Dictionary<uint, BitArrayEx>(),
                 EncryptionInformation = new Dictionary<uint, byte[]>()
             };
-            RecalcSignature();
-            Rewrite();
-            return HealthCode.Healthy;
         }
 
-        protected override void AddToDupeChecker(ContainerDetailV5 detail)
+        protected override void CountAddedDetail(ContainerDetailV5 detail, bool addToGrandTotal)
         {
-            switch (detail.EntryType)
-            {
-                case ContainerDetailTypeConstants.TransactionDetail:
-                    AddDupeCheckerTransaction(detail);
-                    break;
-                case ContainerDetailTypeConstants.AttachmentDetail:
-                    AddDupeCheckerAttachment(detail);
-                    break;
-            }
-        }
-
-        protected override void ClearTempData()
-        {
-            _staticHeader = new StaticFileHeaderV5();
-            _dynamicHeader = new DynamicFileHeaderV5();
-            _keys = new PeriodKeys();
-        }
-
-        protected override HealthCode VerifySignature(string expectedSignature)
-        {
-            return string.Equals(ToHex(CalculateFileSignature()), expectedSignature, StringComparison.OrdinalIgnoreCase)
-                ? HealthCode.Healthy
-                : HealthCode.FileSignature;
-        }
-
-        protected override uint? GetFirstHashingLeafEnd()
-        {
-            return _dynamicHeader.FirstHashingLeafEnd;
-        }
-
-        protected override void OnReadingDetailsCompleted()
-        {
-            ReadKeyContainers();
-            foreach (var detail in Details())
-                AddToDupeChecker(detail);
-        }
-
-        protected override int GetFirstPosition()
-        {
-            return (int)_dynamicHeader.FirstPosition;
-        }
-
-        protected override ContainerDetailV5 ReadEntry(Stream stream, int? expectedIndex, int fileVersion)
-        {
-            var startPosition = stream.Position - DynamicPartStartPosition;
-            var detail = ContainerDetailV5.Deserialize(stream, expectedIndex);
-            if (detail != null)
-                detail.StartPosition = startPosition;
-            return detail;
-        }
-
-        protected override bool HeadersInitialized()
-        {
-            return _staticHeader != null && _dynamicHeader != null && !string.IsNullOrEmpty(_staticHeader.RegisterNumber);
-        }
-
-        protected override void ReadDynamicHeader(Stream stream, int fileVersion)
-        {
-            _dynamicHeader = DynamicFileHeaderV5.Deserialize(stream);
-        }
-
-        protected override void ReadStaticHeader(Stream stream, int fileVersion)
-        {
-            var region = new byte[StaticFileHeaderMaxLength];
-            var read = stream.Read(region, 0, region.Length);
-            var length = Array.IndexOf(region, (byte)0, 0, read);
-            _staticHeader = HeaderSerializer.DeserializeStatic(new MemoryStream(region, 0, length < 0 ? read : length));
-        }
-
-        protected override string FileHashSignature
-        {
-            get { return _dynamicHeader.FileHashSignature; }
-        }
-
-        protected override void SetFileHashSignture(string signature)
-        {
-            _dynamicHeader.FileHashSignature = signature;
-        }
-
-        protected override void SetFirstHashingLeafEnd(uint endIndex)
-        {
-            _dynamicHeader.FirstHashingLeafEnd = endIndex;
+            DynamicHeader.LastAddedSequenceNumber = (uint)detail.SequenceNumber;
+            DynamicHeader.RegisterLastWrite = detail.TimeStamp;
+            DynamicHeader.IncreaseLocalTotals();
+            if (addToGrandTotal)
+                DynamicHeader.IncreaseGrandTotals(detail.Total ?? 0m);
         }
 
         protected override void UpdateDynamicHeaderAfterValidation(uint sequenceNumber, DateTimeOffset registerTimestamp)
         {
-            _dynamicHeader.LastValidatedSequenceNumber = sequenceNumber;
-            _dynamicHeader.LastCloudContact = registerTimestamp;
-            _dynamicHeader.DecreaseLocalTotals();
-            _dynamicHeader.IncreaseCloudTotals();
+            DynamicHeader.LastValidatedSequenceNumber = sequenceNumber;
+            DynamicHeader.LastCloudContact = registerTimestamp;
+            DynamicHeader.DecreaseLocalTotals();
+            DynamicHeader.IncreaseCloudTotals();
         }
 
-        protected override void SetFirstPosition(long startPosition)
-        {
-            _dynamicHeader.FirstPosition = startPosition;
-        }
-
-        protected override void RecalcSignature()
-        {
-            SetFileHashSignature(CalculateFileSignature());
-        }
-
-        private byte[] CalculateFileSignature()
-        {
-            var parts = new List<byte>();
-            parts.AddRange(GetStaticHeaderSignatureBytes());
-            parts.AddRange(GetDynamicHeaderSignatureBytes());
-            foreach (var hasher in Hashers)
-                parts.AddRange(hasher.HashSignatureBytes);
-            lock (Hasher)
-                return Hasher.ComputeHash(parts.ToArray());
-        }
-
-        private static string ToHex(byte[] data)
-        {
-            return BitConverter.ToString(data).Replace("-", "");
-        }
-
-        protected override uint? UpdateDynamicHeaderAfterInsert(ContainerDetailV5 detail, bool mayUpdateDynamicHeader, bool mayUpdateKeys,
-            bool allowGrandTotalValidation, bool mayUpdateDupeChecker)
-        {
-            if (mayUpdateDynamicHeader)
-            {
-                _dynamicHeader.LastAddedSequenceNumber = (uint)detail.SequenceNumber;
-                _dynamicHeader.RegisterLastWrite = detail.TimeStamp;
-                _dynamicHeader.IncreaseLocalTotals();
-                if (allowGrandTotalValidation && detail.EntryType == ContainerDetailTypeConstants.TransactionDetail)
-                    _dynamicHeader.IncreaseGrandTotals(detail.Total ?? 0m);
-            }
-            if (mayUpdateDupeChecker)
-                AddToDupeChecker(detail);
-            return null;
-        }
-
-        protected override uint? GetLastAddedSequenceNumber()
-        {
-            return _dynamicHeader.LastAddedSequenceNumber;
-        }
-
-        protected override uint? LastValidatedSequenceNumber
-        {
-            get { return _dynamicHeader.LastValidatedSequenceNumber; }
-        }
-
-        protected override byte[] GetDynamicHeaderSignatureBytes()
-        {
-            return _dynamicHeader.HashSignatureBytes;
-        }
-
-        protected override byte[] GetStaticHeaderSignatureBytes()
-        {
-            return _staticHeader.HashSignatureBytes;
-        }
-
-        protected override int StaticFileHeaderMaxLength
-        {
-            get { return StaticFileHeaderV5.MaxLength; }
-        }
-
-        protected override int DynamicFileHeaderMaxLength
-        {
-            get { return DynamicFileHeaderV5.MaxLength; }
-        }
-
-        protected override IEnumerable<int> SupportedReadVersions
-        {
-            get { return new[] { 5 }; }
-        }
-
-        protected override string CreateSubjectForCommunicationCertificate(IDictionary<string, object> certificateParameter)
-        {
-            return "CN=" + certificateParameter.GetValue("RN", RegisterNumber);
-        }
-
-        #endregion FileContainerBase
+        #endregion FileContainerVersioned
 
         #region Upgrade
-
-        /// <summary>
-        /// Takes over the headers and details of an older container, lays the details out from the start of the ring
-        /// and signs the result; the caller rewrites the file.
-        /// </summary>
-        private HealthCode TakeOver<TOld>(IEnumerable<TOld> details, Func<TOld, ContainerDetailV5> convert,
-            StaticFileHeaderV5 staticHeader, Func<DynamicFileHeaderV5> dynamicHeader)
-        {
-            _staticHeader = staticHeader;
-            long position = 0;
-            foreach (var old in details.ToList())
-            {
-                var detail = convert(old);
-                detail.StartPosition = position;
-                position += detail.SerializedLength;
-                AddDetail(detail, true, false, false, false, false);
-            }
-            _dynamicHeader = dynamicHeader();
-            _dynamicHeader.FirstPosition = 0;
-            if (Hashers.Count > 0)
-                _dynamicHeader.FirstHashingLeafEnd = Hashers[0].ToIndex;
-            ReadKeyContainers();
-            RecalcSignature();
-            return HealthCode.HealthyUpgrade;
-        }
 
         protected override HealthCode UpgradeFromV3(FileContainerV3 fc)
         {
@@ -428,21 +162,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
             return TakeOver(fc.Details(), d => new ContainerDetailV5(d),
                 new StaticFileHeaderV5((StaticFileHeaderV4)fc.StaticProperties),
                 () => new DynamicFileHeaderV5((DynamicFileHeaderV4)fc.DynamicProperties));
-        }
-
-        protected override HealthCode UpgradeFromV5(FileContainerV5 fc)
-        {
-            return HealthCode.VersionMismatch;
-        }
-
-        protected override HealthCode UpgradeFromV6(FileContainerV6 fc)
-        {
-            return HealthCode.VersionMismatch;
-        }
-
-        protected override HealthCode UpgradeFromV7(FileContainerV7 fc)
-        {
-            return HealthCode.VersionMismatch;
         }
 
         #endregion Upgrade

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
-using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Crypto;
 using MELTARO.DALDEVEX.FileLayer.V3;
 using MELTARO.DALDEVEX.FileLayer.V4;
 using MELTARO.DALDEVEX.FileLayer.V5;
-using MELTARO.DALDEVEX.FileLayer.V7;
 using Universal.Common.Collections;
 using Universal.Crypto;
 
@@ -18,20 +14,10 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
     /// Register file of version 6: static header (XML), dynamic header (binary), ring of <see cref="ContainerDetailV5"/>, key files.
     /// </summary>
     [Obsolete("Use V7.IFileContainer instead.")]
-    public class FileContainerV6 : FileContainerBase<ContainerDetailV5>, IFileContainerV6
+    public class FileContainerV6 : FileContainerVersioned<ContainerDetailV5, StaticFileHeaderV6, DynamicFileHeaderV6>, IFileContainerV6
     {
-        private const uint PeriodCode = 0;
-        private const int MacBitSize = 128;
-
-        private static readonly FileHeaderSerializer<StaticFileHeaderV6, DynamicFileHeaderV6> HeaderSerializer =
-            new FileHeaderSerializer<StaticFileHeaderV6, DynamicFileHeaderV6>(StaticFileHeaderV6.MaxLength, DynamicFileHeaderV6.MaxLength);
-
-        private StaticFileHeaderV6 _staticHeader = new StaticFileHeaderV6();
-        private DynamicFileHeaderV6 _dynamicHeader = new DynamicFileHeaderV6();
-        private PeriodKeys _keys = new PeriodKeys();
-        private bool _environmentUpdated;
-
         public FileContainerV6()
+            : base(6, StaticFileHeaderV6.MaxLength, DynamicFileHeaderV6.MaxLength)
         {
         }
 
@@ -41,31 +27,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
             IDictionary<string, int?> parameterOrder, byte[] binaryContent, bool binaryContentIsPreencrypted,
             out TimeSpan throttlingTimeSpan, out byte[] cryptoKey)
         {
-            lock (PublicLockMutex)
+            return AddKeyedDetailEntry(out throttlingTimeSpan, out cryptoKey, NewKeyDetail, (sequenceNumber, key) =>
             {
-                CheckDisposed();
-                throttlingTimeSpan = TimeSpan.Zero;
-                var indices = new List<uint>();
-                var sequenceNumber = NextSequenceNumber();
-
-                cryptoKey = _keys.GetKeyDetails(RegisterNumber, PeriodCode, sequenceNumber);
-                if (cryptoKey == null)
-                {
-                    // a new key is valid after the KEY detail that announces it
-                    GenerateKey(PeriodCode, EncryptionStandardV4.Ccm1, sequenceNumber);
-                    var keyDetail = new ContainerDetailV5(false, false, false);
-                    keyDetail.AddParameter("^ET", ContainerDetailTypeConstants.KeyInfoDetail, null);
-                    keyDetail.AddParameter("^RT", DateTimeOffset.Now, null);
-                    keyDetail.SequenceNumber = (int)sequenceNumber;
-                    keyDetail.Seal((EncryptionEngine)null);
-                    var keyIndices = FitAndAddDetail(keyDetail);
-                    if (keyIndices == null)
-                        return null;
-                    indices.AddRange(keyIndices);
-                    sequenceNumber = NextSequenceNumber();
-                    cryptoKey = _keys.GetKeyDetails(RegisterNumber, PeriodCode, sequenceNumber);
-                }
-
                 var detail = new ContainerDetailV5(!binaryContentIsPreencrypted, true, false);
                 detail.AddRawParameters(parameters, parameterOrder);
                 detail.AddPublicParameters(publicParameters, parameterOrder);
@@ -73,19 +36,24 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
                     detail.SetBinaryContent(binaryContent);
                 detail.AddParameter("^RT", DateTimeOffset.Now, null);
                 detail.SequenceNumber = (int)sequenceNumber;
-                detail.CalculateGrandTotal(_dynamicHeader.GrandTotal);
+                detail.CalculateGrandTotal(DynamicHeader.GrandTotal);
                 detail.Seal(new EncryptionEngine
                 {
                     IVGenerator = new HashedSequenceNumberIV(new Sha256Hasher(), (int)sequenceNumber),
-                    Encrypter = new SymmetricAesCcmCrypter(cryptoKey, MacBitSize)
+                    Encrypter = new SymmetricAesCcmCrypter(key, MacBitSize)
                 });
+                return detail;
+            });
+        }
 
-                var detailIndices = FitAndAddDetail(detail);
-                if (detailIndices == null)
-                    return null;
-                indices.AddRange(detailIndices);
-                return indices.ToArray();
-            }
+        private static ContainerDetailV5 NewKeyDetail(uint sequenceNumber)
+        {
+            var keyDetail = new ContainerDetailV5(false, false, false);
+            keyDetail.AddParameter("^ET", ContainerDetailTypeConstants.KeyInfoDetail, null);
+            keyDetail.AddParameter("^RT", DateTimeOffset.Now, null);
+            keyDetail.SequenceNumber = (int)sequenceNumber;
+            keyDetail.Seal((EncryptionEngine)null);
+            return keyDetail;
         }
 
         public DecryptionEngine GetDecryption(string registerNumber, uint periodCode, uint sequenceNumber)
@@ -93,7 +61,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
             lock (PublicLockMutex)
             {
                 CheckDisposed();
-                var key = _keys.GetKeyDetails(registerNumber, periodCode, sequenceNumber);
+                var key = Keys.GetKeyDetails(registerNumber, periodCode, sequenceNumber);
                 if (key == null)
                     return null;
                 return new DecryptionEngine
@@ -104,40 +72,23 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
             }
         }
 
-        public IStaticFilePropertiesV6 StaticProperties
-        {
-            get { return _staticHeader; }
-        }
+        public IStaticFilePropertiesV6 StaticProperties => StaticHeader;
 
-        public IDynamicFilePropertiesV6 DynamicProperties
-        {
-            get { return _dynamicHeader; }
-        }
+        public IDynamicFilePropertiesV6 DynamicProperties => DynamicHeader;
 
         public void UpdateEnvironment(RegisterEnvironmentV6 currentEnvironment)
         {
-            lock (PublicLockMutex)
-            {
-                CheckDisposed();
-                foreach (var warning in RegisterEnvironmentV6.IsPlausibleChange(_dynamicHeader.Environment, currentEnvironment, !_environmentUpdated))
-                    OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Warning, warning.Key, warning.Value));
-                _environmentUpdated = true;
-                _dynamicHeader.Environment = new RegisterEnvironmentV6(currentEnvironment);
-                RecalcSignature();
-                WriteFileDynamic(null, 0);
-            }
+            ChangeEnvironment(isInitial => RegisterEnvironmentV6.IsPlausibleChange(DynamicHeader.Environment, currentEnvironment, isInitial),
+                () => DynamicHeader.Environment = new RegisterEnvironmentV6(currentEnvironment));
         }
 
         public void UpdateCloudOffset(TimeSpan currentReferenceOffset, DateTimeOffset roundedNow)
         {
-            lock (PublicLockMutex)
+            ChangeDynamicHeader(() =>
             {
-                CheckDisposed();
-                _dynamicHeader.CurrentCloudOffset = currentReferenceOffset;
-                _dynamicHeader.LastCloudContact = roundedNow;
-                RecalcSignature();
-                WriteFileDynamic(null, 0);
-            }
+                DynamicHeader.CurrentCloudOffset = currentReferenceOffset;
+                DynamicHeader.LastCloudContact = roundedNow;
+            });
         }
 
         public void SetCommunicationCertificateThumbprint(string certThumbprint)
@@ -145,7 +96,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
             lock (PublicLockMutex)
             {
                 CheckDisposed();
-                _staticHeader.CommCertificateThumbprint = certThumbprint;
+                StaticHeader.CommCertificateThumbprint = certThumbprint;
                 RecalcSignature();
                 Rewrite();
             }
@@ -153,57 +104,27 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
 
         #endregion IFileContainerV6
 
-        private uint NextSequenceNumber()
+        #region FileContainerVersioned
+
+        protected override string RegisterNumber => StaticHeader.RegisterNumber;
+        protected override void StreamDynamicHeader(Stream fs) => DynamicHeader.Serialize(fs);
+        protected override void ReadDynamicHeader(Stream stream, int fileVersion) => DynamicHeader = DynamicFileHeaderV6.Deserialize(stream);
+        protected override string FileHashSignature => DynamicHeader.FileHashSignature;
+        protected override void SetFileHashSignture(string signature) => DynamicHeader.FileHashSignature = signature;
+        protected override uint? GetFirstHashingLeafEnd() => DynamicHeader.FirstHashingLeafEnd;
+        protected override void SetFirstHashingLeafEnd(uint endIndex) => DynamicHeader.FirstHashingLeafEnd = endIndex;
+        protected override int GetFirstPosition() => (int)DynamicHeader.FirstPosition;
+        protected override void SetFirstPosition(long startPosition) => DynamicHeader.FirstPosition = startPosition;
+        protected override uint? GetLastAddedSequenceNumber() => DynamicHeader.LastAddedSequenceNumber;
+        protected override uint? LastValidatedSequenceNumber => DynamicHeader.LastValidatedSequenceNumber;
+        protected override int EntryType(ContainerDetailV5 detail) => detail.EntryType;
+        protected override ContainerDetailV5 DeserializeDetail(Stream stream, int? expectedIndex) => ContainerDetailV5.Deserialize(stream, expectedIndex);
+
+        protected override void InitHeaders(string registerNumber, IDictionary<string, object> masterFileParameters)
         {
-            var last = GetLastAddedSequenceNumber();
-            return last == null ? 0 : last.Value + 1;
-        }
-
-        #region FileContainerBase
-
-        protected override void StreamDynamicHeader(Stream fs)
-        {
-            _dynamicHeader.Serialize(fs);
-        }
-
-        protected override void StreamStaticHeader(Stream fs)
-        {
-            var ms = new MemoryStream();
-            HeaderSerializer.Serialize(ms, _staticHeader);
-            var region = new byte[StaticFileHeaderMaxLength];
-            Array.Copy(ms.ToArray(), region, ms.Length);
-            fs.Write(region, 0, region.Length);
-        }
-
-        protected override void StreamKeyContainer(Stream fs)
-        {
-            _keys.Serialize(fs);
-        }
-
-        protected override void ReadKeyContainer(Stream fs)
-        {
-            _keys.Deserialize(fs);
-        }
-
-        protected override string RegisterNumber
-        {
-            get { return _staticHeader.RegisterNumber; }
-        }
-
-        protected override void AddKeyToContainer(uint periodCode, KeyDetailsV4 key)
-        {
-            _keys.AddKey(periodCode, key);
-        }
-
-        protected override HealthCode InitFileContainer(IDictionary<string, object> masterFileParameters)
-        {
-            var rn = masterFileParameters == null ? null : masterFileParameters.GetValue<string>("RN", null);
-            if (string.IsNullOrEmpty(rn))
-                return HealthCode.NotInitable;
-
-            _staticHeader = new StaticFileHeaderV6
+            StaticHeader = new StaticFileHeaderV6
             {
-                RegisterNumber = rn,
+                RegisterNumber = registerNumber,
                 RegisterInit = DateTimeOffset.Now,
                 MaxDaysBack = masterFileParameters.GetValue("MaxDaysBack", 0),
                 CiPattern = masterFileParameters.GetValue("CiPattern", @"^.*$"),
@@ -211,221 +132,34 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
                 CommCertificateThumbprint = masterFileParameters.GetValue<string>("CommCertificateThumbprint", null),
                 CompanyPublicCertificate = masterFileParameters.GetValue<byte[]>("CompanyPublicCertificate", null)
             };
-            _dynamicHeader = new DynamicFileHeaderV6
+            DynamicHeader = new DynamicFileHeaderV6
             {
                 RegisterLastWrite = DateTimeOffset.Now,
                 FiscalNumberGenerationHistory = new Dictionary<uint, BitArrayEx>(),
                 EncryptionInformation = new Dictionary<uint, byte[]>()
             };
-            RecalcSignature();
-            Rewrite();
-            return HealthCode.Healthy;
         }
 
-        protected override void AddToDupeChecker(ContainerDetailV5 detail)
+        protected override void CountAddedDetail(ContainerDetailV5 detail, bool addToGrandTotal)
         {
-            switch (detail.EntryType)
-            {
-                case ContainerDetailTypeConstants.TransactionDetail:
-                    AddDupeCheckerTransaction(detail);
-                    break;
-                case ContainerDetailTypeConstants.AttachmentDetail:
-                    AddDupeCheckerAttachment(detail);
-                    break;
-            }
-        }
-
-        protected override void ClearTempData()
-        {
-            _staticHeader = new StaticFileHeaderV6();
-            _dynamicHeader = new DynamicFileHeaderV6();
-            _keys = new PeriodKeys();
-        }
-
-        protected override HealthCode VerifySignature(string expectedSignature)
-        {
-            return string.Equals(ToHex(CalculateFileSignature()), expectedSignature, StringComparison.OrdinalIgnoreCase)
-                ? HealthCode.Healthy
-                : HealthCode.FileSignature;
-        }
-
-        protected override uint? GetFirstHashingLeafEnd()
-        {
-            return _dynamicHeader.FirstHashingLeafEnd;
-        }
-
-        protected override void OnReadingDetailsCompleted()
-        {
-            ReadKeyContainers();
-            foreach (var detail in Details())
-                AddToDupeChecker(detail);
-        }
-
-        protected override int GetFirstPosition()
-        {
-            return (int)_dynamicHeader.FirstPosition;
-        }
-
-        protected override ContainerDetailV5 ReadEntry(Stream stream, int? expectedIndex, int fileVersion)
-        {
-            var startPosition = stream.Position - DynamicPartStartPosition;
-            var detail = ContainerDetailV5.Deserialize(stream, expectedIndex);
-            if (detail != null)
-                detail.StartPosition = startPosition;
-            return detail;
-        }
-
-        protected override bool HeadersInitialized()
-        {
-            return _staticHeader != null && _dynamicHeader != null && !string.IsNullOrEmpty(_staticHeader.RegisterNumber);
-        }
-
-        protected override void ReadDynamicHeader(Stream stream, int fileVersion)
-        {
-            _dynamicHeader = DynamicFileHeaderV6.Deserialize(stream);
-        }
-
-        protected override void ReadStaticHeader(Stream stream, int fileVersion)
-        {
-            var region = new byte[StaticFileHeaderMaxLength];
-            var read = stream.Read(region, 0, region.Length);
-            var length = Array.IndexOf(region, (byte)0, 0, read);
-            _staticHeader = HeaderSerializer.DeserializeStatic(new MemoryStream(region, 0, length < 0 ? read : length));
-        }
-
-        protected override string FileHashSignature
-        {
-            get { return _dynamicHeader.FileHashSignature; }
-        }
-
-        protected override void SetFileHashSignture(string signature)
-        {
-            _dynamicHeader.FileHashSignature = signature;
-        }
-
-        protected override void SetFirstHashingLeafEnd(uint endIndex)
-        {
-            _dynamicHeader.FirstHashingLeafEnd = endIndex;
+            DynamicHeader.LastAddedSequenceNumber = (uint)detail.SequenceNumber;
+            DynamicHeader.RegisterLastWrite = detail.TimeStamp;
+            DynamicHeader.IncreaseLocalTotals();
+            if (addToGrandTotal)
+                DynamicHeader.IncreaseGrandTotals(detail.Total ?? 0m);
         }
 
         protected override void UpdateDynamicHeaderAfterValidation(uint sequenceNumber, DateTimeOffset registerTimestamp)
         {
-            _dynamicHeader.LastValidatedSequenceNumber = sequenceNumber;
-            _dynamicHeader.LastCloudContact = registerTimestamp;
-            _dynamicHeader.DecreaseLocalTotals();
-            _dynamicHeader.IncreaseCloudTotals();
+            DynamicHeader.LastValidatedSequenceNumber = sequenceNumber;
+            DynamicHeader.LastCloudContact = registerTimestamp;
+            DynamicHeader.DecreaseLocalTotals();
+            DynamicHeader.IncreaseCloudTotals();
         }
 
-        protected override void SetFirstPosition(long startPosition)
-        {
-            _dynamicHeader.FirstPosition = startPosition;
-        }
-
-        protected override void RecalcSignature()
-        {
-            SetFileHashSignature(CalculateFileSignature());
-        }
-
-        private byte[] CalculateFileSignature()
-        {
-            var parts = new List<byte>();
-            parts.AddRange(GetStaticHeaderSignatureBytes());
-            parts.AddRange(GetDynamicHeaderSignatureBytes());
-            foreach (var hasher in Hashers)
-                parts.AddRange(hasher.HashSignatureBytes);
-            lock (Hasher)
-                return Hasher.ComputeHash(parts.ToArray());
-        }
-
-        private static string ToHex(byte[] data)
-        {
-            return BitConverter.ToString(data).Replace("-", "");
-        }
-
-        protected override uint? UpdateDynamicHeaderAfterInsert(ContainerDetailV5 detail, bool mayUpdateDynamicHeader, bool mayUpdateKeys,
-            bool allowGrandTotalValidation, bool mayUpdateDupeChecker)
-        {
-            if (mayUpdateDynamicHeader)
-            {
-                _dynamicHeader.LastAddedSequenceNumber = (uint)detail.SequenceNumber;
-                _dynamicHeader.RegisterLastWrite = detail.TimeStamp;
-                _dynamicHeader.IncreaseLocalTotals();
-                if (allowGrandTotalValidation && detail.EntryType == ContainerDetailTypeConstants.TransactionDetail)
-                    _dynamicHeader.IncreaseGrandTotals(detail.Total ?? 0m);
-            }
-            if (mayUpdateDupeChecker)
-                AddToDupeChecker(detail);
-            return null;
-        }
-
-        protected override uint? GetLastAddedSequenceNumber()
-        {
-            return _dynamicHeader.LastAddedSequenceNumber;
-        }
-
-        protected override uint? LastValidatedSequenceNumber
-        {
-            get { return _dynamicHeader.LastValidatedSequenceNumber; }
-        }
-
-        protected override byte[] GetDynamicHeaderSignatureBytes()
-        {
-            return _dynamicHeader.HashSignatureBytes;
-        }
-
-        protected override byte[] GetStaticHeaderSignatureBytes()
-        {
-            return _staticHeader.HashSignatureBytes;
-        }
-
-        protected override int StaticFileHeaderMaxLength
-        {
-            get { return StaticFileHeaderV6.MaxLength; }
-        }
-
-        protected override int DynamicFileHeaderMaxLength
-        {
-            get { return DynamicFileHeaderV6.MaxLength; }
-        }
-
-        protected override IEnumerable<int> SupportedReadVersions
-        {
-            get { return new[] { 6 }; }
-        }
-
-        protected override string CreateSubjectForCommunicationCertificate(IDictionary<string, object> certificateParameter)
-        {
-            return "CN=" + certificateParameter.GetValue("RN", RegisterNumber);
-        }
-
-        #endregion FileContainerBase
+        #endregion FileContainerVersioned
 
         #region Upgrade
-
-        /// <summary>
-        /// Takes over the headers and details of an older container, lays the details out from the start of the ring
-        /// and signs the result; the caller rewrites the file.
-        /// </summary>
-        private HealthCode TakeOver<TOld>(IEnumerable<TOld> details, Func<TOld, ContainerDetailV5> convert,
-            StaticFileHeaderV6 staticHeader, Func<DynamicFileHeaderV6> dynamicHeader)
-        {
-            _staticHeader = staticHeader;
-            long position = 0;
-            foreach (var old in details.ToList())
-            {
-                var detail = convert(old);
-                detail.StartPosition = position;
-                position += detail.SerializedLength;
-                AddDetail(detail, true, false, false, false, false);
-            }
-            _dynamicHeader = dynamicHeader();
-            _dynamicHeader.FirstPosition = 0;
-            if (Hashers.Count > 0)
-                _dynamicHeader.FirstHashingLeafEnd = Hashers[0].ToIndex;
-            ReadKeyContainers();
-            RecalcSignature();
-            return HealthCode.HealthyUpgrade;
-        }
 
         protected override HealthCode UpgradeFromV3(FileContainerV3 fc)
         {
@@ -446,16 +180,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
             return TakeOver(fc.Details(), d => d,
                 new StaticFileHeaderV6((StaticFileHeaderV5)fc.StaticProperties),
                 () => new DynamicFileHeaderV6((DynamicFileHeaderV5)fc.DynamicProperties));
-        }
-
-        protected override HealthCode UpgradeFromV6(FileContainerV6 fc)
-        {
-            return HealthCode.VersionMismatch;
-        }
-
-        protected override HealthCode UpgradeFromV7(FileContainerV7 fc)
-        {
-            return HealthCode.VersionMismatch;
         }
 
         #endregion Upgrade

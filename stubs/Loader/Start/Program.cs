@@ -1,7 +1,6 @@
 // Stand-in for the maker's loader program (it cannot be had): it does the loader's part for DALDEVEXServer and
 // no more. Usage: mono DALDEVEXLoader.exe <config file> [install option]
-// It joins the register to the cloud (CloudService at the config's CloudAddress), prints the server's Logging
-// events, answers SelfPackageRequest with a zip of the server's own files,
+// It prints the server's Logging events, answers SelfPackageRequest with a zip of the server's own files,
 // downloads an offered update and hands it back with GetReadyForUpdate, stops on InstallRequest,
 // Ctrl+C (SIGINT) or SIGTERM.
 using System;
@@ -11,11 +10,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 
-using MELTARO.DALDEVEX.CloudClient;
-using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Loader.Updater;
 using MELTARO.DALDEVEX.Server;
-using Universal.Configuration;
 
 using Mono.Unix;
 using Mono.Unix.Native;
@@ -39,8 +35,6 @@ namespace MELTARO.DALDEVEX.Loader
             new Thread(() => { UnixSignal.WaitAny(signals); stop.Set(); }) { IsBackground = true }.Start();
 
             var server = new DALDEVEXServer(configFile, installOption);
-            // the register reaches the cloud at the address of the same config file
-            server.Register.Cloud = new CloudService(ApplicationConfig.LoadModuleConfiguration<CommonConfiguration>(configFile) ?? new CommonConfiguration());
             ILoaderV3 loader = server;
             IUpdateV3 updater = server;
 

@@ -34,7 +34,7 @@ namespace DALDEVEX.Tests.CloudClient
             File.WriteAllText(Path.Combine(KeyFolder, "XID1.pem"), "-----BEGIN PUBLIC KEY-----\nMFwwDQYJ\nKoZIhvcN\n-----END PUBLIC KEY-----\n");
             Cloud.KeyFolder = KeyFolder;
             Cloud.SetUpdatePackage("R9.1", Package);
-            int port = Network.FindFreeDynamicPort(IPAddress.Loopback, 5619);
+            int port = Network.FindFreeDynamicPort(IPAddress.Loopback, new Random().Next(49152, 65535));
             _host = Cloud.Open(port);
             Address = "http://127.0.0.1:" + port + "/";
         }
@@ -131,7 +131,7 @@ namespace DALDEVEX.Tests.CloudClient
         [Fact]
         public void Unreachable_cloud_throws()
         {
-            int port = Network.FindFreeDynamicPort(IPAddress.Loopback, 5619);
+            int port = Network.FindFreeDynamicPort(IPAddress.Loopback, new Random().Next(49152, 65535));
             var cloud = new CloudService("http://127.0.0.1:" + port);
             Assert.Throws<EndpointNotFoundException>(() => cloud.PK("XID1"));
         }

@@ -167,6 +167,7 @@ namespace DALDEVEX.Tests.Server
         {
             using (var c = _host.Connect())
             {
+                Assert.Equal("OK", c.Ask("VERIFY XID=knownxid").Single());
                 Assert.Contains("EC=PK_INVALID", c.Ask("VERIFY XID=unknownxid").Single());
 
                 string get = c.Ask("GET CONFIG").Single();
@@ -249,6 +250,26 @@ namespace DALDEVEX.Tests.Server
                     Assert.Contains("EC=REG_NOTREADY", c.Ask(command).Single());
                 }
             }
+        }
+    }
+
+    /// <summary>The update procedure between the server and its loader.</summary>
+    [Collection("Server")]
+    public class ServerUpdateTests : IClassFixture<UpdateServerHost>
+    {
+        private readonly UpdateServerHost _host;
+
+        public ServerUpdateTests(UpdateServerHost host)
+        {
+            _host = host;
+        }
+
+        [Fact]
+        public void OfferedUpdateEndsInInstallRequest()
+        {
+            Assert.True(_host.Installing.WaitOne(60000));
+            Assert.Equal(UpdateServerHost.Package, File.ReadAllBytes(_host.InstallRequest.FullSetupPath));
+            Assert.Equal(Path.Combine(_host.Folder, "register.dat"), _host.InstallRequest.DatFilePath);
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 
 using MELTARO.DALDEVEX.Cloud;
-using MELTARO.DALDEVEX.CloudClient;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Loader;
 using MELTARO.DALDEVEX.Loader.Updater;
@@ -23,7 +22,7 @@ namespace DALDEVEX.Tests.Server
     /// </summary>
     public class ServerHost : IDisposable
     {
-        public const string RegisterNumber = "AT123456789";
+        public const string RegisterNumber = "AT666666666";
 
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "daldevex-server-" + Guid.NewGuid().ToString("N"));
         public readonly string ConfigFile;
@@ -36,10 +35,16 @@ namespace DALDEVEX.Tests.Server
         {
         }
 
-        protected ServerHost(bool activate)
+        protected ServerHost(bool activate, byte[] updatePackage = null)
         {
             Directory.CreateDirectory(Folder);
-            _cloud = new CloudStandIn().Open(_cloudPort);
+            var cloud = new CloudStandIn { KeyFolder = Folder };
+            File.WriteAllText(Path.Combine(Folder, "knownxid.pem"), "-----BEGIN PUBLIC KEY-----\nMFwwDQYJKoZIhvcNAQEBBQADSwAwSAJBAK\n-----END PUBLIC KEY-----\n");
+            if (updatePackage != null)
+            {
+                cloud.SetUpdatePackage("R9.9", updatePackage);
+            }
+            _cloud = cloud.Open(_cloudPort);
             ConfigFile = Path.Combine(Folder, "Server.xml");
             ApplicationConfig.StoreModuleConfiguration(ConfigFile, new CommonConfiguration
             {
@@ -47,7 +52,7 @@ namespace DALDEVEX.Tests.Server
                 ServerGreeting = true,
                 CloudEnabled = true,
                 CloudAddress = "http://127.0.0.1:" + _cloudPort + "/",
-                BroadcastAddress = "127.0.0.1",
+                BroadcastAddress = "127.255.255.255",
                 RegisterFileName1 = Path.Combine(Folder, "register.dat"),
                 RegisterFileName2 = Path.Combine(Folder, "register2.dat"),
                 ExportPath = Folder
@@ -60,7 +65,7 @@ namespace DALDEVEX.Tests.Server
                 {
                     ActivateAnswer = c.Ask("ACTIVATE " + RegisterNumber + "-123456").Last();
                     string state;
-                    for (int i = 0; !(state = c.Ask("STATE").Last()).Contains("OPMODE=Ready"); i++)
+                    for (int i = 0; !(state = c.Ask("STATE").Last()).Contains("OPMODE=Ready") && !Installing.WaitOne(0); i++)
                     {
                         if (i == 120) throw new InvalidOperationException(ActivateAnswer + " / " + state);
                         Thread.Sleep(1000);
@@ -71,12 +76,22 @@ namespace DALDEVEX.Tests.Server
 
         public string ActivateAnswer { get; private set; }
 
-        /// <summary>What the loader does: create, join to the cloud, answer the self package request, TryStart.</summary>
+        public InstallRequestEventArgsV3 InstallRequest;
+        public readonly ManualResetEvent Installing = new ManualResetEvent(false);
+
+        /// <summary>What the loader does: create, answer the self package request, TryStart.</summary>
         private void Start()
         {
             Server = new DALDEVEXServer(ConfigFile, null);
-            Server.Register.Cloud = new CloudService("http://127.0.0.1:" + _cloudPort + "/");
-            ((IUpdateV3)Server).SelfPackageRequest += (s, e) => { e.Package = Encoding.UTF8.GetBytes("self"); e.PackageHash = "HASH"; };
+            IUpdateV3 updater = Server;
+            updater.SelfPackageRequest += (s, e) => { e.Package = Encoding.UTF8.GetBytes("self"); e.PackageHash = "HASH"; };
+            updater.UpdateRequest += (s, e) =>
+            {
+                string setup = Path.Combine(Folder, "setup-" + e.PackageVersion);
+                File.WriteAllBytes(setup, updater.DownloadUpdate(e.PackageVersion, e.PackageLength));
+                updater.GetReadyForUpdate(e.PackageHoldUntil, setup);
+            };
+            updater.InstallRequest += (s, e) => { InstallRequest = e; Installing.Set(); };
             string why;
             if (!Server.TryStart(out why))
             {
@@ -134,6 +149,16 @@ namespace DALDEVEX.Tests.Server
         public NotReadyServerHost()
         {
             RestartWithoutCloud();
+        }
+    }
+
+    /// <summary>An activated server whose cloud offers an update package.</summary>
+    public sealed class UpdateServerHost : ServerHost
+    {
+        public static readonly byte[] Package = Encoding.ASCII.GetBytes("setup of R9.9");
+
+        public UpdateServerHost() : base(true, Package)
+        {
         }
     }
 
