@@ -110,24 +110,16 @@ namespace MELTARO.DALDEVEX.FileLayer
 
             if (forcedPublic)
             {
-                Put(_publicParameters, key, value);
+                _publicParameters.SetValue(key, value);
                 return;
             }
 
-            Put(ParameterConstants.IsControlParameter(key) ? _controlParameters : _encryptedParameters, key, value);
+            (ParameterConstants.IsControlParameter(key) ? _controlParameters : _encryptedParameters).SetValue(key, value);
 
             if (ParameterConstants.IsForcedLocalPublicParameter(key))
             {
-                Put(_localParameters, key, value);
+                _localParameters.SetValue(key, value);
             }
-        }
-
-        static void Put(Dictionary<string, object> parameters, string key, object value)
-        {
-            if (value == null)
-                parameters.Remove(key);
-            else
-                parameters[key] = value;
         }
 
         T GetParameter<T>(string key, T defaultValue)
@@ -439,13 +431,13 @@ namespace MELTARO.DALDEVEX.FileLayer
         public string LocalSharedDataKeyBase64
         {
             get { return _localParameters.GetValue<string>(ParameterConstants.LocalSharedDataKey, null); }
-            set { Put(_localParameters, ParameterConstants.LocalSharedDataKey, value); }
+            set { _localParameters.SetValue(ParameterConstants.LocalSharedDataKey, value); }
         }
 
         public string LocalSharedHead
         {
             get { return _localParameters.GetValue<string>(ParameterConstants.LocalSharedHead, null); }
-            set { Put(_localParameters, ParameterConstants.LocalSharedHead, value); }
+            set { _localParameters.SetValue(ParameterConstants.LocalSharedHead, value); }
         }
 
         #endregion Properties

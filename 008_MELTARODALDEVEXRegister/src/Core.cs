@@ -37,8 +37,6 @@ namespace MELTARO.DALDEVEX.Register
 
 		#region member
 		private readonly CommonConfiguration _config;
-		private readonly string _configFile;
-		private readonly string _installOption;
 		private readonly string _serverVersion;
 		private readonly object _mutex = new object();
 		private readonly ReferencedTime _referenceTime = new ReferencedTime();
@@ -62,8 +60,6 @@ namespace MELTARO.DALDEVEX.Register
 		public Core(CommonConfiguration config, string configFile, string installoption, string version)
 		{
 			_config = config ?? new CommonConfiguration();
-			_configFile = configFile;
-			_installOption = installoption;
 			_serverVersion = version;
 			if (!string.IsNullOrEmpty(_config.CloudAddress))
 			{

@@ -111,11 +111,6 @@ namespace MELTARO.DALDEVEX.Register
 			get { return _data.LogCode; }
 		}
 
-		public string TargetFiscalNumber
-		{
-			get { return _data.TargetFiscalNumber; }
-		}
-
 		public string CashRegisterIdentification
 		{
 			get { return _data.CashRegisterIdentification; }
@@ -163,13 +158,11 @@ namespace MELTARO.DALDEVEX.Register
 		public string LocalSharedDataKeyBase64
 		{
 			get { return _data.LocalSharedDataKeyBase64; }
-			set { _data.LocalSharedDataKeyBase64 = value; }
 		}
 
 		public string LocalSharedHead
 		{
 			get { return _data.LocalSharedHead; }
-			set { _data.LocalSharedHead = value; }
 		}
 
 		public Dictionary<string, object> GetParametersCloned()

@@ -204,7 +204,7 @@ namespace MELTARO.DALDEVEX.Cloud
         }
 
         /// <summary>EncryptionKey.EncryptionMethod of an RSA public key.</summary>
-        public const int RsaEncryptionMethod = 1;
+        private const int RsaEncryptionMethod = 1;
 
         private readonly X509Certificate2 _cloudCertificate;
         private string _packageVersion;

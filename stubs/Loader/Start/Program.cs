@@ -1,8 +1,8 @@
 // Stand-in for the maker's loader program (it cannot be had): it does the loader's part for DALDEVEXServer and
 // no more. Usage: mono DALDEVEXLoader.exe <config file> [install option]
-// It prints the server's Logging events, answers SelfPackageRequest with a zip of the server's own files,
-// downloads an offered update and hands it back with GetReadyForUpdate, stops on InstallRequest,
-// Ctrl+C (SIGINT) or SIGTERM.
+// It prints the server's Logging events (client lines only with Echo on), answers SelfPackageRequest with a zip
+// of the server's own files, downloads an offered update and hands it back with GetReadyForUpdate, stops on
+// InstallRequest, Ctrl+C (SIGINT) or SIGTERM.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -38,7 +38,14 @@ namespace MELTARO.DALDEVEX.Loader
             ILoaderV3 loader = server;
             IUpdateV3 updater = server;
 
-            loader.Logging += (sender, e) => Console.WriteLine("{0:HH:mm:ss} {1,-7} {2} {3}", DateTime.Now, e.LogType, e.LogCode, e.LogMessage);
+            loader.Logging += (sender, e) =>
+            {
+                // the protocol lines ("<" read, ">" sent) only while the config's Echo is on (CONFIG SET SERVER.ECHO)
+                if (server.EchoOutput || (e.LogCode != "<" && e.LogCode != ">"))
+                {
+                    Console.WriteLine("{0:HH:mm:ss} {1,-7} {2} {3}", DateTime.Now, e.LogType, e.LogCode, e.LogMessage);
+                }
+            };
             updater.SelfPackageRequest += (sender, e) =>
             {
                 e.Package = PackageSelf();

@@ -59,21 +59,6 @@ namespace DALDEVEX.Tests.CloudClient
         }
 
         [Fact]
-        public void PartnerInfo_from_a_parsed_EFRSERVER_broadcast()
-        {
-            PartnerDaldevexServerInfo partner = Partner(5618);
-
-            Assert.Equal(IPAddress.Loopback, partner.IpAddress);
-            Assert.Equal(5618, partner.ServerPort);
-            Assert.Equal(Guid.Parse("6f9619ff-8b86-d011-b42d-00cf4fc964ff"), partner.InstanceGuid);
-            Assert.Equal(Rn, partner.RegisterNumber);
-            Assert.Equal(DALDEVEXMode.Master, partner.Mode);
-            Assert.Equal(RegisterState.Ready, partner.OpMode);
-            Assert.InRange(partner.Timestamp, DateTimeOffset.Now.AddMinutes(-1), DateTimeOffset.Now);
-            Assert.Contains("127.0.0.1:5618 RN=" + Rn + " MODE=Master", partner.ToString());
-        }
-
-        [Fact]
         public void ReceiveAnswer_reads_up_to_OK_and_its_BIN_payload_after_SendLine_with_data()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

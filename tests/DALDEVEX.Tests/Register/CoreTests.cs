@@ -248,7 +248,7 @@ namespace DALDEVEX.Tests.Register
         }
 
         [Fact]
-        public void Missing_and_out_of_range_arguments()
+        public void Missing_out_of_range_and_foreign_arguments()
         {
             using (var core = ActivatedCore())
             {
@@ -269,21 +269,15 @@ namespace DALDEVEX.Tests.Register
 
                 Assert.Equal(RegisterResponseKind.ErrorOutOfBackupDays, core.FixFnForTransaction(Line("FIXFN D=" + DateTime.Today.AddDays(-5).ToString("yyyy-MM-dd"))).Kind);
 
-                // nothing of this was stored
-                Assert.Equal(2u, core.MainState.TotalEntries);
-            }
-        }
-
-        [Fact]
-        public void Fiscal_number_of_another_register_is_refused()
-        {
-            using (var core = ActivatedCore())
-            {
+                // a fiscal number of another register
                 var foreign = new FiscalNumber("98765432109", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, 42).ToString();
                 Assert.Equal(RegisterResponseKind.ErrorFiscalNumberIsForeign,
                     core.RegisterAttachment(Line("ATT AT=1 FN=" + foreign + " BIN=1"), new byte[1]).Kind);
                 Assert.Equal(RegisterResponseKind.ErrorFiscalNumberInvalid,
                     core.RegisterTransaction(Line("TRA CI=K1 TN=1 FN=" + foreign), null).Kind);
+
+                // nothing of this was stored
+                Assert.Equal(2u, core.MainState.TotalEntries);
             }
         }
 

@@ -115,7 +115,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 
 		private static void WaitFor(Func<bool> condition, string what)
 		{
-			var end = DateTime.UtcNow.AddSeconds(60);
+			var end = DateTime.UtcNow.AddSeconds(20);
 			while (!condition())
 			{
 				Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
@@ -257,7 +257,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 					" PORT=" + ((IPEndPoint)listener.LocalEndpoint).Port + " SV=R1.0 V=D\r\n", ref index, out parseError);
 				sub.SetActiveDaldevexPartner(new PartnerDaldevexServerInfo(IPAddress.Loopback, broadcast.Parameters));
 				sub.IssueHeartbeat();
-				Assert.True(masterSide.Wait(TimeSpan.FromSeconds(60)));
+				Assert.True(masterSide.Wait(TimeSpan.FromSeconds(20)));
 				listener.Stop();
 				Assert.Equal(subid, reportedSubid);
 				WaitFor(() => sub.ReferenceDateTimeOffset.Year == 2030, "reference time from the master");

@@ -115,7 +115,6 @@ namespace DALDEVEX.Tests.ServerPartners
             var cloud = new CloudStandIn();
             byte[] package = new byte[5000];
             new Random(9).NextBytes(package);
-            cloud.SetUpdatePackage("R9.9", package);
             int port = PartnerInstance.FreePort();
             using (cloud.Open(port))
             using (var instance = new PartnerInstance(DALDEVEXMode.Single, "http://127.0.0.1:" + port + "/"))
@@ -142,7 +141,10 @@ namespace DALDEVEX.Tests.ServerPartners
                     done.Set();
                 };
 
-                Assert.Equal("OK", instance.Ask("ACTIVATE AT900000029-123456"));
+                // offered once the register runs (an update pending while it starts up is installed at once)
+                instance.Activate("AT900000029");
+                cloud.SetUpdatePackage("R9.9", package);
+                instance.Ask("HEARTBEAT");
                 string warned = instance.WaitFor("STATE", a => a.Contains("SHUTDOWN"), 40);
                 Assert.Contains("SHUTDOWN", warned);
                 Assert.True(done.WaitOne(TimeSpan.FromSeconds(60)));
