@@ -341,7 +341,14 @@ namespace MELTARO.DALDEVEX.Server {
           }
 
         case "LIST": {
-            IEnumerable<ClientCommand> response = GenerateListResponse(clientCommand);
+            IEnumerable<ClientCommand> response;
+            try {
+              response = GenerateListResponse(clientCommand);
+            }
+            catch (OverflowException) {
+              // ROWS= or SQ= beyond int: answer instead of ending the process
+              response = GenerateBadResponse("RANGE_ARGUMENTS", null, "ROWS/SQ");
+            }
             serverCommands.AddRange(response);
             return result;
           }

@@ -31,7 +31,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         }
         #endregion
 
-        #region R/W-Properties
+        #region Properties
 
         /// <summary>
         /// Systemzeit
@@ -39,7 +39,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public DateTimeOffset LocalSystemTimeStamp
         {
             get { return _localSystemTimeStamp; }
-            set { _localSystemTimeStamp = value; InvalidateSignature(); }
         }
 
         /// <summary>
@@ -48,7 +47,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public int DiskPowerOnHours
         {
             get { return _diskPowerOnHours; }
-            set { _diskPowerOnHours = value; InvalidateSignature(); }
         }
 
         /// <summary>
@@ -57,7 +55,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public string DiskId
         {
             get { return _diskId; }
-            set { _diskId = value; InvalidateSignature(); }
         }
 
         /// <summary>
@@ -66,7 +63,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public string ProcessorId
         {
             get { return _processorId; }
-            set { _processorId = value; InvalidateSignature(); }
         }
 
         /// <summary>
@@ -75,7 +71,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public int StartupTime
         {
             get { return _startupTime; }
-            set { _startupTime = value; InvalidateSignature(); }
         }
 
         /// <summary>
@@ -84,7 +79,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public int ProcessorCount
         {
             get { return _processorCount; }
-            set { _processorCount = value; InvalidateSignature(); }
         }
 
         /// <summary>
@@ -93,7 +87,6 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public string MachineName
         {
             get { return _machineName ; }
-            set { _machineName  = value; InvalidateSignature(); }
         }
         #endregion
 

@@ -13,7 +13,6 @@ namespace MELTARO.DALDEVEX.Register.Helpers
     {
         private bool _suspended;
         private bool _missed;
-        private bool _autoResetOnDataRead;
         private byte[] _rollbackCopy;
 
         public DynamicHeaderManager(DynamicFileHeaderV7 header)
@@ -34,10 +33,6 @@ namespace MELTARO.DALDEVEX.Register.Helpers
         {
             get
             {
-                if (_autoResetOnDataRead)
-                {
-                    ResumeDataChange(false, false);
-                }
                 using (var ms = new MemoryStream())
                 {
                     Header.Serialize(ms);
@@ -72,7 +67,6 @@ namespace MELTARO.DALDEVEX.Register.Helpers
             _rollbackCopy = keepCopyOnCurrentState ? Data : null;
             _suspended = true;
             _missed = false;
-            _autoResetOnDataRead = autoResetOnDataRead;
         }
 
         public void ResumeDataChange(bool fireIfMissed, bool fireForced)
@@ -80,7 +74,6 @@ namespace MELTARO.DALDEVEX.Register.Helpers
             var fire = fireForced || (fireIfMissed && _missed);
             _suspended = false;
             _missed = false;
-            _autoResetOnDataRead = false;
             _rollbackCopy = null;
             if (fire)
             {

@@ -186,6 +186,7 @@ namespace DALDEVEX.Tests.Server
             {
                 Assert.Contains("EC=PARSE_GENERIC", c.Ask("FOO BAR").Single());
                 Assert.StartsWith("17 BAD", c.Ask("17 TRA CI=").Single());
+                Assert.Contains("EC=RANGE_ARGUMENTS", c.Ask("LIST ROWS=99999999999").Single());
             }
         }
 
