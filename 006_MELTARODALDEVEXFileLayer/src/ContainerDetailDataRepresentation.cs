@@ -169,7 +169,7 @@ namespace MELTARO.DALDEVEX.FileLayer
 
         public void EncryptData(IInitializationVectorGenerator ivGenerator, IEncrypter cryptoProvider)
         {
-            var parameterData = Encoding.UTF8.GetBytes(GenerateCommandLine(false, false));
+            var parameterData = Encoding.UTF8.GetBytes(GenerateCommandLineString(false, false, null, false, null));
 
             _encryptedContent[EncryptedContentKeyParameters] = _encryptData
                 ? CryptoHelper.Encrypt(ivGenerator, cryptoProvider, parameterData, 0)
@@ -245,10 +245,31 @@ namespace MELTARO.DALDEVEX.FileLayer
             if (format != InternalCommandLineFormat.CommandLine)
                 throw new NotSupportedException(format.ToString());
 
-            return GenerateCommandLine(true, true);
+            return GenerateCommandLineString(true, false, null, true, null);
         }
 
-        string GenerateCommandLine(bool includePrefix, bool includeDateTime)
+        /// <summary>
+        /// The command (TRA, REF, ATT, LOG, CERT, KEY) of an entry type.
+        /// </summary>
+        public static string CommandOf(int entryType)
+        {
+            switch (entryType)
+            {
+                case ContainerDetailTypeConstants.TransactionDetail: return "TRA";
+                case ContainerDetailTypeConstants.CertificatDetail: return "CERT";
+                case ContainerDetailTypeConstants.LogDetail: return "LOG";
+                case ContainerDetailTypeConstants.KeyInfoDetail: return "KEY";
+                case ContainerDetailTypeConstants.ReferenceDetail: return "REF";
+                case ContainerDetailTypeConstants.AttachmentDetail: return "ATT";
+                default: return "???";
+            }
+        }
+
+        /// <summary>
+        /// Renders the detail as command line, as <see cref="ContainerDetailV5"/>.GenerateCommandLineString does.
+        /// </summary>
+        public string GenerateCommandLineString(bool includePrefix, bool nonimportantOnly, int? optionalBinaryLength,
+            bool includeDateTime, Dictionary<string, string> extraControlParameters)
         {
             var privacyFilter = new Collection<string>
             {
@@ -259,18 +280,7 @@ namespace MELTARO.DALDEVEX.FileLayer
             var prefix = new List<string>();
             var entryType = EntryType;
             if (includePrefix)
-            {
-                switch (entryType)
-                {
-                    case ContainerDetailTypeConstants.TransactionDetail: prefix.Add("TRA"); break;
-                    case ContainerDetailTypeConstants.CertificatDetail: prefix.Add("CERT"); break;
-                    case ContainerDetailTypeConstants.LogDetail: prefix.Add("LOG"); break;
-                    case ContainerDetailTypeConstants.KeyInfoDetail: prefix.Add("KEY"); break;
-                    case ContainerDetailTypeConstants.ReferenceDetail: prefix.Add("REF"); break;
-                    case ContainerDetailTypeConstants.AttachmentDetail: prefix.Add("ATT"); break;
-                    default: prefix.Add("???"); break;
-                }
-            }
+                prefix.Add(CommandOf(entryType));
 
             switch (entryType)
             {
@@ -311,6 +321,22 @@ namespace MELTARO.DALDEVEX.FileLayer
                 }
                 controlParameters["D"] = ds;
             }
+
+            if (optionalBinaryLength != null)
+                controlParameters["BIN"] = optionalBinaryLength.Value.ToString(CultureInfo.InvariantCulture);
+
+            if (nonimportantOnly)
+            {
+                privacyFilter.Add("D");
+                privacyFilter.Add("DT");
+                privacyFilter.Add("T");
+                privacyFilter.Add(entryType == ContainerDetailTypeConstants.LogDetail ? "LC" : "FN");
+            }
+
+            if (extraControlParameters != null)
+                foreach (var item in extraControlParameters)
+                    if (item.Value != null)
+                        controlParameters[item.Key] = item.Value;
 
             using (var ms = new MemoryStream())
             {

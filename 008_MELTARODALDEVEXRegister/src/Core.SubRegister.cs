@@ -241,7 +241,7 @@ namespace MELTARO.DALDEVEX.Register
 				return new RegisterResponse { Kind = RegisterResponseKind.None, Message = "no regmain" };
 			}
 			_config.SubRegisterId = subid;
-			var response = CreateRegister(regMain, null);
+			var response = CreateRegister(regMain);
 			if (response != null && response.Kind == RegisterResponseKind.Success)
 			{
 				lock (_mutex)
@@ -323,9 +323,6 @@ namespace MELTARO.DALDEVEX.Register
 						continue;
 					}
 					var record = ToRegisterRecord(fr);
-					// the line carries date and time as one D=yyyy-MM-ddTHH:mm:ss (as ContainerDetailV5 writes it), the record keeps D=yyyyMMdd and DT
-					record.SetParameter(ParameterConstants.TransactionDate, RecordTime(record).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture), false);
-					record.SetParameter(ParameterConstants.TransactionTime, null, false);
 					var data = DecryptBinary(fr);
 					var extra = addOfflineParameters
 						? new Dictionary<string, string>

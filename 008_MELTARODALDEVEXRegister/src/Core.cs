@@ -517,7 +517,7 @@ namespace MELTARO.DALDEVEX.Register
 			{
 				return new RegisterResponse { Kind = RegisterResponseKind.None, Message = "no registration data" };
 			}
-			var result = CreateRegister(config.RegMain, config.RegCert);
+			var result = CreateRegister(config.RegMain);
 			if (result.Kind == RegisterResponseKind.Success)
 			{
 				SetRegmain(config.RegMain, true);
@@ -528,7 +528,7 @@ namespace MELTARO.DALDEVEX.Register
 		/// <summary>
 		/// Creates the store files from the registration data (regmain.xml) and stores the period key entry.
 		/// </summary>
-		private RegisterResponse CreateRegister(byte[] regMain, byte[] regCert)
+		private RegisterResponse CreateRegister(byte[] regMain)
 		{
 			StaticFileHeaderV7 staticHeader;
 			try
@@ -557,6 +557,7 @@ namespace MELTARO.DALDEVEX.Register
 				{
 					Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
 				}
+				Directory.CreateDirectory(ExportPath);
 				RegisterFileStore store;
 				try
 				{
@@ -1059,7 +1060,7 @@ namespace MELTARO.DALDEVEX.Register
 					var record = ToRegisterRecord(fileRecord);
 					var time = RecordTime(record);
 					if ((ciLimit != null && record.CashRegisterIdentification != ciLimit)
-						|| (commandType != null && !string.Equals(CommandOf(record.EntryType), commandType, StringComparison.OrdinalIgnoreCase))
+						|| (commandType != null && !string.Equals(ContainerDetailDataRepresentation.CommandOf(record.EntryType), commandType, StringComparison.OrdinalIgnoreCase))
 						|| (onDate != null && time.Date != onDate.Value.Date)
 						|| (beforeDate != null && time >= beforeDate.Value)
 						|| (sinceDate != null && time < sinceDate.Value))
@@ -1081,24 +1082,6 @@ namespace MELTARO.DALDEVEX.Register
 				: record.TimeStamp.DateTime;
 		}
 
-		private static string CommandOf(int entryType)
-		{
-			switch (entryType)
-			{
-				case RegisterEntryType.Transaction:
-					return "TRA";
-				case RegisterEntryType.Receipt:
-					return "REF";
-				case RegisterEntryType.Attendance:
-					return "ATT";
-				case RegisterEntryType.Log:
-					return "LOG";
-				case RegisterEntryType.KeyChange:
-					return "KEY";
-				default:
-					return "CERT";
-			}
-		}
 		#endregion
 	}
 }

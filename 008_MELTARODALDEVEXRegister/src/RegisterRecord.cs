@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.FileLayer;
 using MELTARO.DALDEVEX.FileLayer.BaseContainer;
@@ -192,60 +191,7 @@ namespace MELTARO.DALDEVEX.Register
 		public string GenerateCommandLineString(bool includePrefix, bool nonimportantOnly, int? optionalBinaryLength,
 			bool includeDateTime, Dictionary<string, string> extraControlParameters, bool inTransitSignature)
 		{
-			var line = new StringBuilder(_data.GenerateRecordHeader(InternalCommandLineFormat.CommandLine));
-			var prefix = line.ToString().Split(' ')[0];
-			var parameters = GetParametersCloned();
-			var hidden = new List<string>();
-			if (nonimportantOnly)
-			{
-				hidden.AddRange(new[] { "D", "DT", "T", EntryType == RegisterEntryType.Log ? "LC" : "FN" });
-			}
-			if (!includeDateTime && EntryType != RegisterEntryType.Transaction)
-			{
-				hidden.Add("D");
-				hidden.Add("DT");
-			}
-			line.Clear();
-			if (includePrefix)
-			{
-				line.Append(prefix);
-			}
-			foreach (var item in parameters)
-			{
-				if (item.Key.StartsWith("^") || hidden.Contains(item.Key) || item.Value == null)
-				{
-					continue;
-				}
-				AppendParameter(line, item.Key, Convert.ToString(item.Value, System.Globalization.CultureInfo.InvariantCulture));
-			}
-			if (optionalBinaryLength != null)
-			{
-				AppendParameter(line, ParameterConstants.BinaryLength, optionalBinaryLength.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
-			}
-			if (extraControlParameters != null)
-			{
-				foreach (var item in extraControlParameters)
-				{
-					if (item.Value != null)
-					{
-						AppendParameter(line, item.Key, item.Value);
-					}
-				}
-			}
-			return line.ToString();
-		}
-
-		private static void AppendParameter(StringBuilder line, string key, string value)
-		{
-			if (value.Contains(" ") || value.Contains("\"") || value.Contains("\\") || value.Contains("="))
-			{
-				value = "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
-			}
-			if (line.Length > 0)
-			{
-				line.Append(' ');
-			}
-			line.Append(key).Append('=').Append(value);
+			return _data.GenerateCommandLineString(includePrefix, nonimportantOnly, optionalBinaryLength, includeDateTime, extraControlParameters);
 		}
 	}
 }

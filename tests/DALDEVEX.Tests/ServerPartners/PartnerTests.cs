@@ -71,6 +71,7 @@ namespace DALDEVEX.Tests.ServerPartners
 
             // master away: the sub-register answers from its pool
             _p.Master.Stop();
+            _p.Second.WaitFor("STATE", a => a.Contains("MODE=SlaveOffline"), 90);
             string offline = _p.Second.WaitFor("TRA CI=1/1 TN=2 T=2.00", a => a.StartsWith("OK"), 90);
             Assert.Contains("ORN=" + stored.SubRegisterId + " OSQ=", offline);
             Assert.Contains("FN=" + Partners.RegisterNumber + "-", offline);
