@@ -165,6 +165,9 @@ namespace DALDEVEX.Tests.Register
                 Assert.Equal(12.50m, listed.Total);
                 Assert.Equal(12.50m, listed.GrandTotal);
                 Assert.Contains("CI=K1", listed.GenerateCommandLineString(true, true, null, false, null, false));
+                // as a sub-register replays it to its master: the Parser reads it back, date and time joined in D
+                var replayed = Parser.ParseClientCommand(listed.GenerateCommandLineString(true, false, null, true, null, false) + "\r\n", out reason);
+                Assert.Matches(@"^\d{4}-\d{2}-\d{2}T\d{2}:\d{2}:\d{2}$", replayed.Parameters.Single(p => p.Key == "D").Value);
 
                 var state = core.MainState;
                 Assert.Equal(6u, state.TotalEntries);
