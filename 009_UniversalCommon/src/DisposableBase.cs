@@ -10,11 +10,6 @@ namespace Universal.Common
         private readonly object _disposeMutex = new object();
         private bool _disposed;
 
-        public bool IsDisposed
-        {
-            get { return _disposed; }
-        }
-
         public void Dispose()
         {
             lock (_disposeMutex)

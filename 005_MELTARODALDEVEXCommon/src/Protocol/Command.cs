@@ -30,18 +30,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         }
 
         /// <summary>
-        /// Constructor keeping the received line.
+        /// Constructor for a command parsed from a received line (the line is not kept).
         /// </summary>
         /// <param name="line">the received line</param>
         public Command(string line)
         {
-            Line = line;
         }
-
-        /// <summary>
-        /// The received line the command was parsed from (if given).
-        /// </summary>
-        public string Line { get; private set; }
 
         /// <summary>
         /// The numeric request tag which prefixes the line.

@@ -535,7 +535,7 @@ namespace Universal.Common.Serialization
             NullableWriteWrapper(stream, value);
         }
 
-        public static void NullableWriteWrapper<T>(this Stream stream, T? value) where T : struct
+        public static void NullableWriteWrapper<T>(Stream stream, T? value) where T : struct
         {
             if (stream == null)
             {

@@ -39,11 +39,6 @@ namespace Universal.Common.Streams
             }
         }
 
-        public Stream BaseStream
-        {
-            get { return _stream; }
-        }
-
         public override int Peek()
         {
             if (_pending.Count == 0 && !Fill())

@@ -28,27 +28,12 @@ namespace Universal.Common.Streams
         /// </summary>
         public bool CloseOutput { get; set; }
 
-        public Stream BaseStream
-        {
-            get { return _stream; }
-        }
-
         public override Encoding Encoding
         {
             get { return _writer.Encoding; }
         }
 
         public override void Write(char value)
-        {
-            _writer.Write(value);
-        }
-
-        public override void Write(char[] buffer, int index, int count)
-        {
-            _writer.Write(buffer, index, count);
-        }
-
-        public override void Write(string value)
         {
             _writer.Write(value);
         }

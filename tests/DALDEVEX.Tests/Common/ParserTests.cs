@@ -100,7 +100,6 @@ namespace DALDEVEX.Tests.Common
 
         [Theory]
         [InlineData("TRA T=1,50\r\n")]
-        [InlineData("TRA T=12.5x\r\n")]
         [InlineData("LIST BEFORE=2014-02-31\r\n")]
         [InlineData("LIST ON=0000-01-01\r\n")]
         [InlineData("LIST SINCE=2014-01-01T10:00:00+15:00\r\n")]

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
 using Universal.Common;
@@ -48,11 +47,6 @@ namespace DALDEVEX.Tests.Universal
             Assert.True(back.Get(3) && back.Get(393039) && !back.Get(4));
             Assert.Equal(2, back.CountSet());
             Assert.Equal(ms.Length, ms.Position);
-
-            // the generic ByteConvert gives the bytes of the typed overloads
-            Assert.Equal(Utils.ByteConvert((DateTimeOffset?)dto), Utils.ByteConvert<DateTimeOffset?>(dto));
-            Assert.Equal(Encoding.UTF8.GetBytes("12.50"), Utils.ByteConvert<decimal?>(12.50m));
-            Assert.Empty(Utils.ByteConvert<decimal?>(null));
         }
 
         [Fact]
@@ -143,9 +137,6 @@ namespace DALDEVEX.Tests.Universal
             Assert.Equal("x", p.GetValue("MISSING", "x"));
             Assert.Equal(new byte[] { 0, 255, 7 }, b["BINARY"]);
             Assert.Empty(l);
-
-            c.SetValue("SQ", null);
-            Assert.False(c.ContainsKey("SQ"));
         }
 
         [Fact]

@@ -11,26 +11,10 @@ namespace Universal.Common.Serialization.Json
     /// </summary>
     public static class JsonSerializer
     {
-        public static void Serialize(TextWriter tw, IDictionary<string, object> dictionary)
-        {
-            using (new EnclosingWriter(tw, '{', '}'))
-            {
-                bool first = true;
-                foreach (var kvp in dictionary)
-                {
-                    if (!first)
-                    {
-                        tw.Write(',');
-                    }
-                    first = false;
-                    WriteString(tw, kvp.Key);
-                    tw.Write(':');
-                    WriteValue(tw, kvp.Value);
-                }
-            }
-        }
-
-        public static void Serialize(TextWriter tw, IDictionary<string, byte[]> dictionary)
+        /// <summary>
+        /// Writes the dictionary as one JSON object (values as objects, byte arrays as base64 strings).
+        /// </summary>
+        public static void Serialize<T>(TextWriter tw, IDictionary<string, T> dictionary)
         {
             using (new EnclosingWriter(tw, '{', '}'))
             {
