@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Xml;
 using MELTARO.Agent.FR.Declarations;
 using MELTARO.DALDEVEX.Common;
@@ -33,15 +34,18 @@ namespace MELTARO.DALDEVEX.CloudClient
 
         /// <summary>
         /// The binding of the cloud services; messages carry update packages and register data, so no size limits.
+        /// Each call takes a new connection: a kept-alive one may be closed by the server just as the next call goes out.
         /// </summary>
-        public static BasicHttpBinding CreateBinding()
+        public static Binding CreateBinding()
         {
-            return new BasicHttpBinding
+            var binding = new CustomBinding(new BasicHttpBinding
             {
                 MaxReceivedMessageSize = int.MaxValue,
                 MaxBufferSize = int.MaxValue,
                 ReaderQuotas = XmlDictionaryReaderQuotas.Max
-            };
+            });
+            binding.Elements.Find<HttpTransportBindingElement>().KeepAliveEnabled = false;
+            return binding;
         }
 
         public string Heartbeat(string normalizedParameters, string registerNumber)
@@ -99,7 +103,7 @@ namespace MELTARO.DALDEVEX.CloudClient
             }
         }
 
-        private readonly BasicHttpBinding _binding = CreateBinding();
+        private readonly Binding _binding = CreateBinding();
         private readonly EndpointAddress _heartbeat;
         private readonly EndpointAddress _transmit;
         private readonly EndpointAddress _advancedServices;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -13,6 +14,7 @@ using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.Loader;
 using MELTARO.DALDEVEX.Server;
 using Universal.Configuration;
+using Xunit;
 
 namespace DALDEVEX.Tests.ServerPartners
 {
@@ -26,6 +28,9 @@ namespace DALDEVEX.Tests.ServerPartners
         public readonly string ConfigFile;
         public readonly int Port = FreePort();
         public DALDEVEXServer Server { get; private set; }
+
+        /// <summary>What the server logged, for the message of a failed assertion.</summary>
+        public readonly ConcurrentQueue<string> Log = new ConcurrentQueue<string>();
 
         public PartnerInstance(DALDEVEXMode mode, string cloudAddress)
         {
@@ -50,6 +55,7 @@ namespace DALDEVEX.Tests.ServerPartners
         {
             Server = new DALDEVEXServer(ConfigFile, null);
             Server.Register.Cloud = new CloudService(cloudAddress);
+            ((ILoaderV3)Server).Logging += (s, e) => Log.Enqueue(DateTime.Now.ToString("HH:mm:ss.fff ") + e.LogType + " " + e.LogCode + " " + e.LogMessage);
             string why;
             if (!Server.TryStart(out why))
             {
@@ -70,8 +76,10 @@ namespace DALDEVEX.Tests.ServerPartners
         /// <summary>Activates at the cloud and waits until the register is ready.</summary>
         public void Activate(string registerNumber)
         {
-            Ask("ACTIVATE " + registerNumber + "-123456");
-            WaitFor("STATE", a => a.Contains("OPMODE=Ready"), 90);
+            string answer = Ask("ACTIVATE " + registerNumber + "-123456");
+            Assert.True(answer.StartsWith("OK"), answer + "\n" + string.Join("\n", Log));
+            answer = WaitFor("STATE", a => a.Contains("OPMODE=Ready"), 90);
+            Assert.True(answer.Contains("OPMODE=Ready"), answer + "\n" + string.Join("\n", Log));
         }
 
         public CommonConfiguration StoredConfig

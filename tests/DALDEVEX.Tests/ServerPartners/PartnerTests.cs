@@ -99,7 +99,8 @@ namespace DALDEVEX.Tests.ServerPartners
                     other.Activate("AT900000019");
                     other.Stop();
                     other.Start("http://127.0.0.1:" + PartnerInstance.FreePort() + "/");
-                    third.WaitFor("DIAG PARTNER", a => a.Contains("RN=AT900000019 MODE=Master OPMODE=Loaded"), 20);
+                    string found = third.WaitFor("DIAG PARTNER", a => a.Contains("RN=AT900000019 MODE=Master OPMODE=Loaded"), 20);
+                    Assert.True(found.Contains("RN=AT900000019"), found + "\n" + string.Join("\n", other.Log));
                     string answer = third.Ask("SUBACTIVATE RN=AT900000019");
                     Assert.StartsWith("NO", answer);
                     Assert.Contains("EC=INSTALL_NOPARTNERRESPONSE", answer);
