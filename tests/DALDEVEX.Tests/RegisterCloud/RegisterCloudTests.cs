@@ -14,7 +14,7 @@ using MELTARO.DALDEVEX.CloudClient;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.Register;
-using Universal.Common;
+using DALDEVEX.Tests.Server;
 using Xunit;
 
 namespace DALDEVEX.Tests.RegisterCloud
@@ -36,14 +36,9 @@ namespace DALDEVEX.Tests.RegisterCloud
 			File.WriteAllText(Path.Combine(KeyFolder, "XID1.pem"), "-----BEGIN PUBLIC KEY-----\nMFwwDQYJ\n-----END PUBLIC KEY-----\n");
 			Cloud.KeyFolder = KeyFolder;
 			Cloud.SetUpdatePackage("R9.1", Package);
-			int port = FreePort();
+			int port = ServerHost.FreePort();
 			_host = Cloud.Open(port);
 			Address = "http://127.0.0.1:" + port + "/";
-		}
-
-		public static int FreePort()
-		{
-			return Network.FindFreeDynamicPort(IPAddress.Loopback, new Random(Guid.NewGuid().GetHashCode()).Next(49152, 65535));
 		}
 
 		public void Dispose()
@@ -100,7 +95,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 
 		private static string UnreachableAddress()
 		{
-			return "http://127.0.0.1:" + CloudStandInFixture.FreePort() + "/";
+			return "http://127.0.0.1:" + ServerHost.FreePort() + "/";
 		}
 
 		private static RegisterResponse Tra(Core core, string tn)

@@ -125,7 +125,7 @@ namespace DALDEVEX.Tests.Server
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

@@ -13,6 +13,7 @@ using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.Loader;
 using MELTARO.DALDEVEX.Server;
+using DALDEVEX.Tests.Server;
 using Universal.Configuration;
 using Xunit;
 
@@ -26,7 +27,7 @@ namespace DALDEVEX.Tests.ServerPartners
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "daldevex-partner-" + Guid.NewGuid().ToString("N"));
         public readonly string ConfigFile;
-        public readonly int Port = FreePort();
+        public readonly int Port = ServerHost.FreePort();
         public DALDEVEXServer Server { get; private set; }
 
         /// <summary>What the server logged, for the message of a failed assertion.</summary>
@@ -157,15 +158,6 @@ namespace DALDEVEX.Tests.ServerPartners
         {
             Stop();
             try { Directory.Delete(Folder, true); } catch (IOException) { }
-        }
-
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }

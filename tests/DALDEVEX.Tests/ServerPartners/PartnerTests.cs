@@ -5,6 +5,7 @@ using System.Threading;
 using MELTARO.DALDEVEX.Cloud;
 using MELTARO.DALDEVEX.Common.Protocol;
 using MELTARO.DALDEVEX.Loader.Updater;
+using DALDEVEX.Tests.Server;
 using Xunit;
 
 namespace DALDEVEX.Tests.ServerPartners
@@ -21,7 +22,7 @@ namespace DALDEVEX.Tests.ServerPartners
 
         public Partners()
         {
-            int port = PartnerInstance.FreePort();
+            int port = ServerHost.FreePort();
             CloudAddress = "http://127.0.0.1:" + port + "/";
             _cloud = new CloudStandIn().Open(port);
             Master = new PartnerInstance(DALDEVEXMode.Master, CloudAddress);
@@ -98,7 +99,7 @@ namespace DALDEVEX.Tests.ServerPartners
                 {
                     other.Activate("AT900000019");
                     other.Stop();
-                    other.Start("http://127.0.0.1:" + PartnerInstance.FreePort() + "/");
+                    other.Start("http://127.0.0.1:" + ServerHost.FreePort() + "/");
                     string found = third.WaitFor("DIAG PARTNER", a => a.Contains("RN=AT900000019 MODE=Master OPMODE=Loaded"), 20);
                     Assert.True(found.Contains("RN=AT900000019"), found + "\n" + string.Join("\n", other.Log));
                     string answer = third.Ask("SUBACTIVATE RN=AT900000019");
@@ -117,7 +118,7 @@ namespace DALDEVEX.Tests.ServerPartners
             var cloud = new CloudStandIn();
             byte[] package = new byte[5000];
             new Random(9).NextBytes(package);
-            int port = PartnerInstance.FreePort();
+            int port = ServerHost.FreePort();
             using (cloud.Open(port))
             using (var instance = new PartnerInstance(DALDEVEXMode.Single, "http://127.0.0.1:" + port + "/"))
             {
