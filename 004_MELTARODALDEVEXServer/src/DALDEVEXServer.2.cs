@@ -271,6 +271,7 @@ namespace MELTARO.DALDEVEX.Server {
             serverCommands.AddRange(response);
             return result;
           }
+        case "GETKEY":
         case "FETCH": {
             if (RegisterNumber == null) {
               serverCommands.AddRange(GenerateNotActivatedResponse());
@@ -287,7 +288,7 @@ namespace MELTARO.DALDEVEX.Server {
               return result;
             }
             int? maxBinaryLength = ExtractMaxBinaryLength(clientCommand.Parameters);
-            RegisterRetrieveResponse registerFetchResponse = _register.GetDecryptedDetailData(li.Value);
+            RegisterRetrieveResponse registerFetchResponse = clientCommand.Code == "GETKEY" ? _register.GetDecryptionKey(li.Value) : _register.GetDecryptedDetailData(li.Value);
             switch (registerFetchResponse.Kind) {
               case RegisterResponseKind.RowNotFound: {
                   serverCommands.AddRange(GenerateBadResponse("SQ_INVALID"));

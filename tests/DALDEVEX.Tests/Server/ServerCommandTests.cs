@@ -1,6 +1,10 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using Universal.Crypto;
+using SequenceNumberIV = MELTARO.DALDEVEX.FileLayer.SequenceNumberIV;
 
 using Xunit;
 
@@ -68,6 +72,35 @@ namespace DALDEVEX.Tests.Server
                 Assert.Contains("TN=100", fetched);
                 Assert.Equal(receipt, c.ReadBytes(int.Parse(LineClient.Value(fetched, "BIN"))));
                 Assert.Contains("EC=SQ_INVALID", c.Ask("FETCH SQ=999999").Single());
+            }
+        }
+
+        [Fact]
+        public void GetKeyGivesTheDataKeyThatOpensTheEntry()
+        {
+            using (var c = _host.Connect())
+            {
+                var keys = new List<byte[]>();
+                foreach (string tn in new[] { "601", "602" })
+                {
+                    byte[] receipt = Encoding.ASCII.GetBytes("receipt-" + tn);
+                    int sq = int.Parse(LineClient.Value(c.Ask("TRA CI=1/1 TN=" + tn + " T=1.00 BIN=" + receipt.Length, receipt).Single(), "SQ"));
+                    string ok = c.Ask("GETKEY SQ=" + sq).Single();
+                    Assert.Matches("^OK BIN=[0-9]+$", ok);
+                    byte[] key = c.ReadBytes(int.Parse(LineClient.Value(ok, "BIN")));
+                    keys.Add(key);
+
+                    // the entry's binary as the cloud received it opens with that key
+                    byte[] encrypted = null;
+                    for (int i = 0; encrypted == null && i < 100; i++, Thread.Sleep(100))
+                    {
+                        lock (_host.Cloud.Transmissions)
+                            encrypted = _host.Cloud.Transmissions.Select(t => t.Data).Where(d => d.EncodedSpecialParameterData.Contains("\"^SQ\":" + sq + ",")).Select(d => d.EncryptedBinaryContent).FirstOrDefault();
+                    }
+                    Assert.Equal(receipt, CryptoHelper.Decrypt(new SequenceNumberIV(new Sha256Hasher(), sq), new SymmetricAesCcmCrypter(key, 64), encrypted, 0));
+                }
+                Assert.NotEqual(keys[0], keys[1]);
+                Assert.Contains("EC=SQ_INVALID", c.Ask("GETKEY SQ=99").Single());
             }
         }
 
@@ -221,7 +254,7 @@ namespace DALDEVEX.Tests.Server
                 Assert.Equal(5, c.Ask("HELP").Count);
                 Assert.Equal("OK OPMODE=NotActivated SV=" + _host.Server.Version + " V=D", c.Ask("STATE").Single());
                 Assert.Equal("OK OPMODE=NotActivated", c.Ask("STATE SQ=1").Single());
-                foreach (string command in new[] { "TRA CI=1/1 TN=1 T=1.00", "LOG LC=X", "FETCH SQ=1", "LIST", "VERIFY XID=x", "HEARTBEAT" })
+                foreach (string command in new[] { "TRA CI=1/1 TN=1 T=1.00", "LOG LC=X", "FETCH SQ=1", "GETKEY SQ=1", "LIST", "VERIFY XID=x", "HEARTBEAT" })
                 {
                     Assert.Contains("EC=REG_ACTIVATE_MISS", c.Ask(command).Single());
                 }

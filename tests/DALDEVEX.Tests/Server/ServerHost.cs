@@ -28,6 +28,7 @@ namespace DALDEVEX.Tests.Server
         public readonly string ConfigFile;
         public readonly int Port = FreePort();
         public DALDEVEXServer Server { get; private set; }
+        public readonly CloudStandIn Cloud = new CloudStandIn();
         private IDisposable _cloud;
         private readonly int _cloudPort = FreePort();
 
@@ -38,7 +39,8 @@ namespace DALDEVEX.Tests.Server
         protected ServerHost(bool activate, byte[] updatePackage = null)
         {
             Directory.CreateDirectory(Folder);
-            var cloud = new CloudStandIn { KeyFolder = Folder };
+            var cloud = Cloud;
+            cloud.KeyFolder = Folder;
             File.WriteAllText(Path.Combine(Folder, "knownxid.pem"), "-----BEGIN PUBLIC KEY-----\nMFwwDQYJKoZIhvcNAQEBBQADSwAwSAJBAK\n-----END PUBLIC KEY-----\n");
             if (updatePackage != null)
             {
