@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace Universal.Common
@@ -16,10 +19,13 @@ namespace Universal.Common
             }
             try
             {
-                // readable without data means the peer closed the connection
-                if (client.Client.Poll(0, SelectMode.SelectRead))
+                // readable without data means the peer closed the connection, unless another thread (a StreamBridge
+                // pump) has just read the data: the connection's TCP state tells (a closed peer leaves it CloseWait)
+                if (client.Client.Poll(0, SelectMode.SelectRead) && client.Client.Available == 0)
                 {
-                    return client.Client.Available > 0;
+                    EndPoint local = client.Client.LocalEndPoint, remote = client.Client.RemoteEndPoint;
+                    return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                        .Any(c => c.LocalEndPoint.Equals(local) && c.RemoteEndPoint.Equals(remote) && c.State == TcpState.Established);
                 }
                 return true;
             }

@@ -70,6 +70,15 @@ namespace DALDEVEX.Tests.ServerPartners
             Assert.StartsWith("OK SQ=", online);
             Assert.DoesNotContain("ORN=", online);
 
+            // client sessions in a row through the sub's proxy: each gets the master's answer, and each proxy handler
+            // ends when its client closes
+            for (int i = 0; i < 100; i++)
+            {
+                Assert.Contains("MODE=Master", _p.Second.Ask("STATE"));
+            }
+            for (int i = 0; i < 50 && _p.Second.Server.ActiveConnectionsToMaster > 0; i++) Thread.Sleep(100);
+            Assert.Equal(0, _p.Second.Server.ActiveConnectionsToMaster);
+
             // master away: the sub-register answers from its pool
             _p.Master.Stop();
             _p.Second.WaitFor("STATE", a => a.Contains("MODE=SlaveOffline"), 90);

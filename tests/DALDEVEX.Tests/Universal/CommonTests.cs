@@ -271,6 +271,32 @@ namespace DALDEVEX.Tests.Universal
         }
 
         [Fact]
+        public void ActiveConnectedWhileAStreamBridgeReadsTellsOnlyAClosedPeer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var peer = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true })
+            {
+                peer.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (var client = listener.AcceptTcpClient())
+                using (var bridge = new StreamBridge(client.GetStream(), Stream.Null))
+                {
+                    listener.Stop();
+                    bridge.Start();
+                    var sender = new Thread(() => { for (int i = 0; i < 20000; i++) peer.GetStream().WriteByte(1); });
+                    sender.Start();
+                    while (sender.IsAlive)
+                    {
+                        Assert.True(client.ActiveConnected());
+                    }
+                    peer.Close();
+                    for (int i = 0; i < 50 && client.ActiveConnected(); i++) Thread.Sleep(100);
+                    Assert.False(client.ActiveConnected());
+                }
+            }
+        }
+
+        [Fact]
         public void ProcessExecuterCollectsOutputAndExitCode()
         {
             var ok = new ProcessExecuter("/bin/sh", "-c \"echo hello\"");
