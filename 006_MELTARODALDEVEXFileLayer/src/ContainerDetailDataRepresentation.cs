@@ -274,7 +274,7 @@ namespace MELTARO.DALDEVEX.FileLayer
             var privacyFilter = new Collection<string>
             {
                 "ET", "RT", "CR", "SQ", "PREKEY", "FNGI", "DKX", "INTREFREQUIRED", "INTPROOFTOTALEXT", "RR", "GT",
-                "^ET", "^RT", "^PK", "^FNGI", "RN", "^DKX", "^REFREQ", "^TOTEXT", "^RR", "^CR", "^SQ", "^GT"
+                "^ET", "^RT", "^PK", "^FNGI", "RN", "^DKX", "^REFREQ", "^TOTEXT", "^RR", "^CR", "^SQ", "^GT", "^DK", "^HEAD"
             };
 
             var prefix = new List<string>();

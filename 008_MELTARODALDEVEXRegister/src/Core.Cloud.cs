@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using MELTARO.Agent.FR.Declarations;
 using MELTARO.DALDEVEX.CloudClient;
 using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Register.Cloud;
+using Universal.Crypto;
 
 namespace MELTARO.DALDEVEX.Register
 {
@@ -183,10 +186,30 @@ namespace MELTARO.DALDEVEX.Register
 				try
 				{
 					_cloudActiveState = "transmitting SQ=" + entry.SequenceNumber;
+					List<EncryptedDataSet> shared = null;
+					if (entry.CmdShareXId != null)
+					{
+						// each sharing ID with a key at the cloud gets the data key and the head, encrypted with that key
+						shared = new List<EncryptedDataSet>();
+						foreach (var xid in entry.CmdShareXId.Split(','))
+						{
+							var request = new SharedEncryptionRequestEventArgs { XID = xid, DataKeyBase64 = entry.LocalSharedDataKeyBase64, ClearHead = entry.LocalSharedHead };
+							OnSharedEncryptionRequest(this, request);
+							if (request.EncryptedDataKey != null)
+							{
+								shared.Add(new EncryptedDataSet { PublicXid = xid, PublicEncryptedDataKey = request.EncryptedDataKey, PublicEncryptedHead = request.EncryptedHead });
+							}
+						}
+						entry.PublicEncrypted = shared.Count > 0 ? shared : null;
+					}
 					var data = entry.GenerateTransmitData(InstanceId);
 					cloud.T2(rn, data.EncryptedBinaryContent, data.EncryptedDataContent, data.EncodedPublicData,
 						data.EncodedSpecialParameterData);
 					CloudCallDone("T2 SQ=" + entry.SequenceNumber, null);
+					if (shared != null)
+					{
+						OnSharedDataUpdate(this, new SharedDataUpdateEventArgs { SequenceNumber = entry.SequenceNumber, SharedData = shared });
+					}
 					OnCommitRequest(this, new CommitRequestEventArgs { SequenceNumber = entry.SequenceNumber });
 				}
 				catch (Exception ex)
@@ -224,6 +247,39 @@ namespace MELTARO.DALDEVEX.Register
 			if (first != null && first.SequenceNumber == e.SequenceNumber)
 			{
 				_cloudQueue.Dequeue();
+			}
+		}
+
+		/// <summary>
+		/// Encrypts the data key and the head of a shared record with the public key the cloud has for the sharing ID;
+		/// the request stays unanswered when the cloud has no key for it.
+		/// </summary>
+		private void OnSharedEncryptionRequest(object sender, SharedEncryptionRequestEventArgs e)
+		{
+			var publicKey = _cloud.PK(e.XID);
+			if (string.IsNullOrEmpty(publicKey))
+			{
+				return;
+			}
+			using (var rsa = DERReader.ReadPublicKey(publicKey))
+			{
+				var crypter = new AsymmetricRsaOaepCrypter(rsa);
+				e.EncryptedDataKey = Convert.ToBase64String(crypter.Encrypt(Convert.FromBase64String(e.DataKeyBase64), null));
+				e.EncryptedHead = Convert.ToBase64String(crypter.Encrypt(Encoding.UTF8.GetBytes(e.ClearHead), null));
+			}
+		}
+
+		/// <summary>
+		/// The record went to the cloud with its shares: keep the sharing IDs that got them.
+		/// </summary>
+		private void OnSharedDataUpdate(object sender, SharedDataUpdateEventArgs e)
+		{
+			lock (_mutex)
+			{
+				if (_store != null)
+				{
+					_store.SharedDataStore[e.SequenceNumber] = string.Join(",", e.SharedData.Select(s => s.PublicXid));
+				}
 			}
 		}
 

@@ -297,6 +297,15 @@ namespace MELTARO.DALDEVEX.Register
 					return result;
 				}
 				result.Cloud = sequenceNumber < _store.RecordCount - _store.NotCommittedCount ? CloudState.Delivered : CloudState.Local;
+				var fileRecord = _store.GetRecord(sequenceNumber);
+				var xid = fileRecord == null ? null : RegisterRecord.FromFileRecord(fileRecord, null, null).ShareXid;
+				if (xid != null)
+				{
+					string shared;
+					// the sharing IDs that got the record when it went to the cloud (unknown for a record sent before a restart)
+					result.Sharing = _store.SharedDataStore.TryGetValue(sequenceNumber, out shared) ? (shared == xid ? ShareState.Success : ShareState.Failed)
+						: result.Cloud == CloudState.Delivered ? ShareState.DoneUnknown : ShareState.Pending;
+				}
 				return result;
 			}
 		}
@@ -887,6 +896,14 @@ namespace MELTARO.DALDEVEX.Register
 			if (record.EntryType == RegisterEntryType.Transaction)
 			{
 				record.GrandTotal = header.GrandTotal + (total ?? 0m);
+			}
+			if (record.ShareXid != null)
+			{
+				// what the sharing IDs get when the record goes to the cloud: its data key and its clear key data (one RSA block)
+				var clear = record.GetParametersCloned();
+				record.LocalSharedDataKeyBase64 = Convert.ToBase64String(_periodKeys.GetKeyDetails(RegisterNumber, PeriodCode, sequenceNumber));
+				record.LocalSharedHead = string.Join(" ", new[] { ParameterConstants.TransactionFiscalNumber, ParameterConstants.TransactionDate,
+					ParameterConstants.TransactionTime, ParameterConstants.Total }.Where(clear.ContainsKey).Select(k => k + "=" + clear[k]));
 			}
 
 			IInitializationVectorGenerator ivGenerator;

@@ -157,11 +157,13 @@ namespace MELTARO.DALDEVEX.Register
 		public string LocalSharedDataKeyBase64
 		{
 			get { return _data.LocalSharedDataKeyBase64; }
+			internal set { _data.LocalSharedDataKeyBase64 = value; }
 		}
 
 		public string LocalSharedHead
 		{
 			get { return _data.LocalSharedHead; }
+			internal set { _data.LocalSharedHead = value; }
 		}
 
 		public Dictionary<string, object> GetParametersCloned()

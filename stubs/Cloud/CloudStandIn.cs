@@ -173,7 +173,7 @@ namespace MELTARO.DALDEVEX.Cloud
                     Data = new GenericTransmitData { EncryptedBinaryContent = b, EncryptedDataContent = d, EncodedPublicData = p, EncodedSpecialParameterData = e }
                 });
             }
-            Console.WriteLine("{0:o} T2 RN={1} {2}", DateTimeOffset.Now, r, p);
+            Console.WriteLine("{0:o} T2 RN={1} {2} {3}", DateTimeOffset.Now, r, p, e);
         }
 
         /// <summary>

@@ -1,8 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using MELTARO.DALDEVEX.CloudClient;
 using Universal.Crypto;
 using SequenceNumberIV = MELTARO.DALDEVEX.FileLayer.SequenceNumberIV;
 
@@ -91,16 +94,62 @@ namespace DALDEVEX.Tests.Server
                     keys.Add(key);
 
                     // the entry's binary as the cloud received it opens with that key
-                    byte[] encrypted = null;
-                    for (int i = 0; encrypted == null && i < 100; i++, Thread.Sleep(100))
-                    {
-                        lock (_host.Cloud.Transmissions)
-                            encrypted = _host.Cloud.Transmissions.Select(t => t.Data).Where(d => d.EncodedSpecialParameterData.Contains("\"^SQ\":" + sq + ",")).Select(d => d.EncryptedBinaryContent).FirstOrDefault();
-                    }
+                    byte[] encrypted = Transmitted(sq.ToString()).EncryptedBinaryContent;
                     Assert.Equal(receipt, CryptoHelper.Decrypt(new SequenceNumberIV(new Sha256Hasher(), sq), new SymmetricAesCcmCrypter(key, 64), encrypted, 0));
                 }
                 Assert.NotEqual(keys[0], keys[1]);
                 Assert.Contains("EC=SQ_INVALID", c.Ask("GETKEY SQ=99").Single());
+            }
+        }
+
+        /// <summary>What the cloud received for an SQ (waits for the transmission).</summary>
+        private GenericTransmitData Transmitted(string sq)
+        {
+            GenericTransmitData data = null;
+            for (int i = 0; data == null && i < 100; i++, Thread.Sleep(100))
+            {
+                lock (_host.Cloud.Transmissions)
+                    data = _host.Cloud.Transmissions.Select(t => t.Data).FirstOrDefault(d => d.EncodedSpecialParameterData.Contains("\"^SQ\":" + sq + ","));
+            }
+            return data;
+        }
+
+        /// <summary>STATE SQ= once the share is no longer pending.</summary>
+        private static string ShareState(LineClient c, string sq)
+        {
+            string state;
+            for (int i = 0; (state = c.Ask("STATE SQ=" + sq).Single()).Contains("SHARE=PENDING") && i < 100; i++) Thread.Sleep(100);
+            return state;
+        }
+
+        [Fact]
+        public void SharedTransactionGoesToTheCloudWithItsDataKeyAndHeadForTheXid()
+        {
+            using (var c = _host.Connect())
+            {
+                string ok = c.Ask("TRA CI=1/1 TN=700 T=8.80 XID=knownxid").Single();
+                string sq = LineClient.Value(ok, "SQ");
+                Assert.Equal("OK TRANSFER=DONE SHARE=DONE", ShareState(c, sq));
+
+                string special = Transmitted(sq).EncodedSpecialParameterData;
+                Assert.Contains("\"XID\":\"knownxid\"", special);
+                string head = Encoding.UTF8.GetString(_host.KnownXidKey.Decrypt(Convert.FromBase64String(Regex.Match(special, "\"\\^XHEAD\":\"([^\"]+)\"").Groups[1].Value), true));
+                Assert.Contains("FN=" + LineClient.Value(ok, "FN"), head);
+                byte[] dataKey = _host.KnownXidKey.Decrypt(Convert.FromBase64String(Regex.Match(special, "\"\\^XDK\":\"([^\"]+)\"").Groups[1].Value), true);
+                string getkey = c.Ask("GETKEY SQ=" + sq).Single();
+                Assert.Equal(c.ReadBytes(int.Parse(LineClient.Value(getkey, "BIN"))), dataKey);
+                Assert.DoesNotContain(c.Ask("LIST ROWS=1"), l => l.Contains("DK="));
+            }
+        }
+
+        [Fact]
+        public void SharedTransactionFailsForAnXidWithoutKeyAtTheCloud()
+        {
+            using (var c = _host.Connect())
+            {
+                string sq = LineClient.Value(c.Ask("TRA CI=1/1 TN=701 T=1.00 XID=nokeyxid").Single(), "SQ");
+                Assert.Equal("OK TRANSFER=DONE SHARE=FAILED", ShareState(c, sq));
+                Assert.DoesNotContain("^XDK", Transmitted(sq).EncodedSpecialParameterData);
             }
         }
 
@@ -151,7 +200,7 @@ namespace DALDEVEX.Tests.Server
                 string state = c.Ask("STATE").Single();
                 Assert.Matches("^OK RN=" + ServerHost.RegisterNumber + " CIP=\".*\" D=[^ ]+ MODE=Single OPMODE=Ready .*SV=R[0-9.]+ V=D$", state);
                 string sq = LineClient.Value(Tra(c, "400"), "SQ");
-                Assert.Matches("^OK TRANSFER=(DONE|PENDING) SHARE=[A-Z]+$", c.Ask("STATE SQ=" + sq).Single());
+                Assert.Matches("^OK TRANSFER=(DONE|PENDING) SHARE=NO$", c.Ask("STATE SQ=" + sq).Single());
             }
         }
 

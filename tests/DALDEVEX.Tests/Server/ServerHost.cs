@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -12,6 +13,8 @@ using MELTARO.DALDEVEX.Common;
 using MELTARO.DALDEVEX.Loader;
 using MELTARO.DALDEVEX.Loader.Updater;
 using MELTARO.DALDEVEX.Server;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Universal.Configuration;
 
 namespace DALDEVEX.Tests.Server
@@ -29,6 +32,8 @@ namespace DALDEVEX.Tests.Server
         public readonly int Port = FreePort();
         public DALDEVEXServer Server { get; private set; }
         public readonly CloudStandIn Cloud = new CloudStandIn();
+        /// <summary>The key pair of the sharing ID "knownxid", whose public key the cloud hands out.</summary>
+        public readonly RSACryptoServiceProvider KnownXidKey = new RSACryptoServiceProvider(2048);
         private IDisposable _cloud;
         private readonly int _cloudPort = FreePort();
 
@@ -41,7 +46,8 @@ namespace DALDEVEX.Tests.Server
             Directory.CreateDirectory(Folder);
             var cloud = Cloud;
             cloud.KeyFolder = Folder;
-            File.WriteAllText(Path.Combine(Folder, "knownxid.pem"), "-----BEGIN PUBLIC KEY-----\nMFwwDQYJKoZIhvcNAQEBBQADSwAwSAJBAK\n-----END PUBLIC KEY-----\n");
+            File.WriteAllText(Path.Combine(Folder, "knownxid.pem"), "-----BEGIN PUBLIC KEY-----\n" + Convert.ToBase64String(SubjectPublicKeyInfoFactory
+                .CreateSubjectPublicKeyInfo(DotNetUtilities.GetRsaPublicKey(KnownXidKey)).GetDerEncoded()) + "\n-----END PUBLIC KEY-----\n");
             if (updatePackage != null)
             {
                 cloud.SetUpdatePackage("R9.9", updatePackage);
