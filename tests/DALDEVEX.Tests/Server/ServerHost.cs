@@ -44,15 +44,14 @@ namespace DALDEVEX.Tests.Server
         protected ServerHost(bool activate, byte[] updatePackage = null)
         {
             Directory.CreateDirectory(Folder);
-            var cloud = Cloud;
-            cloud.KeyFolder = Folder;
+            Cloud.KeyFolder = Folder;
             File.WriteAllText(Path.Combine(Folder, "knownxid.pem"), "-----BEGIN PUBLIC KEY-----\n" + Convert.ToBase64String(SubjectPublicKeyInfoFactory
                 .CreateSubjectPublicKeyInfo(DotNetUtilities.GetRsaPublicKey(KnownXidKey)).GetDerEncoded()) + "\n-----END PUBLIC KEY-----\n");
             if (updatePackage != null)
             {
-                cloud.SetUpdatePackage("R9.9", updatePackage);
+                Cloud.SetUpdatePackage("R9.9", updatePackage);
             }
-            _cloud = cloud.Open(_cloudPort);
+            _cloud = Cloud.Open(_cloudPort);
             ConfigFile = Path.Combine(Folder, "Server.xml");
             ApplicationConfig.StoreModuleConfiguration(ConfigFile, new CommonConfiguration
             {

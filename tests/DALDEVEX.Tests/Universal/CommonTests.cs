@@ -285,10 +285,12 @@ namespace DALDEVEX.Tests.Universal
                     bridge.Start();
                     var sender = new Thread(() => { for (int i = 0; i < 20000; i++) peer.GetStream().WriteByte(1); });
                     sender.Start();
+                    bool alwaysConnected = true;
                     while (sender.IsAlive)
                     {
-                        Assert.True(client.ActiveConnected());
+                        alwaysConnected &= client.ActiveConnected();
                     }
+                    Assert.True(alwaysConnected);
                     peer.Close();
                     for (int i = 0; i < 50 && client.ActiveConnected(); i++) Thread.Sleep(100);
                     Assert.False(client.ActiveConnected());
