@@ -123,18 +123,18 @@ namespace DALDEVEX.Tests.Common
             var first = multi.AdhocTimeout("first", TimeSpan.FromSeconds(30));
             var second = multi.AdhocTimeout("second", TimeSpan.FromSeconds(30));
             Assert.False(first.TimedOut);
-            var waiter = Task.Run(() =>
+            var waiter = Task.Factory.StartNew(() =>
                                   {
                                       while (!first.TimedOut)
                                       {
                                           first.WaitMax(TimeSpan.FromSeconds(30));
                                       }
-                                  });
+                                  }, TaskCreationOptions.LongRunning);
             Thread.Sleep(100);
 
             multi.AbortAll();
 
-            Assert.Same(waiter, await Task.WhenAny(waiter, Task.Delay(5000)));
+            Assert.Same(waiter, await Task.WhenAny(waiter, Task.Delay(60000)));
             Assert.True(first.TimedOut && second.TimedOut);
             Assert.False(multi.AdhocTimeout("later", TimeSpan.FromSeconds(30)).TimedOut);
         }

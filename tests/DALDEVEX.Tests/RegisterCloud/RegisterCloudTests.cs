@@ -233,7 +233,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 				var listener = new TcpListener(IPAddress.Loopback, 0);
 				listener.Start();
 				string reportedSubid = null;
-				var masterSide = Task.Run(() =>
+				var masterSide = Task.Factory.StartNew(() =>
 				{
 					using (var client = listener.AcceptTcpClient())
 					using (var reader = new StreamReader(client.GetStream()))
@@ -245,7 +245,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 						var answer = Encoding.ASCII.GetBytes("OK D=2030-01-02T03:04:05.000+00:00\r\n");
 						client.GetStream().Write(answer, 0, answer.Length);
 					}
-				});
+				}, TaskCreationOptions.LongRunning);
 				int index = 0;
 				string parseError;
 				var broadcast = Parser.ParseResponseBroadcast("EFRSERVER RN=10000000005 MODE=Master OPMODE=Ready GUID=" + Guid.NewGuid() +

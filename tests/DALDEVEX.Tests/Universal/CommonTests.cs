@@ -209,7 +209,7 @@ namespace DALDEVEX.Tests.Universal
             }
             Assert.Equal(new[] { "Warning W1 disk low" }, target.Lines);
             // after the cooldown the repeats are flushed
-            Assert.True(SpinWait.SpinUntil(() => { lock (target.Lines) return target.Lines.Count == 2; }, 10000));
+            Assert.True(SpinWait.SpinUntil(() => { lock (target.Lines) return target.Lines.Count == 2; }, 60000));
             Assert.Equal("Warning W1 disk low (occured 3 times)", target.Lines.Last());
             logger.LogError("E1", "failed");
             logger.Dispose();

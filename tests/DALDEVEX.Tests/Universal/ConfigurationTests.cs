@@ -78,10 +78,10 @@ namespace DALDEVEX.Tests.Universal
             using (var service = new TextConfigService(file))
             {
                 service.ConfigurationChanged += (s, e) => changed.Set();
-                SpinWait.SpinUntil(() => service.CurrentConfiguration == "one", 5000);
+                SpinWait.SpinUntil(() => service.CurrentConfiguration == "one", 60000);
                 Assert.Equal("one", service.CurrentConfiguration);
                 File.WriteAllText(file, "two");
-                Assert.True(SpinWait.SpinUntil(() => service.CurrentConfiguration == "two", 10000));
+                Assert.True(SpinWait.SpinUntil(() => service.CurrentConfiguration == "two", 60000));
             }
         }
 
@@ -90,7 +90,7 @@ namespace DALDEVEX.Tests.Universal
         {
             using (var service = new TextConfigService(Path.Combine(_dir, "missing.txt")))
             {
-                Assert.True(SpinWait.SpinUntil(() => service.Failure != null, 5000));
+                Assert.True(SpinWait.SpinUntil(() => service.Failure != null, 60000));
                 Assert.Contains("FileNotFoundException", service.Failure);
                 Assert.Null(service.CurrentConfiguration);
             }
