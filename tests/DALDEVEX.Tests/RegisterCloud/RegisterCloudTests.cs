@@ -165,10 +165,12 @@ namespace DALDEVEX.Tests.RegisterCloud
 		[Fact]
 		public void Heartbeat_sets_reference_time_and_an_announced_update_is_raised_and_downloaded()
 		{
-			using (var core = NewActivatedCore("10000000003"))
+			using (var core = NewCore(_fixture.Address))
 			{
+				// subscribed before activation, as the server does: the update is announced once
 				UpdateDataEventArgs announced = null;
 				core.StartUpdateProcedure += (s, e) => announced = e;
+				Assert.Equal(RegisterResponseKind.Success, core.Activate("10000000003-123456").Kind);
 				core.IssueHeartbeat();
 				WaitFor(() => announced != null, "StartUpdateProcedure");
 
