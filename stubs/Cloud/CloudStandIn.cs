@@ -77,11 +77,15 @@ namespace MELTARO.DALDEVEX.Cloud
             return hosts;
         }
 
+        /// <summary>Mono keeps its HTTP listeners in a table that is not thread-safe: hosts open and close one at a time.</summary>
+        private static readonly object HostsMutex = new object();
+
         private ServiceHost Open<TContract>(int port, string path)
         {
             var host = new ServiceHost(this, new Uri(string.Format("http://127.0.0.1:{0}/{1}", port, path)));
             host.AddServiceEndpoint(typeof(TContract), CloudService.CreateBinding(), string.Empty);
-            host.Open();
+            lock (HostsMutex)
+                host.Open();
             return host;
         }
 
@@ -89,7 +93,8 @@ namespace MELTARO.DALDEVEX.Cloud
         {
             public void Dispose()
             {
-                ForEach(h => h.Close());
+                lock (HostsMutex)
+                    ForEach(h => h.Close());
             }
         }
 

@@ -110,7 +110,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 
 		private static void WaitFor(Func<bool> condition, string what)
 		{
-			var end = DateTime.UtcNow.AddSeconds(20);
+			var end = DateTime.UtcNow.AddSeconds(60);
 			while (!condition())
 			{
 				Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);

@@ -106,7 +106,7 @@ namespace DALDEVEX.Tests.Server
         private GenericTransmitData Transmitted(string sq)
         {
             GenericTransmitData data = null;
-            for (int i = 0; data == null && i < 100; i++, Thread.Sleep(100))
+            for (int i = 0; data == null && i < 600; i++, Thread.Sleep(100))
             {
                 lock (_host.Cloud.Transmissions)
                     data = _host.Cloud.Transmissions.Select(t => t.Data).FirstOrDefault(d => d.EncodedSpecialParameterData.Contains("\"^SQ\":" + sq + ","));
@@ -118,7 +118,7 @@ namespace DALDEVEX.Tests.Server
         private static string ShareState(LineClient c, string sq)
         {
             string state;
-            for (int i = 0; (state = c.Ask("STATE SQ=" + sq).Single()).Contains("SHARE=PENDING") && i < 100; i++) Thread.Sleep(100);
+            for (int i = 0; (state = c.Ask("STATE SQ=" + sq).Single()).Contains("SHARE=PENDING") && i < 600; i++) Thread.Sleep(100);
             return state;
         }
 

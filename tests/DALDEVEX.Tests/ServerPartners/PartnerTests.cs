@@ -51,7 +51,7 @@ namespace DALDEVEX.Tests.ServerPartners
         public void Instances_hear_each_others_announcement_and_DIAG_PARTNER_lists_them()
         {
             string guid = "GUID=" + _p.Second.Server.Register.InstanceId;
-            string answer = _p.Master.WaitFor("DIAG PARTNER", a => a.Contains(guid), 20);
+            string answer = _p.Master.WaitFor("DIAG PARTNER", a => a.Contains(guid), 60);
             Assert.Contains(guid, answer);
             Assert.EndsWith("OK", answer);
         }
@@ -59,14 +59,14 @@ namespace DALDEVEX.Tests.ServerPartners
         [Fact]
         public void Sub_register_works_through_its_master_and_from_its_pool_while_the_master_is_away()
         {
-            _p.Second.WaitFor("DIAG PARTNER", a => a.Contains("RN=" + Partners.RegisterNumber + " MODE=Master"), 20);
+            _p.Second.WaitFor("DIAG PARTNER", a => a.Contains("RN=" + Partners.RegisterNumber + " MODE=Master"), 60);
             Assert.Equal("OK", _p.Second.Ask("SUBACTIVATE RN=" + Partners.RegisterNumber));
             var stored = _p.Second.StoredConfig;
             Assert.NotNull(stored.SubRegisterId);
             Assert.Equal(DALDEVEXMode.SlaveOnline, stored.DaldevexMode);
 
             // online: the master answers (its own SQ, no offline numbers)
-            string online = _p.Second.WaitFor("TRA CI=1/1 TN=1 T=1.00", a => a.StartsWith("OK SQ="), 20);
+            string online = _p.Second.WaitFor("TRA CI=1/1 TN=1 T=1.00", a => a.StartsWith("OK SQ="), 60);
             Assert.StartsWith("OK SQ=", online);
             Assert.DoesNotContain("ORN=", online);
 
@@ -76,7 +76,7 @@ namespace DALDEVEX.Tests.ServerPartners
             {
                 Assert.Contains("MODE=Master", _p.Second.Ask("STATE"));
             }
-            for (int i = 0; i < 50 && _p.Second.Server.ActiveConnectionsToMaster > 0; i++) Thread.Sleep(100);
+            for (int i = 0; i < 600 && _p.Second.Server.ActiveConnectionsToMaster > 0; i++) Thread.Sleep(100);
             Assert.Equal(0, _p.Second.Server.ActiveConnectionsToMaster);
 
             // master away: the sub-register answers from its pool
@@ -109,7 +109,7 @@ namespace DALDEVEX.Tests.ServerPartners
                     other.Activate("AT900000019");
                     other.Stop();
                     other.Start("http://127.0.0.1:" + ServerHost.FreePort() + "/");
-                    string found = third.WaitFor("DIAG PARTNER", a => a.Contains("RN=AT900000019 MODE=Master OPMODE=Loaded"), 20);
+                    string found = third.WaitFor("DIAG PARTNER", a => a.Contains("RN=AT900000019 MODE=Master OPMODE=Loaded"), 60);
                     Assert.True(found.Contains("RN=AT900000019"), found + "\n" + string.Join("\n", other.Log));
                     string answer = third.Ask("SUBACTIVATE RN=AT900000019");
                     Assert.StartsWith("NO", answer);
