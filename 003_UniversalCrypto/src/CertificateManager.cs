@@ -337,7 +337,7 @@ namespace Universal.Crypto
                 certificateGenerator.AddExtension(
                     X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(new[] { KeyPurposeID.IdKPClientAuth }));
 
-                certificateGenerator.SetSignatureAlgorithm("sha1WithRSA");
+                certificateGenerator.SetSignatureAlgorithm("sha256WithRSA");
 
                 certificateGenerator.SetPublicKey(kp.Public);
 
@@ -395,7 +395,7 @@ namespace Universal.Crypto
                 optionalStore.Close();
             }
 
-            setupKeySecurity?.Invoke(rsaCsp);
+            setupKeySecurity?.Invoke((RSACryptoServiceProvider)retval.PrivateKey);
 
             return retval;
         }
@@ -436,10 +436,6 @@ namespace Universal.Crypto
                 certificateGenerator2.AddExtension(
                         X509Extensions.AuthorityKeyIdentifier, false, new AuthorityKeyIdentifierStructure(issuerCert));
             }
-            else
-            {
-                certificateGenerator2.SetIssuerDN(new X509Name(true, "CN=SelfCA"));
-            }
 
             // Generating Random Numbers
             var keyRsaGenerator = new RsaKeyPairGenerator();
@@ -462,9 +458,15 @@ namespace Universal.Crypto
                 vOrd.Add(X509Name.O);
             }
 
-            certificateGenerator2.SetSubjectDN(new X509Name(vOrd, attrs));
+            var subjectDn = new X509Name(vOrd, attrs);
+            certificateGenerator2.SetSubjectDN(subjectDn);
+            if (issuer == null)
+            {
+                // self-signed: the issuer is the subject
+                certificateGenerator2.SetIssuerDN(subjectDn);
+            }
 
-            certificateGenerator2.SetSignatureAlgorithm("sha1WithRSA");
+            certificateGenerator2.SetSignatureAlgorithm("sha256WithRSA");
             certificateGenerator2.SetPublicKey(keyPair.Public);
 
             AsymmetricKeyParameter privateKeyToUse;
@@ -522,7 +524,7 @@ namespace Universal.Crypto
                 optionalStore.Close();
             }
 
-            setupKeySecurity?.Invoke(rsaCsp);
+            setupKeySecurity?.Invoke((RSACryptoServiceProvider)retval.PrivateKey);
 
             return retval;
         }
@@ -565,6 +567,8 @@ namespace Universal.Crypto
                     if (existingCerts.Count > 0)
                     {
                         var existingCert = existingCerts[0];
+
+                        certificateStore.Close();
 
                         return existingCert;
                     }

@@ -11,8 +11,9 @@ namespace Universal.Crypto
             var entropyBuffer = new byte[1];
             var generatedOne = "";
 
-            // Draw random characters until we get a pw with sufficient strength.
-            while (Strength(generatedOne) < 6)
+            // Draw random characters until we get a pw with sufficient strength (6 needs 12 characters, 5 needs 8).
+            var sufficientStrength = length >= 12 ? 6 : length >= 8 ? 5 : length >= 4 ? 4 : Math.Min(length, 1);
+            while (Strength(generatedOne) < sufficientStrength)
             {
                 generatedOne = "";
 
@@ -83,7 +84,7 @@ namespace Universal.Crypto
             {
                 score++;
             }
-            if (Regex.IsMatch(password, @"[!,@,#,$,%,^,&,*,?,_,~,-,£,(,)]", RegexOptions.ECMAScript))
+            if (Regex.IsMatch(password, @"[!,@,#,$,%,^,&,*,?,_,~,\-,£,(,)]", RegexOptions.ECMAScript))
             {
                 score++;
             }

@@ -8,6 +8,7 @@ namespace Universal.Crypto
     public static class Signature
     {
         public const string OID_SHA1RSA = "1.2.840.113549.1.1.5";
+        public const string OID_RSA = "1.2.840.113549.1.1.1";
 
         public static byte[] CreateSignatureBytes(byte[] dataToSign, X509Certificate2 certificate)
         {
@@ -16,16 +17,16 @@ namespace Universal.Crypto
                 throw new ArgumentNullException("certificate");
             }
 
-            // alg is RSAPKCS1-SHA1
-            if (certificate.SignatureAlgorithm.Value != OID_SHA1RSA)
+            // alg is RSAPKCS1-SHA1: the certificate's key must be an RSA key
+            if (certificate.PublicKey.Oid.Value != OID_RSA)
             {
                 throw new InvalidOperationException(String.Format(
                     CultureInfo.InvariantCulture,
-                    "Invalid signature algorithm {0}/{1} in certificate {2}. Should be {3}",
-                    certificate.SignatureAlgorithm.FriendlyName,
-                    certificate.SignatureAlgorithm.Value,
+                    "Invalid key algorithm {0}/{1} in certificate {2}. Should be {3}",
+                    certificate.PublicKey.Oid.FriendlyName,
+                    certificate.PublicKey.Oid.Value,
                     certificate.ToString(),
-                    OID_SHA1RSA));
+                    OID_RSA));
             }
 
             var rsaCryptoServiceProvider = certificate.PrivateKey as RSACryptoServiceProvider;
