@@ -195,8 +195,7 @@ namespace MELTARO.DALDEVEX.Server
          Stop();
          _config = null;
          CheckConfig();
-         Start();
-         return null;
+         return Start() ? null : "server start failed";
       }
 
       private void PersistConfig()
@@ -513,7 +512,7 @@ namespace MELTARO.DALDEVEX.Server
                      {
                         if (_register.MainState.CloudQueueEntries <= lastEntries)
                         {
-                           long estimatedFinish = start2 + _register.MainState.CloudQueueEntries * (Environment.TickCount - start2) / startEntries;
+                           long estimatedFinish = start2 + _register.MainState.CloudQueueEntries * (Environment.TickCount - start2) / Math.Max(startEntries, 1);
                            if (estimatedFinish >= start2 + _waitForCloudQueueReducingPhase.TotalMilliseconds)
                            {
                               ready = false;
@@ -546,6 +545,7 @@ namespace MELTARO.DALDEVEX.Server
          catch (Exception ex)
          {
             OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "XXXX", ex.ToString()));
+            fire = true;
          }
 
          if (fire)
@@ -691,8 +691,9 @@ namespace MELTARO.DALDEVEX.Server
          {
             return _register.Start(OnStartupProgress);
          }
-         catch(Exception)
+         catch(Exception ex)
          {
+            OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "DALDEVEX_STARTUP_FAILED", ex.ToString()));
             return false;
          }
       }

@@ -374,7 +374,7 @@ namespace MELTARO.DALDEVEX.Server
                 return;
             if (filename != null)
             {
-                File.AppendAllText(filename, row);
+                File.AppendAllText(filename, row.TrimEnd() + "\r\n");
                 return;
             }
             list.Add(MakeListResponseCommand(row));

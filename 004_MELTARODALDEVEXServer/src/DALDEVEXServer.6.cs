@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.Security;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -162,16 +163,18 @@ namespace MELTARO.DALDEVEX.Server {
                             result.Append(CsvEscape(entry.GrandTotal.Value.ToString(CultureInfo.InvariantCulture)));
                         result.Append(";");
 
+                        var extras = new StringBuilder();
                         foreach (var extra in dynParams)
                         {
                             if (!ServerConstants.ParameterFormatOrder.Contains(extra.Key))
                             {
-                                result.Append(CsvEscape(extra.Key));
-                                result.Append("=");
-                                result.Append(CsvEscape(extra.Value));
-                                result.Append(" ");
+                                extras.Append(extra.Key);
+                                extras.Append("=");
+                                extras.Append(extra.Value);
+                                extras.Append(" ");
                             }
                         }
+                        result.Append(CsvEscape(extras));
 
                         result.Append("\r\n");
                         return new string[] {  result.ToString() };
@@ -209,9 +212,9 @@ namespace MELTARO.DALDEVEX.Server {
                         foreach (var extra in dynParams)
                         {
                             result.Append("<item type=\"");
-                            result.Append(extra.Key);
+                            result.Append(SecurityElement.Escape(extra.Key));
                             result.Append("\">");
-                            result.Append(CsvEscape(extra.Value));
+                            result.Append(SecurityElement.Escape(Convert.ToString(extra.Value)));
                             result.Append("</item>");
                         }
 
@@ -275,9 +278,9 @@ namespace MELTARO.DALDEVEX.Server {
                         foreach (var extra in dynParams)
                         {
                             result.Append("<td class=\"");
-                            result.Append(extra.Key);
+                            result.Append(WebUtility.HtmlEncode(extra.Key));
                             result.Append("\">");
-                            result.Append(CsvEscape(extra.Value));
+                            result.Append(WebUtility.HtmlEncode(Convert.ToString(extra.Value)));
                             result.Append("</td>");
 
                         }
@@ -306,6 +309,8 @@ namespace MELTARO.DALDEVEX.Server {
                     return "ATT";
                 case RegisterEntryType.KeyChange:
                     return "KEYCHANGE";
+                case RegisterEntryType.CreateCertRequest:
+                    return "CreateCert";
                 default:
                     return "UNKNOWN";
             }
@@ -313,7 +318,8 @@ namespace MELTARO.DALDEVEX.Server {
 
         private string CsvEscape(Object text)
         {
-            return Convert.ToString(text);
+            var value = Convert.ToString(text);
+            return value.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         private Command MakeListResponseCommand(string text)

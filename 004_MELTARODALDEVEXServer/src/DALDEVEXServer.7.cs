@@ -680,8 +680,10 @@ namespace MELTARO.DALDEVEX.Server
                 {
                     ExclusiveAddressUse = true
                 };
-                // old connections of the port (TIME_WAIT after a restart) must not keep it from listening again
-                rv.Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                // old connections of the port (TIME_WAIT after a restart) must not keep it from listening again;
+                // Windows refuses address reuse next to exclusive use
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    rv.Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
                 // begin listening
                 rv.Listener.Start();
@@ -717,6 +719,7 @@ namespace MELTARO.DALDEVEX.Server
                 {
                     OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "DALDEVEX_STARTUP_LISTENTIMEOUT",
                         "AccepterThread"));
+                    rv.Listener.Stop();
                     return null;
                 }
             }

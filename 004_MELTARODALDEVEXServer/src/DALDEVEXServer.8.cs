@@ -85,6 +85,7 @@ namespace MELTARO.DALDEVEX.Server {
 				var evt = new PackageRequestEventArgsV3
 				{
 					Package = args.Package,
+					PackageHash = args.PackageHash,
 				};
 				i(this, evt);
 				if (evt.Package != null) {

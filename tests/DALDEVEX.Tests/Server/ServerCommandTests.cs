@@ -5,7 +5,9 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using MELTARO.DALDEVEX.CloudClient;
+using MELTARO.DALDEVEX.Loader.Updater;
 using Universal.Crypto;
 using SequenceNumberIV = MELTARO.DALDEVEX.FileLayer.SequenceNumberIV;
 
@@ -189,6 +191,24 @@ namespace DALDEVEX.Tests.Server
                 string ok = c.Ask("LIST FORMAT=CSV TARGET=export.csv").Single();
                 Assert.Contains("in file export.csv", ok);
                 Assert.Contains(";TRA;", File.ReadAllText(Path.Combine(_host.Folder, "export.csv")));
+                Assert.StartsWith("OK", c.Ask("LIST FORMAT=XML SUM=ON TARGET=export.xml").Single());
+                string[] lines = File.ReadAllLines(Path.Combine(_host.Folder, "export.xml"));
+                Assert.Equal(new[] { "<list>", "</list>" }, new[] { lines.First(), lines.Last() });
+                Assert.Contains(lines, l => Regex.IsMatch(l, "^SUM T=[0-9.]+$"));
+            }
+        }
+
+        [Fact]
+        public void ListInXmlAndHtmlKeepsMarkupCharactersAsText()
+        {
+            using (var c = _host.Connect())
+            {
+                Assert.StartsWith("OK", c.Ask("TRA CI=1/1 TN=301 T=1.00 NOTE=\"Fish & Chips <2>\"").Single());
+                foreach (string format in new[] { "XML", "HTML" })
+                {
+                    var list = XDocument.Parse(string.Concat(c.Ask("LIST ROWS=1 FORMAT=" + format).Where(l => l.StartsWith("LIST ")).Select(l => l.Substring(5))));
+                    Assert.Equal("Fish & Chips <2>", list.Descendants().Single(e => (string)(e.Attribute("type") ?? e.Attribute("class")) == "NOTE").Value);
+                }
             }
         }
 
@@ -222,6 +242,18 @@ namespace DALDEVEX.Tests.Server
                 }
                 Assert.Equal("OK", c.Ask("DIAG PARTNER").Last());
                 Assert.StartsWith("OK", c.Ask("HEARTBEAT").Single());
+
+                // a second handler that leaves the package as it is keeps its hash
+                PackageRequestEventHandler keep = (s, e) => { };
+                ((IUpdateV3)_host.Server).SelfPackageRequest += keep;
+                try
+                {
+                    Assert.Contains(" VHASH=HASH ", c.Ask("HEARTBEAT SV=R9.9 SUBID=S1").Single());
+                }
+                finally
+                {
+                    ((IUpdateV3)_host.Server).SelfPackageRequest -= keep;
+                }
             }
         }
 
