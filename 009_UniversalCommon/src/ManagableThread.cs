@@ -10,7 +10,7 @@ namespace Universal.Common
         {
             _thread = new Thread(DoWork);
             _thread.Start();
-            while (!_thread.IsAlive) ;
+            while (!_thread.IsAlive && (_thread.ThreadState & ThreadState.Unstarted) != 0) ;
             return _thread;
         }
 

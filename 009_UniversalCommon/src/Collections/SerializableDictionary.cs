@@ -39,11 +39,12 @@ namespace Universal.Common.Collections {
             Type type = null;
 
             if (assemblyQualifiedName != null) {
-                type = Type.GetType(assemblyQualifiedName, true, true);
+                // only the declared type is read, the document does not choose another one
+                type = string.Equals(assemblyQualifiedName, typeof(T).AssemblyQualifiedName, StringComparison.OrdinalIgnoreCase) ? typeof(T) : null;
             }
 
             if (!typeof(T).IsAssignableFrom(type)) {
-                var errorMessage = string.Format("Unable to assign {0} from {1}", typeof(T), type);
+                var errorMessage = string.Format("Unable to assign {0} from {1}", typeof(T), assemblyQualifiedName);
                 throw new InvalidOperationException(errorMessage);
             }
 

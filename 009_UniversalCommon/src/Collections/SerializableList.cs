@@ -29,7 +29,8 @@ namespace Universal.Common.Collections
             Type t = null;
             if (typeName != null)
             {
-                t = Type.GetType(typeName, true, true);
+                // only the declared type is read, the document does not choose another one
+                t = string.Equals(typeName, typeof(TSomething).AssemblyQualifiedName, StringComparison.OrdinalIgnoreCase) ? typeof(TSomething) : null;
             }
 
             if (!typeof(TSomething).IsAssignableFrom(t))
@@ -39,7 +40,7 @@ namespace Universal.Common.Collections
                         CultureInfo.InvariantCulture,
                         "Unable to assign {0} from {1}",
                         typeof(TSomething),
-                        t);
+                        typeName);
                 throw new InvalidOperationException(e);
             }
 
@@ -96,7 +97,7 @@ namespace Universal.Common.Collections
 
         private static void WriteXmlOne<TSomething>(string tag, TSomething obj, XmlWriter writer)
         {
-            var type = obj.GetType();
+            var type = obj == null ? typeof(TSomething) : obj.GetType();
             var serializer = new SafeXmlSerializer(type);
             writer.WriteStartElement(tag);
             if (typeof(TSomething) != type)

@@ -15,6 +15,7 @@ namespace Universal.Common.Logging
         private LogSeverity _lastSeverity;
         private int _occuredBefore;
         private DateTimeOffset _lastCacheTime;
+        private volatile bool _stopped;
 
         public LogCache(int maxEqualEntries, TimeSpan cooldownTime, LogTarget baseTarget)
             : base(PassThroughNonNull(baseTarget).TargetType)
@@ -28,7 +29,7 @@ namespace Universal.Common.Logging
 
         private void AutoFlush()
         {
-            while (true)
+            while (!_stopped)
             {
                 lock (_mutex)
                 {
@@ -55,7 +56,7 @@ namespace Universal.Common.Logging
         {
             lock (_mutex)
             {
-                if (_lastMessage == message && _lastErrorCode == errorCode && _lastSeverity == severity)
+                if (_lastMessage == message && _lastErrorCode == errorCode && _lastSeverity == severity && _occuredBefore > 0)
                 {
                     _occuredBefore++;
                     if (_occuredBefore > _maxEqualEntries)
@@ -97,6 +98,11 @@ namespace Universal.Common.Logging
         protected override void DisposeManaged()
         {
             FlushOldLog();
+            lock (_mutex)
+            {
+                _stopped = true;
+                Monitor.PulseAll(_mutex);
+            }
             _baseTarget.Dispose();
         }
     }

@@ -25,7 +25,11 @@ namespace Universal.Common.Logging
         public Logger( bool noAutoTargets ) : this()
         {
             if( noAutoTargets )
+            {
+                foreach( var lt in _targets )
+                    lt.Dispose();
                 _targets.Clear();
+            }
         }
 
         /// <summary>

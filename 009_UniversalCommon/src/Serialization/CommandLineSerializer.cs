@@ -26,7 +26,7 @@ namespace Universal.Common.Serialization
             {
                 foreach (var keyValuePair in parameterOrder)
                 {
-                    if (keyValuePair.Value != null)
+                    if (keyValuePair.Value != null && !sorted.ContainsKey(keyValuePair.Value.Value))
                     {
                         sorted.Add(keyValuePair.Value.Value, keyValuePair.Key);
                     }
@@ -120,7 +120,7 @@ namespace Universal.Common.Serialization
             }
             else
             {
-                sv = value.ToString();
+                sv = value == null ? string.Empty : value.ToString();
             }
             if (sv.Contains("\"") || sv.Contains("\\") || sv.Contains(" ") || sv.Contains("="))
             {
@@ -149,7 +149,7 @@ namespace Universal.Common.Serialization
             {
                 foreach (var keyValuePair in parameterOrder)
                 {
-                    if (keyValuePair.Value != null)
+                    if (keyValuePair.Value != null && !sorted.ContainsKey(keyValuePair.Value.Value))
                     {
                         sorted.Add(keyValuePair.Value.Value, keyValuePair.Key);
                     }

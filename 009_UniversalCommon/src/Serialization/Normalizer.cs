@@ -201,7 +201,7 @@ namespace Universal.Common.Serialization
         {
             if (array == null)
             {
-                return string.Empty;
+                return string.Empty + Delimiter;
             }
             else
             {

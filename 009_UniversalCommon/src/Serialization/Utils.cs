@@ -262,8 +262,22 @@ namespace Universal.Common.Serialization
                 throw new InvalidOperationException("Positive Length expected");
             }
             var array = new byte[length];
-            stream.Read(array, 0, array.Length);
+            ReadFully(stream, array);
             return array;
+        }
+
+        private static void ReadFully(Stream stream, byte[] array)
+        {
+            var offset = 0;
+            while (offset < array.Length)
+            {
+                var n = stream.Read(array, offset, array.Length - offset);
+                if (n <= 0)
+                {
+                    throw new InvalidOperationException("unexpected end of stream");
+                }
+                offset += n;
+            }
         }
 
         private static void WriteByteArray(Stream stream, byte[] array)
@@ -275,14 +289,14 @@ namespace Universal.Common.Serialization
         private static int ReadInteger(Stream stream)
         {
             var arr = new byte[sizeof(int)];
-            stream.Read(arr, 0, sizeof(int));
+            ReadFully(stream, arr);
             return BitConverter.ToInt32(arr, 0);
         }
 
         private static uint ReadUInteger(Stream stream)
         {
             var arr = new byte[sizeof(uint)];
-            stream.Read(arr, 0, sizeof(uint));
+            ReadFully(stream, arr);
             return BitConverter.ToUInt32(arr, 0);
         }
 
@@ -322,14 +336,14 @@ namespace Universal.Common.Serialization
         private static long ReadLong(Stream stream)
         {
             var arr = new byte[sizeof(long)];
-            stream.Read(arr, 0, sizeof(long));
+            ReadFully(stream, arr);
             return BitConverter.ToInt64(arr, 0);
         }
 
         private static ulong ReadULong(Stream stream)
         {
             var arr = new byte[sizeof(ulong)];
-            stream.Read(arr, 0, sizeof(ulong));
+            ReadFully(stream, arr);
             return BitConverter.ToUInt64(arr, 0);
         }
 
@@ -352,6 +366,19 @@ namespace Universal.Common.Serialization
             if (type.IsClass)
             {
                 throw new InvalidOperationException("not a struct");
+            }
+
+            var nullableUnderlyingType = Nullable.GetUnderlyingType(type);
+            if (nullableUnderlyingType != null)
+            {
+                // the counterpart of Read<T> for nullable structs (NullableReadWrapper)
+                object boxed = value;
+                NullableWritePrefix(stream, boxed == null);
+                if (boxed != null)
+                {
+                    typeof(Utils).GetMethod("WriteStruct").MakeGenericMethod(nullableUnderlyingType).Invoke(null, new[] { stream, boxed });
+                }
+                return;
             }
 
             if (type == typeof(DateTimeOffset))

@@ -50,7 +50,7 @@ namespace Universal.Common.Streams
                 while (!_stopped)
                 {
                     int n = from.Read(buffer, 0, buffer.Length);
-                    if (n <= 0 || _stopped)
+                    if (n <= 0)
                     {
                         break;
                     }

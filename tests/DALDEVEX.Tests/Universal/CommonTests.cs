@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Xml.Serialization;
 using Universal.Common;
@@ -35,6 +36,7 @@ namespace DALDEVEX.Tests.Universal
             ms.WriteClass(new byte[] { 1, 2, 3 });
             ms.WriteClass<string>(null);
             ms.WriteDictionary<uint, BitArrayEx>(new Dictionary<uint, BitArrayEx> { { 7u, bits } });
+            ms.WriteDictionary<string, int?>(new Dictionary<string, int?> { { "a", 5 }, { "b", null } });
             ms.Position = 0;
 
             Assert.Equal(42, ms.Read<int>());
@@ -46,7 +48,27 @@ namespace DALDEVEX.Tests.Universal
             var back = ms.ReadDictionary<uint, BitArrayEx>()[7u];
             Assert.True(back.Get(3) && back.Get(393039) && !back.Get(4));
             Assert.Equal(2, back.CountSet());
+            var nullables = ms.ReadDictionary<string, int?>();
+            Assert.Equal(5, nullables["a"]);
+            Assert.Null(nullables["b"]);
             Assert.Equal(ms.Length, ms.Position);
+
+            // a stream that hands out one byte per read
+            var trickle = new TrickleStream(ms.ToArray());
+            Assert.Equal(42, trickle.Read<int>());
+            Assert.Equal(dto, trickle.Read<DateTimeOffset?>());
+        }
+
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] buffer) : base(buffer)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 1));
+            }
         }
 
         [Fact]
@@ -56,6 +78,7 @@ namespace DALDEVEX.Tests.Universal
             Assert.IsType<InvalidOperationException>(Assert.Throws<System.Reflection.TargetInvocationException>(() => new MemoryStream(new byte[] { 7 }).Read<int?>()).InnerException);
             Assert.IsType<InvalidOperationException>(Assert.Throws<System.Reflection.TargetInvocationException>(() => new MemoryStream(new byte[0]).Read<string>()).InnerException);
             Assert.Throws<InvalidOperationException>(() => new MemoryStream(new byte[] { 255, 9 }).ReadDictionary<int, int>());
+            Assert.Throws<InvalidOperationException>(() => new MemoryStream(new byte[] { 1, 2 }).Read<int>());
             Assert.Throws<InvalidOperationException>(() => new MemoryStream().WriteStruct("x"));
             Assert.Throws<NotImplementedException>(() => new MemoryStream().WriteStruct(1.5));
         }
@@ -66,7 +89,8 @@ namespace DALDEVEX.Tests.Universal
             var dto = new DateTimeOffset(2024, 1, 2, 3, 4, 5, TimeSpan.FromHours(1));
             string s = Normalizer.Normalize("7", false) + Normalizer.Normalize("two\nlines") + Normalizer.Normalize(12)
                        + Normalizer.Normalize((int?)null) + Normalizer.Normalize((int?)5) + Normalizer.Normalize(dto)
-                       + Normalizer.Normalize2(new byte[] { 9, 8 }) + Normalizer.Normalize2(null);
+                       + Normalizer.Normalize2(new byte[] { 9, 8 }) + Normalizer.Normalize2(null)
+                       + Normalizer.Normalize((byte[])null) + Normalizer.Normalize(3);
             int i = 0;
             Assert.Equal("7", Normalizer.DeNormalize(s, ref i, false));
             Assert.Equal("two\nlines", Normalizer.DeNormalize(s, ref i));
@@ -76,6 +100,8 @@ namespace DALDEVEX.Tests.Universal
             Assert.Equal(dto, Normalizer.DeNormalizeDateTimeOffset(s, ref i));
             Assert.Equal(new byte[] { 9, 8 }, Normalizer.DeNormalizeByteArray(s, ref i));
             Assert.Null(Normalizer.DeNormalizeByteArray(s, ref i));
+            Assert.Null(Normalizer.DeNormalizeByteArray(s, ref i));
+            Assert.Equal(3, Normalizer.DeNormalizeInt32(s, ref i));
             Assert.Equal(s.Length, i);
 
             Assert.Throws<ArgumentException>(() => Normalizer.Normalize("a\nb", false));
@@ -89,7 +115,7 @@ namespace DALDEVEX.Tests.Universal
             var values = new Dictionary<string, object>
             {
                 { "T", 12.50m }, { "TXT", "a \"b\"" }, { "D", new DateTimeOffset(2024, 3, 4, 5, 6, 7, 890, TimeSpan.FromHours(1)) },
-                { "^SQ", 5 }, { "SECRET", "x" }, { "EMPTY", "" }
+                { "^SQ", 5 }, { "SECRET", "x" }, { "EMPTY", "" }, { "NONE", null }
             };
             var order = new Dictionary<string, int?> { { "D", 1 }, { "T", 2 } };
             var sw = new StringWriter();
@@ -160,7 +186,7 @@ namespace DALDEVEX.Tests.Universal
             var h = new Holder
             {
                 Map = new SerializableDictionary<string, int> { { "a", 1 }, { "b", 0 } },
-                Items = new SerializableList<string> { "x", "y" },
+                Items = new SerializableList<string> { "x", null, "y" },
                 After = "end"
             };
             var ser = new SafeXmlSerializer(typeof(Holder)) { IndentOutput = true };
@@ -170,7 +196,7 @@ namespace DALDEVEX.Tests.Universal
             var back = (Holder)ser.Deserialize(ms);
             Assert.Equal(1, back.Map["a"]);
             Assert.Equal(0, back.Map["b"]);
-            Assert.Equal(new[] { "x", "y" }, back.Items);
+            Assert.Equal(new[] { "x", null, "y" }, back.Items);
             Assert.Equal("end", back.After);
         }
 
@@ -211,11 +237,24 @@ namespace DALDEVEX.Tests.Universal
             // after the cooldown the repeats are flushed
             Assert.True(SpinWait.SpinUntil(() => { lock (target.Lines) return target.Lines.Count == 2; }, 60000));
             Assert.Equal("Warning W1 disk low (occured 3 times)", target.Lines.Last());
+            logger.LogWarning("W1", "disk low"); // once more after the flush
             logger.LogError("E1", "failed");
             logger.Dispose();
-            Assert.Equal("Error E1 failed", target.Lines.Last());
+            Assert.Equal(new[] { "Warning W1 disk low", "Error E1 failed" }, target.Lines.Skip(2));
             Assert.True(target.Disposed);
             Assert.Throws<ArgumentNullException>(() => new LogCache(1, TimeSpan.Zero, null));
+
+            // a disposed cache is let go (its flush loop ends)
+            var weak = DisposedLogCache();
+            Assert.True(SpinWait.SpinUntil(() => { GC.Collect(); GC.WaitForPendingFinalizers(); return !weak.IsAlive; }, 10000));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference DisposedLogCache()
+        {
+            var cache = new LogCache(10, TimeSpan.FromSeconds(1), new ListTarget());
+            cache.Dispose();
+            return new WeakReference(cache);
         }
 
         private class CountingThread : ManagableThread
@@ -248,6 +287,12 @@ namespace DALDEVEX.Tests.Universal
             worker.WaitUntilStopped();
             Assert.False(t.IsAlive);
             Assert.True(worker.Rounds > 0);
+
+            // a worker that is done at once
+            var quick = new CountingThread();
+            quick.RequestStop();
+            var starts = System.Threading.Tasks.Task.Run(() => { for (int i = 0; i < 200; i++) quick.StartNewWorkerThread().Join(); });
+            Assert.True(starts.Wait(20000));
         }
 
         [Fact]
@@ -294,6 +339,28 @@ namespace DALDEVEX.Tests.Universal
                     peer.Close();
                     for (int i = 0; i < 50 && client.ActiveConnected(); i++) Thread.Sleep(100);
                     Assert.False(client.ActiveConnected());
+                }
+            }
+        }
+
+        [Fact]
+        public void StreamBridgeForwardsWhatItReadsAfterDispose()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var peer = new TcpClient(AddressFamily.InterNetwork))
+            {
+                peer.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (var client = listener.AcceptTcpClient())
+                {
+                    listener.Stop();
+                    var copy = new MemoryStream();
+                    var bridge = new StreamBridge(client.GetStream(), copy);
+                    bridge.Start();
+                    Thread.Sleep(200); // the pump waits in Read
+                    bridge.Dispose();
+                    peer.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
+                    Assert.True(SpinWait.SpinUntil(() => copy.Length == 3, 5000));
                 }
             }
         }
