@@ -107,10 +107,10 @@ namespace Universal.Configuration
 		{
 			try
 			{
-				var temp = ReadConfiguration(_configFile);
-
 				lock (_mutex)
 				{
+					// one read at a time, so an older read cannot overwrite a newer one
+					var temp = ReadConfiguration(_configFile);
 					_currentConfiguration = temp;
 				}
 
