@@ -552,37 +552,37 @@ namespace MELTARO.DALDEVEX.Common
         {
             while (_serial > SerialNumberMaxValue)
             {
-                _serial -= SerialNumberMaxValue;
+                _serial -= SerialNumberMaxValue + 1;
                 _day += 1;
             }
 
             while (_serial < 0)
             {
-                _serial += SerialNumberMaxValue;
+                _serial += SerialNumberMaxValue + 1;
                 _day -= 1;
             }
 
             while (_day > MaxDay)
             {
-                _day -= 30;
+                _day -= MaxDay;
                 _month += 1;
             }
 
             while (_day < 1)
             {
-                _day += 30;
+                _day += MaxDay;
                 _month -= 1;
             }
 
             while (_month > MaxMonth)
             {
-                _month -= 11;
+                _month -= MaxMonth;
                 _year += 1;
             }
 
             while (_month < 1)
             {
-                _month += 11;
+                _month += MaxMonth;
                 _year -= 1;
             }
         }

@@ -84,7 +84,10 @@ namespace MELTARO.DALDEVEX.Common
         {
             lock (_mutex)
             {
-                Monitor.Wait(_mutex, waitSpan);
+                if (!_forcedAbort)
+                {
+                    Monitor.Wait(_mutex, waitSpan);
+                }
             }
         }
 
@@ -99,7 +102,7 @@ namespace MELTARO.DALDEVEX.Common
             lock (_mutex)
             {
                 int timeoutRestWait = Math.Min((int)waitSpan.TotalMilliseconds, _startMilliSeconds + (int)_timeout.TotalMilliseconds - Environment.TickCount);
-                if (timeoutRestWait > 0)
+                if (timeoutRestWait > 0 && !_forcedAbort)
                 {
                     Monitor.Wait(_mutex, timeoutRestWait);
                 }

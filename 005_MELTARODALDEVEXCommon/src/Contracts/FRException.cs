@@ -62,11 +62,15 @@ namespace MELTARO.DALDEVEX.Common.Contracts
 
 		protected FRException(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
+			_errorVal = (FRError)info.GetValue("ErrorValue", typeof(FRError));
+			_errorMsg = (string[])info.GetValue("MessageArray", typeof(string[]));
 		}
 
 		public override void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			base.GetObjectData(info, context);
+			info.AddValue("ErrorValue", _errorVal);
+			info.AddValue("MessageArray", _errorMsg);
 		}
 
 		public override string ToString()

@@ -158,6 +158,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             {
                 return "\"\"";
             }
+            value = value.Replace('\r', ' ').Replace('\n', ' ');
             if (QuotedKeys.Contains(key))
             {
                 return IsQuotedString(value) ? value : Quote(value);

@@ -556,6 +556,8 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             command.SetParameter(prms);
 
+            nextIndex = index;
+
             return command;
         }
 
@@ -691,6 +693,8 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             }
 
             command.SetParameter(prms);
+
+            nextIndex = index;
 
             return command;
         }
@@ -1444,7 +1448,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 }
                 else if (ParseString("%TS",line,ref localIndex))
                 {
-                    sb.Append(DateTime.Now.ToString("yyyyMMdd-hhmmss"));
+                    sb.Append(DateTime.Now.ToString("yyyyMMdd-HHmmss"));
                     parsed = true;
                 }
             } while (parsed);
@@ -1495,7 +1499,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static CommandParameter ParseReferParam(string line, ref int nextIndex, out string error)
         {
             CommandParameter param = ParseFiscalParameter(line, ref nextIndex, out error);
-            if (param != null)
+            if (param != null || error != null)
             {
                 return param;
             }
@@ -2744,18 +2748,20 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
         private static CommandParameter ParseFiscalParameter(string text, ref int nextIndex, out string error)
         {
-            if (!ParseString(ClientConstants.PARAM_FN, text, ref nextIndex))
+            int localIndex = nextIndex;
+            if (!ParseString(ClientConstants.PARAM_FN, text, ref localIndex))
             {
                 error = null;
                 return null;
             }
 
-            if (!ParseEquals(text, ref nextIndex))
+            if (!ParseEquals(text, ref localIndex))
             {
                 error = null;
                 return null;
             }
 
+            nextIndex = localIndex;
             string fn = ParseFiscalNumber(text, ref nextIndex, out error);
 
             if (fn == null)
@@ -2790,18 +2796,20 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
         private static CommandParameter ParseTargetFiscalParameter(string text, ref int nextIndex, out string error)
         {
-            if (!ParseString("TFN", text, ref nextIndex))
+            int localIndex = nextIndex;
+            if (!ParseString("TFN", text, ref localIndex))
             {
                 error = null;
                 return null;
             }
 
-            if (!ParseEquals(text, ref nextIndex))
+            if (!ParseEquals(text, ref localIndex))
             {
                 error = null;
                 return null;
             }
 
+            nextIndex = localIndex;
             string fn = ParseFiscalNumber(text, ref nextIndex, out error);
 
             if (fn == null)
@@ -3007,6 +3015,11 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             string nlen = ParseNzNumber(text, ref localIndex);
 
             nextIndex = localIndex;
+
+            if (nlen == null)
+            {
+                return null;
+            }
 
             return new CommandParameter("BIN", nlen);
         }

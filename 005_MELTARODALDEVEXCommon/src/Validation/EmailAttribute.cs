@@ -11,7 +11,7 @@ namespace MELTARO.DALDEVEX.Common.Validation
     public sealed class EmailAttribute : ValidationAttribute
     {
         #region University of Texas email validation
-        private const string EmailRegExSimple = @"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+(?:[A-Za-z]{2}|com|org|net|edu|gov|mil|biz|info|mobi|name|aero|asia|jobs|museum)\b";
+        private const string EmailRegExSimple = @"^[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+(?:[A-Za-z]{2}|com|org|net|edu|gov|mil|biz|info|mobi|name|aero|asia|jobs|museum)\b\z";
         #endregion
 
         #region Attribute parameter
@@ -31,7 +31,7 @@ namespace MELTARO.DALDEVEX.Common.Validation
         /// <summary>
         /// Precompiled regular expression to speedup validation for configuration parameter
         /// </summary>
-        private readonly Regex _precompiledRegex = new Regex(EmailRegExSimple);
+        private readonly Regex _precompiledRegex = new Regex(EmailRegExSimple, RegexOptions.IgnoreCase);
         #endregion
         #region Parameterconstructor
         public EmailAttribute(bool allowEmpty)

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -92,6 +94,8 @@ namespace DALDEVEX.Tests.Common
         {
             Assert.True(new EmailAttribute().IsValid("john.doe@example.com"));
             Assert.False(new EmailAttribute().IsValid("john.doe.example.com"));
+            Assert.False(new EmailAttribute().IsValid("mail to john.doe@example.com"));
+            Assert.True(new EmailAttribute().IsValid("John.Doe@Example.com"));
             Assert.False(new EmailAttribute().IsValid(null));
             Assert.True(new EmailAttribute(true).IsValid(" "));
         }
@@ -157,6 +161,14 @@ namespace DALDEVEX.Tests.Common
             Assert.Contains("Error: RAN locked.", text);
             Assert.Contains("Parameter 1: p1", text);
             Assert.Contains("Parameter 2: p2", text);
+            using (var stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, ex);
+                stream.Position = 0;
+                var back = (FRException)new BinaryFormatter().Deserialize(stream);
+                Assert.Equal(FRError.RANLocked, back.ErrorValue);
+                Assert.Equal(ex.MessageArray, back.MessageArray);
+            }
         }
     }
 }

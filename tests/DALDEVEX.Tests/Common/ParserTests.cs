@@ -32,6 +32,16 @@ namespace DALDEVEX.Tests.Common
         }
 
         [Fact]
+        public void ParsesAttachAndReferParametersStartingLikeFiscalNumber()
+        {
+            var att = Parser.ParseClientCommand("ATT FNX=1 FN=" + Fn(3) + " AT=1 BIN=3\r\n", out _);
+            var refer = Parser.ParseClientCommand("REF TFNX=1 FN=" + Fn(3) + "\r\n", out _);
+
+            Assert.Equal(new[] { "FNX", "FN", "AT", "BIN" }, att.Parameters.Select(x => x.Key));
+            Assert.Equal(new[] { "TFNX", "FN" }, refer.Parameters.Select(x => x.Key));
+        }
+
+        [Fact]
         public void ParsesGetKeyAsGetKey()
         {
             var cmd = Parser.ParseClientCommand("GETKEY SQ=1\r\n", out _);
@@ -84,6 +94,7 @@ namespace DALDEVEX.Tests.Common
                                 new CommandParameter(":", "restart needed")
                             });
             ok.Parameters.Add(new CommandParameter("CIP", "K*"));
+            ok.Parameters.Add(new CommandParameter("TX", "line 1\r\nline 2"));
             var stats = new Command { Code = "STATS", Subcode = "STATS", Text = "completed" };
             var empty = new Command { Code = ":", Text = "" };
             var greeting = Command.GenerateGreeting(Rn);
