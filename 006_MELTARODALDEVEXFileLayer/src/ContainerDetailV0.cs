@@ -702,6 +702,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                         pre3M3 += int.Parse(pre3M2.Substring(5, 2)) * 100;
                         pre3M3 += int.Parse(pre3M2.Substring(8, 2));
                         _controlParameters["D"] = pre3M3;
+                        InvalidateSignature();
                     }
                 }
             }

@@ -902,7 +902,8 @@ namespace MELTARO.DALDEVEX.FileLayer
 
             if (IsSealed)
             {
-                return decryptionEngine.Decrypter.Decrypt(GetEncryptedBinary(), decryptionEngine.IVGenerator.Generate());
+                return CryptoHelper.Decrypt(decryptionEngine.IVGenerator, decryptionEngine.Decrypter, GetEncryptedBinary(),
+                    EntryType == ContainerDetailTypeConstants.KeyInfoDetail ? KeyDetailsV4.UnencryptedLength : 0);
             }
 
             byte[] data;
@@ -936,6 +937,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                         n += (int.Parse(s.Substring(8, 2)));
 
                         _controlParameters["D"] = n;
+                        InvalidateSignature();
                     }
                 }
             }

@@ -430,7 +430,8 @@ namespace MELTARO.DALDEVEX.FileLayer
                 throw new ArgumentNullException("decryptionEngine");
 
             if (IsSealed)
-                return decryptionEngine.Decrypter.Decrypt(_data.GetEncryptedBinary(), decryptionEngine.IVGenerator.Generate());
+                return CryptoHelper.Decrypt(decryptionEngine.IVGenerator, decryptionEngine.Decrypter, _data.GetEncryptedBinary(),
+                    EntryType == ContainerDetailTypeConstants.KeyInfoDetail ? MELTARO.DALDEVEX.Common.Crypto.KeyDetailsV4.UnencryptedLength : 0);
             else
             {
                 var result = _data.GetEncryptedBinary();

@@ -313,7 +313,7 @@ namespace MELTARO.DALDEVEX.FileLayer
         public virtual void DumpLayout()
         {
             Console.WriteLine("=== File Layout  in Memory");
-            Console.WriteLine("DynamicPartStartPosition : {0:20} {1:20}", 0, DynamicPartStartPosition);
+            Console.WriteLine("DynamicPartStartPosition : {0,20} {1,20}", 0, DynamicPartStartPosition);
             // ReSharper disable once LoopCanBeConvertedToQuery
             foreach (var kv in _containerDetails)
             {
@@ -342,7 +342,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                     MemoryStream ms = new MemoryStream();
                     kv.Value.Serialize(ms);
                     ms.Position = 0;
-                    if (fs.Position + ms.Length >= maxfilesize)
+                    if (fs.Position + ms.Length > maxfilesize)
                         fs.Seek(DynamicPartStartPosition, SeekOrigin.Begin);
                     ms.CopyTo(fs);
                 }
@@ -732,6 +732,8 @@ namespace MELTARO.DALDEVEX.FileLayer
             int endoffile = MaxFileSize - this.DynamicPartStartPosition - 1;
             if (goesTo > endoffile)
             {
+                if (buffer.Length - 1 > endoffile)
+                    return null; // does not fit even into the empty ring
                 var firstEntry = GetFirstValidatedEntry();
                 while ((firstEntry != null) && (firstEntry.StartPosition >= startsAt))
                 {

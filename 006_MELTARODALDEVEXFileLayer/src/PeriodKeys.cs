@@ -68,7 +68,10 @@ namespace MELTARO.DALDEVEX.FileLayer
         public void Serialize(System.IO.Stream stream)
         {
             var serializer = new SafeXmlSerializer(_data.GetType());
-            serializer.Serialize(stream, _data);
+            lock (_mutex)
+            {
+                serializer.Serialize(stream, _data);
+            }
         }
 
         public void Deserialize(System.IO.Stream stream)
@@ -185,7 +188,11 @@ namespace MELTARO.DALDEVEX.FileLayer
 
         public void Clear()
         {
-            _data.Clear();
+            lock (_mutex)
+            {
+                _data.Clear();
+                _cachedDataKeys.Clear();
+            }
         }
     }
 }

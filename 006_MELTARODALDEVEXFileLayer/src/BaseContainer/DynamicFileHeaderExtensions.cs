@@ -42,7 +42,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
                 throw new InvalidOperationException("reading DynamicHeader failed due to lack of bytes");
             }
             var length = BitConverter.ToInt32(dataLength, 0);
-            if (length > maxLength - 4) {
+            if (length < 0 || length > maxLength - 4) {
                 throw new InvalidOperationException("reading DynamicHeader failed due to corrupt data (initBytesLength)");
             }
             dataLength = new byte[length];

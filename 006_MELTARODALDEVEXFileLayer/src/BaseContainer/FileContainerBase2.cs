@@ -890,6 +890,10 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
 
             // create record from new event structure
             FileRecord fileRecord = new FileRecord(ea.Data1, ea.Data2, ea.Data3);
+            if (fileRecord.FileDataLength > _maxRecordSize) {
+                // the reader refuses such a record, so it is never written
+                return new RecordOperation { Reason = RecordOperation.Reasons.InterferesWithNotKillableEntry };
+            }
 
             if (ea.ReassignSequenceNumber) {
                 // if record should be reasqu, then asqn is not based in lss, it is based in perhaps presigned record
@@ -923,6 +927,10 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             // check if an endless going rec occurs, if yes throw old items away and start over
             uint localMaxDataFileLengthMinSize = MaxFileSize - this._dynamicPartStartPosition - 1;
             if (lastWritePosition > localMaxDataFileLengthMinSize) {
+                if (recordBuffer.Length - 1 > localMaxDataFileLengthMinSize) {
+                    // does not fit even into the empty ring
+                    return new RecordOperation { Reason = RecordOperation.Reasons.InterferesWithNotKillableEntry };
+                }
 
                 var startwritepostem = startWritePosition;
                 RemoveFirstCommittedAsLong(first => first.Position >= startwritepostem);

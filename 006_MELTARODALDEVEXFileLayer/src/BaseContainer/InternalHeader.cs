@@ -119,6 +119,9 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
         public void Reset()
         {
             FirstPosition = 0;
+            LastWriteTimeStamp = default(DateTimeOffset);
+            _lastAddedSequenceNumber = 0;
+            _lastCommittedSequenceNumber = 0;
             HasLastAddedSequenceNumberSet = false;
             HasLastCommittedSequenceNumberSet = false;
             FirstHashingLeafEndIndex = uint.MaxValue;

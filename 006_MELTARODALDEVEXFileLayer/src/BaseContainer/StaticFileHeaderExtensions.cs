@@ -24,7 +24,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
                 throw new InvalidOperationException("reading StaticHeader failed due to lack of bytes");
             }
             var length = BitConverter.ToInt32(dataLength, 0);
-            if (length > maxLength - 4) {
+            if (length < 0 || length > maxLength - 4) {
                 throw new InvalidOperationException("data Length hexceeded max length of StaticHeader");
             }
             dataLength = new byte[length];

@@ -140,7 +140,11 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public IDictionary<int, BitArrayEx> FiscalNumberGenerationHistory
         {
             get => _fiscalNumberGenerationHistory;
-            set => _fiscalNumberGenerationHistory = value;
+            set
+            {
+                _fiscalNumberGenerationHistory = value;
+                InvalidateSignature();
+            }
         }
 
         string IDynamicFilePropertiesV3.HashSignatureString => base.HashSignatureString;

@@ -227,7 +227,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
             else
             {
                 var difftime = current.LocalSystemTimeStamp - old.LocalSystemTimeStamp;
-                var expectStartUp = (int)(old.StartupTime + difftime.TotalMilliseconds);
+                var expectStartUp = unchecked((int)(old.StartupTime + (long)difftime.TotalMilliseconds)); // the tick counter wraps
                 var deviation = Math.Abs(current.StartupTime - expectStartUp);
                 if (deviation > TimeDeviationWarningLevel.TotalMilliseconds)
                 {

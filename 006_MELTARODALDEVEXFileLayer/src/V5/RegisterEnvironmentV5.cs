@@ -178,7 +178,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
             else
             {
                 TimeSpan deltaTS2 = current.LocalSystemTimeStamp - old.LocalSystemTimeStamp;
-                int expectedST = (int)(old.StartupTime + deltaTS2.TotalMilliseconds);
+                int expectedST = unchecked((int)(old.StartupTime + (long)deltaTS2.TotalMilliseconds)); // the tick counter wraps
                 int deviation = Math.Abs(current.StartupTime - expectedST);
                 if (deviation > TimeDeviationWarningLevel.TotalMilliseconds)
                 {

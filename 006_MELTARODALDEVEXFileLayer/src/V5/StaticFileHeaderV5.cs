@@ -161,7 +161,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
         public byte[] CompanyPublicCertificate
         {
             get { return _companyPublicCertificate; }
-            set { _companyPublicCertificate = value; InvalidateSignature(); }
+            set { _companyPublicCertificate = value; _companyPublicProvider = null; InvalidateSignature(); }
         }
     }
 }

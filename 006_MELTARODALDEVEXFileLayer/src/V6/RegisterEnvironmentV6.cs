@@ -212,7 +212,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
                 // Prüfe auf Manipulation des Systemtimers
 
                 var diff = current.LocalSystemTimeStamp - old.LocalSystemTimeStamp;
-                var expectedStartupTime = (int)(old.StartupTime + diff.TotalMilliseconds);
+                var expectedStartupTime = unchecked((int)(old.StartupTime + (long)diff.TotalMilliseconds)); // the tick counter wraps
                 var timeDeviation = Math.Abs(current.StartupTime - expectedStartupTime);
 
                 if (timeDeviation > TimeDeviationWarningLevel.TotalMilliseconds) {

@@ -220,6 +220,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
       set
       {
         _companyPublicCertificate = value;
+        _companyPublicProvider = null;
         InvalidateSignature();
       }
     }

@@ -97,6 +97,9 @@ namespace DALDEVEX.Tests.FileLayer
             loaded.Deserialize(file);
             Assert.Equal(k13, loaded.GetKeyDetails(Rn, Period, 13));
             Assert.Equal(k11, loaded.GetKeyDetails(Rn, 0, 11)); // period 0: the first period that knows the SQ
+
+            loaded.Clear();
+            Assert.Null(loaded.GetKeyDetails(Rn, Period, 13));
         }
 
         [Fact]

@@ -203,6 +203,19 @@ namespace DALDEVEX.Tests.FileLayer
         }
 
         [Fact]
+        public void RecordAboveMaxRecordSize_IsRefused()
+        {
+            HealthCode health;
+            using (var store = Reopen(out health))
+            {
+                store.MaxRecordSize = 100;
+                Assert.Equal(RecordOperation.Reasons.Added, store.AddRecord(new byte[60], null, null).Reason);
+                Assert.NotEqual(RecordOperation.Reasons.Added, store.AddRecord(new byte[60], new byte[60], null).Reason);
+                Assert.Equal(1u, store.RecordCount);
+            }
+        }
+
+        [Fact]
         public void DamagedMirror_IsSetAsideAndTheHealthyCopyUsed()
         {
             HealthCode health;

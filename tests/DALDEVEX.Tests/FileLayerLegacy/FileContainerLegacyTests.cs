@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using MELTARO.DALDEVEX.FileLayer;
 using MELTARO.DALDEVEX.FileLayer.V3;
@@ -9,6 +10,8 @@ using MELTARO.DALDEVEX.FileLayer.V4;
 using MELTARO.DALDEVEX.FileLayer.V5;
 using MELTARO.DALDEVEX.FileLayer.V6;
 using MELTARO.DALDEVEX.FileLayer.V7;
+using Universal.Common.Collections;
+using Universal.Crypto;
 using Xunit;
 
 namespace DALDEVEX.Tests.FileLayerLegacy
@@ -200,6 +203,71 @@ namespace DALDEVEX.Tests.FileLayerLegacy
         }
 
         private const int StaticAndDynamicHeaderSize = 2 + StaticFileHeaderV7.MaxLength + DynamicFileHeaderV7.MaxLength;
+
+        [Fact]
+        public void V7_RewriteKeepsAnEntryThatEndsAtTheMaximumFileSize()
+        {
+            TimeSpan throttling;
+            byte[] key;
+            using (var fc = OpenV7(PathOf("keys.xml"), PathOf("reg.dat")))
+            {
+                Assert.Equal(HealthCode.Healthy, fc.ReadFromFile(Init));
+                fc.AddDetailEntry(Sale("1", 1m), null, null, null, false, out throttling, out key);
+                fc.MaxFileSize = StaticAndDynamicHeaderSize + (int)fc.GetDetail(1).LastPosition + 1;
+                fc.Rewrite();
+            }
+            using (var fc = OpenV7(PathOf("keys.xml"), PathOf("reg.dat")))
+            {
+                Assert.Equal(HealthCode.Healthy, fc.ReadFromFile(null));
+                Assert.Equal("1", fc.GetDetail(1).GetDecryptedParametersCloned(fc.GetDecryption("R1", 0, 1))["TN"]);
+            }
+        }
+
+        [Fact]
+        public void DetailV5_KeyInfoBinaryDecryptsAndVerifyKeepsLengthAndSignature()
+        {
+            TimeSpan throttling;
+            byte[] key;
+            var packed = Enumerable.Range(1, 40).Select(i => (byte)i).ToArray();
+            using (var fc = new FileContainerV6())
+            {
+                Prepare(fc);
+                var sq = fc.AddDetailEntry(new Dictionary<string, object> { { "^ET", ContainerDetailTypeConstants.KeyInfoDetail } },
+                    null, null, packed, false, out throttling, out key).Last();
+                Assert.Equal(packed, fc.GetDetail(sq).GetDecryptedBinary(fc.GetDecryption("R1", 0, sq)));
+            }
+
+            var detail = new ContainerDetailV5();
+            detail.AddParameter("^ET", 1, null);
+            detail.AddParameter("^RT", DateTimeOffset.Now, null);
+            detail.AddParameter("D", "2026-12-11", null);
+            detail.Seal((EncryptionEngine)null);
+            Assert.NotNull(detail.HashSignatureString);
+            Assert.True(detail.Verify()); // takes the old text date as a number
+            var length = detail.SerializedLength;
+            var ms = new MemoryStream();
+            detail.Serialize(ms);
+            Assert.Equal(ms.Length, length);
+            Assert.Equal(ContainerDetailV5.Deserialize(new MemoryStream(ms.ToArray()), null).HashSignatureString, detail.HashSignatureString);
+        }
+
+        [Fact]
+        public void LegacyHeaders_FollowTheirChanges()
+        {
+            var dyn = new DynamicFileHeaderV3 { FiscalNumberGenerationHistory = new Dictionary<int, BitArrayEx>() };
+            var signature = dyn.HashSignatureString;
+            dyn.FiscalNumberGenerationHistory = new Dictionary<int, BitArrayEx> { { 1, new BitArrayEx() } };
+            Assert.NotEqual(signature, dyn.HashSignatureString);
+
+            Func<string, byte[]> certificate = cn => CertificateManager.CreateCompanyCertificate(null, cn, "MELTARO", DateTime.UtcNow.AddDays(-1),
+                DateTime.UtcNow.AddYears(1), null, false, CertificateManager.SupportedKeyLength.OneThousand, null).RawData;
+            var second = certificate("Company B");
+            var stat = new StaticFileHeaderV5 { CompanyPublicCertificate = certificate("Company A") };
+            Assert.NotNull(stat.CompanyPublic);
+            stat.CompanyPublicCertificate = second;
+            Assert.Equal(((RSACryptoServiceProvider)new X509Certificate2(second).PublicKey.Key).ExportParameters(false).Modulus,
+                stat.CompanyPublic.ExportParameters(false).Modulus);
+        }
 
         [Fact]
         public void DamagedMirrorIsRenamedAndHealthyOneUsed_UnknownVersionIsAMismatch()
