@@ -356,7 +356,7 @@ namespace MELTARO.DALDEVEX.Register
 				}
 				else
 				{
-					RegisterFileStore store;
+					RegisterFileStore store = null;
 					HealthCode health;
 					try
 					{
@@ -369,6 +369,10 @@ namespace MELTARO.DALDEVEX.Register
 					}
 					catch (Exception ex)
 					{
+						if (store != null)
+						{
+							store.Dispose();
+						}
 						OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Error, "REGFILE_OPEN", ex.Message));
 						SetActiveState(RegisterState.Stopped);
 						return false;

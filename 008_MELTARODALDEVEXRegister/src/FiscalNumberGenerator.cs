@@ -178,7 +178,7 @@ namespace MELTARO.DALDEVEX.Register
                     // find newest day code
                     if (_historyStore.Count > 0)
                     {
-                        uint oldest = _historyStore.Keys.Max();
+                        uint oldest = _historyStore.Keys.OrderBy(k => FromDayCode(k, DateTimeKind.Utc)).Last();
                         DateTime oldestDateTime = FromDayCode(oldest, DateTimeKind.Utc).AddDays(-_maxDaysBack);
                         DateTime dateTime = new DateTime(year, month, day, 0, 0, 0, 0, DateTimeKind.Utc);
 
@@ -296,7 +296,7 @@ namespace MELTARO.DALDEVEX.Register
             {
                 while (_historyStore.Count > _maxDaysBack + 1)
                 {
-                    uint oldest = _historyStore.Keys.Min();
+                    uint oldest = _historyStore.Keys.OrderBy(k => FromDayCode(k, DateTimeKind.Utc)).First();
 
                     _historyStore.Remove(oldest);
                 }
@@ -311,9 +311,10 @@ namespace MELTARO.DALDEVEX.Register
             uint month = (dayCode % 10000) / 100;
             uint day = dayCode % 100;
 
-            // the day code holds the last digit of the year: take the latest such year not after this one
-            int fullYear = DateTime.UtcNow.Year / 10 * 10 + (int)year;
-            if (fullYear > DateTime.UtcNow.Year)
+            // the day code holds the last digit of the year: take the latest such year not after tomorrow's (a local date may be ahead of UTC)
+            int thisYear = DateTime.UtcNow.AddDays(1).Year;
+            int fullYear = thisYear / 10 * 10 + (int)year;
+            if (fullYear > thisYear)
             {
                 fullYear -= 10;
             }
@@ -403,7 +404,10 @@ namespace MELTARO.DALDEVEX.Register
 
                 FiscalNumber fn = new FiscalNumber(fiscalNumber);
 
-                _historyStore[fn.DayCode].Set(fn.Serial, false);
+                if (_historyStore.TryGetValue(fn.DayCode, out BitArrayEx history))
+                {
+                    history.Set(fn.Serial, false);
+                }
             }
         }
 

@@ -312,5 +312,18 @@ namespace DALDEVEX.Tests.Register
                 Assert.Equal(RegisterResponseKind.Success, core.GetDecryptedDetailData(1).Kind);
             }
         }
+
+        [Fact]
+        public void Fiscal_number_history_keeps_the_newest_days_across_a_decade_change()
+        {
+            // day codes hold the year's last digit: 9 (Dec 31) and 0 (Jan 1, 2) of the latest decade change
+            int year = DateTime.UtcNow.AddDays(1).Year / 10 * 10;
+            var generator = new FiscalNumberGenerator(1, null);
+            Assert.NotNull(generator.Generate(RegisterNumber, year - 1, 12, 31));
+            Assert.NotNull(generator.Generate(RegisterNumber, year, 1, 1));
+            Assert.NotNull(generator.Generate(RegisterNumber, year, 1, 2));
+            Assert.Equal(new uint[] { 101, 102 }, generator.HistoryCopy().Keys.OrderBy(k => k));
+            Assert.Throws<InvalidOperationException>(() => generator.Generate(RegisterNumber, year - 1, 12, 31));
+        }
     }
 }
