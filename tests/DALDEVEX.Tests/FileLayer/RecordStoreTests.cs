@@ -11,7 +11,7 @@ using Xunit;
 namespace DALDEVEX.Tests.FileLayer
 {
     /// <summary>
-    /// A record store as 008 builds it: FileContainerBase2 with the V7 headers as static and dynamic header.
+    /// A record store as the Register builds it: FileContainerBase2 with the V7 headers as static and dynamic header.
     /// </summary>
     public class RecordStoreTests : IDisposable
     {

@@ -10,7 +10,7 @@ namespace DALDEVEX.Tests.Universal
         [Fact]
         public void SystemEnvironmentLoadedByName()
         {
-            // the same late binding as 006 RegisterEnvironmentV7 uses
+            // the same late binding as the FileLayer's RegisterEnvironmentV7 uses
             var type = Assembly.Load("Linux").GetType("Universal.Linux.SystemEnvironment", true, true);
             var result = (Dictionary<string, object>)type.GetMethod("ReadSystemEnvironment").Invoke(null, new object[0]);
             Assert.Equal(Environment.ProcessorCount, result["ProcessorCount"]);
