@@ -19,7 +19,7 @@ namespace DALDEVEX.Tests.FileLayerLegacy
 #pragma warning disable CS0618 // the legacy containers are obsolete by design
     public class FileContainerLegacyTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "h7fc" + Guid.NewGuid().ToString("N"));
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "daldevex-legacy-" + Guid.NewGuid().ToString("N"));
 
         public FileContainerLegacyTests()
         {

@@ -25,7 +25,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 	public sealed class CloudStandInFixture : IDisposable
 	{
 		public readonly CloudStandIn Cloud = new CloudStandIn();
-		public readonly string KeyFolder = Path.Combine(Path.GetTempPath(), "daldevex-h8-keys-" + Guid.NewGuid().ToString("N"));
+		public readonly string KeyFolder = Path.Combine(Path.GetTempPath(), "daldevex-cloud-keys-" + Guid.NewGuid().ToString("N"));
 		public readonly byte[] Package = Encoding.ASCII.GetBytes("update package R9.1");
 		public readonly string Address;
 		private readonly IDisposable _host;
@@ -51,7 +51,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 	public class RegisterCloudTests : IClassFixture<CloudStandInFixture>, IDisposable
 	{
 		private readonly CloudStandInFixture _fixture;
-		private readonly string _folder = Path.Combine(Path.GetTempPath(), "daldevex-h8-" + Guid.NewGuid().ToString("N"));
+		private readonly string _folder = Path.Combine(Path.GetTempPath(), "daldevex-cloud-" + Guid.NewGuid().ToString("N"));
 		private int _registers;
 
 		public RegisterCloudTests(CloudStandInFixture fixture)

@@ -8,7 +8,7 @@ namespace DALDEVEX.Tests.Universal
 {
     public class ConfigurationTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "h1cfg" + Guid.NewGuid().ToString("N"));
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "daldevex-config-" + Guid.NewGuid().ToString("N"));
 
         public ConfigurationTests()
         {
