@@ -1,4 +1,13 @@
-using MELTARO.DALDEVEX.Common.Protocol;using System;using System.Collections.Generic;using System.Globalization;using System.IO;using System.Linq;using System.Text;using System.Xml;using Universal.Common;using Universal.Common.Serialization;
+using MELTARO.DALDEVEX.Common.Protocol;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Universal.Common;
+using Universal.Common.Serialization;
 
 namespace MELTARO.Agent.FR.Declarations
 {
