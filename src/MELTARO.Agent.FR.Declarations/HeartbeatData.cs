@@ -254,7 +254,7 @@ namespace MELTARO.Agent.FR.Declarations
         {
             var sb = new StringBuilder();
 
-            sb.Append(Normalizer.Normalize(DefaultDataVersion.ToString(), false));
+            sb.Append(Normalizer.Normalize(DefaultDataVersion, false));
             sb.Append(Normalizer.Normalize(CurrentSystemTime));
             sb.Append(Normalizer.Normalize(PackageVersion, false));
             sb.Append(Normalizer.Normalize(QueueLength));
