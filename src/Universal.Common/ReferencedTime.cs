@@ -88,8 +88,7 @@ namespace Universal.Common
                         var dtc = new DateTime(p.Year, p.Month, p.Day, p.Hour, p.Minute, p.Second, 0,
                                                DateTimeKind.Utc);
                         var dtr = TimeZoneInfo.ConvertTimeFromUtc(dtc, _activeTimeZone);
-                        var everythingOk = new DateTimeOffset(dtr, _activeTimeZone.GetUtcOffset(dtr));
-                        return everythingOk;
+                        return new DateTimeOffset(dtr, _activeTimeZone.GetUtcOffset(dtr));
                     }
                     DateTime dt = _localSystem.Now.UtcDateTime;
                     dt = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, 0,

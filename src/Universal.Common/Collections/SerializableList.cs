@@ -44,8 +44,7 @@ namespace Universal.Common.Collections
                 throw new InvalidOperationException(e);
             }
 
-            TSomething result;
-            result = default(TSomething);
+            var result = default(TSomething);
             reader.ReadStartElement(tag);
 
             if (t != null)

@@ -88,8 +88,7 @@ namespace Universal.Common.Logging
             {
                 if (_occuredBefore > 1)
                 {
-                    string x = _lastMessage + " (occured " + _occuredBefore + " times)";
-                    _baseTarget.Log(x, _lastErrorCode, _lastSeverity);
+                    _baseTarget.Log(_lastMessage + " (occured " + _occuredBefore + " times)", _lastErrorCode, _lastSeverity);
                     _occuredBefore = 0;
                 }
             }

@@ -224,8 +224,7 @@ namespace Universal.Common.Serialization
             }
             try
             {
-                var result = Convert.FromBase64String(asString);
-                return result;
+                return Convert.FromBase64String(asString);
             }
             catch (FormatException)
             {

@@ -239,8 +239,7 @@ namespace Universal.Common.Serialization
         private static string ReadString(Stream stream)
         {
             var array = ReadByteArray(stream);
-            var s = Encoding.UTF8.GetString(array);
-            return s;
+            return Encoding.UTF8.GetString(array);
         }
 
         private static void WriteStringNullable(Stream stream, string s)
@@ -535,8 +534,7 @@ namespace Universal.Common.Serialization
                 arr[i] = ReadULong(stream);
             }
 
-            var result = new BitArrayEx(arr);
-            return result;
+            return new BitArrayEx(arr);
         }
 
         public static void WriteClassNotNullable<T>(Stream stream, T value) where T : class
