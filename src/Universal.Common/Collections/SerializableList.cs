@@ -115,10 +115,10 @@ namespace Universal.Common.Collections
                 throw new ArgumentNullException("writer");
             }
 
-            foreach (var key in this)
+            foreach (var item in this)
             {
                 writer.WriteStartElement("item");
-                WriteXmlOne("value", key, writer);
+                WriteXmlOne("value", item, writer);
                 writer.WriteEndElement();
             }
         }

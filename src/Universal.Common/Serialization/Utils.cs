@@ -30,14 +30,14 @@ namespace Universal.Common.Serialization
             return ByteConvert(dto == null ? "" : dto.Value.ToString("o"));
         }
 
-        public static IEnumerable<byte> ByteConvert(this TimeSpan? dto)
+        public static IEnumerable<byte> ByteConvert(this TimeSpan? timeSpan)
         {
-            return ByteConvert(dto == null ? "" : dto.ToString());
+            return ByteConvert(timeSpan == null ? "" : timeSpan.ToString());
         }
 
-        public static IEnumerable<byte> ByteConvert(this decimal? dto)
+        public static IEnumerable<byte> ByteConvert(this decimal? value)
         {
-            return ByteConvert(dto == null ? "" : dto.Value.ToString(CultureInfo.InvariantCulture));
+            return ByteConvert(value == null ? "" : value.Value.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -214,14 +214,14 @@ namespace Universal.Common.Serialization
 
         public static void WriteDateTimeOffset(this Stream stream, DateTimeOffset dto)
         {
-            var kind = dto.ToString("o");
-            WriteStringNotNullable(stream, kind);
+            var text = dto.ToString("o");
+            WriteStringNotNullable(stream, text);
         }
 
         private static DateTimeOffset ReadDateTimeOffset(Stream stream)
         {
-            var kind = ReadString(stream);
-            return DateTimeOffset.Parse(kind, null, DateTimeStyles.RoundtripKind);
+            var text = ReadString(stream);
+            return DateTimeOffset.Parse(text, null, DateTimeStyles.RoundtripKind);
         }
 
         private static TimeSpan ReadTimeSpan(Stream stream)
