@@ -37,8 +37,8 @@ namespace Universal.Crypto
                 return binaryContent;
             }
 
-            const bool OAEP15 = false;
-            var encrypt = _rsaCryptoServiceProvider.Encrypt(binaryContent, OAEP15);
+            const bool oaep = false;
+            var encrypt = _rsaCryptoServiceProvider.Encrypt(binaryContent, oaep);
 
             return encrypt;
         }
@@ -61,8 +61,8 @@ namespace Universal.Crypto
                 return binaryContent;
             }
 
-            const bool oaep15 = false;
-            var decrypt = _rsaCryptoServiceProvider.Decrypt(binaryContent, oaep15);
+            const bool oaep = false;
+            var decrypt = _rsaCryptoServiceProvider.Decrypt(binaryContent, oaep);
 
             return decrypt;
         }
