@@ -38,9 +38,7 @@ namespace Universal.Crypto
             }
 
             const bool oaep = false;
-            var encrypt = _rsaCryptoServiceProvider.Encrypt(binaryContent, oaep);
-
-            return encrypt;
+            return _rsaCryptoServiceProvider.Encrypt(binaryContent, oaep);
         }
 
         /// <summary>
@@ -62,9 +60,7 @@ namespace Universal.Crypto
             }
 
             const bool oaep = false;
-            var decrypt = _rsaCryptoServiceProvider.Decrypt(binaryContent, oaep);
-
-            return decrypt;
+            return _rsaCryptoServiceProvider.Decrypt(binaryContent, oaep);
         }
     }
 }

@@ -39,8 +39,7 @@ namespace Universal.Crypto
                 return concatenated;
             }
 
-            var retval = encrypter.Encrypt(binaryContent, nonce);
-            return retval;
+            return encrypter.Encrypt(binaryContent, nonce);
         }
 
         public static byte[] Decrypt(IInitializationVectorGenerator ivGenerator, IDecrypter decrypter, byte[] encrypted, int skipStartingBytes)
@@ -78,8 +77,7 @@ namespace Universal.Crypto
                 return concatenated;
             }
 
-            var retval = decrypter.Decrypt(encrypted, nonce);
-            return retval;
+            return decrypter.Decrypt(encrypted, nonce);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Universal.Crypto
         /// <returns></returns>
         public byte[] Generate()
         {
-            var retval = new byte[13]
+            return new byte[13]
                              {
                                  0x65, //e
                                  0x66, //f
@@ -24,8 +24,6 @@ namespace Universal.Crypto
                                  0x66,
                                   0x73
                              };
-
-            return retval;
         }
     }
 }
