@@ -341,10 +341,9 @@ namespace Universal.Crypto
 
                 certificateGenerator.SetPublicKey(kp.Public);
 
-                var subjectKeyPair = DotNetUtilities.GetKeyPair(issuer.PrivateKey);
+                var issuerKeyPair = DotNetUtilities.GetKeyPair(issuer.PrivateKey);
 
-                var cert2 = certificateGenerator.Generate(subjectKeyPair.Private);
-                bouncyX509Certificate = cert2;
+                bouncyX509Certificate = certificateGenerator.Generate(issuerKeyPair.Private);
 
                 var cspParams = new CspParameters
                     {
@@ -472,8 +471,8 @@ namespace Universal.Crypto
             AsymmetricKeyParameter privateKeyToUse;
             if (issuer != null)
             {
-                var pair2 = DotNetUtilities.GetKeyPair(issuer.PrivateKey);
-                privateKeyToUse = pair2.Private;
+                var issuerKeyPair = DotNetUtilities.GetKeyPair(issuer.PrivateKey);
+                privateKeyToUse = issuerKeyPair.Private;
             }
             else
             {
