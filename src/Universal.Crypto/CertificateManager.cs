@@ -424,15 +424,15 @@ namespace Universal.Crypto
                 throw new ArgumentNullException(nameof(x500Cn));
             }
 
-            var certificateGenerator2 = new X509V3CertificateGenerator();
-            certificateGenerator2.SetSerialNumber(new BigInteger(DateTime.Now.Ticks.ToString(CultureInfo.InvariantCulture)));
+            var certificateGenerator = new X509V3CertificateGenerator();
+            certificateGenerator.SetSerialNumber(new BigInteger(DateTime.Now.Ticks.ToString(CultureInfo.InvariantCulture)));
 
             if (issuer != null)
             {
                 var issuerCert = DotNetUtilities.FromX509Certificate(issuer);
-                certificateGenerator2.SetIssuerDN(new X509Name(true, issuer.Subject));
+                certificateGenerator.SetIssuerDN(new X509Name(true, issuer.Subject));
 
-                certificateGenerator2.AddExtension(
+                certificateGenerator.AddExtension(
                         X509Extensions.AuthorityKeyIdentifier, false, new AuthorityKeyIdentifierStructure(issuerCert));
             }
 
@@ -441,8 +441,8 @@ namespace Universal.Crypto
             keyRsaGenerator.Init(new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), (int) keyLength));
             var keyPair = keyRsaGenerator.GenerateKeyPair();
 
-            certificateGenerator2.SetNotBefore(startTime);
-            certificateGenerator2.SetNotAfter(endTime);
+            certificateGenerator.SetNotBefore(startTime);
+            certificateGenerator.SetNotAfter(endTime);
 
             var attrs = new Hashtable { { X509Name.CN, x500Cn } };
             if (x500O != null)
@@ -458,15 +458,15 @@ namespace Universal.Crypto
             }
 
             var subjectDn = new X509Name(vOrd, attrs);
-            certificateGenerator2.SetSubjectDN(subjectDn);
+            certificateGenerator.SetSubjectDN(subjectDn);
             if (issuer == null)
             {
                 // self-signed: the issuer is the subject
-                certificateGenerator2.SetIssuerDN(subjectDn);
+                certificateGenerator.SetIssuerDN(subjectDn);
             }
 
-            certificateGenerator2.SetSignatureAlgorithm("sha256WithRSA");
-            certificateGenerator2.SetPublicKey(keyPair.Public);
+            certificateGenerator.SetSignatureAlgorithm("sha256WithRSA");
+            certificateGenerator.SetPublicKey(keyPair.Public);
 
             AsymmetricKeyParameter privateKeyToUse;
             if (issuer != null)
@@ -479,9 +479,7 @@ namespace Universal.Crypto
                 privateKeyToUse = keyPair.Private;
             }
 
-            var cert2 = certificateGenerator2.Generate(privateKeyToUse);
-
-            var bouncyX509Certificate = cert2;
+            var bouncyX509Certificate = certificateGenerator.Generate(privateKeyToUse);
 
             var privkey = keyPair.Private as RsaPrivateCrtKeyParameters;
 
