@@ -384,9 +384,7 @@ namespace Universal.Crypto
                 keyStorageFlags |= X509KeyStorageFlags.MachineKeySet;
             }
 
-            var x509Certificate2 = new X509Certificate2(rawCertData, "password", keyStorageFlags);
-
-            var retval = x509Certificate2;
+            var retval = new X509Certificate2(rawCertData, "password", keyStorageFlags);
             if (optionalStore != null)
             {
                 optionalStore.Open(OpenFlags.ReadWrite);
@@ -511,9 +509,7 @@ namespace Universal.Crypto
                 keyStorageFlags |= X509KeyStorageFlags.MachineKeySet;
             }
 
-            var x509Certificate2 = new X509Certificate2(rawCertData, "password", keyStorageFlags);
-
-            var retval = x509Certificate2;
+            var retval = new X509Certificate2(rawCertData, "password", keyStorageFlags);
             if (optionalStore != null)
             {
                 optionalStore.Open(OpenFlags.ReadWrite);
