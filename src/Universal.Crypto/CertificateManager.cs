@@ -348,7 +348,7 @@ namespace Universal.Crypto
                 var cspParams = new CspParameters
                     {
                         KeyContainerName = "MELTARO DALDEVEX Key Container",
-                        KeyNumber = 1,
+                        KeyNumber = FlagAtKeyexchange,
                         ProviderType = UsedCryptoProviderType
                     };
 
@@ -486,7 +486,7 @@ namespace Universal.Crypto
             var cspParams = new CspParameters
             {
                 KeyContainerName = "MELTARO DALDEVEX Key Container",
-                KeyNumber = 1,
+                KeyNumber = FlagAtKeyexchange,
                 ProviderType = UsedCryptoProviderType
             };
 
