@@ -550,9 +550,9 @@ namespace Universal.Crypto
         {
             foreach (StoreName name in Enum.GetValues(typeof(StoreName)))
             {
-                foreach (StoreLocation store in Enum.GetValues(typeof(StoreLocation)))
+                foreach (StoreLocation location in Enum.GetValues(typeof(StoreLocation)))
                 {
-                    var certificateStore = new X509Store(name, store);
+                    var certificateStore = new X509Store(name, location);
                     certificateStore.Open(OpenFlags.ReadOnly);
                     var existingCerts = certificateStore.Certificates
                         .Find(X509FindType.FindByThumbprint, thumbprint, false);
