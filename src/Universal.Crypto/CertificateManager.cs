@@ -32,7 +32,7 @@ namespace Universal.Crypto
         /// </summary>
         public static CertificateHandlingInformation EnsureCertificate(X509Certificate2 certificate)
         {
-            var cert = new CertificateHandlingInformation();
+            var information = new CertificateHandlingInformation();
 
             var certificateStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
 
@@ -67,14 +67,14 @@ namespace Universal.Crypto
 
                     certificateStore.Close();
 
-                    cert.ThumbPrint = existingCert.Thumbprint;
-                    cert.PrivateKeyAvailable = existingCert.HasPrivateKey;
+                    information.ThumbPrint = existingCert.Thumbprint;
+                    information.PrivateKeyAvailable = existingCert.HasPrivateKey;
 
-                    return cert;
+                    return information;
                 }
             }
 
-            cert.CertificateWasCreated = true;
+            information.CertificateWasCreated = true;
 
             certificateStore.Add(certificate);
             certificateStore.Close();
@@ -107,10 +107,10 @@ namespace Universal.Crypto
                 castedMethodInfo((RSACryptoServiceProvider)certificate.PrivateKey, null);
             }
 
-            cert.ThumbPrint = certificate.Thumbprint;
-            cert.PrivateKeyAvailable = certificate.HasPrivateKey;
+            information.ThumbPrint = certificate.Thumbprint;
+            information.PrivateKeyAvailable = certificate.HasPrivateKey;
 
-            return cert;
+            return information;
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace Universal.Crypto
         /// <param name="validatePrivateKeyContained">if true, an exception is throw if there is no private key contained within the certificate</param>
         public static CertificateHandlingInformation EnsureCertificate(byte[] rawData, string password, bool validatePrivateKeyContained)
         {
-            var cert = new CertificateHandlingInformation();
+            var information = new CertificateHandlingInformation();
 
             var keyStorageFlags = X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet;
 
@@ -163,7 +163,7 @@ namespace Universal.Crypto
                 }
             }
 
-            cert.PrivateKeyAvailable = certificateToAssign.HasPrivateKey;
+            information.PrivateKeyAvailable = certificateToAssign.HasPrivateKey;
 
             if (certificateToAssign.Thumbprint != null)
             {
@@ -174,14 +174,14 @@ namespace Universal.Crypto
                 {
                     certificateStore.Close();
 
-                    cert.ThumbPrint = certificateToAssign.Thumbprint;
-                    cert.PrivateKeyAvailable = certificateToAssign.HasPrivateKey;
+                    information.ThumbPrint = certificateToAssign.Thumbprint;
+                    information.PrivateKeyAvailable = certificateToAssign.HasPrivateKey;
 
-                    return cert;
+                    return information;
                 }
             }
 
-            cert.CertificateWasCreated = true;
+            information.CertificateWasCreated = true;
 
             certificateStore.Add(certificateToAssign);
             certificateStore.Close();
@@ -215,10 +215,10 @@ namespace Universal.Crypto
                 castedMethodInfo((RSACryptoServiceProvider)certificateToAssign.PrivateKey, null);
             }
 
-            cert.PrivateKeyAvailable = certificateToAssign.HasPrivateKey;
-            cert.ThumbPrint = certificateToAssign.Thumbprint;
+            information.PrivateKeyAvailable = certificateToAssign.HasPrivateKey;
+            information.ThumbPrint = certificateToAssign.Thumbprint;
 
-            return cert;
+            return information;
         }
 
         public static void DestroyCertificate(string thumbprint)
