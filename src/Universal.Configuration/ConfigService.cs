@@ -110,8 +110,7 @@ namespace Universal.Configuration
 				lock (_mutex)
 				{
 					// one read at a time, so an older read cannot overwrite a newer one
-					var temp = ReadConfiguration(_configFile);
-					_currentConfiguration = temp;
+					_currentConfiguration = ReadConfiguration(_configFile);
 				}
 
 				OnConfigurationChanged();
