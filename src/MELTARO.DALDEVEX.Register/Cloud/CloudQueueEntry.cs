@@ -64,7 +64,7 @@ namespace MELTARO.DALDEVEX.Register.Cloud
 
         public GenericTransmitData GenerateTransmitData(Guid instanceId)
         {
-            //-------PublicContentの設定--------
+            //-------PublicContent setup--------
             var tranSmitData = new GenericTransmitData();
             using (var outputStream = new MemoryStream())
             {
@@ -75,7 +75,7 @@ namespace MELTARO.DALDEVEX.Register.Cloud
                 tranSmitData.EncodedPublicData = System.Text.Encoding.UTF8.GetString(outputStream.ToArray());
             }
             //-------PublicContent END--------
-            //-------SpecialContentの設定--------
+            //-------SpecialContent setup--------
             {
                 using (var outputStream = new MemoryStream())
                 {
@@ -93,7 +93,7 @@ namespace MELTARO.DALDEVEX.Register.Cloud
                         specialParameterPack["XID"] = string.Join(",",
                             PublicEncrypted.Select(p => p.PublicXid));
                     }
-                    using (var writer = new StreamWriterEx((Stream)outputStream) { CloseOutput = false })
+                    using (var writer = new StreamWriterEx(outputStream) { CloseOutput = false })
                     {
                         JsonSerializer.Serialize(writer, specialParameterPack);
                     }
