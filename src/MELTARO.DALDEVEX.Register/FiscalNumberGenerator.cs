@@ -59,7 +59,7 @@ namespace MELTARO.DALDEVEX.Register
             }
             if (_serialNumberCounter == null)
             {
-                _serialNumberCounter = InternalSerialNumber;
+                _serialNumberCounter = InternalSerialNumberCount;
             }
 
             _poolMode = poolMode;
@@ -84,7 +84,7 @@ namespace MELTARO.DALDEVEX.Register
             return _rnd.Next(0, 393040);
         }
 
-        private int InternalSerialNumber()
+        private int InternalSerialNumberCount()
         {
             return 393040;
         }
@@ -178,8 +178,8 @@ namespace MELTARO.DALDEVEX.Register
                     // find newest day code
                     if (_historyStore.Count > 0)
                     {
-                        uint oldest = _historyStore.Keys.OrderBy(k => FromDayCode(k, DateTimeKind.Utc)).Last();
-                        DateTime oldestDateTime = FromDayCode(oldest, DateTimeKind.Utc).AddDays(-_maxDaysBack);
+                        uint newest = _historyStore.Keys.OrderBy(k => FromDayCode(k, DateTimeKind.Utc)).Last();
+                        DateTime oldestDateTime = FromDayCode(newest, DateTimeKind.Utc).AddDays(-_maxDaysBack);
                         DateTime dateTime = new DateTime(year, month, day, 0, 0, 0, 0, DateTimeKind.Utc);
 
                         if (dateTime < oldestDateTime)
@@ -231,9 +231,9 @@ namespace MELTARO.DALDEVEX.Register
 
                     // schaue ob wir etwas auf Abkühlung schalten müssen
                     // Wie viele Zeitslots sind schon belegt?
-                    int freiePlatz = recentHistory.CountSet();
+                    int usedSlots = recentHistory.CountSet();
 
-                    if (freiePlatz > _serialNumberCounter() / 3)
+                    if (usedSlots > _serialNumberCounter() / 3)
                     {
                         // wie weit müssen wir auf die latenz gucken, um den Anstieg in der Anzahl 
                         // erzeugter Transactionsnummern zu berücksichtigen?
@@ -243,9 +243,9 @@ namespace MELTARO.DALDEVEX.Register
 
                         int logisch = (int)(secondsToday / 86400.0 * _serialNumberCounter());
 
-                        if (freiePlatz > logisch)
+                        if (usedSlots > logisch)
                         {
-                            double remainingSeconds = (freiePlatz - logisch) / 30.0;
+                            double remainingSeconds = (usedSlots - logisch) / 30.0;
                             if (remainingSeconds > 2)
                                 remainingSeconds = 2;
 
@@ -332,11 +332,11 @@ namespace MELTARO.DALDEVEX.Register
                 FiscalNumber fn = new FiscalNumber(realfiscalNumber);
 
                 // vorausklatzusatz wird ignoriert
-                uint t = (uint)fn.YearOffset * 10000 + (uint)fn.Month * 100 + (uint)fn.Day;
+                uint dayCode = (uint)fn.YearOffset * 10000 + (uint)fn.Month * 100 + (uint)fn.Day;
 
                 if (!_poolMode)
                 {
-                    if (_historyStore.TryGetValue(t, out var history))
+                    if (_historyStore.TryGetValue(dayCode, out var history))
                     {
                         if (history.Get(fn.Serial))
                         {
@@ -369,7 +369,7 @@ namespace MELTARO.DALDEVEX.Register
                 {
                     BitArrayEx theBits = kvp.Value;
 
-                    for (int serial = 0; serial <= 393039; serial++)
+                    for (int serial = 0; serial <= SubNumber.SerialNumberMaxValue; serial++)
                     {
                         if (theBits.Get(serial))
                         {
