@@ -85,7 +85,7 @@ namespace MELTARO.DALDEVEX.Register
 
 		public bool OfflineWarningActive { get { return CloudEnabled && _offlineWarning; } }
 
-		public bool UpdateWarningActive2 { get; set; }
+		public bool UpdateWarningActive { get; set; }
 
 		public bool UpdateReadyToInstall { get; set; }
 
@@ -377,7 +377,7 @@ namespace MELTARO.DALDEVEX.Register
 
 			if (!string.IsNullOrEmpty(response.PackageVersion) && response.PackageVersion != _serverVersion)
 			{
-				UpdateWarningActive2 = true;
+				UpdateWarningActive = true;
 				if (response.PackageVersion != _announcedUpdateVersion)
 				{
 					_announcedUpdateVersion = response.PackageVersion;
@@ -400,7 +400,7 @@ namespace MELTARO.DALDEVEX.Register
 			}
 			else
 			{
-				UpdateWarningActive2 = false;
+				UpdateWarningActive = false;
 			}
 		}
 

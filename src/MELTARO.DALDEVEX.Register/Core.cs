@@ -267,7 +267,7 @@ namespace MELTARO.DALDEVEX.Register
 			{
 				result.Add("OFFLINE");
 			}
-			if (UpdateWarningActive2)
+			if (UpdateWarningActive)
 			{
 				result.Add("UPDATE");
 			}

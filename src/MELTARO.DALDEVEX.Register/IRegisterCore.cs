@@ -69,7 +69,7 @@ namespace MELTARO.DALDEVEX.Register
 		bool HeartbeatActive { get; }
 		bool LevelWarningActive { get; }
 		bool OfflineWarningActive { get; }
-		bool UpdateWarningActive2 { get; set; }
+		bool UpdateWarningActive { get; set; }
 		bool UpdateReadyToInstall { get; set; }
 		bool ShutdownWarningActive { get; set; }
 		/// <summary>

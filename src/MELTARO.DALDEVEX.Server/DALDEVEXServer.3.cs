@@ -495,7 +495,7 @@ namespace MELTARO.DALDEVEX.Server
 
             if (_register.HeartbeatActive)
             {
-               if (_register.UpdateWarningActive2)
+               if (_register.UpdateWarningActive)
                {
                   int start2 = Environment.TickCount;
                   long startEntries = _register.MainState.CloudQueueEntries;

@@ -177,7 +177,7 @@ namespace DALDEVEX.Tests.RegisterCloud
 				Assert.True(core.HeartbeatActive);
 				Assert.NotNull(core.MainState.LastCloudContact);
 				Assert.NotNull(core.MainState.CloudOffset);
-				Assert.True(core.UpdateWarningActive2);
+				Assert.True(core.UpdateWarningActive);
 				Assert.Equal("R9.1", announced.PackageVersion);
 				Assert.Equal(_fixture.Package, core.DownloadUpdate(announced.PackageVersion, announced.PackageSize));
 				Assert.Null(core.DownloadUpdate(announced.PackageVersion, announced.PackageSize + 1));
