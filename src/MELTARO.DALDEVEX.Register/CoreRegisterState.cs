@@ -13,7 +13,7 @@ namespace MELTARO.DALDEVEX.Register
 
 		public uint TotalEntries { get; set; }
 
-		public uint LocalEntries2 { get; set; }
+		public uint LocalEntries { get; set; }
 
 		public long CloudQueueEntries { get; set; }
 

@@ -174,7 +174,7 @@ namespace MELTARO.DALDEVEX.Server
                         effect.Add(MakeDiagResponseCommand(
                             string.Format("Total Entries       : {0} ", mainState.TotalEntries)));
                         effect.Add(MakeDiagResponseCommand(
-                            string.Format("Local Entries       : {0} ", mainState.LocalEntries2)));
+                            string.Format("Local Entries       : {0} ", mainState.LocalEntries)));
                     }
                     effect.Add(MakeDiagResponseCommand(string.Format("Register File       : {0} Bytes",
                                                                      _register.DataFileSize)));
