@@ -724,7 +724,7 @@ namespace MELTARO.DALDEVEX.Register
 					throw new InvalidOperationException("register not activated");
 				}
 				var target = new FiscalNumber(tfn);
-				var record = new RegisterRecord(RegisterEntryType.Receipt);
+				var record = new RegisterRecord(RegisterEntryType.Reference);
 				AddParameters(record, parameters);
 				record.SetParameter(ParameterConstants.TargetFiscalNumberRegisterNew, target.RegisterNumber, false);
 				record.SetParameter(ParameterConstants.TargetFiscalNumberDateNew, target.DayCode, false);
@@ -774,7 +774,7 @@ namespace MELTARO.DALDEVEX.Register
 				{
 					return new RegisterResponse { Kind = RegisterResponseKind.SuccessDuplicate, SequenceNumber = duplicate.SequenceNumber };
 				}
-				var record = new RegisterRecord(RegisterEntryType.Attendance);
+				var record = new RegisterRecord(RegisterEntryType.Attachment);
 				AddParameters(record, parameters);
 				record.SetParameter(ParameterConstants.AttachmentType, attachmentType, false);
 				return StoreRecord(record, data, fn, _referenceTime.RoundedNow);

@@ -8,8 +8,8 @@ namespace MELTARO.DALDEVEX.Register
 	public static class RegisterEntryType
 	{
 		public const int Transaction = (int)DetailType.RegisterTransaction;
-		public const int Receipt = (int)DetailType.ReferenceTransaction;
-		public const int Attendance = (int)DetailType.RegisterAttachment;
+		public const int Reference = (int)DetailType.ReferenceTransaction;
+		public const int Attachment = (int)DetailType.RegisterAttachment;
 		public const int Log = (int)DetailType.OperationLog;
 #pragma warning disable 618
 		public const int CreateCertRequest = (int)DetailType.InitCertificate;

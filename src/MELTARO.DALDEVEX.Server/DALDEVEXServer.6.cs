@@ -68,11 +68,11 @@ namespace MELTARO.DALDEVEX.Server {
                                 letter = "K";
                                 param = "...";
                                 break;
-                            case RegisterEntryType.Receipt:
+                            case RegisterEntryType.Reference:
                                 letter = "R";
                                 param = entry.TransactionFiscalNumber;
                                 break;
-                            case RegisterEntryType.Attendance:
+                            case RegisterEntryType.Attachment:
                                 letter = "A";
                                 param = entry.TransactionFiscalNumber;
                                 break;
@@ -189,13 +189,13 @@ namespace MELTARO.DALDEVEX.Server {
                             case RegisterEntryType.Transaction:
                                 result.Append("TRA");
                                 break;
-                            case RegisterEntryType.Receipt:
+                            case RegisterEntryType.Reference:
                                 result.Append("REF");
                                 break;
                             case RegisterEntryType.Log:
                                 result.Append("LOG");
                                 break;
-                            case RegisterEntryType.Attendance:
+                            case RegisterEntryType.Attachment:
                                 result.Append("ATT");
                                 break;
                             case RegisterEntryType.KeyChange:
@@ -242,13 +242,13 @@ namespace MELTARO.DALDEVEX.Server {
                             case RegisterEntryType.Transaction:
                                 result.Append("TRA");
                                 break;
-                            case RegisterEntryType.Receipt:
+                            case RegisterEntryType.Reference:
                                 result.Append("REF");
                                 break;
                             case RegisterEntryType.Log:
                                 result.Append("LOG");
                                 break;
-                            case RegisterEntryType.Attendance:
+                            case RegisterEntryType.Attachment:
                                 result.Append("ATT");
                                 break;
                             case RegisterEntryType.KeyChange:
@@ -301,11 +301,11 @@ namespace MELTARO.DALDEVEX.Server {
             {
                 case RegisterEntryType.Transaction:
                     return "TRA";
-                case RegisterEntryType.Receipt:
+                case RegisterEntryType.Reference:
                     return "REF";
                 case RegisterEntryType.Log:
                     return "LOG";
-                case RegisterEntryType.Attendance:
+                case RegisterEntryType.Attachment:
                     return "ATT";
                 case RegisterEntryType.KeyChange:
                     return "KEYCHANGE";

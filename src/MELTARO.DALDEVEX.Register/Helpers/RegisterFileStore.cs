@@ -44,7 +44,7 @@ namespace MELTARO.DALDEVEX.Register.Helpers
                 case RegisterEntryType.Transaction:
                     _duplicates.AddTransaction(entry);
                     break;
-                case RegisterEntryType.Attendance:
+                case RegisterEntryType.Attachment:
                     _duplicates.AddAttachment(entry);
                     break;
             }
