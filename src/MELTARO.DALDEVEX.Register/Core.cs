@@ -728,8 +728,7 @@ namespace MELTARO.DALDEVEX.Register
 				AddParameters(record, parameters);
 				record.SetParameter(ParameterConstants.TargetFiscalNumberRegisterNew, target.RegisterNumber, false);
 				record.SetParameter(ParameterConstants.TargetFiscalNumberDateNew, target.DayCode, false);
-				var response = StoreRecord(record, binaryData, GetValue(parameters, ParameterConstants.TransactionFiscalNumber), _referenceTime.RoundedNow);
-				return response;
+				return StoreRecord(record, binaryData, GetValue(parameters, ParameterConstants.TransactionFiscalNumber), _referenceTime.RoundedNow);
 			}
 		}
 
