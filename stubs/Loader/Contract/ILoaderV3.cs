@@ -1,5 +1,5 @@
 // Stand-in for the maker's loader (MELTARO.DALDEVEX.Loader): the interface a loaded service implements,
-// as DALDEVEXServer implements it (DALDEVEXServer.6.cs, region ILoader Members).
+// as DALDEVEXServer implements it (DALDEVEXServer.ListRowsLoaderAndSockets.cs, region ILoader Members).
 using System;
 
 namespace MELTARO.DALDEVEX.Loader

@@ -1,5 +1,5 @@
 // Stand-in for the maker's loader (MELTARO.DALDEVEX.Loader.Updater): the update contract between a service
-// and the loader, as DALDEVEXServer implements and raises it (DALDEVEXServer.8.cs, region Updater implementation).
+// and the loader, as DALDEVEXServer implements and raises it (DALDEVEXServer.UpdateAndUpstream.cs, region Updater implementation).
 using System;
 
 namespace MELTARO.DALDEVEX.Loader.Updater
