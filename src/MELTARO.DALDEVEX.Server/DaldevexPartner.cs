@@ -4,57 +4,6 @@ using System.Linq;
 
 namespace MELTARO.DALDEVEX.Server
 {
-    internal class ConnectionInfo
-    {
-        private readonly System.Net.Sockets.TcpClient _client;
-        private readonly Object _mutex;
-        private readonly Object _controlmutex;
-
-        public ConnectionInfo(System.Net.Sockets.TcpClient client, Object startupMutex, Object controlMutex)
-        {
-            _client = client;
-            _mutex = startupMutex;
-            _controlmutex = controlMutex;
-        }
-
-        public System.Net.Sockets.TcpClient Client
-        {
-            get { return _client; }
-        }
-
-        public Object StartupMutex
-        {
-            get { return _mutex; }
-        }
-
-        public Object ControlMutex
-        {
-            get { return _controlmutex; }
-        }
-    }
-
-    public sealed class Diagnostics : MarshalByRefObject, MELTARO.DALDEVEX.Loader.ILoaderDiagnosticsV1
-    {
-        public Diagnostics()
-            : this(null)
-        { }
-
-        public Diagnostics(string configFile)
-        { }
-
-        public Diagnostics(string configFile, string installOption)
-        {
-        }
-
-        #region ILoaderDiagnostics Members
-
-        string[] MELTARO.DALDEVEX.Loader.ILoaderDiagnosticsV1.Diagnose()
-        {
-            return null;
-        }
-        #endregion
-    }
-
     /// <summary>
     /// 对等机信息。线程安全。
     /// </summary>
