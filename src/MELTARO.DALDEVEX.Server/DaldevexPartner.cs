@@ -5,14 +5,14 @@ using System.Linq;
 namespace MELTARO.DALDEVEX.Server
 {
     /// <summary>
-    /// 对等机信息。线程安全。
+    /// Information on the partner instances. Thread-safe.
     /// </summary>
     public class DaldevexPartner
     {
         Guid _currentGuid = Guid.Empty;
 
         /// <summary>
-        /// 设置自己的标识，清除重复信息。
+        /// Sets the own instance id and removes duplicate information.
         /// </summary>
         public void SetSelf(Guid guid)
         {
@@ -25,7 +25,7 @@ namespace MELTARO.DALDEVEX.Server
         }
 
         /// <summary>
-        /// 如果 InstanceGuid 和自身相同则不会被添加。
+        /// An info whose InstanceGuid is the own one is not added.
         /// </summary>
         public void AddInfo(MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo info)
         {
@@ -44,7 +44,7 @@ namespace MELTARO.DALDEVEX.Server
         }
 
         /// <summary>
-        /// 产生当前信息的概览。
+        /// Produces an overview of the current information.
         /// </summary>
         public System.Collections.ObjectModel.ReadOnlyCollection<string> ToOverview()
         {
@@ -59,7 +59,7 @@ namespace MELTARO.DALDEVEX.Server
         }
 
         /// <summary>
-        /// 如果没有找到则返回空列表。
+        /// Returns an empty list if none is found.
         /// </summary>
         public IEnumerable<MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo> GetInfoByRegisterNumber(string registerNumber,
                                                                                                MELTARO.DALDEVEX.Common.Protocol.DALDEVEXMode desiredMode,
@@ -105,7 +105,7 @@ namespace MELTARO.DALDEVEX.Server
         }
 
         /// <summary>
-        /// 任选一个，如果没有则返回为空。优先顺序为按照加入的顺序。
+        /// Picks any one, or returns null if there is none. The order of adding gives the preference.
         /// </summary>
         [Obsolete]
         public MELTARO.DALDEVEX.CloudClient.PartnerDaldevexServerInfo GetAnyPartner(string registerNumber)
@@ -117,7 +117,7 @@ namespace MELTARO.DALDEVEX.Server
         }
 
         /// <summary>
-        /// 清除所有对等机信息。
+        /// Clears all partner information.
         /// </summary>
         public void Clear()
         {
