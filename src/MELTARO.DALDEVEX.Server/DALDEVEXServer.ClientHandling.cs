@@ -449,13 +449,13 @@ namespace MELTARO.DALDEVEX.Server {
               return result;
             }
             string registerNumber = ExtractRegisterNumber(clientCommand.Parameters);
-            CloudClientPartner peer = _daldevexPartner.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Master, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner3", _upstreamFindConnectablePartnerTimeout));
+            CloudClientPartner peer = _daldevexPartners.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Master, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner3", _upstreamFindConnectablePartnerTimeout));
             if (peer == null) {
               // wait for 1.5 times broadcast cycle and see if a candidate has appeared
               OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "WAITING", "waiting for more partners to broadcast"));
               lock (waitMutex)
                 Monitor.Wait(waitMutex, TimeSpan.FromSeconds(_defaultBroadcastInterval.TotalSeconds * 1.5));
-              peer = _daldevexPartner.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Master, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner4", _upstreamFindConnectablePartnerTimeout));
+              peer = _daldevexPartners.GetAnyConnectablePartner(registerNumber, DALDEVEXMode.Master, _upstreamWatcherTimeoutControl.AdhocTimeout("findpartner4", _upstreamFindConnectablePartnerTimeout));
             }
             if (peer == null) {
               serverCommands.AddRange(GenerateNonSuccessResponse("NO", "INSTALL_NOPARTNER", null, "no partner register found: "));

@@ -90,7 +90,7 @@ namespace MELTARO.DALDEVEX.Server
 
       private TimeSpan _defaultBroadcastInterval = TimeSpan.FromSeconds(5);
 
-      private readonly DaldevexPartner _daldevexPartner = new DaldevexPartner();
+      private readonly DaldevexPartnerList _daldevexPartners = new DaldevexPartnerList();
 
       private readonly TimeSpan _defaultShutdownWarningPeriod = TimeSpan.FromSeconds(20);
 

@@ -214,7 +214,7 @@ namespace MELTARO.DALDEVEX.Server
                             {
                                 var partner = new PartnerDaldevexServerInfo(endp.Address, responsePayload.Parameters);
 
-                                _daldevexPartner.AddInfo(partner);
+                                _daldevexPartners.AddInfo(partner);
 
                                 lock (_daldevexPartnerMutex)
                                 {
@@ -367,8 +367,8 @@ namespace MELTARO.DALDEVEX.Server
                     return;
                 }
 
-                _daldevexPartner.SetSelf(_register.InstanceId);
-                var allPartnerInstancesWithSameRegisternumber = _daldevexPartner.GetInfoByRegisterNumber(
+                _daldevexPartners.SetSelf(_register.InstanceId);
+                var allPartnerInstancesWithSameRegisternumber = _daldevexPartners.GetInfoByRegisterNumber(
                     _register.RegisterNumber,
                     DALDEVEXMode.Master,
                     RegisterState.Loaded);
@@ -520,7 +520,7 @@ namespace MELTARO.DALDEVEX.Server
                 }
             }
             _upstreamWatcherThread = null;
-            _daldevexPartner.Clear();
+            _daldevexPartners.Clear();
         }
 
         /// <summary>

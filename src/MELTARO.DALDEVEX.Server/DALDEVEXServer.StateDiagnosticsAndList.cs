@@ -234,7 +234,7 @@ namespace MELTARO.DALDEVEX.Server
             }
             else if (string.Equals(clientCommand.Text, "PARTNER", StringComparison.InvariantCultureIgnoreCase))
             {
-                ReadOnlyCollection<string> details = _daldevexPartner.ToOverview();
+                ReadOnlyCollection<string> details = _daldevexPartners.ToOverview();
                 effect.AddRange(details.Select(MakeDiagResponseCommand));
             }
             var ok = new Command { Code = "OK" };

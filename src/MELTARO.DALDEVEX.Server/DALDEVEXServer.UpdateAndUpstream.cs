@@ -258,7 +258,7 @@ namespace MELTARO.DALDEVEX.Server {
 				bool daldevexModeChanged = false;
 				if (_config.DaldevexMode == DALDEVEXMode.SlaveOffline || _config.DaldevexMode == DALDEVEXMode.SlaveOnline) {
 					if (ActivePartner == null) {
-						ActivePartner = _daldevexPartner.GetAnyConnectablePartner(
+						ActivePartner = _daldevexPartners.GetAnyConnectablePartner(
 							_register.RegisterNumber,
 							DALDEVEXMode.Master,
 							_upstreamWatcherTimeoutControl.AdhocTimeout("findpartner1", _upstreamFindConnectablePartnerTimeout)
@@ -293,7 +293,7 @@ namespace MELTARO.DALDEVEX.Server {
 					}
 					finally {
 						if (partnerLost) {
-							_daldevexPartner.Remove(ActivePartner);
+							_daldevexPartners.Remove(ActivePartner);
 							daldevexModeChanged = SwitchDaldevexMode(DALDEVEXMode.SlaveOffline, null);
 						}
 						else {

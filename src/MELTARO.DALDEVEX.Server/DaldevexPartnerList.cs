@@ -7,7 +7,7 @@ namespace MELTARO.DALDEVEX.Server
     /// <summary>
     /// Information on the partner instances. Thread-safe.
     /// </summary>
-    public class DaldevexPartner
+    public class DaldevexPartnerList
     {
         Guid _currentGuid = Guid.Empty;
 
