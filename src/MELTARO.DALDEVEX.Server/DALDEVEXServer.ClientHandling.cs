@@ -44,7 +44,7 @@ namespace MELTARO.DALDEVEX.Server {
     private readonly string _configFile;
     private int _brStartCounter;
     private int _brStopCounter;
-    private bool _mayRunBroadcastReceiver2;
+    private bool _mayRunBroadcastReceiver;
     private DateTimeOffset? _currentUpdateHold;
     private bool _updateForced;
     private string _currentUpdatePath;

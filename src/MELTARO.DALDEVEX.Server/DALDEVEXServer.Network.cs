@@ -150,7 +150,7 @@ namespace MELTARO.DALDEVEX.Server
                 bool cont;
                 lock (_masterMutex)
                 {
-                    cont = _mayRunBroadcastReceiver2;
+                    cont = _mayRunBroadcastReceiver;
                 }
 
                 var buffer = new byte[65535];
@@ -226,7 +226,7 @@ namespace MELTARO.DALDEVEX.Server
 
                     lock (_masterMutex)
                     {
-                        cont = _mayRunBroadcastReceiver2;
+                        cont = _mayRunBroadcastReceiver;
                     }
                 }
             }
@@ -260,8 +260,8 @@ namespace MELTARO.DALDEVEX.Server
 
                 lock (_masterMutex)
                 {
-                    _mayRunBroadcastReceiver2 = _state == ServiceState.Starting || _state == ServiceState.Running;
-                    if (!_mayRunBroadcastReceiver2)
+                    _mayRunBroadcastReceiver = _state == ServiceState.Starting || _state == ServiceState.Running;
+                    if (!_mayRunBroadcastReceiver)
                     {
                         return;
                     }
@@ -318,8 +318,8 @@ namespace MELTARO.DALDEVEX.Server
                 {
                     lock (_daldevexPartnerMutex)
                     {
-                        _mayRunBroadcastReceiver2 = _state == ServiceState.Starting || _state == ServiceState.Running;
-                        if (!_mayRunBroadcastReceiver2)
+                        _mayRunBroadcastReceiver = _state == ServiceState.Starting || _state == ServiceState.Running;
+                        if (!_mayRunBroadcastReceiver)
                         {
                             break;
                         }
@@ -328,8 +328,8 @@ namespace MELTARO.DALDEVEX.Server
                         AnalyseDaldevexPartners();
 
                         // wait until changes occur
-                        _mayRunBroadcastReceiver2 = _state == ServiceState.Starting || _state == ServiceState.Running;
-                        if (!_mayRunBroadcastReceiver2)
+                        _mayRunBroadcastReceiver = _state == ServiceState.Starting || _state == ServiceState.Running;
+                        if (!_mayRunBroadcastReceiver)
                         {
                             break;
                         }
