@@ -158,7 +158,7 @@ namespace MELTARO.DALDEVEX.Server {
 			return _register.DownloadUpdate(requiredVersion, expectedLength);
 		}
 
-		private void GetReadyForUpdateFrom1To2(DateTimeOffset holdTimeStamp, string fullSetupPath)
+		private void GetReadyForUpdate(DateTimeOffset holdTimeStamp, string fullSetupPath)
 		{
 			bool registerFound = false;
 			lock (_masterMutex) {
@@ -176,12 +176,12 @@ namespace MELTARO.DALDEVEX.Server {
 			TrySafeStop();
 		}
 		void IUpdateV3.GetReadyForUpdate(DateTimeOffset notBeforeTimestamp, string fullSetupPath)
-			{ GetReadyForUpdateFrom1To2(notBeforeTimestamp, fullSetupPath); }
+			{ GetReadyForUpdate(notBeforeTimestamp, fullSetupPath); }
 
 		void IUpdateV3.UpdateErrorOccured(string logCode, string verboseError) 
-			{ UpdateErrorOccuredFrom1To2(logCode, verboseError); }
+			{ UpdateErrorOccured(logCode, verboseError); }
 
-		private void UpdateErrorOccuredFrom1To2(string logCode, string verboseError)
+		private void UpdateErrorOccured(string logCode, string verboseError)
 		{
 			lock (_masterMutex) {
 				if (_state == ServiceState.Running) {
@@ -198,14 +198,14 @@ namespace MELTARO.DALDEVEX.Server {
 		}
 
 		void IUpdateV3.UpdateInfoOccured(string logCode, string verboseInformation)
-			{ UpdateInfoOccuredFrom1To2(logCode, verboseInformation); }
+			{ UpdateInfoOccured(logCode, verboseInformation); }
 
-		private void UpdateInfoOccuredFrom1To2(string logCode, string verboseError)
+		private void UpdateInfoOccured(string logCode, string verboseInformation)
 		{
 			lock (_masterMutex) {
 				if (_state == ServiceState.Running) {
 					var cpl = new List<CommandParameter>() {
-						new CommandParameter("TX", verboseError ?? "")
+						new CommandParameter("TX", verboseInformation ?? "")
 					};
 					try {
 						_register.LogEvent(null, logCode, cpl, null);
@@ -221,7 +221,7 @@ namespace MELTARO.DALDEVEX.Server {
 			OnLogging(new LoggingEventArgs(
 				LoggingEventSeverityType.Information,
 				logCode,
-				verboseError));
+				verboseInformation));
 		}
 
 		#endregion
