@@ -62,7 +62,7 @@ namespace MELTARO.DALDEVEX.Server {
         _stats.ActiveClientConnections++;
       }
       string line = null;
-      string token2 = null;
+      string parseError = null;
       try {
         if (_config.ServerGreeting) {
           SendLine(clientStream, ClientCommand.GenerateGreeting(_register.RegisterNumber));
@@ -76,13 +76,13 @@ namespace MELTARO.DALDEVEX.Server {
           ClientCommandAction clientCommandAction = null;
           line = ReadClientCommandLine(clientStream);
           OnLogging(new LoggingEventArgs(LoggingEventSeverityType.Information, "<", line));
-          ClientCommand clientCommand = Parser.ParseClientCommand(line, out token2);
+          ClientCommand clientCommand = Parser.ParseClientCommand(line, out parseError);
           ServiceState localState = State;
           if (localState != ServiceState.Running || _config.DaldevexMode == DALDEVEXMode.None) break;
 
           List<ClientCommand> serverCommands = new List<ClientCommand>();
           if (clientCommand == null) {
-            serverCommands.AddRange(GenerateParseGenericResponse(line, token2));
+            serverCommands.AddRange(GenerateParseGenericResponse(line, parseError));
           } else {
 
             lock (connectionInfo.ControlMutex) {
@@ -282,13 +282,13 @@ namespace MELTARO.DALDEVEX.Server {
               return result;
             }
 
-            uint? li = ExtractSequenceNumber(clientCommand.Parameters);
-            if (li == null) {
+            uint? sequenceNumber = ExtractSequenceNumber(clientCommand.Parameters);
+            if (sequenceNumber == null) {
               serverCommands.AddRange(GenerateBadResponse("SQ_INVALID"));
               return result;
             }
             int? maxBinaryLength = ExtractMaxBinaryLength(clientCommand.Parameters);
-            RegisterRetrieveResponse registerFetchResponse = clientCommand.Code == "GETKEY" ? _register.GetDecryptionKey(li.Value) : _register.GetDecryptedDetailData(li.Value);
+            RegisterRetrieveResponse registerFetchResponse = clientCommand.Code == "GETKEY" ? _register.GetDecryptionKey(sequenceNumber.Value) : _register.GetDecryptedDetailData(sequenceNumber.Value);
             switch (registerFetchResponse.Kind) {
               case RegisterResponseKind.RowNotFound: {
                   serverCommands.AddRange(GenerateBadResponse("SQ_INVALID"));
@@ -320,8 +320,8 @@ namespace MELTARO.DALDEVEX.Server {
                   }
                   if (registerFetchResponse.Buffer.Length > 0) {
                     if (response.Parameters.All(cp => cp.Key != "BIN")) {
-                      CommandParameter p2 = new CommandParameter("BIN", registerFetchResponse.Buffer.Length.ToString(CultureInfo.InvariantCulture));
-                      response.Parameters.Add(p2);
+                      CommandParameter binParameter = new CommandParameter("BIN", registerFetchResponse.Buffer.Length.ToString(CultureInfo.InvariantCulture));
+                      response.Parameters.Add(binParameter);
                     }
                   }
 
@@ -477,12 +477,12 @@ namespace MELTARO.DALDEVEX.Server {
 
             string bin;
             ClientCommand subCfg = Parser.ParseResponse(upstreamResponse.Answer.Last(), out bin);
-            CommandParameter p3 = subCfg.Parameters.FirstOrDefault(cp => cp.Key == "SUBID");
-            if (p3 == null) {
+            CommandParameter subIdParameter = subCfg.Parameters.FirstOrDefault(cp => cp.Key == "SUBID");
+            if (subIdParameter == null) {
               serverCommands.AddRange(GenerateNonSuccessResponse("BAD", "INSTALL_BADPARTNERRESPONSE", null, null, null, true));
               return result;
             }
-            string subRegisterId = p3.Value;
+            string subRegisterId = subIdParameter.Value;
 
             Collection<string> serialNumbers = new Collection<string>();
             foreach (string answerSegment in upstreamResponse.Answer) {

@@ -497,7 +497,7 @@ namespace MELTARO.DALDEVEX.Server
             {
                if (_register.UpdateWarningActive)
                {
-                  int start2 = Environment.TickCount;
+                  int queueWaitStart = Environment.TickCount;
                   long startEntries = _register.MainState.CloudQueueEntries;
                   long lastEntries = 0;
                   bool ready = true;
@@ -512,8 +512,8 @@ namespace MELTARO.DALDEVEX.Server
                      {
                         if (_register.MainState.CloudQueueEntries <= lastEntries)
                         {
-                           long estimatedFinish = start2 + _register.MainState.CloudQueueEntries * (Environment.TickCount - start2) / Math.Max(startEntries, 1);
-                           if (estimatedFinish >= start2 + _waitForCloudQueueReducingPhase.TotalMilliseconds)
+                           long estimatedFinish = queueWaitStart + _register.MainState.CloudQueueEntries * (Environment.TickCount - queueWaitStart) / Math.Max(startEntries, 1);
+                           if (estimatedFinish >= queueWaitStart + _waitForCloudQueueReducingPhase.TotalMilliseconds)
                            {
                               ready = false;
                            }
