@@ -410,13 +410,13 @@ namespace MELTARO.DALDEVEX.Server {
             // normalize value to 0..100
             progress = Math.Max(0, progress); progress = Math.Min(100, progress);
 
-            var tmp = new List<Action<int>>();
+            List<Action<int>> handlers;
             lock (_loggingMutex)
             {
-                tmp = new List<Action<int>>(_startupProgressHandlers);
+                handlers = new List<Action<int>>(_startupProgressHandlers);
             }
 
-            foreach (var handler in tmp)
+            foreach (var handler in handlers)
             {
                 Action<int> action = handler;
                 ThreadPool.QueueUserWorkItem((state) => { action(progress); });
@@ -425,11 +425,11 @@ namespace MELTARO.DALDEVEX.Server {
 
         private void OnLoggingRequest(LoggingEventArgs args)
         {
-            List<EventHandler<LoggingEventArgsV1>> tmp;
+            List<EventHandler<LoggingEventArgsV1>> handlers;
 
             lock (_loggingMutex)
             {
-                tmp = new List<EventHandler<LoggingEventArgsV1>>(_loggingHandlers);
+                handlers = new List<EventHandler<LoggingEventArgsV1>>(_loggingHandlers);
             }
 
             var newArgs = new LoggingEventArgsV1
@@ -454,7 +454,7 @@ namespace MELTARO.DALDEVEX.Server {
                     break;
             }
 
-            foreach (var handler in tmp)
+            foreach (var handler in handlers)
             {
                 handler(this, newArgs);
             }

@@ -48,14 +48,14 @@ namespace MELTARO.DALDEVEX.Server
         /// </summary>
         public System.Collections.ObjectModel.ReadOnlyCollection<string> ToOverview()
         {
-            List<String> tmp = new List<string>();
+            List<String> overview = new List<string>();
 
             lock (_mutex)
             {
-                tmp.AddRange(_infos.Select(partnerDaldevexServerInfo => partnerDaldevexServerInfo.ToString()));
+                overview.AddRange(_infos.Select(partnerDaldevexServerInfo => partnerDaldevexServerInfo.ToString()));
             }
 
-            return tmp.AsReadOnly();
+            return overview.AsReadOnly();
         }
 
         /// <summary>
