@@ -716,12 +716,12 @@ namespace MELTARO.DALDEVEX.Server {
                     var socketEx = ex.InnerException as SocketException;
                     if (socketEx != null)
                     {
-                        if (socketEx.ErrorCode == 10060)
+                        if (socketEx.ErrorCode == (int)SocketError.TimedOut)
                         {
                             // No need to worry, Win32 doesn't shut down the socket immedaitely.
                             count = 0;
                         }
-                        else if (socketEx.ErrorCode == 10035)
+                        else if (socketEx.ErrorCode == (int)SocketError.WouldBlock)
                         {
                             // No need to worry, this is a faulty Mono OS error
                             count = 0;

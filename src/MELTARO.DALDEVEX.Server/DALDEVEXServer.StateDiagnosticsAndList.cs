@@ -295,19 +295,19 @@ namespace MELTARO.DALDEVEX.Server
                 var entryType = string.Empty;
                 switch (record.EntryType)
                 {
-                    case 1:
+                    case RegisterEntryType.Transaction:
                         entryType = "TRA";
                         break;
-                    case 2:
+                    case RegisterEntryType.Reference:
                         entryType = "REF";
                         break;
-                    case 3:
+                    case RegisterEntryType.Attachment:
                         entryType = "ATT";
                         break;
-                    case 4:
+                    case RegisterEntryType.Log:
                         entryType = "LOG";
                         break;
-                    case 7:
+                    case RegisterEntryType.KeyChange:
                         entryType = "KEY";
                         break;
                 }
