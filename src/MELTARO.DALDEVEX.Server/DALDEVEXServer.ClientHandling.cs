@@ -233,8 +233,7 @@ namespace MELTARO.DALDEVEX.Server {
             return result;
           }
         case "CONFIG": {
-          var tempConfig = GenerateConfigResponse(clientCommand);
-          serverCommands.AddRange(tempConfig);
+          serverCommands.AddRange(GenerateConfigResponse(clientCommand));
           return result;
         }
         case "STATS": {

@@ -473,8 +473,7 @@ namespace MELTARO.DALDEVEX.Server
 
       private Command MakeConfigResponseCommand(string text)
       {
-         Command command = new Command { Code = "CONFIG", Text = text };
-         return command;
+         return new Command { Code = "CONFIG", Text = text };
       }
 
       #endregion

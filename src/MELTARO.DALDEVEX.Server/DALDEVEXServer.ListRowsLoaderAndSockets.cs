@@ -31,7 +31,7 @@ namespace MELTARO.DALDEVEX.Server {
         private string[] GenerateListRow(RegisterRecord entry, string format, GlobalInfo globals)
         {
             var dynParams = new Dictionary<string, object>();
-            foreach (var kvp in ((Dictionary<string, object>)entry.GetParametersCloned()))
+            foreach (var kvp in entry.GetParametersCloned())
             {
                 dynParams[kvp.Key] = kvp.Value;
             }
@@ -324,12 +324,11 @@ namespace MELTARO.DALDEVEX.Server {
 
         private Command MakeListResponseCommand(string text)
         {
-            var command = new Command()
+            return new Command()
             {
                 Code = "LIST",
                 Text = text.TrimEnd()
             };
-            return command;
         }
         #endregion
 		
@@ -782,9 +781,7 @@ namespace MELTARO.DALDEVEX.Server {
         {
             var bytes = ReadClientCommandLineRaw(stream);
             // Late day decision - no need for clients to change the code but utf-8 is good
-            string result = Encoding.UTF8.GetString(bytes);
-
-            return result;
+            return Encoding.UTF8.GetString(bytes);
         }
 
         /// <summary>

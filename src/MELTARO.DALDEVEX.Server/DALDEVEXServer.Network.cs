@@ -771,9 +771,7 @@ namespace MELTARO.DALDEVEX.Server
         /// <returns></returns>
         private Command MakeStatsResponseCommand(string text)
         {
-            var rv = new Command {Code = "STATS", Text = text};
-
-            return rv;
+            return new Command {Code = "STATS", Text = text};
         }
 
         /// <summary>

@@ -35,8 +35,7 @@ public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, IL
     /// <summary>Creates a help command carrying the given text.</summary>
     private Command HelpCommand(string s)
     {
-        Command hC = new Command { Code = ":", Text = s };
-        return hC;
+        return new Command { Code = ":", Text = s };
     }
 
 

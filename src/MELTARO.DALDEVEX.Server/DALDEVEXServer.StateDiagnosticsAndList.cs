@@ -244,8 +244,7 @@ namespace MELTARO.DALDEVEX.Server
 
         private Command MakeDiagResponseCommand(string text)
         {
-            var command = new Command { Code = "DIAG", Text = text };
-            return command;
+            return new Command { Code = "DIAG", Text = text };
         }
 
         private IEnumerable<Command> GenerateListResponse(Command clientCommand)
@@ -442,10 +441,9 @@ namespace MELTARO.DALDEVEX.Server
             {
                 if (parameter.Key == "ON")
                 {
-                    var date = new DateTime(int.Parse(parameter.Value.Substring(0, 4)),
+                    return new DateTime(int.Parse(parameter.Value.Substring(0, 4)),
                                    int.Parse(parameter.Value.Substring(5, 2)),
                                    int.Parse(parameter.Value.Substring(8, 2)));
-                    return date;
                 }
             }
             return null;
