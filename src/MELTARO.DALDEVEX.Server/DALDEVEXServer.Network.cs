@@ -17,8 +17,6 @@ using MELTARO.DALDEVEX.Loader.Updater;
 using MELTARO.DALDEVEX.Register;
 using Universal.Common;
 
-using MarshalByRefObject = System.MarshalByRefObject;
-
 namespace MELTARO.DALDEVEX.Server
 {
     public sealed partial class DALDEVEXServer : MarshalByRefObject, IDisposable, ILoaderV3, IUpdateV3
