@@ -65,9 +65,9 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
         public const string DATA_LOG = ServerConstants.ParameterTypeOperationLog;
 
-        public const string PARAM_TYPE = ServerConstants.ParameterType1;
+        public const string PARAM_TYPE = ServerConstants.ParameterType;
 
-        public const string PARAM_SUM = ServerConstants.ParameterSummary1;
+        public const string PARAM_SUM = ServerConstants.ParameterSummary;
 
         public const string PARAM_SQ = ServerConstants.ResponseSequenceNumber;
 
@@ -77,7 +77,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
         public const string PARAM_SINCE = ServerConstants.ParameterTimeRangeSince;
 
-        public const string PARAM_TARGET = ServerConstants.ParameterTarget1;
+        public const string PARAM_TARGET = ServerConstants.ParameterTarget;
 
         public const string PARAM_CI = ParameterConstants.CashRegisterIdentification;
 
@@ -85,11 +85,11 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
         public const string PARAM_TN = ParameterConstants.TransactionNumber;
 
-        public const string PARAM_FORMAT = ServerConstants.ParameterFormat1;
+        public const string PARAM_FORMAT = ServerConstants.ParameterFormat;
 
-        public const string PARAM_ROWS = ServerConstants.ParameterMaxRows1;
+        public const string PARAM_ROWS = ServerConstants.ParameterMaxRows;
 
-        public const string PARAM_FN = ServerConstants.ResponseFiscalNumber1;
+        public const string PARAM_FN = ServerConstants.ResponseFiscalNumber;
 
         public const string PARAM_ORN = ServerConstants.ResponseSubRegisterNumber;
 

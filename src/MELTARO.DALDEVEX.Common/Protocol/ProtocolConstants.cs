@@ -17,7 +17,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
         public const string QUERY = "QUERY";
 
-        public const string PARAM_FN = ServerConstants.ResponseFiscalNumber1;
+        public const string PARAM_FN = ServerConstants.ResponseFiscalNumber;
 
         public const string PARAM_RN = ServerConstants.ParameterRegisterNumber;
 

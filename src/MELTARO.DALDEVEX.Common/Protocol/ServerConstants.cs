@@ -73,7 +73,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         /// <summary>
         /// "T"
         /// </summary>
-        public const string ParameterTotal1 = "T";
+        public const string ParameterTotal = "T";
 
         /// <summary>
         /// P1/ROWS
@@ -81,29 +81,29 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         /// For "TRANSACTION" and "LIST" this is a shortcat. In these cases ROWS overrides FORMAT 
         /// 100 is default.
         /// </summary>
-        public const string ParameterMaxRows1 = "ROWS";
+        public const string ParameterMaxRows = "ROWS";
 
         /// <summary>
         /// P2/TARGET
         /// The target element for the key input. It must exist in LIST.
         /// If it is omitted the key change is assumed for active register.
         /// </summary>
-        public const string ParameterTarget1 = "TARGET";
+        public const string ParameterTarget = "TARGET";
 
         /// <summary>
         /// "FORMAT" the format of the output XML,HTML or text
         /// </summary>
-        public const string ParameterFormat1 = "FORMAT";
+        public const string ParameterFormat = "FORMAT";
 
         /// <summary>
         /// "TYPE" REGISTER or LOG for LIST and STATS command
         /// </summary>
-        public const string ParameterType1 = "TYPE";
+        public const string ParameterType = "TYPE";
 
         /// <summary>
         /// SUMMARY only server version and statistical information is listed
         /// </summary>
-        public const string ParameterSummary1 = "SUM";
+        public const string ParameterSummary = "SUM";
 
         public const string ParameterFormatXml = "XML";
 
@@ -227,7 +227,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         /// <summary>
         /// "FN"
         /// </summary>
-        public const string ResponseFiscalNumber1 = "FN";
+        public const string ResponseFiscalNumber = "FN";
 
         /// <summary>
         /// The response sequence number
@@ -574,8 +574,8 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                                                                        ParameterRegisterCommand,
                                                                        "CI",
                                                                        "TN",
-                                                                       ResponseFiscalNumber1,
-                                                                       ParameterTotal1,
+                                                                       ResponseFiscalNumber,
+                                                                       ParameterTotal,
                                                                        "^GT",
                                                                        "TFN",
                                                                        "RT"
