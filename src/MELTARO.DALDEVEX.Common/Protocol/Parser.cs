@@ -237,7 +237,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             // optional RAN= string
 
-            ParseString("RAN=", line, ref index);
+            ParseString(ServerConstants.ParameterRanEquals, line, ref index);
 
             string ran = ParseRan(line, ref index);
 
@@ -497,7 +497,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             Command command = new Command() { Code = ClientConstants.CMD_LOG };
 
             List<CommandParameter> prms = new List<CommandParameter>();
-            prms.Add(new CommandParameter("^LST", "EXT"));
+            prms.Add(new CommandParameter(ParameterConstants.LogSourceTypeNew, LogConstants.LogSourceTypeExternal));
 
             bool isStar;
             while (ParseLSP(line, ref index))
@@ -612,7 +612,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             {
                 command = new Command(line) { Code = ClientConstants.HELP };
             }
-            else if (ParseString("?", line, ref nextIndex))
+            else if (ParseString(ServerConstants.CommandHelpCommand2, line, ref nextIndex))
             {
                 command = new Command(line) { Code = ClientConstants.HELP };
             }
@@ -666,12 +666,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             error = null;
             int index = nextIndex;
 
-            if (!ParseString("REF", line, ref index))
+            if (!ParseString(ServerConstants.CommandRef, line, ref index))
             {
                 return null;
             }
 
-            Command command = new Command() { Code = "REF" };
+            Command command = new Command() { Code = ServerConstants.CommandRef };
 
             List<CommandParameter> prms = new List<CommandParameter>();
 
@@ -983,10 +983,10 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 nextIndex = localIndex;
                 return ClientConstants.DATA_TRA;
             }
-            if (ParseString("REF", line, ref localIndex))
+            if (ParseString(ServerConstants.ParameterTypeRefFn, line, ref localIndex))
             {
                 nextIndex = localIndex;
-                return "REF";
+                return ServerConstants.ParameterTypeRefFn;
             }
             if (ParseString(ClientConstants.DATA_LOG, line, ref localIndex))
             {
@@ -1720,12 +1720,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
         private static Command ParseCommandStat(string line, ref int nextIndex)
         {
-            if (!ParseString("STATS", line, ref nextIndex))
+            if (!ParseString(ServerConstants.CommandStats, line, ref nextIndex))
             {
                 return null;
             }
 
-            Command command = new Command() { Code = "STATS" };
+            Command command = new Command() { Code = ServerConstants.CommandStats };
 
             return command;
         }
@@ -1734,12 +1734,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             int localIndex = nextIndex;
 
-            if (!ParseString("TRA", line, ref localIndex))
+            if (!ParseString(ServerConstants.CommandTra, line, ref localIndex))
             {
                 return null;
             }
 
-            Command command = new Command() { Code = "TRA" };
+            Command command = new Command() { Code = ServerConstants.CommandTra };
 
             List<CommandParameter> prms = new List<CommandParameter>();
 
@@ -1900,7 +1900,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            if (ParseString("ALL", line, ref localIndex))
+            if (ParseString(ServerConstants.ParameterMaxRowsAll, line, ref localIndex))
             {
                 nextIndex = localIndex;
                 return new CommandParameter(ClientConstants.PARAM_ROWS, int.MaxValue.ToString(CultureInfo.InvariantCulture));
@@ -2690,7 +2690,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             error = null;
             int localIndex = nextIndex;
 
-            if (!ParseString("ATT", text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandAtt, text, ref localIndex))
             {
                 return null;
             }
@@ -2706,7 +2706,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                     return null;
                 }
 
-                Command command = new Command() { Code = "ATT" };
+                Command command = new Command() { Code = ServerConstants.CommandAtt };
                 command.SetParameter(new[] {param});
                 nextIndex = localIndex;
 
@@ -2722,7 +2722,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             int localIndex = nextIndex;
 
-            if (!ParseString("REF", text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandRef, text, ref localIndex))
             {
                 return null;
             }
@@ -2730,7 +2730,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             {
                 return null;
             }
-            Command command = new Command() { Code = "REF" };
+            Command command = new Command() { Code = ServerConstants.CommandRef };
             CommandParameter param = ParseSequenceParameter(text, ref localIndex);
             if (param != null)
             {
@@ -3675,7 +3675,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static Command ParseResponseText(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(":", text, ref localIndex))
+            if (!ParseString(ServerConstants.CommandTextResponse, text, ref localIndex))
             {
                 return null;
             }
@@ -3694,7 +3694,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ":", Text = textReponseText };
+            Command command = new Command() { Code = ServerConstants.CommandTextResponse, Text = textReponseText };
 
             nextIndex = localIndex;
 
@@ -4288,7 +4288,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             int nextIndex = 0;
 
-            if (!ParseString("DALDEVEX READY", send, ref nextIndex))
+            if (!ParseString(ServerConstants.ResponseGreetingCode, send, ref nextIndex))
             {
                 return null;
             }
@@ -4304,7 +4304,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command(send) {Code = "DALDEVEX READY", Text = text};
+            Command command = new Command(send) {Code = ServerConstants.ResponseGreetingCode, Text = text};
 
             return command;
         }
