@@ -13,12 +13,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         /// <summary>
         /// Keys whose values are quoted strings on the wire.
         /// </summary>
-        private static readonly string[] QuotedKeys = { ProtocolConstants.PARAM_ALERT, "CIP", ProtocolConstants.QUERY, ServerConstants.ParameterText, ClientConstants.PARAM_LC };
+        private static readonly string[] QuotedKeys = { ProtocolConstants.PARAM_ALERT, RegisterConstants.ParameterPattern, ProtocolConstants.QUERY, ServerConstants.ParameterText, ClientConstants.PARAM_LC };
 
         /// <summary>
         /// Keys whose values are comma separated atom lists on the wire.
         /// </summary>
-        private static readonly string[] ListKeys = { ProtocolConstants.PARAM_WARNINGS, "XID", "YID" };
+        private static readonly string[] ListKeys = { ProtocolConstants.PARAM_WARNINGS, ParameterConstants.ShareXid, ParameterConstants.ShareYid };
 
         private readonly Collection<CommandParameter> _parameters = new Collection<CommandParameter>();
 

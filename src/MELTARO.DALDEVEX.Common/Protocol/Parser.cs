@@ -1864,7 +1864,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             int localIndex = nextIndex;
 
-            if (!ParseString("T",line, ref localIndex))
+            if (!ParseString(ParameterConstants.Total,line, ref localIndex))
             {
                 return null;
             }
@@ -1883,7 +1883,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("T", dec.Value.ToString(CultureInfo.InvariantCulture));
+            return new CommandParameter(ParameterConstants.Total, dec.Value.ToString(CultureInfo.InvariantCulture));
         }
 
         private static CommandParameter ParseMaxRowsParameter(string line, ref int nextIndex)
@@ -2797,7 +2797,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static CommandParameter ParseTargetFiscalParameter(string text, ref int nextIndex, out string error)
         {
             int localIndex = nextIndex;
-            if (!ParseString("TFN", text, ref localIndex))
+            if (!ParseString(ParameterConstants.TargetFiscalNumber, text, ref localIndex))
             {
                 error = null;
                 return null;
@@ -2817,14 +2817,14 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            return new CommandParameter("TFN", fn);
+            return new CommandParameter(ParameterConstants.TargetFiscalNumber, fn);
         }
 
         private static CommandParameter ParseOfflineSequenceParameter(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
 
-            if (!ParseString("OSQ", line, ref localIndex))
+            if (!ParseString(ServerConstants.ResponseOfflineSequenceNumber, line, ref localIndex))
             {
                 return null;
             }
@@ -2843,7 +2843,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("OSQ", seq.ToString());
+            return new CommandParameter(ServerConstants.ResponseOfflineSequenceNumber, seq.ToString());
         }
 
         private static CommandParameter ParseSubRegisterNumber(string line, ref int nextIndex)
@@ -2877,7 +2877,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static CommandParameter ParseEncShareParameter(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("YID", line, ref localIndex))
+            if (!ParseString(ParameterConstants.ShareYid, line, ref localIndex))
             {
                 return null;
             }
@@ -2909,13 +2909,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("YID", value);
+            return new CommandParameter(ParameterConstants.ShareYid, value);
         }
 
         private static CommandParameter ParseDirectShareParameter(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("XID", line, ref localIndex))
+            if (!ParseString(ParameterConstants.ShareXid, line, ref localIndex))
             {
                 return null;
             }
@@ -2947,13 +2947,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("XID", value);
+            return new CommandParameter(ParameterConstants.ShareXid, value);
         }
 
         private static CommandParameter ParseSequenceParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("SQ", text, ref localIndex))
+            if (!ParseString(ClientConstants.PARAM_SQ, text, ref localIndex))
             {
                 return null;
             }
@@ -2972,13 +2972,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("SQ", seqNumberOrNull.ToString());
+            return new CommandParameter(ClientConstants.PARAM_SQ, seqNumberOrNull.ToString());
         }
 
         private static CommandParameter ParseAttachTypeParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("AT", text, ref localIndex))
+            if (!ParseString(ParameterConstants.AttachmentType, text, ref localIndex))
             {
                 return null;
             }
@@ -2997,13 +2997,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("AT", number.ToString());
+            return new CommandParameter(ParameterConstants.AttachmentType, number.ToString());
         }
 
         public static CommandParameter ParseBinaryLengthParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("BIN", text, ref localIndex))
+            if (!ParseString(ParameterConstants.BinaryLength, text, ref localIndex))
             {
                 return null;
             }
@@ -3021,13 +3021,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            return new CommandParameter("BIN", nlen);
+            return new CommandParameter(ParameterConstants.BinaryLength, nlen);
         }
 
         public static CommandParameter ParseVersionLengthParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("VSIZE", text, ref localIndex))
+            if (!ParseString(ParameterConstants.VersionLength, text, ref localIndex))
             {
                 return null;
             }
@@ -3041,7 +3041,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("VSIZE", nlen);
+            return new CommandParameter(ParameterConstants.VersionLength, nlen);
         }
 
         public static CommandParameter ParsePortParameter(string text, ref int nextIndex)
@@ -3122,7 +3122,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         public static CommandParameter ParseVersionHashParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("VHASH", text, ref localIndex))
+            if (!ParseString(ParameterConstants.VersionHash, text, ref localIndex))
             {
                 return null;
             }
@@ -3136,13 +3136,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("VHASH", nlen);
+            return new CommandParameter(ParameterConstants.VersionHash, nlen);
         }
 
         private static CommandParameter ParseMaxLenParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("MAX", text, ref localIndex))
+            if (!ParseString(ParameterConstants.MaxLength, text, ref localIndex))
             {
                 return null;
             }
@@ -3156,13 +3156,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("MAX", nlen);
+            return new CommandParameter(ParameterConstants.MaxLength, nlen);
         }
 
         private static CommandParameter ParseTextParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("TX", text, ref localIndex))
+            if (!ParseString(ServerConstants.ParameterText, text, ref localIndex))
             {
                 return null;
             }
@@ -3181,13 +3181,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("TX", value);
+            return new CommandParameter(ServerConstants.ParameterText, value);
         }
 
         private static CommandParameter ParseReferCodeParameter(string text, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("RC", text, ref localIndex))
+            if (!ParseString(ServerConstants.ParameterReferCode, text, ref localIndex))
             {
                 return null;
             }
@@ -3208,7 +3208,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 case 'V':
                 case 'T':
                     nextIndex = localIndex + 1;
-                    return new CommandParameter("RC", text.Substring(localIndex, 1));
+                    return new CommandParameter(ServerConstants.ParameterReferCode, text.Substring(localIndex, 1));
                 default:
                     return null;
             }
@@ -3955,7 +3955,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             int localIndex = nextIndex;
 
-            if (!ParseString("D", line, ref localIndex))
+            if (!ParseString(ParameterConstants.TransactionDate, line, ref localIndex))
             {
                 return null;
             }
@@ -4008,11 +4008,11 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
                 nextIndex = localIndex;
 
-                return new CommandParameter("D", d);
+                return new CommandParameter(ParameterConstants.TransactionDate, d);
             }
             nextIndex = localIndex;
 
-            return new CommandParameter("D", d);
+            return new CommandParameter(ParameterConstants.TransactionDate, d);
         }
 
         private static CommandParameter ParseQueryParameter(string line, ref int nextIndex)
@@ -4045,7 +4045,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             int localIndex = nextIndex;
 
-            if (!ParseString("CIP", line, ref localIndex))
+            if (!ParseString(RegisterConstants.ParameterPattern, line, ref localIndex))
             {
                 return null;
             }
@@ -4064,14 +4064,14 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("CIP", d);
+            return new CommandParameter(RegisterConstants.ParameterPattern, d);
         }
 
         private static CommandParameter ParseServerVersionParameter(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
 
-            if (!ParseString("SV", line, ref localIndex))
+            if (!ParseString(ServerConstants.ParameterServerVersion, line, ref localIndex))
             {
                 return null;
             }
@@ -4090,13 +4090,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("SV", sv);
+            return new CommandParameter(ServerConstants.ParameterServerVersion, sv);
         }
 
         private static CommandParameter ParseProtocolVersionParameter(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("V", line, ref localIndex))
+            if (!ParseString(ServerConstants.ParameterProtocolVersion, line, ref localIndex))
             {
                 return null;
             }
@@ -4115,13 +4115,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("V", pv);
+            return new CommandParameter(ServerConstants.ParameterProtocolVersion, pv);
         }
 
         private static CommandParameter ParseInstanceParameter(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("GUID", line, ref localIndex))
+            if (!ParseString(ServerConstants.ParameterInstance, line, ref localIndex))
             {
                 return null;
             }
@@ -4140,7 +4140,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("GUID", instance);
+            return new CommandParameter(ServerConstants.ParameterInstance, instance);
         }
 
         private static CommandParameter ParseRegisterNumberParameter(string line, ref int nextIndex)
@@ -4197,7 +4197,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         private static CommandParameter ParseErrorCodeParameter(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString("EC",line,ref localIndex))
+            if (!ParseString(ServerConstants.ParameterErrorCode,line,ref localIndex))
             {
                 return null;
             }
@@ -4216,7 +4216,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             nextIndex = localIndex;
 
-            return new CommandParameter("EC", value);
+            return new CommandParameter(ServerConstants.ParameterErrorCode, value);
         }
 
         private static CommandParameter ParseWarningsParameter(string line, ref int nextIndex)
