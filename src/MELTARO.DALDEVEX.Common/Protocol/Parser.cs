@@ -2377,9 +2377,9 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 while (index < line.Length && char.IsDigit(line[index]))
                 {
                     f = f/10;
-                    int i2 = int.Parse(line.Substring(index, 1));
+                    int digit = int.Parse(line.Substring(index, 1));
                     index++;
-                    dec += i2*f;
+                    dec += digit*f;
                 }
             }
 
@@ -2511,16 +2511,16 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             List<CommandParameter> parameters = new List<CommandParameter>();
 
-            CommandParameter c2;
+            CommandParameter param;
             while (ParseSP(line,ref localIndex))
             {
-                c2 = ParseResponseParameter(line, ref localIndex, out error);
-                if (c2 == null)
+                param = ParseResponseParameter(line, ref localIndex, out error);
+                if (param == null)
                 {
                     return null;
                 }
 
-                parameters.Add(c2);
+                parameters.Add(param);
             }
 
             Command command = new Command() { Code = statusResponse };
@@ -2860,16 +2860,16 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            int? seq = ParseNumber(line, ref localIndex);
+            int? number = ParseNumber(line, ref localIndex);
 
-            if (!seq.HasValue)
+            if (!number.HasValue)
             {
                 return null;
             }
 
             nextIndex = localIndex;
 
-            return new CommandParameter(ClientConstants.PARAM_ORN, seq.ToString());
+            return new CommandParameter(ClientConstants.PARAM_ORN, number.ToString());
         }
 
         
@@ -3132,11 +3132,11 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            string nlen = ParseAtomString(text, ref localIndex);
+            string hash = ParseAtomString(text, ref localIndex);
 
             nextIndex = localIndex;
 
-            return new CommandParameter(ParameterConstants.VersionHash, nlen);
+            return new CommandParameter(ParameterConstants.VersionHash, hash);
         }
 
         private static CommandParameter ParseMaxLenParameter(string text, ref int nextIndex)
@@ -3582,8 +3582,8 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             {
                 return null;
             }
-            string configText = ParseText(text, ref localIndex);
-            if (configText == null)
+            string statsText = ParseText(text, ref localIndex);
+            if (statsText == null)
             {
                 return null;
             }
@@ -3592,7 +3592,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.CommandStats, Text = configText };
+            Command command = new Command() { Code = ServerConstants.CommandStats, Text = statsText };
             nextIndex = localIndex;
 
             return command;
@@ -3609,8 +3609,8 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             {
                 return null;
             }
-            string configText = ParseText(text, ref localIndex);
-            if (configText == null)
+            string listText = ParseText(text, ref localIndex);
+            if (listText == null)
             {
                 return null;
             }
@@ -3619,7 +3619,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.CommandList, Text = configText };
+            Command command = new Command() { Code = ServerConstants.CommandList, Text = listText };
             nextIndex = localIndex;
 
             return command;
@@ -3725,16 +3725,16 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             List<CommandParameter> parameters = new List<CommandParameter>();
 
-            CommandParameter c2;
+            CommandParameter param;
             while (ParseSP(send, ref localIndex))
             {
-                c2 = ParseResponseParameter(send, ref localIndex, out error);
-                if (c2 == null)
+                param = ParseResponseParameter(send, ref localIndex, out error);
+                if (param == null)
                 {
                     return null;
                 }
 
-                parameters.Add(c2);
+                parameters.Add(param);
             }
 
             Command command = new Command() {Code = statusResponse};
@@ -4029,16 +4029,16 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            string nlen = ParseString(line, ref localIndex);
+            string query = ParseString(line, ref localIndex);
 
-            if (nlen == null)
+            if (query == null)
             {
                 return null;
             }
 
             nextIndex = localIndex;
 
-            return new CommandParameter(ProtocolConstants.QUERY, nlen);
+            return new CommandParameter(ProtocolConstants.QUERY, query);
         }
 
         private static CommandParameter ParsePatternParameter(string line, ref int nextIndex)
@@ -4055,16 +4055,16 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            string d = ParseString(line, ref localIndex);
+            string pattern = ParseString(line, ref localIndex);
 
-            if (d == null)
+            if (pattern == null)
             {
                 return null;
             }
 
             nextIndex = localIndex;
 
-            return new CommandParameter(RegisterConstants.ParameterPattern, d);
+            return new CommandParameter(RegisterConstants.ParameterPattern, pattern);
         }
 
         private static CommandParameter ParseServerVersionParameter(string line, ref int nextIndex)
@@ -4549,9 +4549,9 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return false;
             }
 
-            string x = hayStack.Substring(nextIndex, Math.Min(searchString.Length, hayStack.Length - nextIndex));
+            string candidate = hayStack.Substring(nextIndex, Math.Min(searchString.Length, hayStack.Length - nextIndex));
 
-            if (string.Equals(x, searchString, StringComparison.InvariantCultureIgnoreCase))
+            if (string.Equals(candidate, searchString, StringComparison.InvariantCultureIgnoreCase))
             {
                 nextIndex += searchString.Length;
                 return true;
