@@ -90,8 +90,7 @@ namespace MELTARO.DALDEVEX.Common
             // No use of stringbuilder here as conversion problems
             // in combination of string from index 0 to the end and the checksum cost cpu time
             // than only convert the days and serial to string and append it to the string
-            string result = FiscalNumberWithoutCheckSum + _checkSum;
-            return result;
+            return FiscalNumberWithoutCheckSum + _checkSum;
         }
 
         /// <summary>

@@ -92,9 +92,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ClientConstants.INTERACTIVE };
-
-            return command;
+            return new Command() { Code = ClientConstants.INTERACTIVE };
         }
 
         private static Command ParseCommandAny(string line, ref int nextIndex, out string error)
@@ -588,7 +586,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             int localIndex = index;
             if (ParseLSP(line, ref localIndex))
             {
-                CommandParameter maxLenParam = ParseMaxLenParameter(line, ref localIndex); ;
+                CommandParameter maxLenParam = ParseMaxLenParameter(line, ref localIndex);
                 if (maxLenParam != null)
                 {
                     index = localIndex;
@@ -1725,9 +1723,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command() { Code = ServerConstants.CommandStats };
-
-            return command;
+            return new Command() { Code = ServerConstants.CommandStats };
         }
 
         private static Command ParseCommandRegister(string line, ref int nextIndex)
@@ -2418,8 +2414,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
         {
             if (ParseString(ClientConstants.CLOSE, line, ref nextIndex) || ParseString(ClientConstants.LOGOUT, line, ref nextIndex) || ParseString(ClientConstants.LOGOFF, line, ref nextIndex) || ParseString(ClientConstants.BYE, line, ref nextIndex) || ParseString(ClientConstants.EXIT, line, ref nextIndex))
             {
-                Command command = new Command(line) { Code = ServerConstants.CommandClose };
-                return command;
+                return new Command(line) { Code = ServerConstants.CommandClose };
             }
 
             return null;
@@ -3988,15 +3983,11 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
                 if (partialTime[3] != 0)
                 {
-                    string x;
-                    x = string.Format("{0:00}:{1:00}:{2:00}.{3:000}", partialTime[0], partialTime[1], partialTime[2], partialTime[3]);
-                    d += x;
+                    d += string.Format("{0:00}:{1:00}:{2:00}.{3:000}", partialTime[0], partialTime[1], partialTime[2], partialTime[3]);
                 }
                 else
                 {
-                    string y;
-                    y = string.Format("{0:00}:{1:00}:{2:00}", partialTime[0], partialTime[1], partialTime[2]);
-                    d += y;
+                    d += string.Format("{0:00}:{1:00}:{2:00}", partialTime[0], partialTime[1], partialTime[2]);
                 }
 
                 int[] timeOffset = ParseTimeOffset(line, ref localIndex,out origString);
@@ -4304,9 +4295,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
                 return null;
             }
 
-            Command command = new Command(send) {Code = ServerConstants.ResponseGreetingCode, Text = text};
-
-            return command;
+            return new Command(send) {Code = ServerConstants.ResponseGreetingCode, Text = text};
         }
 
        
@@ -4502,9 +4491,8 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             }
             if (IsTextChar(a) && !IsQuotedSpecial(a))
             {
-                char c = a;
                 nextIndex = nextIndex + 1;
-                return c;
+                return a;
             }
             return null;
         }
