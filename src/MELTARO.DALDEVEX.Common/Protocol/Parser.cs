@@ -4454,12 +4454,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
 
             StringBuilder sb = new StringBuilder();
 
-            char? c = IsQuotedChar(hayStack, ref localIndex);
+            char? c = ParseQuotedChar(hayStack, ref localIndex);
 
             while (c != null)
             {
                 sb.Append(c);
-                c = IsQuotedChar(hayStack, ref localIndex);
+                c = ParseQuotedChar(hayStack, ref localIndex);
             }
 
             if (!ParseDQuote(hayStack, ref localIndex))
@@ -4472,7 +4472,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return sb.ToString();
         }
 
-        private static char? IsQuotedChar(string hayStack, ref int nextIndex)
+        private static char? ParseQuotedChar(string hayStack, ref int nextIndex)
         {
             char a = '\0';
             char b = '\0';
