@@ -2541,56 +2541,56 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return null;
         }
 
-        private static Command ParseResponseData(string send, ref int nextIndex, out string error)
+        private static Command ParseResponseData(string line, ref int nextIndex, out string error)
         {
             error = null;
             Command command;
-            command = ParseResponseDiagnostics(send, ref nextIndex);
+            command = ParseResponseDiagnostics(line, ref nextIndex);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseConfig(send, ref nextIndex);
+            command = ParseResponseConfig(line, ref nextIndex);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseStats(send, ref nextIndex);
+            command = ParseResponseStats(line, ref nextIndex);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseList(send, ref nextIndex);
+            command = ParseResponseList(line, ref nextIndex);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseLog(send, ref nextIndex);
+            command = ParseResponseLog(line, ref nextIndex);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseAttach(send, ref nextIndex, out error);
+            command = ParseResponseAttach(line, ref nextIndex, out error);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseRefer(send, ref nextIndex, out error);
+            command = ParseResponseRefer(line, ref nextIndex, out error);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseNoCmd(send, ref nextIndex);
+            command = ParseResponseNoCmd(line, ref nextIndex);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponsePermFn(send, ref nextIndex);
+            command = ParseResponsePermFn(line, ref nextIndex);
             if (command != null)
             {
                 return command;
             }
-            command = ParseResponseText(send, ref nextIndex);
+            command = ParseResponseText(line, ref nextIndex);
             if (command != null)
             {
                 return command;
@@ -2598,18 +2598,18 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return null;
         }
 
-        private static Command ParseResponsePermFn(string send, ref int nextIndex)
+        private static Command ParseResponsePermFn(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(ServerConstants.CommandPerm, send, ref localIndex))
+            if (!ParseString(ServerConstants.CommandPerm, line, ref localIndex))
             {
                 return null;
             }
-            if (!ParseSP(send, ref localIndex))
+            if (!ParseSP(line, ref localIndex))
             {
                 return null;
             }
-            CommandParameter param = ParseSerialParameter(send, ref localIndex);
+            CommandParameter param = ParseSerialParameter(line, ref localIndex);
             if (param == null)
             {
                 return null;
@@ -2623,18 +2623,18 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return command;
         }
 
-        private static Command ParseResponseNoCmd(string send, ref int nextIndex)
+        private static Command ParseResponseNoCmd(string line, ref int nextIndex)
         {
             int localIndex = nextIndex;
-            if (!ParseString(ServerConstants.CommandNoCommand, send, ref localIndex))
+            if (!ParseString(ServerConstants.CommandNoCommand, line, ref localIndex))
             {
                 return null;
             }
-            if (!ParseSP(send, ref localIndex))
+            if (!ParseSP(line, ref localIndex))
             {
                 return null;
             }
-            CommandParameter param = ParseSequenceParameter(send, ref localIndex);
+            CommandParameter param = ParseSequenceParameter(line, ref localIndex);
             if (param == null)
             {
                 return null;
@@ -3701,12 +3701,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return ParseString(ProtocolConstants.CRLF, text, ref nextIndex);
         }
 
-        public static Command ParseResponseBroadcast(string send, ref int nextIndex, out string error)
+        public static Command ParseResponseBroadcast(string line, ref int nextIndex, out string error)
         {
             int localIndex = nextIndex;
 
             string statusResponse = null;
-            if (ParseString(ProtocolConstants.EFRSERVER, send, ref localIndex))
+            if (ParseString(ProtocolConstants.EFRSERVER, line, ref localIndex))
             {
                 statusResponse = ProtocolConstants.EFRSERVER;
             }
@@ -3721,9 +3721,9 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             List<CommandParameter> parameters = new List<CommandParameter>();
 
             CommandParameter param;
-            while (ParseSP(send, ref localIndex))
+            while (ParseSP(line, ref localIndex))
             {
-                param = ParseResponseParameter(send, ref localIndex, out error);
+                param = ParseResponseParameter(line, ref localIndex, out error);
                 if (param == null)
                 {
                     return null;
@@ -3740,12 +3740,12 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return command;
         }
 
-        private static Command ParseResponseOk(string send, ref int nextIndex, out string error)
+        private static Command ParseResponseOk(string line, ref int nextIndex, out string error)
         {
             int localIndex = nextIndex;
 
             string statusResponse = null;
-            if (ParseString(ProtocolConstants.OK, send, ref localIndex))
+            if (ParseString(ProtocolConstants.OK, line, ref localIndex))
             {
                 statusResponse = ProtocolConstants.OK;
             }
@@ -3760,9 +3760,9 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             List<CommandParameter> parameters = new List<CommandParameter>();
 
             CommandParameter param;
-            while (ParseSP(send, ref localIndex))
+            while (ParseSP(line, ref localIndex))
             {
-                param = ParseResponseParameter(send, ref localIndex, out error);
+                param = ParseResponseParameter(line, ref localIndex, out error);
                 if (param == null)
                 {
                     return null;
@@ -4247,9 +4247,9 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return new CommandParameter(ProtocolConstants.PARAM_WARNINGS, string.Join(",", warnings));
         }
 
-        private static string ParseText(string send, ref int nextIndex)
+        private static string ParseText(string line, ref int nextIndex)
         {
-            if (nextIndex >= send.Length)
+            if (nextIndex >= line.Length)
             {
                 return null;
             }
@@ -4257,17 +4257,17 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             int localIndex = nextIndex;
 
             StringBuilder sb = new StringBuilder();
-            char c = send[localIndex];
+            char c = line[localIndex];
 
             while (IsTextChar(c))
             {
                 sb.Append(c);
                 localIndex++;
-                if (localIndex >= send.Length)
+                if (localIndex >= line.Length)
                 {
                     break;
                 }
-                c = send[localIndex];
+                c = line[localIndex];
             }
 
             nextIndex = localIndex;
@@ -4275,27 +4275,27 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return sb.ToString();
         }
 
-        private static Command ParseResponseGreeting(string send)
+        private static Command ParseResponseGreeting(string line)
         {
             int nextIndex = 0;
 
-            if (!ParseString(ServerConstants.ResponseGreetingCode, send, ref nextIndex))
+            if (!ParseString(ServerConstants.ResponseGreetingCode, line, ref nextIndex))
             {
                 return null;
             }
 
-            if (!ParseSP(send, ref nextIndex))
+            if (!ParseSP(line, ref nextIndex))
             {
                 return null;
             }
 
-            string text = ParseText(send, ref nextIndex);
+            string text = ParseText(line, ref nextIndex);
             if (text == null)
             {
                 return null;
             }
 
-            return new Command(send) {Code = ServerConstants.ResponseGreetingCode, Text = text};
+            return new Command(line) {Code = ServerConstants.ResponseGreetingCode, Text = text};
         }
 
        
@@ -4396,13 +4396,13 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             }
             return false;
         }
-        private static bool ParseSP(string send, ref int nextIndex)
+        private static bool ParseSP(string line, ref int nextIndex)
         {
-            if (send == null)
+            if (line == null)
             {
                 return false;
             }
-            if (nextIndex >= send.Length)
+            if (nextIndex >= line.Length)
             {
                 return false;
             }
@@ -4410,7 +4410,7 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             {
                 return false;
             }
-            if (send[nextIndex] == ' ')
+            if (line[nextIndex] == ' ')
             {
                 nextIndex++;
                 return true;
@@ -4434,10 +4434,10 @@ namespace MELTARO.DALDEVEX.Common.Protocol
             return parsedOne;
         }
 
-        public static bool ParseLSP(string send, ref int nextIndex)
+        public static bool ParseLSP(string line, ref int nextIndex)
         {
             bool result = false;
-            while (ParseSP(send, ref nextIndex))
+            while (ParseSP(line, ref nextIndex))
             {
                 result = true;
             }
