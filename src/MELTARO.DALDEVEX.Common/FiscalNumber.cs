@@ -610,14 +610,14 @@ namespace MELTARO.DALDEVEX.Common
 
         private void IncDate(bool regardDateOverflow)
         {
-            if (_day < 31)
+            if (_day < MaxDay)
             {
                 _day++;
             }
             else
             {
                 _day = 1;
-                if (_month < 12)
+                if (_month < MaxMonth)
                 {
                     _month ++;
                 }
