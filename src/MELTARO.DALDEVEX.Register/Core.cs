@@ -226,7 +226,7 @@ namespace MELTARO.DALDEVEX.Register
 						result.RegisterInit = _staticHeader.Header.RegisterInit;
 						result.RegisterLastWrite = header.RegisterLastWrite;
 						result.TotalEntries = _store.RecordCount;
-						result.LocalEntries = _store.LocalRecordCount2;
+						result.LocalEntries = _store.LocalRecordCount;
 						result.GrandTotal = statistics.GrandTotal;
 						result.GrandTotalTransactions = statistics.GrandTotalTransactions;
 					}

@@ -1,7 +1,7 @@
 namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
 {
   /// <summary>
-  /// Specialized how an <see cref="FileContainerBase{TFileHeader,TStaticHeader,TDynamicHeader}"/> is stored to disc.
+  /// Specifies how a <see cref="FileContainer"/> is stored to disc.
   /// </summary>
   public enum FileContainerStoreMode
   {

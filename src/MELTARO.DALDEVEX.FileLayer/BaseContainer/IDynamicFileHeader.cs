@@ -4,7 +4,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
 {
   /// <summary>
   /// Defines an interface for implementing a <see cref="IDynamicFileHeader"/> class.
-  /// A dynamic header is used by the file container stores dynamic data about the <see cref="FileContainerBase{TFileHeader,TStaticHeader,TDynamicHeader}"/>
+  /// A dynamic header is used by the file container stores dynamic data about the <see cref="FileContainer"/>
   /// </summary>
   public interface IDynamicFileHeader
   {

@@ -50,7 +50,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
     /// <summary>
     /// Gets the number of records added from this client, it will exclude "uploaded"-records.
     /// </summary>
-    uint LocalRecordCount2 { get; }
+    uint LocalRecordCount { get; }
 
     /// <summary>
     /// Rewrites the <see cref="IFileContainer"/>-file .

@@ -7,7 +7,7 @@ namespace MELTARO.DALDEVEX.Register.Helpers
     /// <summary>
     /// The register's record store (mirrored files) with the duplicate lookups of the last transactions and attachments.
     /// </summary>
-    internal class RegisterFileStore : FileContainerBase2, IFileStore
+    internal class RegisterFileStore : FileContainer, IFileStore
     {
         private DuplicateChecker<RegisterRecord> _duplicates = new DuplicateChecker<RegisterRecord>();
 

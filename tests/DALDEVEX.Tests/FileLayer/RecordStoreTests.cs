@@ -11,7 +11,7 @@ using Xunit;
 namespace DALDEVEX.Tests.FileLayer
 {
     /// <summary>
-    /// A record store as the Register builds it: FileContainerBase2 with the V7 headers as static and dynamic header.
+    /// A record store as the Register builds it: FileContainer with the V7 headers as static and dynamic header.
     /// </summary>
     public class RecordStoreTests : IDisposable
     {
@@ -66,7 +66,7 @@ namespace DALDEVEX.Tests.FileLayer
             public IDynamicFileHeader DynamicHeaderManager { get; } = new DynamicHeader();
         }
 
-        class Store : FileContainerBase2
+        class Store : FileContainer
         {
             public Store(IFileHandlingConfigurator c) : base(c) { }
         }

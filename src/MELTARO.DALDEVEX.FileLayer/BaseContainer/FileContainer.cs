@@ -10,7 +10,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
     using Universal.Common;
     using Universal.Crypto;
 
-    public class FileContainerBase2 : DisposableBase, IFileContainer {
+    public class FileContainer : DisposableBase, IFileContainer {
         #region Types and Constants
 
         private const string StartupLoadingFile = "STARTUP_LOADINGFILE";
@@ -66,7 +66,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
 
         #region constructor
 
-        protected FileContainerBase2(IFileHandlingConfigurator filemanager) {
+        protected FileContainer(IFileHandlingConfigurator filemanager) {
             // initialize file detail handler
             _fileDetails = filemanager.FileDetailsManager;
             _staticHeader = filemanager.StaticHeaderManager;
@@ -301,7 +301,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             }
         }
 
-        public UInt32 LocalRecordCount2 {
+        public UInt32 LocalRecordCount {
             get {
                 CheckDisposed();
                 lock (PublicLockMutex) {
