@@ -230,8 +230,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
                 throw new ArgumentNullException(nameof(stream));
 
             // MagicBytes
-            stream.WriteByte(0xda);
-            stream.WriteByte(0xad);
+            stream.WriteByte(MagicBytes.DynamicFileHeaderV31);
+            stream.WriteByte(MagicBytes.DynamicFileHeaderV32);
 
             // FileHashSignature
             stream.WriteClass(FileHashSignature);
@@ -266,7 +266,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
             {
                 throw new InvalidOperationException("Magic Bytes expected #0");
             }
-            if (c0 != 0xda)
+            if (c0 != MagicBytes.DynamicFileHeaderV31)
             {
                 throw new InvalidOperationException("Magic Bytes expected #1");
             }
@@ -275,7 +275,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
             {
                 throw new InvalidOperationException("Magic Bytes expected #2");
             }
-            if (c1 != 0xad)
+            if (c1 != MagicBytes.DynamicFileHeaderV32)
             {
                 throw new InvalidOperationException("Magic Bytes expected #3");
             }

@@ -97,8 +97,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         public void Serialize(Stream stream)
         {
             // MagicBytes
-            stream.WriteByte(0xdc);
-            stream.WriteByte(0xcd);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV31);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV32);
 
             // writedata
             stream.WriteDecimal(_grandTotal);
@@ -116,7 +116,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
             {
                 throw new InvalidOperationException($"Magic Bytes expected #0");
             }
-            if (c0 != 0xdc)
+            if (c0 != MagicBytes.RegisterStatisticsV31)
             {
                 throw new InvalidOperationException($"Magic Bytes expected #1");
             }
@@ -125,7 +125,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
             {
                 throw new InvalidOperationException($"Magic Bytes expected #2");
             }
-            if (c1 != 0xcd)
+            if (c1 != MagicBytes.RegisterStatisticsV32)
             {
                 throw new InvalidOperationException($"Magic Bytes expected #3");
             }

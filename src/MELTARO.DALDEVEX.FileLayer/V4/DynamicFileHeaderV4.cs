@@ -97,8 +97,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
 			if(stream == null) { throw new ArgumentNullException("stream"); }
 			#endregion Checks
 
-			stream.WriteByte((byte)(221));
-			stream.WriteByte((byte)(221));
+			stream.WriteByte(MagicBytes.DynamicFileHeaderV41);
+			stream.WriteByte(MagicBytes.DynamicFileHeaderV42);
 
 			Utils.WriteClass(stream, FileHashSignature);
 			Utils.WriteDateTimeOffset(stream, _registerLastWrite);
@@ -121,10 +121,10 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
 			#region MagicByteTests
 			int next = stream.ReadByte();
 			if(next < 0) { throw new InvalidOperationException("Magic Bytes expected #0"); }
-			if(next != (byte)(221)) { throw new InvalidOperationException("Magic Bytes expected #1"); }
+			if(next != MagicBytes.DynamicFileHeaderV41) { throw new InvalidOperationException("Magic Bytes expected #1"); }
 			next = stream.ReadByte();
 			if(next < 0) { throw new InvalidOperationException("Magic Bytes expected #2"); }
-			if(next != (byte)(221)) { throw new InvalidOperationException("Magic Bytes expected #3"); }
+			if(next != MagicBytes.DynamicFileHeaderV42) { throw new InvalidOperationException("Magic Bytes expected #3"); }
 			#endregion MagicByteTesting
 
 			return new DynamicFileHeaderV4{

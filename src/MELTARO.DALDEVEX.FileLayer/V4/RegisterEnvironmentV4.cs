@@ -302,8 +302,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         #region  Serialization-Deserialization
         public void Serialize(System.IO.Stream stream)
         {
-            stream.WriteByte(0xde);
-            stream.WriteByte(0xed);
+            stream.WriteByte(MagicBytes.RegisterEnviromentV41);
+            stream.WriteByte(MagicBytes.RegisterEnviromentV42);
             Universal.Common.Serialization.Utils.WriteClass(stream, _machineName);
             Universal.Common.Serialization.Utils.WriteStruct(stream, _processorCount);
             Universal.Common.Serialization.Utils.WriteStruct(stream, _startupTime);
@@ -318,13 +318,13 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
             int b = stream.ReadByte();
             if (b < 0)
                 throw new System.InvalidOperationException("Magic Bytes expected #0");
-            if (b != 0xde)
+            if (b != MagicBytes.RegisterEnviromentV41)
                 throw new System.InvalidOperationException("Magic Bytes expected #1");
 
             b = stream.ReadByte();
             if (b < 0)
                 throw new System.InvalidOperationException("Magic Bytes expected #2");
-            if (b != 0xed)
+            if (b != MagicBytes.RegisterEnviromentV42)
                 throw new System.InvalidOperationException("Magic Bytes expected #3");
 
             return new RegisterEnvironmentV4()

@@ -124,8 +124,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         #region  Serialization-Deserialization
         public void Serialize(System.IO.Stream stream)
         {
-            stream.WriteByte(0xdf);
-            stream.WriteByte(0xfd);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV41);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV42);
             Universal.Common.Serialization.Utils.WriteDecimal(stream, _grandTotal);
             Universal.Common.Serialization.Utils.WriteInteger(stream, _grandTotalTransactions);
             Universal.Common.Serialization.Utils.WriteInteger(stream, _cloudTotalTransactions);
@@ -137,13 +137,13 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
             int b = stream.ReadByte();
             if (b < 0)
                 throw new System.InvalidOperationException("Magic Bytes expected #0");
-            if (b != 0xdf)
+            if (b != MagicBytes.RegisterStatisticsV41)
                 throw new System.InvalidOperationException("Magic Bytes expected #1");
 
             b = stream.ReadByte();
             if (b < 0)
                 throw new System.InvalidOperationException("Magic Bytes expected #2");
-            if (b != 0xfd)
+            if (b != MagicBytes.RegisterStatisticsV42)
                 throw new System.InvalidOperationException("Magic Bytes expected #3");
 
             RegisterStatisticsV4 registerStatistics = new RegisterStatisticsV4()

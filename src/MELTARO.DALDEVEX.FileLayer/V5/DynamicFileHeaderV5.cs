@@ -398,8 +398,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
 			if (stream == null)
 				throw new ArgumentNullException("stream");
 
-			stream.WriteByte(0xdd); // magic bytes.
-            stream.WriteByte(0xdd);
+			stream.WriteByte(MagicBytes.DynamicFileHeaderV41); // magic bytes.
+            stream.WriteByte(MagicBytes.DynamicFileHeaderV42);
 
             Utils.WriteClass(stream, FileHashSignature);
 
@@ -424,13 +424,13 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
 			int c = stream.ReadByte();
 			if (c < 0)
 				throw new InvalidOperationException("Magic Bytes expected #0");
-			else if (c != 0xdd)
+			else if (c != MagicBytes.DynamicFileHeaderV41)
 				throw new InvalidOperationException("Magic Bytes expected #1");
 
 			var d = stream.ReadByte();
 			if (d < 0)
 				throw new InvalidOperationException("Magic Bytes expected #2");
-			else if (d != 0xdd)
+			else if (d != MagicBytes.DynamicFileHeaderV42)
 				throw new InvalidOperationException("Magic Bytes expected #3");
 
 			var ret = new DynamicFileHeaderV5();

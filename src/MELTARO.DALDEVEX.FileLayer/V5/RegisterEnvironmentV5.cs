@@ -238,8 +238,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
 
         public void Serialize(Stream stream)
         {
-            stream.WriteByte((Byte)0xde);
-            stream.WriteByte((Byte)0xed);
+            stream.WriteByte(MagicBytes.RegisterEnviromentV41);
+            stream.WriteByte(MagicBytes.RegisterEnviromentV42);
             Utils.WriteClass(stream, _machineName);
             Utils.WriteStruct(stream, _processorCount);
             Utils.WriteStruct(stream, _startupTime);
@@ -253,12 +253,12 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
             Int32 tmp = stream.ReadByte();
             if (tmp < 0)
                 throw new InvalidOperationException("Magic Bytes expected #0");
-            if (tmp != 0xde)
+            if (tmp != MagicBytes.RegisterEnviromentV41)
                 throw new InvalidOperationException("Magic Bytes expected #1");
             tmp = stream.ReadByte();
             if (tmp < 0)
                 throw new InvalidOperationException("Magic Bytes expected #2");
-            if (tmp != 0xed)
+            if (tmp != MagicBytes.RegisterEnviromentV42)
                 throw new InvalidOperationException("Magic Bytes expected #3");
             return new RegisterEnvironmentV5
             {

@@ -81,8 +81,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
 
         public void Serialize(Stream stream)
         {
-            stream.WriteByte((Byte)0xdf);
-            stream.WriteByte((Byte)0xfd);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV41);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV42);
             Utils.WriteDecimal(stream, _grandTotal);
             Utils.WriteInteger(stream, _grandTotalTransactions);
             Utils.WriteInteger(stream, _cloudTotalTransactions);
@@ -94,12 +94,12 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
             Int32 tmp = stream.ReadByte();
             if (tmp < 0)
                 throw new InvalidOperationException("Magic Bytes expected #0");
-            if (tmp != 0xdf)
+            if (tmp != MagicBytes.RegisterStatisticsV41)
                 throw new InvalidOperationException("Magic Bytes expected #1");
             tmp = stream.ReadByte();
             if (tmp < 0)
                 throw new InvalidOperationException("Magic Bytes expected #2");
-            if (tmp != 0xfd)
+            if (tmp != MagicBytes.RegisterStatisticsV42)
                 throw new InvalidOperationException("Magic Bytes expected #3");
             RegisterStatisticsV5 rv = new RegisterStatisticsV5
             {

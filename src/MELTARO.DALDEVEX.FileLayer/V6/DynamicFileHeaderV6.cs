@@ -339,8 +339,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
                 throw new ArgumentNullException("stream");
             }
 
-            stream.WriteByte(0xDD);
-            stream.WriteByte(0xDD);
+            stream.WriteByte(MagicBytes.DynamicFileHeaderV41);
+            stream.WriteByte(MagicBytes.DynamicFileHeaderV42);
 
             Utils.WriteClass(stream, FileHashSignature);
             
@@ -373,7 +373,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
             {
                 throw new InvalidOperationException("Magic Bytes expected #0");
             }
-            if (magicByteControl0 != 0xDD)
+            if (magicByteControl0 != MagicBytes.DynamicFileHeaderV41)
             {
                 throw new InvalidOperationException("Magic Bytes expected #1");
             }
@@ -383,7 +383,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6
             {
                 throw new InvalidOperationException("Magic Bytes expected #2");
             }
-            if (magicByteControl1 != 0xDD)
+            if (magicByteControl1 != MagicBytes.DynamicFileHeaderV42)
             {
                 throw new InvalidOperationException("Magic Bytes expected #3");
             }

@@ -263,8 +263,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
                 throw new ArgumentNullException("stream");
             }
 
-            stream.WriteByte(0xDE);
-            stream.WriteByte(0xED);
+            stream.WriteByte(MagicBytes.RegisterEnviromentV41);
+            stream.WriteByte(MagicBytes.RegisterEnviromentV42);
 
             stream.WriteClass(_machineName);
             stream.WriteStruct(_processorCount);
@@ -284,7 +284,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
             if (magic < 0) {
                 throw new InvalidOperationException("Magic Bytes expected #0");
             }
-            if (magic != 0xDE) {
+            if (magic != MagicBytes.RegisterEnviromentV41) {
                 throw new InvalidOperationException("Magic Bytes expected #1");
             }
 
@@ -292,7 +292,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
             if (magic < 0) {
                 throw new InvalidOperationException("Magic Bytes expected #2");
             }
-            if (magic != 0xED) {
+            if (magic != MagicBytes.RegisterEnviromentV42) {
                 throw new InvalidOperationException("Magic Bytes expected #3");
             }
             

@@ -105,8 +105,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
                 throw new ArgumentNullException("stream");
             }
 
-            stream.WriteByte(0xDF);
-            stream.WriteByte(0xFD);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV41);
+            stream.WriteByte(MagicBytes.RegisterStatisticsV42);
 
             stream.WriteDecimal(_grandTotal);
             stream.WriteInteger(_grandTotalTransactions);
@@ -123,7 +123,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
             if (magic < 0) {
                 throw new InvalidOperationException("Magic Bytes expected #0");
             }
-            if (magic != 0xDF) {
+            if (magic != MagicBytes.RegisterStatisticsV41) {
                 throw new InvalidOperationException("Magic Bytes expected #1");
             }
 
@@ -131,7 +131,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
             if (magic < 0) {
                 throw new InvalidOperationException("Magic Bytes expected #2");
             }
-            if (magic != 0xFD) {
+            if (magic != MagicBytes.RegisterStatisticsV42) {
                 throw new InvalidOperationException("Magic Bytes expected #3");
             }
 

@@ -333,8 +333,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
                 throw new ArgumentNullException("stream");
 
             // magic bytes
-            stream.WriteByte ((byte)(221));
-            stream.WriteByte ((byte)(221));
+            stream.WriteByte (MagicBytes.DynamicFileHeaderV41);
+            stream.WriteByte (MagicBytes.DynamicFileHeaderV42);
 
             Utils.WriteClass (stream, FileHashSignature);
             Utils.WriteDateTimeOffset (stream, _registerLastWrite);
@@ -360,12 +360,12 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
             int magic0 = stream.ReadByte ();
             if (magic0 < 0)
                 throw new InvalidOperationException ("Magic Bytes expected #0");
-            if (magic0 != (byte)(221))
+            if (magic0 != MagicBytes.DynamicFileHeaderV41)
                 throw new InvalidOperationException ("Magic Bytes expected #1");
             int magic1 = stream.ReadByte ();
             if (magic1 < 0)
                 throw new InvalidOperationException ("Magic Bytes expected #2");
-            if (magic1 != (byte)(221))
+            if (magic1 != MagicBytes.DynamicFileHeaderV42)
                 throw new InvalidOperationException ("Magic Bytes expected #3");
 
 
