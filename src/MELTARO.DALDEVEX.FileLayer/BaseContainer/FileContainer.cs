@@ -86,8 +86,8 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             _dynamicHeaderMaxLength = filemanager.DynamicHeaderMaxLength;
 
             // define other sections within the file
-            this._internalHeaderStartPosition = (uint)(StaticHeaderStartPosition + _staticHeaderMaxLength);
-            this._dynamicHeaderStartPosition = (uint)(this._internalHeaderStartPosition + 51);
+            this._internalHeaderStartPosition = StaticHeaderStartPosition + _staticHeaderMaxLength;
+            this._dynamicHeaderStartPosition = this._internalHeaderStartPosition + FileDetailManagerExtensions.TotalMaxLength;
             _dynamicPartStartPosition = _dynamicHeaderStartPosition + _dynamicHeaderMaxLength;
 
             _containerVersion = filemanager.Version;
@@ -220,8 +220,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             get {
                 lock (PublicLockMutex) {
                     CheckDisposed();
-                    var result = 1d - (Double)this.FreeSpace / (this.MaxFileSize - this._dynamicPartStartPosition);
-                    return result;
+                    return 1d - (Double)this.FreeSpace / (this.MaxFileSize - this._dynamicPartStartPosition);
                 }
             }
         }
@@ -372,7 +371,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
         #region methods opening and prechecking data files
 
         /// <summary>
-        /// Oeffnet dat file zum lesen. Wenn completeread true ist, wird es nach memory kopiert.
+        /// Opens the data file for reading. If completeRead is true, it is copied to memory.
         /// </summary>
         private Stream OpenReadFileStream(string fileName, bool completeRead) {
             if (completeRead) {
@@ -436,7 +435,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
         #region methods for writing the header and records to disk
 
         /// <summary>
-        /// Schreibt das header mit den records wieder vollstaendig neu aufs Filesystem. 
+        /// Writes the header with the records completely anew to the file system. 
         /// </summary>
         public void Rewrite() {
             lock (PublicLockMutex) {
@@ -520,7 +519,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                 return HealthCode.NoFileOrEmpty;
             }
 
-            // lese versionsnummer, checke ob der klar kommt
+            // read the version number, check that it can be handled
             Reset();
 
             byte[] hashSignature;
@@ -619,7 +618,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                     }
                     OnReadFromFileProgress(HasherPartSize);
 
-                    // wenn der letztgelesene SQ nicht der im header ist, dann
+                    // if the last SQ read is not the one in the header, then
                     if (lastexpected != lastSqInFile) {
                         return HealthCode.OutOfSequence;
                     }
@@ -636,8 +635,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                 _dynamicHeader.ResumeDataChange();
             }
 
-            var result = VerifySignature(hashSignature);
-            return result; 
+            return VerifySignature(hashSignature);
         }
 
         private HealthCode VerifySignature(byte[] hashSignature) {
@@ -680,9 +678,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                     var hash = hr.HashSignatureBytes;
                     ms.Write(hash, 0, hash.Length);
                 }
-                var result = Sha256Hasher.ComputeHash(ms.ToArray());
-
-                return result;
+                return Sha256Hasher.ComputeHash(ms.ToArray());
             }
         }
 
@@ -722,7 +718,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
                             result = rs;
                         }
                         if (result != HealthCode.Healthy && rs == HealthCode.VersionMismatch) {
-                            // Versionsmismatch hat Vorrang vor anderem
+                            // a version mismatch takes precedence over the others
                             result = rs;
                         }
                         filesignatures[_dataFiles[x]] = new byte[0];
@@ -920,7 +916,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
 
             uint startWritePosition = 0;
             if (lastRecord != null)
-                startWritePosition = (uint)(lastRecord.LastPosition() + 1);
+                startWritePosition = lastRecord.LastPosition() + 1;
 
             long lastWritePosition = startWritePosition + recordBuffer.Length - 1;
 
@@ -955,15 +951,14 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             if (_records.ContainsKey(firstSQ)) {
                 var firstRecord = _records[firstSQ];
                 if (firstRecord.Position <= lastWritePosition && firstRecord.LastPosition() >= startWritePosition) {
-                    var operation = new RecordOperation {
+                    return new RecordOperation {
                         Reason = RecordOperation.Reasons.InterferesWithNotKillableEntry
                     };
-                    return operation;
                 }
             }
             #endregion
 
-            fileRecord.Position = (uint)startWritePosition;
+            fileRecord.Position = startWritePosition;
             var ro = new RecordOperation {
                 Reason = RecordOperation.Reasons.Added,
                 SequenceNumber = AddFitDetail(fileRecord)
@@ -1072,7 +1067,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             // create record from new event structure
             FileRecord fileRecord = new FileRecord(ea.Data1, ea.Data2, ea.Data3, newlen) {
                 SequenceNumber = ea.AssignedSequenceNumber,
-                Position = (uint)filePosition
+                Position = filePosition
             };
 
             return fileRecord;
@@ -1123,15 +1118,13 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
             if (read != version.Length) {
                 throw new InvalidOperationException("stream empty");
             }
-            var result = version[0] * 256u + version[1];
-            return result;
-           
+            return version[0] * 256u + version[1];
         }
         #endregion
 
         #region read/write progress indication
         /// <summary>
-        /// current upper case last sent 0-100, used to constrain the informational progress events to sent
+        /// the progress value last sent (0-100), used to constrain the informational progress events to sent
         /// an event only when a new number is reached
         /// </summary>
         private Int32 _lastSentProgress = -1;
@@ -1147,7 +1140,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer {
         /// </summary>
         private int _readFileProgressDivisor;
 
-        private UInt32 _activeFileSize; // beinhaltet die hp und die records
+        private UInt32 _activeFileSize; // holds the header part and the records
 
         private UInt32 _fileVersion;
 
