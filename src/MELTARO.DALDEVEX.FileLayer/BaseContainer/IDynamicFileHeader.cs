@@ -26,9 +26,9 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
     /// <summary>
     /// Suspends the <see cref="DataChanged"/> event.
     /// </summary>
-    /// <param name="autoResetOnDataRead">Specialized it the suspending is reseted when the <see cref="Data"/> property is requested.</param>
+    /// <param name="autoResetOnDataRead">Specifies if the suspending is reseted when the <see cref="Data"/> property is requested.</param>
     /// <param name="keepCopyOnCurrentState">
-    /// Specialized if the implementation allows to have a "rollback" option.
+    /// Specifies if the implementation allows to have a "rollback" option.
     /// This parameter allows the "rollback" option to be used even if it's normally not configured.
     /// </param>
     void SuspendDataChange(bool autoResetOnDataRead = false, bool keepCopyOnCurrentState = false);

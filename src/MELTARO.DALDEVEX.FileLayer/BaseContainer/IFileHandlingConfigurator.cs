@@ -48,7 +48,7 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
     uint Version { get; }
 
     /// <summary>
-    /// Specialized if the internal used file header is used or not.
+    /// Specifies if the internal used file header is used or not.
     /// Will be set to false if e.g. the RCS should directly read and write the the data without any wrapping.
     /// </summary>
     bool UseInternalFileHeader { get; }

@@ -61,18 +61,19 @@ namespace MELTARO.DALDEVEX.FileLayer.BaseContainer
                 fileDetail.LastAddedSequenceNumber = assignedSequenceNumber;
             }
 
-            var hasKillableSequenceNumberSequenceNumber = BitConverter.ToBoolean(data, pos);
+            var hasCommittedSequenceNumber = BitConverter.ToBoolean(data, pos);
             pos += sizeof(byte);
-            var killableSequenceNumberSequenceNumber = BitConverter.ToUInt32(data, pos);
+            var committedSequenceNumber = BitConverter.ToUInt32(data, pos);
             pos += sizeof(uint);
-            if (hasKillableSequenceNumberSequenceNumber) {
-                fileDetail.LastCommittedSequenceNumber = killableSequenceNumberSequenceNumber;
+            if (hasCommittedSequenceNumber) {
+                fileDetail.LastCommittedSequenceNumber = committedSequenceNumber;
             }
 
             fileDetail.FirstHashingLeafEndIndex = BitConverter.ToUInt32(data, pos);
             pos += sizeof(uint);
 
-            var hashLength = (int) data[pos]; pos += sizeof(byte);
+            var hashLength = (int) data[pos];
+            pos += sizeof(byte);
 
             if (hashLength > 0) {
                 fileDetail.HashSignature = new byte[hashLength];
