@@ -9,13 +9,13 @@ namespace MELTARO.DALDEVEX.FileLayer
     {
 
         /// <summary>
-        /// Prüft, ob es sich bei der Transaktion um das Duplikat zu einer vorher registrierten Transaktion handelt.
-        /// Es wird geprüft ob der übergebene Wert in dem Satz "zuletzt registrierter Transaktionen" mit gleicher Start-TA-Nr.
-        /// steht. Wird ein Dublikat gefunden, wird das enthaltene Objekt zurückgegeben.
+        /// Checks whether the transaction is the duplicate of a previously registered transaction.
+        /// It checks whether the given value is in the set of "last registered transactions" with the same start TA no.
+        /// If a duplicate is found, the object held there is returned.
         /// </summary>
-        /// <param name="cashRegisterIdentification">CI der zu prüfenden Transaktion.</param>
-        /// <param name="transactionNumber">Start-TA-Nr der zu prüfenden Transaktion.</param>
-        /// <returns>die zuletzt registrierte Transaktion, wenn diese ein Duplikat zur geprüften Transaktion ist, sonst null</returns>
+        /// <param name="cashRegisterIdentification">CI of the transaction to check.</param>
+        /// <param name="transactionNumber">Start TA no. of the transaction to check.</param>
+        /// <returns>the last registered transaction if it is a duplicate of the checked transaction, otherwise null</returns>
         public EntryTupel<TContainerDetail> CheckTransaction(string cashRegisterIdentification, string transactionNumber, string fiscalNumber)
         {
             EntryTupel<TContainerDetail> lastTransactionByCI = null;
@@ -58,9 +58,9 @@ namespace MELTARO.DALDEVEX.FileLayer
         }
 
         /// <summary>
-        /// Füge den Transaktionsinfo-Container zur Liste der zuletzt registrierten Transaktionen hinzu.
+        /// Adds the transaction info container to the list of the last registered transactions.
         /// </summary>
-        /// <param name="detail">Der Transaktionsinfo-Container</param>
+        /// <param name="detail">The transaction info container</param>
         public void AddTransaction(TContainerDetail detail)
         {
             if (detail!=null && detail.CashRegisterIdentification != null)
@@ -73,7 +73,7 @@ namespace MELTARO.DALDEVEX.FileLayer
         }
 
         /// <summary>
-        /// Fügt einen AttachmentContainer in ein Dictionary hinzu.
+        /// Adds an attachment container to a dictionary.
         /// </summary>
         public void AddAttachment(TContainerDetail detail)
         {

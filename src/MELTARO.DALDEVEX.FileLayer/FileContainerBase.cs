@@ -952,7 +952,7 @@ namespace MELTARO.DALDEVEX.FileLayer
 
                 var lastindex = LastValidatedSequenceNumber;
                 if (index == lastindex)
-                    return; // das kann bei der Kommunikation mit der Kasse passieren
+                    return; // this can happen in the communication with the cash register
                 if (!_containerDetails.ContainsKey(index))
                     throw new ArgumentOutOfRangeException("index");
                 uint nextindex = 0;

@@ -38,9 +38,9 @@ namespace MELTARO.DALDEVEX.FileLayer {
             int bytesStaticHeader = fs.Read(buffer, 0, buffer.Length);
             ms.Write(buffer, 0, bytesStaticHeader);
             ms.Position = 0;
-            // ...bis zur Obergrenze einlesen...
+            // ...read up to the upper limit...
 
-            return (TStatic)_staticSerializer.Deserialize(ms); //...und wieder zurückdeserialisieren.
+            return (TStatic)_staticSerializer.Deserialize(ms); //...and deserialize it back.
         }
 
 
@@ -59,7 +59,7 @@ namespace MELTARO.DALDEVEX.FileLayer {
                     _dynamicSerializer = new SafeXmlSerializer(typeof(TDynamic));
                 }
             }
-            return (TDynamic)_dynamicSerializer.Deserialize(ms); //...und wieder zurückdeserialisieren.
+            return (TDynamic)_dynamicSerializer.Deserialize(ms); //...and deserialize it back.
         }
 
         public void Serialize(Stream ms, TStatic header) {

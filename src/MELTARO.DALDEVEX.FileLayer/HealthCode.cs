@@ -6,10 +6,10 @@ namespace MELTARO.DALDEVEX.FileLayer
   public enum HealthCode
   {
     /// <summary>
-    ///   Wird in zwei Fällen zurückgegeben:
-    ///   auf Löschen des Containers vorbereiten 
-    ///   -> audit.FileContainerErrorCode für Zeilen welche None zurückgeben hängen bereits in einem anderen Audit
-    ///   -> noch nicht initialisiert
+    ///   Returned in two cases:
+    ///   preparing to delete the container 
+    ///   -> audit.FileContainerErrorCode for lines that return None already hang in another audit
+    ///   -> not initialized yet
     /// </summary>
     Nothing = 0,
     NoFileOrEmpty = 1,

@@ -27,14 +27,14 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
 
         public RegisterEnvironmentV3()
         {
-            //leer
+            //empty
         }
         #endregion
 
         #region Properties
 
         /// <summary>
-        /// Systemzeit
+        /// System time
         /// </summary>
         public DateTimeOffset LocalSystemTimeStamp
         {
@@ -42,7 +42,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         }
 
         /// <summary>
-        /// Betriebsstunden der Festplatte
+        /// Operating hours of the hard disk
         /// </summary>
         public int DiskPowerOnHours
         {
@@ -50,7 +50,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         }
 
         /// <summary>
-        /// Interne Geräteerkennung der Platte
+        /// Internal device id of the disk
         /// </summary>
         public string DiskId
         {
@@ -58,7 +58,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         }
 
         /// <summary>
-        /// ProzessorId
+        /// Processor id
         /// </summary>
         public string ProcessorId
         {
@@ -66,7 +66,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         }
 
         /// <summary>
-        /// Startup Zeit
+        /// Startup time
         /// </summary>
         public int StartupTime
         {
@@ -74,7 +74,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         }
 
         /// <summary>
-        /// Prozessoranzahl
+        /// Processor count
         /// </summary>
         public int ProcessorCount
         {
@@ -82,7 +82,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
         }
 
         /// <summary>
-        /// Maschinenname
+        /// Machine name
         /// </summary>
         public string MachineName
         {

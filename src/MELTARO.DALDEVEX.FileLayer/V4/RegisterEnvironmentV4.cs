@@ -27,13 +27,13 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
 
         public RegisterEnvironmentV4()
         {
-            //leer
+            //empty
         }
 
         /// <summary>
-        /// Kopier-Konstruktor
+        /// Copy constructor
         /// </summary>
-        /// <param name="environment">Zu kopierende Umgebung</param>
+        /// <param name="environment">Environment to copy</param>
         public RegisterEnvironmentV4(RegisterEnvironmentV4 environment)
         {
             _machineName = environment._machineName;
@@ -61,7 +61,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         #region R/W-Properties
 
         /// <summary>
-        /// Systemzeit
+        /// System time
         /// </summary>
         public DateTimeOffset LocalSystemTimeStamp
         {
@@ -70,7 +70,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Betriebsstunden der Festplatte
+        /// Operating hours of the hard disk
         /// </summary>
         public int DiskPowerOnHours
         {
@@ -79,7 +79,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Interne Geräteerkennung der Platte
+        /// Internal device id of the disk
         /// </summary>
         public string DiskId
         {
@@ -88,7 +88,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// ProzessorId
+        /// Processor id
         /// </summary>
         public string ProcessorId
         {
@@ -97,7 +97,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Startup Zeit
+        /// Startup time
         /// </summary>
         public int StartupTime
         {
@@ -106,7 +106,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Prozessoranzahl
+        /// Processor count
         /// </summary>
         public int ProcessorCount
         {
@@ -115,7 +115,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Maschinenname
+        /// Machine name
         /// </summary>
         public string MachineName
         {
@@ -127,7 +127,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         #region Environment-Reading
 
         /// <summary>
-        /// Liesst die aktuellen Infos in ein RegisterEnvironment File
+        /// Reads the current information into a RegisterEnvironment
         /// </summary>
         /// <returns></returns>
         public static RegisterEnvironmentV4 GetCurrentEnvironment()
@@ -249,7 +249,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
                     results.Add("ENVCHANGE_SYSTIME", sb.ToString());
                 }
 
-                //alter StartUpTime wird größer als der neue Startuptime. das heisst, es liegt ein System-Neustart dazwischen
+                //the old StartUpTime is greater than the new StartUpTime, that means there was a system restart in between
                 if (old.StartupTime > current.StartupTime)
                 {
                     if (!(old.StartupTime > 0 && current.StartupTime < 0))

@@ -12,22 +12,22 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
     {
         #region privat members
         /// <summary>
-        /// Gesamtumsatz
+        /// Grand total
         /// </summary>
         private decimal _grandTotal;
 
         /// <summary>
-        ///     Gesamtanzahl an Transaktionen
+        ///     Total number of transactions
         /// </summary>
         private int _grandTotalTransactions;
 
         /// <summary>
-        ///     Gesamtanzahl an Cloud-Transaktionen
+        ///     Total number of cloud transactions
         /// </summary>
         private int _cloudTotalTransactions;
 
         /// <summary>
-        ///     Gesamtanzahl an lokalen Transaktionen
+        ///     Total number of local transactions
         /// </summary>
         private int _localTotalTransactions; 
         #endregion
@@ -36,7 +36,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
 
         public RegisterStatisticsV4()
         {
-            //leer
+            //empty
         }
 
         public RegisterStatisticsV4(MELTARO.DALDEVEX.FileLayer.V3.RegisterStatisticsV3 registerStatistics)
@@ -48,9 +48,9 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Kopier-Konstruktor
+        /// Copy constructor
         /// </summary>
-        /// <param name="registerStatistics">Zu kopierende Statistik</param>
+        /// <param name="registerStatistics">Statistics to copy</param>
         public RegisterStatisticsV4(RegisterStatisticsV4 registerStatistics)
         {
             _grandTotal = registerStatistics._grandTotal;
@@ -63,7 +63,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         #region R/W-Properties
 
         /// <summary>
-        /// Gesamtumsatz
+        /// Grand total
         /// </summary>
         public decimal GrandTotal
         {
@@ -72,7 +72,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Anzahl lokaler Transaktionen
+        /// Number of local transactions
         /// </summary>
         public int LocalTotalTransactions
         {
@@ -81,7 +81,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Anzahl Cloud-Transaktionen
+        /// Number of cloud transactions
         /// </summary>
         public int CloudTotalTransactions
         {
@@ -90,7 +90,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        /// Gesamtanzahl an Transaktionen
+        /// Total number of transactions
         /// </summary>
         public int GrandTotalTransactions
         {

@@ -12,7 +12,7 @@ using Universal.Crypto;
 namespace MELTARO.DALDEVEX.FileLayer.V4
 {
     /// <summary>
-    ///     Statische Dateiinformationen
+    ///     Static file information
     /// </summary>
     [Obsolete]
     public class StaticFileHeaderV4 : Universal.Crypto.SignedBase, IStaticFilePropertiesV4
@@ -95,7 +95,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        ///     Initialisierungszeitpunkt
+        ///     Time of initialization
         /// </summary>
         [XmlIgnore]
         public DateTimeOffset RegisterInit 
@@ -112,7 +112,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        ///     Registriernummer
+        ///     Register number
         /// </summary>
         public string RegisterNumber 
         { 
@@ -128,8 +128,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        ///     Maximale Anzahl an Tagen, die für eine einzelne Tagesabschlussdatei zurückgegriffen werden darf
-        ///     0 ... unbegrenzt
+        ///     Maximum number of days a single day-closing file may reach back
+        ///     0 ... unlimited
         /// </summary>
         public int MaxDaysBack
         {
@@ -145,7 +145,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         }
 
         /// <summary>
-        ///     Regulärer Ausdruck der zulässigen Signaturerstellungseinheiten
+        ///     Regular expression of the permitted signature creation units
         /// </summary>
         public string CiPattern 
         { 
@@ -213,7 +213,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
             }
         }
         /// <summary>
-        /// Öffentlicher Signaturschlüssel der Firma
+        /// Public signature key of the company
         /// </summary>
         public byte[] CompanyPublicCertificate 
         { 

@@ -209,7 +209,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V6 {
                 rvalue.Add("ENVCHANGE_RESTART", "");
             }
             else {
-                // Prüfe auf Manipulation des Systemtimers
+                // Check for manipulation of the system timer
 
                 var diff = current.LocalSystemTimeStamp - old.LocalSystemTimeStamp;
                 var expectedStartupTime = unchecked((int)(old.StartupTime + (long)diff.TotalMilliseconds)); // the tick counter wraps

@@ -256,7 +256,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
 
     public static Dictionary<string, string> IsPlausibleChange(RegisterEnvironmentV7 old, RegisterEnvironmentV7 current, bool isInitial)
     {
-      // Vergleiche die umgebung, versuche jedoch TimeSkew heraus zu rechnen.
+      // Compare the environment, but try to take the time skew out of the calculation.
       if (old == null) throw new ArgumentNullException("old");
       if (current == null) throw new ArgumentNullException("current");
       var result = new Dictionary<string, string>();
@@ -323,7 +323,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
         }
       }
 
-      // mindestens änderung in "identifierstrings" -> "clone" detection (ist die möglichkeit, ohne wirklich klonen zu müssen )
+      // at least a change in the "identifier strings" -> "clone" detection (is the possibility, without really having to clone)
       if ((old.DiskId != current.DiskId) && (!string.IsNullOrWhiteSpace(old.DiskId)))
       {
         result.Add("ENVCHANGE_HARDDISK", "From " + old.DiskId + " to " + current.DiskId);

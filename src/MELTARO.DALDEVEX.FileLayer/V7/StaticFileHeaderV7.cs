@@ -64,7 +64,7 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
     private int _maxDaysBack;
     
     /// <summary>
-    /// Normaler Konstruktor um einen leeren Header zu erstellen
+    /// Normal constructor to create an empty header
     /// </summary>
     public StaticFileHeaderV7()
     {
