@@ -240,17 +240,17 @@ namespace MELTARO.DALDEVEX.FileLayer
 
                 //If both a separate date and time are present, combine them into one date value.
                 Dictionary<string, object> conversion = new Dictionary<string, object>();
+                KeyValuePair<string, object>? separateDate = null;
                 KeyValuePair<string, object>? separateTime = null;
-                KeyValuePair<string, object>? defaultTime = null;
                 foreach (KeyValuePair<string, object> pair in _controlParameters)
                 {
                     if (pair.Key == "D")
                     {
-                        separateTime = pair;
+                        separateDate = pair;
                     }
                     else if (pair.Key == "DT")
                     {
-                        defaultTime = pair;
+                        separateTime = pair;
                     }
                     else
                     {
@@ -258,19 +258,19 @@ namespace MELTARO.DALDEVEX.FileLayer
                     }
                 }
 
-                if (separateTime.HasValue && defaultTime.HasValue)
+                if (separateDate.HasValue && separateTime.HasValue)
                 {
-                    conversion["D"] = separateTime.Value.Value + "T" + defaultTime.Value.Value;
+                    conversion["D"] = separateDate.Value.Value + "T" + separateTime.Value.Value;
                 }
                 else
                 {
+                    if (separateDate.HasValue)
+                    {
+                        conversion[separateDate.Value.Key] = separateDate.Value.Value;
+                    }
                     if (separateTime.HasValue)
                     {
                         conversion[separateTime.Value.Key] = separateTime.Value.Value;
-                    }
-                    if (defaultTime.HasValue)
-                    {
-                        conversion[defaultTime.Value.Key] = defaultTime.Value.Value;
                     }
                 }
 
@@ -435,7 +435,7 @@ namespace MELTARO.DALDEVEX.FileLayer
         }
 
         /// <summary>
-        /// Type of case history
+        /// Type of attachment
         /// </summary>
         /// <remarks>[AT]</remarks>
         public override int? AttachmentType
@@ -504,7 +504,7 @@ namespace MELTARO.DALDEVEX.FileLayer
         }
 
         /// <summary>
-        /// test day, which triggered this transaction. Local date.
+        /// day which triggered this transaction. Local date.
         /// </summary>
         /// <remarks>[D]</remarks>
         public override uint TransactionDate
@@ -516,7 +516,7 @@ namespace MELTARO.DALDEVEX.FileLayer
         }
 
         /// <summary>
-        /// time of day, which triggered this transaction. level time.
+        /// time of day which triggered this transaction. Local time.
         /// </summary>
         /// <remarks>[DT]</remarks>
         public override string TransactionTime
@@ -597,36 +597,31 @@ namespace MELTARO.DALDEVEX.FileLayer
         public Dictionary<string, object> GetLocalParametersCloned()
         {
             CheckSealed();
-            Dictionary<string, object> clone = new Dictionary<string, object>(_localParameters);
-            return clone;
+            return new Dictionary<string, object>(_localParameters);
         }
 
         public Dictionary<string, object> GetPublicParametersCloned()
         {
             CheckSealed();
-            Dictionary<string, object> clone = new Dictionary<string, object>(_publicParameters);
-            return clone;
+            return new Dictionary<string, object>(_publicParameters);
         }
 
         public Dictionary<string, byte[]> GetEncryptedContentCloned()
         {
             CheckSealed();
-            Dictionary<string, byte[]> clone = new Dictionary<string, byte[]>(_encryptedContent);
-            return clone;
+            return new Dictionary<string, byte[]>(_encryptedContent);
         }
 
         public Dictionary<string, object> GetEncryptedParametersCloned()
         {
             CheckSealed();
-            Dictionary<string, object> clone = new Dictionary<string, object>(_encryptedParameters);
-            return clone;
+            return new Dictionary<string, object>(_encryptedParameters);
         }
 
         public Dictionary<string, object> GetControlParametersCloned()
         {
             CheckSealed();
-            Dictionary<string, object> clone = new Dictionary<string, object>(_controlParameters);
-            return clone;
+            return new Dictionary<string, object>(_controlParameters);
         }
 
         public byte[] GetEncryptedData()
@@ -674,8 +669,7 @@ namespace MELTARO.DALDEVEX.FileLayer
             }
             else
             {
-                byte[] encrypted = encrypter.Encrypt(binaryContent, iv);
-                return encrypted;
+                return encrypter.Encrypt(binaryContent, iv);
             }
         }
         #endregion
@@ -692,16 +686,16 @@ namespace MELTARO.DALDEVEX.FileLayer
 
             if (_controlParameters.ContainsKey("D"))
             {
-                object pre3M1 = _controlParameters["D"];
-                if (pre3M1 is string)
+                object date = _controlParameters["D"];
+                if (date is string)
                 {
-                    string pre3M2 = pre3M1 as string;
-                    if (pre3M2.Length == 10)
+                    string dateText = date as string;
+                    if (dateText.Length == 10)
                     {
-                        int pre3M3 = int.Parse(pre3M2.Substring(0, 4)) * 10000;
-                        pre3M3 += int.Parse(pre3M2.Substring(5, 2)) * 100;
-                        pre3M3 += int.Parse(pre3M2.Substring(8, 2));
-                        _controlParameters["D"] = pre3M3;
+                        int dateNumber = int.Parse(dateText.Substring(0, 4)) * 10000;
+                        dateNumber += int.Parse(dateText.Substring(5, 2)) * 100;
+                        dateNumber += int.Parse(dateText.Substring(8, 2));
+                        _controlParameters["D"] = dateNumber;
                         InvalidateSignature();
                     }
                 }

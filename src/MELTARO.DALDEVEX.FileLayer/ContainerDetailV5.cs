@@ -811,43 +811,37 @@ namespace MELTARO.DALDEVEX.FileLayer
         public Dictionary<string, object> GetLocalParametersCloned()
         {
             CheckSealed();
-            var ret = new Dictionary<string, object>(_localParameters);
-            return ret;
+            return new Dictionary<string, object>(_localParameters);
         }
 
         public Dictionary<string, int?> GetParameterOrderCloned()
         {
             CheckSealed();
-            var ret = new Dictionary<string, int?>(_parameterOrder);
-            return ret;
+            return new Dictionary<string, int?>(_parameterOrder);
         }
 
         public Dictionary<string, object> GetPublicParametersCloned()
         {
             CheckSealed();
-            var ret = new Dictionary<string, object>(_publicParameters);
-            return ret;
+            return new Dictionary<string, object>(_publicParameters);
         }
 
         public Dictionary<string, object> GetControlParametersCloned()
         {
             CheckSealed();
-            var ret = new Dictionary<string, object>(_controlParameters);
-            return ret;
+            return new Dictionary<string, object>(_controlParameters);
         }
         
         public Dictionary<string, object> GetEncryptedParametersCloned()
         {
             CheckSealed();
-            var ret = new Dictionary<string, object>(_encryptedParameters);
-            return ret;
+            return new Dictionary<string, object>(_encryptedParameters);
         }
 
         public Dictionary<string, byte[]> GetEncryptedContentCloned()
         {
             CheckSealed();
-            var ret = new Dictionary<string, byte[]>(_encryptedContent);
-            return ret;
+            return new Dictionary<string, byte[]>(_encryptedContent);
         }
 
         public Dictionary<string, object> GetParametersCloned()

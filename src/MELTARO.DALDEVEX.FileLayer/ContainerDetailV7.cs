@@ -434,8 +434,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                     EntryType == ContainerDetailTypeConstants.KeyInfoDetail ? MELTARO.DALDEVEX.Common.Crypto.KeyDetailsV4.UnencryptedLength : 0);
             else
             {
-                var result = _data.GetEncryptedBinary();
-                return result;
+                return _data.GetEncryptedBinary();
             }
         }
 

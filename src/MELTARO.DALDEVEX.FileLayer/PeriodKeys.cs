@@ -115,8 +115,7 @@ namespace MELTARO.DALDEVEX.FileLayer
                 }
 
                 // if we do not have a cache entry, lookup all keys, then re-hash with reference to a key we do know
-                var data = _data;
-                foreach (var informationContainer in data.Where(x => x.Key == periodCode && x.Value.RegisterNumber == registerNumber))
+                foreach (var informationContainer in _data.Where(x => x.Key == periodCode && x.Value.RegisterNumber == registerNumber))
                 {
                     if (informationContainer.Value.SequenceNumber <= sequenceNumber) // the latest key must be lower than the sequence number (ignore 'future' keys)
                     {
