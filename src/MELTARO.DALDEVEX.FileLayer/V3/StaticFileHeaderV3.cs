@@ -17,20 +17,31 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
 
 		#region HashingProvider
 		protected override int? HashParts => 7;
-		protected override IEnumerable<byte> GetHashPart(int i) { switch(i) {
+		protected override IEnumerable<byte> GetHashPart(int i) {
+			switch(i) {
 			case 0: return Utils.ByteConvert(_registerInit);
 			case 1: return Utils.ByteConvert(_registerNumber);
 			case 2: return Utils.ByteConvert((decimal?)_maxDaysBack);
 			case 3: return Utils.ByteConvert(_ciPattern);
 			case 4: return Utils.ByteConvert(_tnPattern);
 			case 5: return Utils.ByteConvert(_commCertificateThumbprint);
-			case 6: { MemoryStream ms= new MemoryStream(); Utils.NullableWriteWrapper(ms, _companyPublicCertificate); return  ms.ToArray(); }
-			default: throw new InvalidOperationException("no more hashing parts!"); } }
+			case 6: {
+				MemoryStream ms = new MemoryStream();
+				Utils.NullableWriteWrapper(ms, _companyPublicCertificate);
+				return ms.ToArray();
+			}
+			default: throw new InvalidOperationException("no more hashing parts!");
+			}
+		}
 		#endregion HashingProvider
 
 		#region Construction and Init
 		public StaticFileHeaderV3()
-		{ _ciPattern = "^.*$"; _tnPattern = "^.*$"; } //since empty would mean do not match any to catch an empty value
+		{
+			//since empty would mean do not match any to catch an empty value
+			_ciPattern = "^.*$";
+			_tnPattern = "^.*$";
+		}
 		#endregion Construction and Init
 
 		#region Properties
@@ -48,11 +59,18 @@ namespace MELTARO.DALDEVEX.FileLayer.V3
 		public RSACryptoServiceProvider CompanyPublic {
 			get {
 				if(_companyPublicProvider == null) {
-					if(_companyPublicCertificate != null && _companyPublicCertificate.Length > 0) { try {
-						X509Certificate2 cert = new X509Certificate2(_companyPublicCertificate);
-						_companyPublicProvider = cert.PublicKey.Key as RSACryptoServiceProvider;
-					} catch(Exception) { _companyPublicProvider = null;	} } }
-				return _companyPublicProvider; } }
+					if(_companyPublicCertificate != null && _companyPublicCertificate.Length > 0) {
+						try {
+							X509Certificate2 cert = new X509Certificate2(_companyPublicCertificate);
+							_companyPublicProvider = cert.PublicKey.Key as RSACryptoServiceProvider;
+						} catch(Exception) {
+							_companyPublicProvider = null;
+						}
+					}
+				}
+				return _companyPublicProvider;
+			}
+		}
 		public byte[] CompanyPublicCertificate { get { return _companyPublicCertificate; } set { _companyPublicCertificate = value; InvalidateSignature(); } }
 		#endregion Properties
 

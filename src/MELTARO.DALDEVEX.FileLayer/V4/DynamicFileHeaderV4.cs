@@ -78,8 +78,16 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
 				case 6: return Utils.ByteConvert((decimal?)_firstHashingLeafEndU);
 				case 7: return Utils.ByteConvert(_environment.HashSignatureString);
 				case 8: return Utils.ByteConvert(_registerStatistics.HashSignatureString);
-				case 9: {MemoryStream ms= new MemoryStream();Utils.WriteDictionary(ms, _fiscalNumberGenerationHistory); return  ms.ToArray(); }
-				case 10: { MemoryStream ms= new MemoryStream(); Utils.WriteDictionary(ms, _encryptionInformation); return  ms.ToArray(); }
+				case 9: {
+					MemoryStream ms = new MemoryStream();
+					Utils.WriteDictionary(ms, _fiscalNumberGenerationHistory);
+					return ms.ToArray();
+				}
+				case 10: {
+					MemoryStream ms = new MemoryStream();
+					Utils.WriteDictionary(ms, _encryptionInformation);
+					return ms.ToArray();
+				}
 				default: throw new InvalidOperationException("not allowed");
 			}
 		}
