@@ -133,14 +133,14 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
         public static RegisterEnvironmentV4 GetCurrentEnvironment()
         {
             Type t;
-            var asss = Environment.OSVersion;
-            var platform = asss.Platform;
+            var osVersion = Environment.OSVersion;
+            var platform = osVersion.Platform;
             switch (platform)
             {
                 case PlatformID.Unix:
                 case PlatformID.MacOSX:
-                    var ass = System.Reflection.Assembly.Load("Linux");
-                    t = ass.GetType("Universal.Linux.SystemEnvironment", true, true);
+                    var linux = System.Reflection.Assembly.Load("Linux");
+                    t = linux.GetType("Universal.Linux.SystemEnvironment", true, true);
                     break;
                 case PlatformID.Xbox:
                 case PlatformID.Win32NT:
@@ -148,8 +148,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V4
                 case PlatformID.Win32Windows:
                 case PlatformID.WinCE:
                 default:
-                    var ass2 = System.Reflection.Assembly.Load("Windows");
-                    t = ass2.GetType("Universal.Windows.SystemEnvironment", true, true);
+                    var windows = System.Reflection.Assembly.Load("Windows");
+                    t = windows.GetType("Universal.Windows.SystemEnvironment", true, true);
                     break;
             }
 

@@ -76,14 +76,14 @@ namespace MELTARO.DALDEVEX.FileLayer.V5
             _maxDaysBack = 0;
         }
 
-        public StaticFileHeaderV5(StaticFileHeaderV3 v1)
+        public StaticFileHeaderV5(StaticFileHeaderV3 v3)
         {
-            _registerInit = v1.RegisterInit;
-            _registerNumber = v1.RegisterNumber;
-            _ciPattern = v1.CiPattern;
-            _tnPattern = v1.TnPattern;
-            _commCertificateThumbprint = v1.CommCertificateThumbprint;
-            _companyPublicCertificate = v1.CompanyPublicCertificate;
+            _registerInit = v3.RegisterInit;
+            _registerNumber = v3.RegisterNumber;
+            _ciPattern = v3.CiPattern;
+            _tnPattern = v3.TnPattern;
+            _commCertificateThumbprint = v3.CommCertificateThumbprint;
+            _companyPublicCertificate = v3.CompanyPublicCertificate;
             _maxDaysBack = 0;
         }
 

@@ -197,8 +197,8 @@ namespace MELTARO.DALDEVEX.FileLayer.V7
         {
           try
           {
-            var erg = new X509Certificate2(_companyPublicCertificate);
-            _companyPublicProvider = (System.Security.Cryptography.RSACryptoServiceProvider)erg.PublicKey.Key;
+            var certificate = new X509Certificate2(_companyPublicCertificate);
+            _companyPublicProvider = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PublicKey.Key;
           }
           catch (Exception)
           {
