@@ -25,7 +25,7 @@ namespace MELTARO.DALDEVEX.Register
         #endregion
 
         /// <summary>
-        /// Erstellt eine neue Instanz des FiscalNumberGenerators
+        /// Creates a new instance of the FiscalNumberGenerator
         /// </summary>
         /// <param name="maxDaysBack">
         /// The number of maximum days to date back older than the most recent generation date.
@@ -38,11 +38,11 @@ namespace MELTARO.DALDEVEX.Register
         }
         
         /// <summary>
-        /// Erstellt eine neue Instanz des FiscalNumberGenerators
+        /// Creates a new instance of the FiscalNumberGenerator
         /// </summary>
         /// <param name="poolMode">
         /// In poolmode fiscal numbers may not be generated consecutively includeding generation
-        /// data that is older than [maxDaysBack]. Letzerer wird bei poolmode = true nicht verwendet.
+        /// data that is older than [maxDaysBack]. The latter is not used with poolmode = true.
         /// </param>
         /// <param name="maxDaysBack">
         /// The number of maximum days to date back older than the most recent generation date.
@@ -91,9 +91,9 @@ namespace MELTARO.DALDEVEX.Register
 
 
         /// <summary>
-        /// Erstellt eine Kopie der aktuellen Historie
+        /// Creates a copy of the current history
         /// </summary>
-        /// <returns>Eine Kopie der aktuellen historischen Bitarrays</returns>
+        /// <returns>A copy of the current history bit arrays</returns>
         public Dictionary<uint, BitArrayEx> HistoryCopy()
         {
             lock (_mutex)
@@ -110,63 +110,63 @@ namespace MELTARO.DALDEVEX.Register
 
 
         /// <summary>
-        /// Generiert eine neue und eindeutige Fiskalnummer
+        /// Generates a new and unique fiscal number
         /// </summary>
         /// <param name="registerNumber">RegisterNumber (ecr serialnumber) for the number</param>
         /// <param name="year">full year number (not YearOffset!)</param>
         /// <param name="month">Month number</param>
         /// <param name="day">Day number</param>
-        /// <returns>eine neue Fiscal Number samt Wartezeit, oder null wenn keine Nummer mehr frei ist.</returns>
+        /// <returns>a new fiscal number with its waiting time, or null if no number is free any more.</returns>
         public FiscalNumberResponse Generate(string registerNumber, int year, int month, int day)
         {
             FiscalNumberResponse result = new FiscalNumberResponse { Throttle = TimeSpan.Zero };
 
             lock (_mutex)
             {
-                uint yemoda = (uint)(year % 10 * 10000 + month * 100 + day);
+                uint dayCode = (uint)(year % 10 * 10000 + month * 100 + day);
                 string szFiscalNumber;
 
                 #region pool mode
                 if (_poolMode)
                 {
-                    if (!_historyStore.TryGetValue(yemoda, out var passiveHistory))
+                    if (!_historyStore.TryGetValue(dayCode, out var passiveHistory))
                     {
                         return null;
                     }
 
                     string szReason = null;
 
-                    int seriell = _serialNumberGenerator();
+                    int serial = _serialNumberGenerator();
 
-                    szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, seriell).ToString();
+                    szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, serial).ToString();
 
-                    while (!passiveHistory.Get(seriell) || !FiscalNumber.IsValidFiscalNumber(szFiscalNumber, out szReason))
+                    while (!passiveHistory.Get(serial) || !FiscalNumber.IsValidFiscalNumber(szFiscalNumber, out szReason))
                     {
-                        // die generierte nummer ist ungültig
+                        // the generated number is invalid
                         if (szReason != null)
                         {
-                            passiveHistory.Set(seriell, false);
+                            passiveHistory.Set(serial, false);
                         }
 
-                        // und wir versuchen ein neues serial
-                        seriell = _rnd.Next(0, 393040);
+                        // and we try a new serial
+                        serial = _rnd.Next(0, 393040);
 
-                        int freiePlatzV = passiveHistory.CountSet();
+                        int freeSlots = passiveHistory.CountSet();
 
-                        if (freiePlatzV == 0)
+                        if (freeSlots == 0)
                         {
                             return null;
                         }
 
-                        if (freiePlatzV == 1)
+                        if (freeSlots == 1)
                         {
-                            seriell = passiveHistory.DetermineAnySetIndex();
+                            serial = passiveHistory.DetermineAnySetIndex();
                         }
 
-                        szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, seriell).ToString();
+                        szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, serial).ToString();
                     }
 
-                    passiveHistory.Set(seriell, false);
+                    passiveHistory.Set(serial, false);
 
                     RemoveOverStored();
                 }
@@ -188,64 +188,64 @@ namespace MELTARO.DALDEVEX.Register
                         }
                     }
 
-                    if (!_historyStore.TryGetValue(yemoda, out BitArrayEx recentHistory))
+                    if (!_historyStore.TryGetValue(dayCode, out BitArrayEx recentHistory))
                     {
                         recentHistory = new BitArrayEx();
-                        _historyStore.Add(yemoda, recentHistory);
+                        _historyStore.Add(dayCode, recentHistory);
                     }
 
                     // check always the first one
                     string szReason = null;
 
-                    int seriell = _serialNumberGenerator();
+                    int serial = _serialNumberGenerator();
 
-                    szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, seriell).ToString();
-                    while (recentHistory.Get(seriell) || !FiscalNumber.IsValidFiscalNumber(szFiscalNumber, out szReason))
+                    szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, serial).ToString();
+                    while (recentHistory.Get(serial) || !FiscalNumber.IsValidFiscalNumber(szFiscalNumber, out szReason))
                     {
-                        // die generierte nummer ist ungültig
+                        // the generated number is invalid
                         if (szReason != null)
                         {
-                            recentHistory.Set(seriell, true);
+                            recentHistory.Set(serial, true);
                         }
 
-                        // und wir versuchen ein neues serial
-                        seriell = _serialNumberGenerator();
-                        int freiePlatzV = _serialNumberCounter() - recentHistory.CountSet();
+                        // and we try a new serial
+                        serial = _serialNumberGenerator();
+                        int freeSlots = _serialNumberCounter() - recentHistory.CountSet();
 
-                        if (freiePlatzV == 0)
+                        if (freeSlots == 0)
                         {
                             return null;
                         }
 
-                        if (freiePlatzV == 1)
+                        if (freeSlots == 1)
                         {
-                            seriell = recentHistory.DetermineAnyFreeIndex();
+                            serial = recentHistory.DetermineAnyFreeIndex();
                         }
 
-                        szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, seriell).ToString();
+                        szFiscalNumber = new FiscalNumber(registerNumber, year, month, day, serial).ToString();
                     }
 
-                    // erfolg :~) ein neues serial konnte erzeugt werden. 
-                    recentHistory.Set(seriell, true);
+                    // success :~) a new serial could be generated. 
+                    recentHistory.Set(serial, true);
                     RemoveOverStored();
 
-                    // schaue ob wir etwas auf Abkühlung schalten müssen
-                    // Wie viele Zeitslots sind schon belegt?
+                    // check whether we have to cool down
+                    // How many time slots are already taken?
                     int usedSlots = recentHistory.CountSet();
 
                     if (usedSlots > _serialNumberCounter() / 3)
                     {
-                        // wie weit müssen wir auf die latenz gucken, um den Anstieg in der Anzahl 
-                        // erzeugter Transactionsnummern zu berücksichtigen?
+                        // how far do we have to look at the latency to take the rise in the number 
+                        // of generated transaction numbers into account?
                         DateTimeOffset dateTimeNow = DateTimeOffset.Now;
                         int secondsToday = dateTimeNow.Hour * 3600 + dateTimeNow.Minute * 60 + dateTimeNow.Second;
 
 
-                        int logisch = (int)(secondsToday / 86400.0 * _serialNumberCounter());
+                        int expectedSlots = (int)(secondsToday / 86400.0 * _serialNumberCounter());
 
-                        if (usedSlots > logisch)
+                        if (usedSlots > expectedSlots)
                         {
-                            double remainingSeconds = (usedSlots - logisch) / 30.0;
+                            double remainingSeconds = (usedSlots - expectedSlots) / 30.0;
                             if (remainingSeconds > 2)
                                 remainingSeconds = 2;
 
@@ -262,14 +262,14 @@ namespace MELTARO.DALDEVEX.Register
 
 
         /// <summary>
-        /// Erstellt eine neue und eindeutige Fiskalnummer
+        /// Creates a new and unique fiscal number
         /// </summary>
         /// <param name="registerNumber">RegisterNumber (ecr serialnumber) for the number</param>
         /// <param name="year">full year number (not YearOffset!)</param>
         /// <param name="month">Month number</param>
         /// <param name="day">Day number</param>
-        /// <param name="throttle">Ausgabeparameter: !~ Anforderung der für die Erzeugung der Fiscalnummer notwendingen Wartezeit an den Aufrufer</param>
-        /// <returns>eine neue Fiscal Number, oder null wenn keine Nummer mehr frei ist.</returns>
+        /// <param name="throttle">output parameter: !~ the waiting time that generating the fiscal number asks of the caller</param>
+        /// <returns>a new fiscal number, or null if no number is free any more.</returns>
         [Obsolete]
         public string Generate(string registerNumber, int year, int month, int day, out TimeSpan throttle)
         {
@@ -287,8 +287,8 @@ namespace MELTARO.DALDEVEX.Register
         }
 
         /// <summary>
-        /// Es sollte keine Möglichkeit in Reserve stehen bleiben wenn über längere Zeit keine Kommunikation mit dem Server ist
-        /// Wir wollen im dümmsten Fall vorhandene Fiscal Nummern wieder aufbrauchen
+        /// No chance should be kept in reserve when there is no communication with the server for a longer time
+        /// In the worst case we want to use up existing fiscal numbers again
         /// </summary>
         private void RemoveOverStored()
         {
@@ -302,7 +302,7 @@ namespace MELTARO.DALDEVEX.Register
                 }
             }
 
-            // m Reservoir kann man dann so lange FNs aufbrauchen, bis alle aufgebraucht sind.
+            // FNs can then be used up from the reservoir until all are used up.
         }
 
         private DateTime FromDayCode(uint dayCode, DateTimeKind dtk)
@@ -322,16 +322,16 @@ namespace MELTARO.DALDEVEX.Register
         }
 
         /// <summary>
-        /// Fügt eine Fiskalnummer eventuell wieder in den Pool zurück
+        /// Puts a fiscal number back into the pool where that applies
         /// </summary>
-        /// <param name="realfiscalNumber">die fiskalnummer ohne externe Vorspanne</param>
+        /// <param name="realfiscalNumber">the fiscal number without external prefix</param>
         public void UndoGeneration(string realfiscalNumber)
         {
             lock (_mutex)
             {
                 FiscalNumber fn = new FiscalNumber(realfiscalNumber);
 
-                // vorausklatzusatz wird ignoriert
+                // a prefix is ignored
                 uint dayCode = (uint)fn.YearOffset * 10000 + (uint)fn.Month * 100 + (uint)fn.Day;
 
                 if (!_poolMode)
@@ -390,9 +390,9 @@ namespace MELTARO.DALDEVEX.Register
         }
 
         /// <summary>
-        /// Entfernt eine Fiskalnummer aus dem Pool
+        /// Removes a fiscal number from the pool
         /// </summary>
-        /// <param name="fiscalNumber">Die zu entfernende Fiskalnummer</param>
+        /// <param name="fiscalNumber">The fiscal number to remove</param>
         public void RemoveFromPool(string fiscalNumber)
         {
             lock (_mutex)
@@ -412,7 +412,7 @@ namespace MELTARO.DALDEVEX.Register
         }
 
         /// <summary>
-        /// Eine in einer anderen Instanz verwendete FiskalServiceNummer wird der Instanz hinzugrechnet
+        /// A fiscal service number used in another instance is added to this instance
         /// </summary>
         /// <param name="fiscalNumber"></param>
         public void AddToPool(string fiscalNumber)
@@ -429,13 +429,13 @@ namespace MELTARO.DALDEVEX.Register
                         _historyStore[fn.DayCode] = history;
                     }
 
-                    // damit steht die Nummer im Pool zur Verfügung
+                    // so the number is available in the pool
                     history.Set(fn.Serial, true);
                 }
-                // eine servicenummer zu einer Instanz ohne poolmodus
+                // a service number for an instance without pool mode
                 else
                 {
-                    // zulässigkeit per implizit vorhandenen Bits
+                    // permitted by the implicitly present bits
                     if (_historyStore.TryGetValue(fn.DayCode, out BitArrayEx history))
                     {
                         history.Set(fn.Serial, false);

@@ -75,7 +75,7 @@ namespace Universal.Common
                         long diff = endTicks - _coordinatedTicks;
                         if (endTicks < 0 && _coordinatedTicks > 0)
                         {
-                            // Berechnung fehlersicher beim Überlauf von int32 (rechnerstart + 24 Tage)
+                            // calculation safe against the int32 overflow (24 days after the computer started)
                             diff = (Int32.MaxValue - _coordinatedTicks) + (endTicks - Int32.MinValue) + 1;
                         }
                         TimeSpan ts = TimeSpan.FromMilliseconds(diff);
